@@ -1,0 +1,9 @@
+/// <summary>
+/// none is zero, so an unset field reads as none.
+/// </summary>
+public enum AlternateAction
+{
+	none,
+	block,
+	sniper,
+}

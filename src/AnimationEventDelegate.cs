@@ -1,0 +1,7 @@
+using UnityEngine;
+
+
+/// <summary>
+/// Callback signature taking a single Unity AnimationEvent.
+/// </summary>
+public delegate void AnimationEventDelegate (AnimationEvent ae);

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Behaviour comes entirely from Projectile.
+/// </summary>
+public class Bomb : Projectile
+{
+}

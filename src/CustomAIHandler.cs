@@ -1,0 +1,4 @@
+/// <summary>
+/// A parameterless callback with no return value.
+/// </summary>
+public delegate void CustomAIHandler ();

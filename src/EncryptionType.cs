@@ -1,0 +1,13 @@
+using UnityEngine;
+
+
+/// <summary>
+/// NoEncryption is zero and therefore the default for unset fields.
+/// </summary>
+public enum EncryptionType
+{
+	NoEncryption,
+	ClientOnly,
+	ServerOnly,
+	FullEncryption
+}

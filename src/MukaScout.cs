@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Uses only base Muka behaviour.
+/// </summary>
+public class MukaScout : Muka {
+
+	
+}

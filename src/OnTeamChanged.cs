@@ -1,0 +1,4 @@
+/// <summary>
+/// Carries no arguments, so listeners must read the new team themselves.
+/// </summary>
+public delegate void OnTeamChanged();

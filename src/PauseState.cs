@@ -1,0 +1,8 @@
+public enum PauseState
+{
+	/// <summary>
+	/// none is zero and therefore the default state.
+	/// </summary>
+	none,
+	snapshot
+}

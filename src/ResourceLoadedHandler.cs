@@ -1,0 +1,4 @@
+/// <summary>
+/// Signals that loading finished, without naming which resource.
+/// </summary>
+public delegate void ResourceLoadedHandler();

@@ -1,0 +1,5 @@
+/// <summary>
+/// Equippable vehicle part.
+/// </summary>
+public class VehicleItem : CItem {
+}

@@ -1,0 +1,8 @@
+public enum ViewMode
+{
+	/// <summary>
+	/// normal is zero and thus the default view.
+	/// </summary>
+	normal,
+	sniper
+}

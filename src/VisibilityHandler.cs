@@ -1,0 +1,8 @@
+public interface VisibilityHandler
+{
+	
+	/// <summary>
+	/// Returns whether the implementer may currently be shown.
+	/// </summary>
+	bool CanBeVisible();
+}

@@ -1,0 +1,10 @@
+public enum VisibilityType
+{
+	/// <summary>
+	/// all is zero and therefore the default selection.
+	/// </summary>
+	all,
+	below,
+	current,
+	above
+}
