@@ -36,7 +36,7 @@ public class AnimationData
                 return AnimationSync.SyncIndexToLayer(1);
             // Relies on WeaponTag order: ranged attacks with pistols or any later weapon use sync
             // layer 1, while unarmed ranged attacks stay on layer 0.
-            return this.weapon >= WeaponTag.pistols && this.tag == AnimationTag.ranged_attack ? AnimationSync.SyncIndexToLayer(1) : AnimationSync.SyncIndexToLayer(0);
+            return this.weapon >= WeaponTag.handgun && this.tag == AnimationTag.ranged_attack ? AnimationSync.SyncIndexToLayer(1) : AnimationSync.SyncIndexToLayer(0);
         }
     }
 

@@ -216,7 +216,7 @@ public class AnimationEventHandler : MonoBehaviour
 			
 			if(!string.IsNullOrEmpty(prefabName))
 			{
-				GameObject newObject = TaldevioResources.Instantiate(prefabName, bone ? bone : from, childParticle);
+				GameObject newObject = AtmoResources.Instantiate(prefabName, bone ? bone : from, childParticle);
 				if(newObject)
 				{
 					if(!childParticle)

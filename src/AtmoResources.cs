@@ -5,12 +5,11 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 
-public delegate void SingleResourceLoadedHandler(string resourceName);
-public delegate void ResourceLoadedHandler();
 
 public class AtmoResources : MonoBehaviour
 {
    public bool iPadOnly = false;
+   public static bool isAllcharPrefabList = false;
 
    public static bool IPadOnly
    {

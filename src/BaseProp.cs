@@ -757,7 +757,7 @@ public class BaseProp : MonoBehaviourEx
             }
 
             Popup p = Popup.Create(Design.Instance, MapItemDialog,
-                new Rect((Screen.width - 350) / 2, (Screen.height - 85) / 2, 500, 85), DialogBehaviour.centerOnInnerQuadrant);
+                new Rect((Screen.width - 350) / 2, (Screen.height - 85) / 2, 500, 85), DialogBehaviour.standard);
             p.minMaxArea = new Rect(500, 85, 500, (Ingame.CurrentViewport.height * 0.9f));
         }
         GUILayout.EndVertical();
@@ -1546,7 +1546,7 @@ public class BaseProp : MonoBehaviourEx
 
         if(changed) {
             // Both toggles off means the all state.
-            abilities.currentState = abilitiesToggles[0] ? AbilitiesOptions.AbilitiesState.on : ( abilitiesToggles[1] ) ? AbilitiesOptions.AbilitiesState.off : AbilitiesOptions.AbilitiesState.all;
+            abilities.currentState = abilitiesToggles[0] ? AbilitiesOptions.AbilitiesState.On : ( abilitiesToggles[1] ) ? AbilitiesOptions.AbilitiesState.Off : AbilitiesOptions.AbilitiesState.Custom;
             DebugEx.LogWarning("** Abilities set to: " + abilities.currentState);
         }
     }

@@ -28,7 +28,7 @@ public class BitStreamEx
     public BitStreamEx (BitStream bs)
     {
         // Only logs; the wrapper is still built and every call goes to the BitStream.
-        if (NetworkEx.Type != NetworkType.Unity)
+        if (NetworkEx.Type != NetType.Unity)
             DebugEx.LogError ("Creating a BitStreamEx from a BitStream while not using Unity Networking");
 
         bitStream = bs;
@@ -36,7 +36,7 @@ public class BitStreamEx
 
     public BitStreamEx (bool writing)
     {
-        if (NetworkEx.Type == NetworkType.Unity)
+        if (NetworkEx.Type == NetType.Unity)
             DebugEx.LogError ("Creating a custom BitStreamEx using Unity Networking");
 
         this.writing = writing;

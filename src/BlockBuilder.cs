@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using Utils;
 
 /// <summary>
 /// Marker attribute with no members; more than one may be placed on a field.

@@ -27,7 +27,7 @@ public class BuildFlags : MonoBehaviour {
 		} 
 	}
 
-	public static bool AllowTesterItems { get { return instance != null && !instance.disableDevMode && !instance.disableTesterItems && TaldevioResources.OnlineAssetBundlesURL.StartsWith("http://msa"); } }
+	public static bool AllowTesterItems { get { return instance != null && !instance.disableDevMode && !instance.disableTesterItems && AtmoResources.OnlineAssetBundlesURL.StartsWith("http://msa"); } }
 
 	void Awake() {
 		instance = this;

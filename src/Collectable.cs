@@ -2,9 +2,6 @@ using UnityEngine;
 using System.Text;
 using System.Collections.Generic;
 
-public delegate void CollectedHandler(bool collected, Collector collector);
-public delegate void CollectDataHandler(List<string> stringValues);
-public delegate bool CollectFilter(Collector collector);
 
 [AddComponentMenu("Atmo/Collectable")]
 [RequireComponent(typeof(Volumer))]

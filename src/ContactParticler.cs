@@ -117,7 +117,7 @@ public class ContactParticler : MonoBehaviour
             return; // Frequency protection
         }
 
-        if (data.tag == MaterialTag.no_tag) {
+        if (data.tag == MaterialTag.none) {
             return; // No particles
         }
 

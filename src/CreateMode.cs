@@ -1,4 +1,3 @@
-using SimpleDebugSpace;
 
 
 /// <summary>

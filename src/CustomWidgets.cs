@@ -86,7 +86,7 @@ public class CustomWidgets : MonoBehaviour
 			}
 			
 			// *** SHOW IF MAP IS WON / LOST ***
-			if(!Game.GuestMode && LevelBrowser.CurrentMode == LevelBrowserMode.levels && mapInfo.ImageSmall != null)
+			if(!Game.GuestMode && LevelBrowser.CurrentMode == LevelBrowserMode.Solo && mapInfo.ImageSmall != null)
 			{
 				string state = string.Empty;
 				if(session != null)
@@ -579,7 +579,7 @@ public class CustomWidgets : MonoBehaviour
 			Vector2 absPos = GUIUtility.GUIToScreenPoint(new Vector2(lastRect.x, lastRect.y));
 			// The dropdown is placed 1 px below the field in screen y, sized to hold `length` rows
 			// of fieldStyle height.
-			Popup.Create(mb, windowfunc, new Rect(lastRect.x, absPos.y + lastRect.height + 1, lastRect.width - arrowSz.x, fieldStyle.fixedHeight * length), DialogBehaviour.onClickOutside, new EventType[] { EventType.ScrollWheel });
+			Popup.Create(mb, windowfunc, new Rect(lastRect.x, absPos.y + lastRect.height + 1, lastRect.width - arrowSz.x, fieldStyle.fixedHeight * length), DialogBehaviour.ClosesOnLostFocus, new EventType[] { EventType.ScrollWheel });
 		}
 
 		// control if we should close it

@@ -1,4 +1,3 @@
-using SW;
 using UnityEngine;
 
 [AddComponentMenu("AtmoGameplay/Data Sync")]

@@ -1047,7 +1047,7 @@ public class DebugEx : MonoBehaviour
 		LogVerbose(text, null);
 	}
 	
-	public static void DropText (Vector3 position, string text, float time, bool useGravity)
+	public static void DropText (Vector3 position, string text, float time, bool useGravity = true)
 	{
 		DropText(position, text, time, useGravity, false);
 	}
@@ -1070,7 +1070,7 @@ public class DebugEx : MonoBehaviour
 		DropText(gameObject, text, true, false, 1.5f);
 	}
 
-	public static void DropText (GameObject gameObject, string text, bool useGravity, bool force)
+	public static void DropText (GameObject gameObject, string text, bool useGravity, bool force = false)
 	{
 		DropText(gameObject, text, useGravity, force, 1.5f);
 	}

@@ -42,7 +42,7 @@ public class DestroyedEffect : MonoBehaviour {
 		
 		// An empty resourceName means no effect, yet effectDone is still set.
 		if (!string.IsNullOrEmpty(resourceName)){
-			GameObject go = TaldevioResources.Get(resourceName);
+			GameObject go = AtmoResources.Get(resourceName);
 			if (go){
 				Quaternion q = transform.rotation;
 				if (useGravityUp){

@@ -231,11 +231,11 @@ public class Dismember : MonoBehaviour {
 		}
 
 
-		GameObject particlesRoot = TaldevioResources.Instantiate(particles,bone,true);
+		GameObject particlesRoot = AtmoResources.Instantiate(particles,bone,true);
 		particlesRoot.transform.localRotation = particlesRoot.transform.localRotation*zToXRoot;
 
 		// memberRoot stays null when no copied skin reached the cut bone.
-		GameObject particlesMember = TaldevioResources.Instantiate(particles,memberRoot,true);
+		GameObject particlesMember = AtmoResources.Instantiate(particles,memberRoot,true);
 		particlesMember.transform.localRotation = particlesMember.transform.localRotation*zToXMember;
 
 		TimedDestructor td = dismember.AddComponent<TimedDestructor>();

@@ -7,6 +7,7 @@ using UnityEngine;
 public enum EncryptionType
 {
 	NoEncryption,
+	Base64,
 	ClientOnly,
 	ServerOnly,
 	FullEncryption

@@ -252,7 +252,7 @@ public class FollowCamera : MonoBehaviour {
 		}
 		set {
 			if (viewMode != value) {
-				if (value == ViewMode.Normal)
+				if (value == ViewMode.normal)
 					shoulderFieldOfView = fieldOfView;
 				viewMode = value;
 			}

@@ -3,12 +3,6 @@ using System.Collections;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 
-public enum ButtonSound
-{
-	none,
-	yes,
-	no
-}
 
 public class GUILayoutEx 
 {
@@ -772,7 +766,7 @@ public class GUILayoutEx
         	// The popup opens 1 pixel below the field, at the field's width without the arrow. Its
         	// height is fieldStyle.fixedHeight times length, so a style with fixedHeight 0 gives a
         	// zero-height popup.
-        	Popup.Create(mb, windowfunc, new Rect(screenPoint.x, screenPoint.y + rect.height + 1, rect.width - buttonSize.x, fieldStyle.fixedHeight * length), DialogBehaviour.ClickAnywhereExcept | DialogBehaviour.ClickAnywhereReturns | DialogBehaviour.CloseOnEvents, EventType.ScrollWheel);
+        	Popup.Create(mb, windowfunc, new Rect(screenPoint.x, screenPoint.y + rect.height + 1, rect.width - buttonSize.x, fieldStyle.fixedHeight * length), DialogBehaviour.ClosesOnLostFocus | DialogBehaviour.CloseOnLostFocusDontUseEvent | DialogBehaviour.CloseOnKeyOutOfFocus, EventType.ScrollWheel);
 		}
 		
 		return buttonPressed;
@@ -807,7 +801,7 @@ public class GUILayoutEx
 			float 	yAddition	= p_area.height + 2f;
 			// The popup's position subtracts p_area's own offset from the screen point. Its height
 			// is styles.Length rows of p_area.height plus 2.
-			Popup.Create(mb, windowfunc, new Rect(screenPos.x - p_area.x, screenPos.y - p_area.y +  p_area.height, p_area.width, yAddition * styles.Length), DialogBehaviour.ClickAnywhereExcept | DialogBehaviour.ClickAnywhereReturns, onClose);
+			Popup.Create(mb, windowfunc, new Rect(screenPos.x - p_area.x, screenPos.y - p_area.y +  p_area.height, p_area.width, yAddition * styles.Length), DialogBehaviour.ClosesOnLostFocus | DialogBehaviour.CloseOnLostFocusDontUseEvent, onClose);
 		}
 		
 		GUILayout.EndHorizontal();

@@ -921,7 +921,7 @@ public class Game : MonoBehaviour
             if (GuestMode)
             {               
                 DebugEx.LogError("Trying to join a session as a GUEST");
-                Popup.Create(Instance, MultiplayerGuestDialog, new Rect((Screen.width - 400) * 0.5f, (Screen.height - 250) * 0.5f, 400, 250), DialogBehaviour.Modal);
+                Popup.Create(Instance, MultiplayerGuestDialog, new Rect((Screen.width - 400) * 0.5f, (Screen.height - 250) * 0.5f, 400, 250), DialogBehaviour.IsModal);
             }
             else
             {
@@ -1356,7 +1356,7 @@ public class Game : MonoBehaviour
         // Any mode outside the Solo..Local range falls back to Solo. For example, OnGetMapSucceed
         // passes LoginCreateMode minus one, so an unexpected create mode still lands on a valid
         // browser tab.
-        if (mode < LevelBrowserMode.Solo || mode > LevelBrowserMode.Local)
+        if (mode < LevelBrowserMode.Solo || mode > LevelBrowserMode.Comp)
             mode = LevelBrowserMode.Solo;
 
         global::LevelBrowser.CurrentMode = mode;
@@ -1523,7 +1523,7 @@ public class Game : MonoBehaviour
             lastFrameCount = Time.frameCount;
 
             pleaseRegister = Popup.Create(Instance, PleaseRegisterDialog, 
-                new Rect((Screen.width - 500) * 0.5f, (Screen.height - 250) * 0.5f, 500, 250), DialogBehaviour.CloseButton | DialogBehaviour.Modal);
+                new Rect((Screen.width - 500) * 0.5f, (Screen.height - 250) * 0.5f, 500, 250), DialogBehaviour.HasCloseLabel | DialogBehaviour.IsModal);
         }
 	}
 

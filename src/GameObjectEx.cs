@@ -204,7 +204,7 @@ public class GameObjectEx : MonoBehaviour {
 	public static string GetHintsData(GameObject go, bool fixTriggers){
         StringBuilder sb = new StringBuilder();
         foreach (BaseProp b in GetSortedComponentsInChildren(go, typeof(BaseProp))){
-            List<FieldValue> fvs = BaseProp.FieldValues(b, true, !fixTriggers);
+            FieldValue[] fvs = BaseProp.FieldValues(b, true, !fixTriggers);
             foreach (FieldValue fv in fvs){
                 string h = fv.ToString();
                 sb.Append(h);
@@ -242,8 +242,8 @@ public class GameObjectEx : MonoBehaviour {
     /// <returns>
     /// The sorted network views.
     /// </returns>
-    public static Component[] GetSortedNetworkViews(GameObject go){
-        Component[] cs = go.GetComponentsInChildren<NetworkViewEx>(true);
+    public static NetworkViewEx[] GetSortedNetworkViews(GameObject go){
+        NetworkViewEx[] cs = go.GetComponentsInChildren<NetworkViewEx>(true);
         // Sorting gives every peer the same view order, since it does not depend on the order
         // Unity returns the views.
         Array.Sort(cs, NetworkViewComparison);

@@ -6,7 +6,7 @@ using UnityEngine;
 /// </summary>
 public class Gear : MonoBehaviourEx {
     [IgnoreTampering]
-    public GearType gearType = GearType.SWORD;
+    public GearType gearType = GearType.Weapon;
 
 	[IgnoreTampering]
 	public int damagePoints = 1;

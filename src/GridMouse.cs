@@ -934,7 +934,7 @@ public class GridMouse : MonoBehaviour
 									if(objectConditions.Length > 0) {
 										float width = 300f;
 										float height = 360f;
-										conditionsPopup = Popup.Create(this, ConditionsDialog, new Rect((Screen.width-width)*0.5f, (Screen.height-height)*0.5f, width, height), DialogBehaviour.normalParent | DialogBehaviour.alignBottomOnParent | DialogBehaviour.fadeOutOnParent | DialogBehaviour.escapeClosesParentMessage | DialogBehaviour.additionalMouseFocus, ConditionsDialogClosed);
+										conditionsPopup = Popup.Create(this, ConditionsDialog, new Rect((Screen.width-width)*0.5f, (Screen.height-height)*0.5f, width, height), DialogBehaviour.AutoResizes | DialogBehaviour.alignBottomOnParent | DialogBehaviour.FadesOut | DialogBehaviour.ESCClosesDialog | DialogBehaviour.additionalMouseFocus, ConditionsDialogClosed);
 									}
 								}
 							}
@@ -1760,7 +1760,7 @@ public class GridMouse : MonoBehaviour
 						rect = lastPropertiesArea;
 						lastPropertiesArea.width = lastPropertiesArea.height = -1f;
 					}
-					propertiesPopup = Popup.Create(this, PropertiesDialog, rect, DialogBehaviour.normalParent|DialogBehaviour.focusParentMessages|DialogBehaviour.additionalMouseFocus);
+					propertiesPopup = Popup.Create(this, PropertiesDialog, rect, DialogBehaviour.AutoResizes|DialogBehaviour.focusParentMessages|DialogBehaviour.additionalMouseFocus);
 					propertiesPopup.minMaxArea = new Rect(500, 85, 500, (Ingame.CurrentViewport.height)*0.9f);
 				}
 			}
@@ -1803,7 +1803,7 @@ public class GridMouse : MonoBehaviour
 				openingPickDialog  = true;
 				lastPropertiesSource = propertiesSource;
 				lastPropertiesArea = popup.area;
-				pickerPopup = Popup.Create(this, AreaCellObjectPiker, RectEx.Zero, DialogBehaviour.focusParentMessages|DialogBehaviour.alignMiddleCenterOnParent|DialogBehaviour.normalParent);
+				pickerPopup = Popup.Create(this, AreaCellObjectPiker, RectEx.Zero, DialogBehaviour.focusParentMessages|DialogBehaviour.alignMiddleCenterOnParent|DialogBehaviour.AutoResizes);
 				action = DialogAction.Close;
 			}
 		}

@@ -33,7 +33,7 @@ public class History {
         }
 
         // If the history type is none, return.
-        if( historyType == HistoryType.none ){
+        if( historyType == HistoryType.ignore ){
             return;
         }
 

@@ -470,6 +470,162 @@ public class FriendsFilterInfo
   public int totalResults;
 }
 
+// Users
+
+/// <summary>
+/// Stores a user's account data and stats as the server gives them.
+/// </summary>
+public class PlayerInfo
+{
+  public long     id;
+  public string   name              = string.Empty;
+  public DateTime created;
+  public int      flags;
+  public string   locale            = string.Empty;
+  public string   paidBy            = string.Empty;
+  public bool     verified;
+  public bool     isExternal;
+  public bool     isMSAUser;
+  public bool     isLoaded;
+  public long     xp;
+  public int      atmoScore;
+  public long     itemInstanceSetId;
+
+  // Stats
+  public int      won;
+  public int      lost;
+  public int      abandoned;
+  public DateTime memberSince;
+  public long     totalLevelsOwned;
+  public long     forumPosts;
+  public long     levelComments;
+  public long     designTime;
+
+  // Currencies
+  public AccountInfo atmoAccount    = new AccountInfo();
+  public AccountInfo stratoAccount  = new AccountInfo();
+
+  public bool IsClubMember { get; set; }
+  public bool IsVerified { get { return verified; } }
+  public long XP { get { return xp; } }
+
+  /// <summary>
+  /// The highest level whose XP the player has reached (User.XPNeddedForLevel); 0 below level 1.
+  /// </summary>
+  public int Level
+  {
+    get {
+      int level = 0;
+      while( User.XPNeddedForLevel( level + 1 ) <= xp )
+        level++;
+      return level;
+    }
+  }
+
+  /// <summary>
+  /// A PlayerInfo tests as true when there is one, like the engine's objects.
+  /// </summary>
+  public static implicit operator bool( PlayerInfo info )
+  {
+    return (object)info != null;
+  }
+}
+
+/// <summary>
+/// Stores a user's game profile. The player it belongs to is playerInfo.
+/// </summary>
+public class ProfileInfo
+{
+  public PlayerInfo playerInfo;
+  public long     id;
+  public DateTime created;
+  public long     avatarAssetId;
+  public string   signature         = string.Empty;
+  public string   sessionToken      = string.Empty;
+  public string   cheatString       = string.Empty;
+  public string   activableItems    = string.Empty;
+  public bool     redCarpetDone     = false;
+  public bool     saInstalled       = false;
+  public bool     isDev             = false;
+  public bool     isLOTDMaster      = false;
+  public bool     isXPMaster        = false;
+
+  public ProfileInfo( PlayerInfo playerInfo )
+  {
+    this.playerInfo = playerInfo;
+  }
+
+  /// <summary>
+  /// The profile of the user with this id, on a new PlayerInfo that holds only the id.
+  /// </summary>
+  public ProfileInfo( long uid ) : this( new PlayerInfo() )
+  {
+    playerInfo.id = uid;
+  }
+
+  /// <summary>
+  /// A profile that was flagged (its cheat string is set) counts as a cheater.
+  /// </summary>
+  public bool isCheater { get { return !string.IsNullOrEmpty( cheatString ); } }
+
+  public void SetRedCarpetDone()
+  {
+    Request.SetRedCarpetDone( this, null, null );
+  }
+}
+
+/// <summary>
+/// Stores a user's account in one currency.
+/// </summary>
+public class AccountInfo
+{
+  public long   id;
+  public long   currencyId;
+  public string name    = string.Empty;
+  public long   amount;
+}
+
+/// <summary>
+/// Information about a multiplayer session. connectedPlayers holds the user ids wrapped in commas,
+/// such as ",12,42,".
+/// </summary>
+public class SessionInfo
+{
+  // Most players a session may be created for, and most players a level can be set to take.
+  public const int MAX_ALLOWED_PLAYERS  = 8;
+  public const int MAX_MAP_PLAYERS      = 16;
+
+  public long     sessionId;
+  public long     levelId;
+  public long     ownerId;
+  public string   name              = string.Empty;
+  public string   state             = string.Empty;
+  public GameMode mode;
+  public int      maxUsers;
+  public int      maxConnectedPlayers;
+  public string   connectedPlayers  = string.Empty;
+  public string   ipAddressLocal    = string.Empty;
+  public string   ipAddressExternal = string.Empty;
+  public string   ipAddressNat      = string.Empty;
+  public int      port;
+  public int      natPort;
+  public bool     useNat;
+  public long     created;
+  public long     lastUpdated;
+  public Ping     ping;
+
+  public string[] GetConnectedPlayers()
+  {
+    return connectedPlayers.Split( new char[]{ ',' }, StringSplitOptions.RemoveEmptyEntries );
+  }
+
+  public override string ToString()
+  {
+    return "Session " + sessionId + " '" + name + "' level " + levelId + ", owner " + ownerId + ", " + mode + ", " + state
+      + ", players " + GetConnectedPlayers().Length + "/" + maxUsers + ", " + ipAddressLocal + ":" + port + (useNat ? " NAT" : string.Empty);
+  }
+}
+
 // Inventory
 
 /// <summary>

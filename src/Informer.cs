@@ -73,7 +73,7 @@ public class Informer : BaseProp
 					scrollPosition = Vector2.zero;
 					// Auto-scrolling starts 3 seconds after the popup opens.
 					showInfoTimer = Time.realtimeSinceStartup + 3f;
-					Popup.Create(this, InfoDialog, RectEx.Zero, DialogBehaviour.ModalCenter | DialogBehaviour.InputOnGame);
+					Popup.Create(this, InfoDialog, RectEx.Zero, DialogBehaviour.IsModal | DialogBehaviour.KeepsCursorLocked);
 				}
 				else if (showInfoTimer < Time.realtimeSinceStartup)
 				{

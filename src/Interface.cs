@@ -31,6 +31,9 @@ public class Interface : MonoBehaviour {
 	public GUISkin customSkin;
 	public GUISkin ccExtendedSkin;
 
+	public GUIStyle ratingBackground;
+	public static GUIStyle RatingBackground { get { return instance.ratingBackground; } }
+
 	#region Ping Icons
 	public static Texture2D PingVeryLow { get { return instance.pingVL; } }
 	public static Texture2D PingLow { get { return instance.pingL; } }
@@ -91,6 +94,7 @@ public class Interface : MonoBehaviour {
 	public Color xFF9400 = Color.white;
 	public Color xF56A17 = Color.white;
 	public Color x666666 = Color.white;
+	public Color headerTextColor = Color.white;
 
 	public static Color X0C81BC { get { return instance.x0C81BC; } }
 	public static Color XB2B2B2 { get { return instance.xB2B2B2; } }
@@ -104,6 +108,7 @@ public class Interface : MonoBehaviour {
 	public static Color XFF9400 { get { return instance.xFF9400; } }
 	public static Color XF56A17 { get { return instance.xF56A17; } }
 	public static Color X666666 { get { return instance.x666666; } }
+	public static Color HeaderTextColor { get { return instance.headerTextColor; } }
 	#endregion
 
 	#region GUISkin dynamic label sizes
@@ -251,7 +256,7 @@ public class Interface : MonoBehaviour {
 		currentCallback = null;
 		return Popup.Create(mb, new Popup.Draw(MsgDialog),
 			area,
-			DialogBehaviour.IsModal | DialogBehaviour.HasLayer | DialogBehaviour.IsMovable);
+			DialogBehaviour.IsModal | DialogBehaviour.FadesBackground | DialogBehaviour.CanBeDragged);
 	}
 	
 	public static void CreateMessageDialog(MonoBehaviour mb, Rect area, string title, string msg) {
@@ -276,7 +281,7 @@ public class Interface : MonoBehaviour {
 		Interface.mustClose = mustClose;
 		Popup.Create(mb, new Popup.Draw(MsgDialog),
 			area,
-			DialogBehaviour.IsModal | DialogBehaviour.HasLayer | DialogBehaviour.IsMovable);
+			DialogBehaviour.IsModal | DialogBehaviour.FadesBackground | DialogBehaviour.CanBeDragged);
 	}
 	
 	private static DialogAction MsgDialog(Popup popup) {

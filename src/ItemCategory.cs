@@ -18,4 +18,5 @@ public enum ItemCategory
 	music = 11,
 	skybox = 12,
 	ugc = 13,
+	boss = 14,
 }

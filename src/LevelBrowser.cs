@@ -948,7 +948,7 @@ public class LevelBrowser : MonoBehaviour
 		advancedFiltersStyle.hover.textColor = new Color(Interface.X0C81BC.r + 0.3f, Interface.X0C81BC.g + 0.3f, Interface.X0C81BC.b + 0.3f);
 		if(GUILayout.Button("Advanced filters", advancedFiltersStyle))
 		{
-			Popup customFilterPopup = Popup.Create(instance, DrawCustomFilterPopUp, new Rect((Screen.width - 693) * 0.5f, (Screen.height - 287) * 0.5f, 693f, 287f), DialogBehaviour.Fullscreen, CustomizeFilterDialogClosed);
+			Popup customFilterPopup = Popup.Create(instance, DrawCustomFilterPopUp, new Rect((Screen.width - 693) * 0.5f, (Screen.height - 287) * 0.5f, 693f, 287f), DialogBehaviour.FadesBackground, CustomizeFilterDialogClosed);
 			customFilterPopup.backgroundColor = customFilterBgColor;
 		}
 		GUILayout.EndVertical();
@@ -1134,7 +1134,7 @@ public class LevelBrowser : MonoBehaviour
 			maxNumberOfSessionPlayers = selectedMap.configInfo.maxCoopPlayers;
 		}
 
-		levelOverview = Popup.Create(Game.Instance,DrawLevelOverview,levelCardArea, DialogBehaviour.Fullscreen);
+		levelOverview = Popup.Create(Game.Instance,DrawLevelOverview,levelCardArea, DialogBehaviour.FadesBackground);
 		// Orange marks a card opened to create a session, and blue marks plain browsing.
 		levelOverview.backgroundColor = IsCreatingSession ? orangeBgColor : blueBgColor;
 	}
@@ -1971,7 +1971,7 @@ public class LevelBrowser : MonoBehaviour
 							yield return new WaitForEndOfFrame();
 							// Leaves early once the network layer is active but the peer has
 							// dropped back to Disconnected, or once 10 seconds have passed.
-							if(NetworkEx.Type != NetworkType.Disconnected && (NetworkEx.peerType == NetworkPeerType.Disconnected || Time.realtimeSinceStartup > timeOut )) break;
+							if(NetworkEx.Type != NetType.None && (NetworkEx.peerType == NetworkPeerType.Disconnected || Time.realtimeSinceStartup > timeOut )) break;
 						}
 						if(closeConnectingDialog || NetworkEx.isClientOrServer) break;
 					}

@@ -75,7 +75,7 @@ public class LoaderCaseCreateSession : CoroutineLoader
 		Request.GetMap(Net.LoginSession.levelId, Net.LoginMap, OnGetMapSucceed, OnGetMapFailed);
 		
 		// Waits on flags set by the GetMap callbacks; there is no timeout.
-		while(getSessionsListStatus == CoroutineStatus.nil)
+		while(getSessionsListStatus == CoroutineStatus.running)
 		{
 			yield return new WaitForEndOfFrame();
 		}
@@ -106,7 +106,7 @@ public class LoaderCaseCreateSession : CoroutineLoader
 				// The same handler serves success and failure, so play starts either way.
 				Request.GetMapSession(User.LocalPlayerInfo, Net.LoginMap, Net.LoginMapSession, OnMapSessionArrived, OnMapSessionArrived);
 			
-				while(getMapSession == CoroutineStatus.nil)
+				while(getMapSession == CoroutineStatus.running)
 				{
 					yield return new WaitForEndOfFrame();
 				}
@@ -133,7 +133,7 @@ public class LoaderCaseCreateSession : CoroutineLoader
 		}
     }
 	
-	CoroutineStatus getSessionsListStatus = CoroutineStatus.nil;
+	CoroutineStatus getSessionsListStatus = CoroutineStatus.running;
 	void OnGetMapSucceed()
 	{
 		getSessionsListStatus = CoroutineStatus.success;
@@ -144,7 +144,7 @@ public class LoaderCaseCreateSession : CoroutineLoader
 		getSessionsListStatus = CoroutineStatus.error;
 	}
 	
-	CoroutineStatus getMapSession = CoroutineStatus.nil;
+	CoroutineStatus getMapSession = CoroutineStatus.running;
 	void OnMapSessionArrived(params object[] args)
 	{
 		getMapSession = CoroutineStatus.success;
@@ -174,7 +174,7 @@ public class LoaderCaseJoinSession : CoroutineLoader
 		if(Game.GuestMode)
 		{
 			DebugEx.LogError("Trying to join a session as a GUEST");
-			Popup.Create(Game.Instance, MultiplayerGuestDialog, new Rect((Screen.width - 400) * 0.5f, (Screen.height - 250) * 0.5f, 400, 250), DialogBehaviour.GamePopup);
+			Popup.Create(Game.Instance, MultiplayerGuestDialog, new Rect((Screen.width - 400) * 0.5f, (Screen.height - 250) * 0.5f, 400, 250), DialogBehaviour.IsModal);
 		}
 		else
 		{
@@ -186,7 +186,7 @@ public class LoaderCaseJoinSession : CoroutineLoader
 			Game.autoJoinFilter.sessionId = Net.LoginSession.sessionId;
 			Request.GetSessionsList(Game.autoJoinFilter, OnGetSessionSucceed, OnGetSessionFailed);
 			
-			while(getSession == CoroutineStatus.nil)
+			while(getSession == CoroutineStatus.running)
 			{
 				yield return new WaitForEndOfFrame();
 			}
@@ -210,7 +210,7 @@ public class LoaderCaseJoinSession : CoroutineLoader
 		}
 	}
 	
-	CoroutineStatus getSession = CoroutineStatus.nil;
+	CoroutineStatus getSession = CoroutineStatus.running;
 	
 	public void OnGetSessionSucceed()
 	{

@@ -19,5 +19,6 @@ public enum LoadingTag
 	LoadingLevel,
 	LoadingDesign,
 	DownloadError, 
-	LoadingWebCC
+	LoadingWebCC,
+	Start
 }

@@ -341,9 +341,9 @@ public class Login
 
     public static void CreateDialog(bool canBeClosed, Login.LoginDoneCallback callback)
     {
-        DialogBehaviour behaviour = DialogBehaviour.BlockInput | DialogBehaviour.Shade | DialogBehaviour.AbsolutFront;
+        DialogBehaviour behaviour = DialogBehaviour.IsModal | DialogBehaviour.FadesBackground | DialogBehaviour.alwaysOnTop;
         if (canBeClosed)
-            behaviour |= DialogBehaviour.CloseOnClickOut | DialogBehaviour.CloseOnKeyDown | DialogBehaviour.Closeable;
+            behaviour |= DialogBehaviour.ClosesOnLostFocus | DialogBehaviour.CloseOnKeyOutOfFocus | DialogBehaviour.HasCloseLabel;
         // Centres a 380 by 230 dialog; the callback is stored after creation and replaces any
         // callback set by an earlier dialog.
         Login.loginDialog = Popup.Create((MonoBehaviour)Game.Instance, new Popup.Draw(Login.LoginDialog), new Rect((float)((Screen.width - 380) / 2), (float)((Screen.height - 230) / 2), 380f, 230f), behaviour, new Popup.CloseCallback(Login.LoginDialogCloseCallback));
@@ -472,7 +472,7 @@ public class Login
         // The new loading path queues a loader at the front instead of requesting the game context
         // directly.
         if (DebugEx.DebugNewLoading)
-            Loaders.AddFirst((ResourceLoader)new LoaderLogIn());
+            Loaders.AddFirst((Loader)new LoaderLogIn());
         else
             Request.GetGameContext(new Request.RequestCallback(Game.OnGameContextSucceed), new Request.RequestCallback(Game.OnGameContextFailed));
     }
@@ -674,7 +674,7 @@ public class Login
             LevelBrowser.LoadCustomFilters();
             Options.Load();
             PlayerInfo playerInfo = new PlayerInfo();
-            Request.GetPlayerInfo(Net.LoginId, (object)playerInfo, new Request.RequestParamCallback(Login.OnPlayerInfoSucceed), new Request.RequestCallback(Login.OnPlayerInfoFailed));
+            Request.GetPlayerInfo(Net.LoginId, playerInfo, new Request.RequestParamCallback(Login.OnPlayerInfoSucceed), new Request.RequestCallback(Login.OnPlayerInfoFailed));
             Login.fetchingPlayerInfo = true;
             while (Login.fetchingPlayerInfo)
                 yield return (object)new WaitForEndOfFrame();
@@ -730,7 +730,7 @@ public class Login
         Login.fetchingPlayerInfo = false;
     }
 
-    private static void OnPlayerProfileSucceed(params object[] args)
+    private static void OnPlayerProfileSucceed()
     {
         DebugEx.LogWarning("OnPlayerProfileSucceed");
         Login.fetchingPlayerProfile = false;
@@ -742,7 +742,7 @@ public class Login
         Login.fetchingPlayerProfile = false;
     }
 
-    private static void OnGetRedCarpetSucceed(params object[] args)
+    private static void OnGetRedCarpetSucceed()
     {
         Login.gettingRedCarpet = false;
     }

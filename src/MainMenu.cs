@@ -151,7 +151,7 @@ public class MainMenu {
 			Game.Instance,
 			CustomMessageDialog,
 			new Rect(Screen.width/2 - 200, Screen.height/2 - 150, 400, 300),
-			instantiation: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Escapable | DialogBehaviour.BlocksHover
+			behaviour: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.IsModal
 		);
 	}
 	
@@ -224,7 +224,7 @@ public class MainMenu {
 			mb,
 			DrawMainMenuDialog,
             new Rect(0f,Screen.height,Screen.width,127),
-			instantiation: DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Persistent
+			behaviour: DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Persistent
 		);
 		
 		// The welcome popup appears once. The flag is also saved to PlayerPrefs so it stays
@@ -237,7 +237,7 @@ public class MainMenu {
 				mb,
 				WelcomeToAtmosphirDialog,
 				new Rect((Screen.width - 400) * 0.5f, (Screen.height - 250) * 0.5f, 400, 250),
-				instantiation: DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Escapable | DialogBehaviour.BlocksHover
+				behaviour: DialogBehaviour.KillsLoadingScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.IsModal
 			);
 		}
 	}
@@ -353,7 +353,7 @@ public class MainMenu {
             GUILayout.EndHorizontal();
 			
 			if( !Game.OfflineMode ){
-				popup.behaviour &= ~DialogBehaviour.LockedMouse;
+				popup.behaviour &= ~DialogBehaviour.KeepsCursorLocked;
 			    
 			    // Animation and slide-in advance only on repaint, so the several IMGUI events in
 			    // one frame don't each step them.
@@ -409,8 +409,8 @@ public class MainMenu {
 								mb,
 								HardcodedQuickPlayPopup,
 								area,
-								instantiation: DialogBehaviour.CenteredOnScreen | DialogBehaviour.Escapable | DialogBehaviour.BlocksHover,
-								title: "Select a level"
+								behaviour: DialogBehaviour.CenteredOnScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.IsModal,
+								close_cb: null, popUpName: "Select a level"
 							);							
 							
 						}
@@ -441,8 +441,8 @@ public class MainMenu {
 						mb,
 						DrawOptionsDialog,
 						Options.OptionsDialogRect,
-						instantiation: DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Escapable | DialogBehaviour.BlocksHover,
-						title: "Options"
+						behaviour: DialogBehaviour.KillsLoadingScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.IsModal,
+						close_cb: null, popUpName: "Options"
 					);
 				}
 				
@@ -530,7 +530,7 @@ public class MainMenu {
 						mb,
 						QuickPlay,
 						new Rect((Screen.width-500)/2,(Screen.height-300)/2,500,300),
-						instantiation: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Escapable | DialogBehaviour.BlocksHover
+						behaviour: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.IsModal
 					);
 				}
 				if (GUILayoutEx.Button("FRIEND PLAY", Skins.BigButtonsSkins.FriendPlay, ButtonSound.yes)) {
@@ -540,7 +540,7 @@ public class MainMenu {
 						mb,
 						FilteredSessions,
 						new Rect((Screen.width-600)/2,(Screen.height-550)/2,600,550),
-						instantiation: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Escapable | DialogBehaviour.BlocksHover
+						behaviour: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.IsModal
 					);
 				}
 				if (GUILayoutEx.Button("ALL SESSIONS", Skins.BigButtonsSkins.AllSessions, ButtonSound.yes)) {					
@@ -551,7 +551,7 @@ public class MainMenu {
 						mb,
 						FilteredSessions,
 						new Rect((Screen.width-600)/2,(Screen.height-550)/2,600,550),
-						instantiation: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Escapable | DialogBehaviour.BlocksHover
+						behaviour: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.IsModal
 					);
 				}
 				if (GUILayoutEx.Button("CREATE", Skins.BigButtonsSkins.CreateSession, ButtonSound.yes)) {					
@@ -563,7 +563,7 @@ public class MainMenu {
 							mb,
 							NetworkStatusWarning,
 							new Rect((Screen.width-400)/2,(Screen.height-250)/2,400,250),
-							instantiation: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.Escapable | DialogBehaviour.BlocksHover
+							behaviour: DialogBehaviour.FadesBackground | DialogBehaviour.KillsLoadingScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.IsModal
 						);
 					}
 				}
@@ -686,7 +686,7 @@ public class MainMenu {
 	{
 		// Any state other than cooperative, including competitive, opens the competitive browser.
 		LevelBrowserMode mode = (currentButtonState == MainMenuButtonState.CooperativeMatchMaking ? 
-    	                       LevelBrowserMode.MultiCoop : LevelBrowserMode.MultiComp);
+    	                       LevelBrowserMode.Coop : LevelBrowserMode.Comp);
     	                       
 		Game.SwitchToLevelBrowser(mode, true);
 	}

@@ -342,9 +342,9 @@ public class Map : MonoBehaviourEx
         return instance.GetComponentsInChildren(type);
     }
 
-    public static Component[] GetComponentsInItems<T>() where T : Component
+    public static T[] GetComponentsInItems<T>() where T : Component
     {
-        return instance.GetComponentsInChildren(typeof(T));
+        return instance.GetComponentsInChildren<T>();
     }
 
     public static void Restore()

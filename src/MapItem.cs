@@ -54,7 +54,7 @@ public class MapItem : Exportable {
 
     public bool Visible {
         get {
-            return type == MapItemTypeEnum.normal
+            return type == MapItemTypeEnum.released
                 || (type == MapItemTypeEnum.hidden && Game.DevMode)
                 || (type == MapItemTypeEnum.devOnly && Game.DevMode)
                 || (type == MapItemTypeEnum.testerOnly && (Game.DevMode || BuildFlags.AllowTesterItems));
@@ -63,7 +63,7 @@ public class MapItem : Exportable {
 
     public bool CanBeSet {
         get {
-            return type == MapItemTypeEnum.normal
+            return type == MapItemTypeEnum.released
                 || type == MapItemTypeEnum.hidden
                 || (type == MapItemTypeEnum.devOnly && Game.DevMode)
                 || (type == MapItemTypeEnum.testerOnly && (Game.DevMode || BuildFlags.AllowTesterItems));
@@ -514,8 +514,8 @@ public class MapItem : Exportable {
      * Utility methods for sorting
      */
 
-    public static Component[] GetSortedMapItems(GameObject go) {
-        Component[] comps = go.GetComponentsInChildren<MapItem>(true);
+    public static MapItem[] GetSortedMapItems(GameObject go) {
+        MapItem[] comps = go.GetComponentsInChildren<MapItem>(true);
         Array.Sort(comps, Comparison);
         return comps;
     }
@@ -551,7 +551,7 @@ public class MapItem : Exportable {
         transform.position = MathfEx.SafetyClamp(transform.position, 0.001f);
     }
 
-    public Component[] GetSortedNetworkViews() {
+    public NetworkViewEx[] GetSortedNetworkViews() {
         return gameObject.GetSortedNetworkViews();
     }
 

@@ -428,7 +428,7 @@ public class MapItemBuilder : MonoBehaviour
 		nmi.type = MapItemTypeEnum.released;
 		// When useNoneCategory is set, the category is the raw value -1 rather than a named
 		// member.
-		nmi.itemCategory = useNoneCategory ? (ItemCategory)(-1) : ItemCategory.group3;
+		nmi.itemCategory = useNoneCategory ? (ItemCategory)(-1) : ItemCategory.movingPlatform;
 		nmi.layer = mi.layer;
 		nmi.icon = Icon;
 		nmi.allowAutoHeight = AutomaticEnum.disabled;
@@ -739,7 +739,7 @@ public class MapItemBuilder : MonoBehaviour
 		
 		MapItem nmi = go.AddComponent<MapItem>();
 		nmi.type = MapItemTypeEnum.released;
-		nmi.itemCategory = useNoneCategory ? (ItemCategory)(-1) : ItemCategory.group4;
+		nmi.itemCategory = useNoneCategory ? (ItemCategory)(-1) : ItemCategory.fallingPlatform;
 		nmi.layer = MapLayer.prop;
 		nmi.icon = Icon;
 		nmi.allowAutoHeight = AutomaticEnum.disabled;

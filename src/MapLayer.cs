@@ -8,5 +8,6 @@ public enum MapLayer
 	path = 2,
 	interactive = 3,
 	vegetation = 4,
+	level = 5,
 	all = 255,
 }

@@ -30,7 +30,7 @@ public class MapSessionRequest : RequestRoutine
 		sendBody.Add("userId", player.id);
 		sendBody.Add("levelId", map.id);
 		// None sends no mode field; any mode other than Solo or Coop is sent as COMP.
-		if (session.mode != GameMode.None) {
+		if (session.mode != GameMode.Unset) {
             string mode = session.mode == GameMode.Solo ? "SOLO" : (session.mode == GameMode.Coop ? "COOP" : "COMP");
             sendBody.Add("levelSessionMode", mode); 
         }

@@ -1,7 +1,5 @@
 using UnityEngine;
 
-public enum MaterialTag { empty, acid, lava, water, low_damage, medium_damage, high_damage, instant_kill, electric, indestructible, slime, // special tags 
-	rock, mud, metal, grass, wood, concrete }
 
 [System.Serializable]
 public class MaterialTagData {

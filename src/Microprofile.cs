@@ -78,7 +78,7 @@ public class Microprofile : MonoBehaviour
         // No popup while one is open or the cursor is locked.
         if( !IsVisible && !Cursor.Lock )
         {
-            profilePopup = Popup.Create( instance, Paint, area, DialogBehaviour.NO_BACK, OnClose );
+            profilePopup = Popup.Create( instance, Paint, area, DialogBehaviour.RightNow, OnClose );
         }
     }
 

@@ -13,10 +13,10 @@ public class MovingProp : BaseProp
     [Hint("Speed", "The initial speed of the moving platform.", "0.1:10:0.1")]
     public float maxSpeed = 2;
 
-    [Hint("Auto Start", "Does it starts moving when the round starts?")]
+    [HintTitled("Auto Start", "Does it starts moving when the round starts?")]
     public bool autoStart = true;
 
-    [Hint("Invert Start Direction", "The start moving direction must be inverted?")]
+    [HintTitled("Invert Start Direction", "The start moving direction must be inverted?")]
     public bool invertStartDirection = false;
 
     [Hint("Rotation Speed", "A constant rotation speed.", "-360:360:1")]

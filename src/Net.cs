@@ -2929,7 +2929,7 @@ public class Net : MonoBehaviourEx {
 	}
 	
 	// sent to everyone
-	public static void BroadcastRemoteMessage(MonoBehaviour sender, MonoBehaviour receiver, string methodName, string data, bool toEveryone) {
+	public static void BroadcastRemoteMessage(MonoBehaviour sender, MonoBehaviour receiver, string methodName, string data, bool toEveryone = false) {
 		if (receiver == null) {
 			DebugEx.LogWarning("Trying to BroadcastRemoteMessage to a null receiver.");
 			return;
@@ -3000,7 +3000,7 @@ public class Net : MonoBehaviourEx {
 		}
 	}
 	
-	public static void BroadcastRemoteMessage(MonoBehaviour receiver, string methodName, string data, bool toEveryone) {
+	public static void BroadcastRemoteMessage(MonoBehaviour receiver, string methodName, string data = "", bool toEveryone = false) {
 		MonoBehaviour sender = null; // NOTE: since unity does not support optional params we use his little trick
 		BroadcastRemoteMessage(sender, receiver, methodName, data, toEveryone);
 	}
@@ -3010,7 +3010,7 @@ public class Net : MonoBehaviourEx {
 		BroadcastRemoteMessage(sender, receiver, methodName, data, toEveryone);
 	}
 	
-	public static void BroadcastRemoteMessage(GameObject sender, MonoBehaviour receiver, string methodName, string data, bool toEveryone) {
+	public static void BroadcastRemoteMessage(GameObject sender, MonoBehaviour receiver, string methodName, string data = "", bool toEveryone = false) {
 		MonoBehaviour oSender = NetInstance.FindInParents(sender);
 		if (oSender == null) {
 			oSender = MapItem.FindInParents(sender);
@@ -3026,7 +3026,7 @@ public class Net : MonoBehaviourEx {
 		BroadcastRemoteMessage(sender, oReceiver, methodName, data, toEveryone);
 	}
 	
-	public static void BroadcastRemoteMessage(GameObject sender, GameObject receiver, string methodName, string data, bool toEveryone) {
+	public static void BroadcastRemoteMessage(GameObject sender, GameObject receiver, string methodName, string data, bool toEveryone = false) {
 		MonoBehaviour oSender = NetInstance.FindInParents(sender);
 		if (oSender == null) {
 			oSender = MapItem.FindInParents(sender);

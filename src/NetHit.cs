@@ -375,7 +375,7 @@ public class NetHit : MonoBehaviour
 						rw.AddForceAtPosition(repulseDirection, affectPosition, ForceMode.Impulse);
 					}
 				}
-				if(sphereDamageType == SphereDamageType.closestCollisionExclusiveDamage) break; // exit on the first mine hit
+				if(sphereDamageType == SphereDamageType.closestOnly) break; // exit on the first mine hit
 			}
 		}
 		Result[] ret = results.ToArray();

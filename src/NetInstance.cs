@@ -2,7 +2,7 @@ using UnityEngine;
 using System.Collections.Generic;
 
 public class NetInstance : MonoBehaviour {
-	public NetworkPlayerEx requester = null;
+	public NetworkPlayerEx requester = NetworkPlayerEx.Invalid;
 	public bool isMine = true;
 	public NetworkViewIDEx _viewID = NetworkViewIDEx.unassigned;
 

@@ -5,5 +5,6 @@ public enum NetType
 {
     Unity,
     Photon,
-    Electroserver
+    Electroserver,
+    None
 }

@@ -280,7 +280,7 @@ public class NetworkEx : MonoBehaviourEx
                     Disconnect();
                     Interface.ShowError("There was a synchronization issue: You should not be able to enter Design mode on multiplayer.");
                 }
-                else if (isServer && Rulebook.GameState == RulebookGameState.NotLoadedGalaxy)
+                else if (isServer && Rulebook.GameState == GameState.Undefined)
                 {
                     Disconnect();
                     Interface.ShowError("There was a synchronization issue: Undefined game state.");
@@ -1483,7 +1483,7 @@ public class NetworkEx : MonoBehaviourEx
 
         // Forwards the event to every observed behaviour. Each event handler below follows the
         // same pattern.
-        List<MonoBehaviourEx> observedList = NetworkViewEx.GetObservedMonoBehaviours();
+        MonoBehaviourEx[] observedList = NetworkViewEx.GetObservedMonoBehaviours();
         foreach (MonoBehaviourEx mb in observedList)
         {
             mb.OnPlayerConnectedEx(player);
@@ -1495,7 +1495,7 @@ public class NetworkEx : MonoBehaviourEx
         if (Type == NetType.Unity) return;
         DebugEx.Log("OnPlayerDisconnectedEx " + player);
 
-        List<MonoBehaviourEx> observedList = NetworkViewEx.GetObservedMonoBehaviours();
+        MonoBehaviourEx[] observedList = NetworkViewEx.GetObservedMonoBehaviours();
         foreach (MonoBehaviourEx mb in observedList)
         {
             mb.OnPlayerDisconnectedEx(player);
@@ -1507,7 +1507,7 @@ public class NetworkEx : MonoBehaviourEx
         if (Type == NetType.Unity) return;
         DebugEx.Log("OnServerInitializedEx");
 
-        List<MonoBehaviourEx> observedList = NetworkViewEx.GetObservedMonoBehaviours();
+        MonoBehaviourEx[] observedList = NetworkViewEx.GetObservedMonoBehaviours();
         foreach (MonoBehaviourEx mb in observedList)
         {
             mb.OnServerInitializedEx();
@@ -1519,7 +1519,7 @@ public class NetworkEx : MonoBehaviourEx
         if (Type == NetType.Unity) return;
         DebugEx.Log("OnConnectedToServerEx");
 
-        List<MonoBehaviourEx> observedList = NetworkViewEx.GetObservedMonoBehaviours();
+        MonoBehaviourEx[] observedList = NetworkViewEx.GetObservedMonoBehaviours();
         foreach (MonoBehaviourEx mb in observedList)
         {
             mb.OnConnectedToServerEx();
@@ -1531,7 +1531,7 @@ public class NetworkEx : MonoBehaviourEx
         if (Type == NetType.Unity) return;
         DebugEx.Log("OnBecomeServerEx");
 
-        List<MonoBehaviourEx> observedList = NetworkViewEx.GetObservedMonoBehaviours();
+        MonoBehaviourEx[] observedList = NetworkViewEx.GetObservedMonoBehaviours();
         foreach (MonoBehaviourEx mb in observedList)
         {
             mb.OnBecomeServerEx();
@@ -1543,7 +1543,7 @@ public class NetworkEx : MonoBehaviourEx
         if (Type == NetType.Unity) return;
         DebugEx.Log("OnDisconnectedFromServerEx");
 
-        List<MonoBehaviourEx> observedList = NetworkViewEx.GetObservedMonoBehaviours();
+        MonoBehaviourEx[] observedList = NetworkViewEx.GetObservedMonoBehaviours();
         foreach (MonoBehaviourEx mb in observedList)
         {
             mb.OnDisconnectedFromServerEx();
@@ -1555,7 +1555,7 @@ public class NetworkEx : MonoBehaviourEx
         if (Type == NetType.Unity) return;
         DebugEx.Log("OnFailedToConnectEx");
 
-        List<MonoBehaviourEx> observedList = NetworkViewEx.GetObservedMonoBehaviours();
+        MonoBehaviourEx[] observedList = NetworkViewEx.GetObservedMonoBehaviours();
         foreach (MonoBehaviourEx mb in observedList)
         {
             mb.OnFailedToConnectEx(error);

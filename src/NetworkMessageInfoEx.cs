@@ -28,9 +28,9 @@ public struct NetworkMessageInfoEx {
     public NetworkPlayerEx sender {
         get {
             switch (NetworkEx.Type) {
-                case NetworkEx.NetworkType.UNITY:
+                case NetType.Unity:
                     return _npex;
-                case NetworkEx.NetworkType.PHOTON:
+                case NetType.Photon:
                     return _npex;
                 default:
                     return _npex;
@@ -41,9 +41,9 @@ public struct NetworkMessageInfoEx {
     public double timestamp {
         get {
             switch (NetworkEx.Type) {
-                case NetworkEx.NetworkType.UNITY:
+                case NetType.Unity:
                     return _timestamp;
-                case NetworkEx.NetworkType.PHOTON:
+                case NetType.Photon:
                     return _timestamp;
                 default:
                     return _timestamp;

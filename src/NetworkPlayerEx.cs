@@ -39,7 +39,7 @@ public struct NetworkPlayerEx {
 	}
 
 	public NetworkPlayerEx(string ip, int port) {
-		if (NetworkEx.Type != NetworkEx.NetworkType.UNITY) {
+		if (NetworkEx.Type != NetType.Unity) {
 			DebugEx.LogError("Creating a NetworkPlayerEx from an ip without Unity Networking");
 		}
 		_np = new NetworkPlayer(ip, port);
@@ -57,7 +57,7 @@ public struct NetworkPlayerEx {
 
 	public string externalIP {
 		get {
-			if (NetworkEx.Type != NetworkEx.NetworkType.UNITY) {
+			if (NetworkEx.Type != NetType.Unity) {
 				DebugEx.LogWarning("Using externalIP without Unity Networking");
 				// Outside Unity networking, a placeholder built from the actor number is returned,
 				// e.g. actor 5 gives "eip5".
@@ -69,7 +69,7 @@ public struct NetworkPlayerEx {
 
 	public int externalPort {
 		get {
-			if (NetworkEx.Type != NetworkEx.NetworkType.UNITY) {
+			if (NetworkEx.Type != NetType.Unity) {
 				DebugEx.LogWarning("Using externalPort without Unity Networking");
 				return _actorNr;
 			}
@@ -79,7 +79,7 @@ public struct NetworkPlayerEx {
 
 	public string ipAddress {
 		get {
-			if (NetworkEx.Type != NetworkEx.NetworkType.UNITY) {
+			if (NetworkEx.Type != NetType.Unity) {
 				DebugEx.LogWarning("Using ipAddress without Unity Networking");
 				return "ip_" + _actorNr;
 			}
@@ -89,7 +89,7 @@ public struct NetworkPlayerEx {
 
 	public int port {
 		get {
-			if (NetworkEx.Type != NetworkEx.NetworkType.UNITY) {
+			if (NetworkEx.Type != NetType.Unity) {
 				DebugEx.LogWarning("Using port without Unity Networking");
 				return _actorNr;
 			}
@@ -105,7 +105,7 @@ public struct NetworkPlayerEx {
 		if (other is NetworkPlayerEx) {
 			NetworkPlayerEx otherx = (NetworkPlayerEx)other;
 			switch (NetworkEx.Type) {
-				case NetworkEx.NetworkType.UNITY: return _np.Equals(otherx._np);
+				case NetType.Unity: return _np.Equals(otherx._np);
 				default: return _actorNr.Equals(otherx._actorNr);
 			}
 		} else {
@@ -116,14 +116,14 @@ public struct NetworkPlayerEx {
 
 	public override int GetHashCode() {
 		switch (NetworkEx.Type) {
-			case NetworkEx.NetworkType.UNITY: return _np.GetHashCode();
+			case NetType.Unity: return _np.GetHashCode();
 			default: return _actorNr.GetHashCode();
 		}
 	}
 
 	public override string ToString() {
 		switch (NetworkEx.Type) {
-			case NetworkEx.NetworkType.UNITY: return _np.ToString();
+			case NetType.Unity: return _np.ToString();
 			default: return _actorNr.ToString();
 		}
 	}
@@ -132,7 +132,7 @@ public struct NetworkPlayerEx {
 	public string Info {
 		get {
 			switch (NetworkEx.Type) {
-				case NetworkEx.NetworkType.UNITY: return _np.ipAddress;
+				case NetType.Unity: return _np.ipAddress;
 				default: return _actorNr.ToString() + ":" + UserName;
 			}
 		}
@@ -181,14 +181,14 @@ public struct NetworkPlayerEx {
 
 	public static bool operator !=(NetworkPlayerEx lhs, NetworkPlayerEx rhs) {
 		switch (NetworkEx.Type) {
-			case NetworkEx.NetworkType.UNITY: return lhs._np != rhs._np;
+			case NetType.Unity: return lhs._np != rhs._np;
 			default: return lhs._actorNr != rhs._actorNr;
 		}
 	}
 
 	public static bool operator ==(NetworkPlayerEx lhs, NetworkPlayerEx rhs) {
 		switch (NetworkEx.Type) {
-			case NetworkEx.NetworkType.UNITY: return lhs._np == rhs._np;
+			case NetType.Unity: return lhs._np == rhs._np;
 			default: return lhs._actorNr == rhs._actorNr;
 		}
 	}

@@ -37,7 +37,7 @@ public class NetworkViewEx : MonoBehaviour
     
     void Start()
     {
-        if (NetworkEx.Type == NetworkEx.NetType.UNET && _nv == null)
+        if (NetworkEx.Type == NetType.Unity && _nv == null)
         {
             DebugEx.LogError("NetworkViewEx without NV found using Unity Networking: " + Info, this);
         }
@@ -176,7 +176,7 @@ public class NetworkViewEx : MonoBehaviour
     
     public static NetworkViewEx Find(NetworkViewIDEx viewID)
     {
-        if (NetworkEx.Type != NetworkEx.NetType.UNET)
+        if (NetworkEx.Type != NetType.Unity)
         {
             if (viewID == NetworkViewIDEx.unassigned) { return null; }
             
@@ -226,24 +226,24 @@ public class NetworkViewEx : MonoBehaviour
     
     
     
-    public NetworkView nv { get { if (NetworkEx.Type != NetworkEx.NetType.UNET) { } return _nv; } set { if (NetworkEx.Type != NetworkEx.NetType.UNET) { } _nv = value; } }
+    public NetworkView nv { get { if (NetworkEx.Type != NetType.Unity) { } return _nv; } set { if (NetworkEx.Type != NetType.Unity) { } _nv = value; } }
     
-    public int group { get { if (NetworkEx.Type != NetworkEx.NetType.UNET) { return _group; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.group: " + name); return 0; } return _nv.group; } set { if (NetworkEx.Type != NetworkEx.NetType.UNET) { _group = value; return; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.group: " + name); return; } _nv.group = value; } }
+    public int group { get { if (NetworkEx.Type != NetType.Unity) { return _group; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.group: " + name); return 0; } return _nv.group; } set { if (NetworkEx.Type != NetType.Unity) { _group = value; return; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.group: " + name); return; } _nv.group = value; } }
     
-    public bool isMine { get { if (NetworkEx.Type != NetworkEx.NetType.UNET) { return _viewID.isMine; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.isMine: " + name); return false; } return _nv.isMine; } }
+    public bool isMine { get { if (NetworkEx.Type != NetType.Unity) { return _viewID.isMine; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.isMine: " + name); return false; } return _nv.isMine; } }
     
-    public Component observed { get { if (NetworkEx.Type != NetworkEx.NetType.UNET) { return _observed; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.observed: " + name); return null; } return _nv.observed; } set { if (NetworkEx.Type != NetworkEx.NetType.UNET) { if (_observed != value) { _observed = value; onSerializeNetworkViewMI = null; rpcMethodsCache = null; if (_observed != null && !(_observed is MonoBehaviour)) { DebugEx.LogError("Only MonoBehaviours can be observed using Photon: type: " + _observed.GetType() + " name: " + _observed.name); } registeredRPCNVs = null; } return; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.observed: " + name); return; } _nv.observed = value; } }
+    public Component observed { get { if (NetworkEx.Type != NetType.Unity) { return _observed; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.observed: " + name); return null; } return _nv.observed; } set { if (NetworkEx.Type != NetType.Unity) { if (_observed != value) { _observed = value; onSerializeNetworkViewMI = null; rpcMethodsCache = null; if (_observed != null && !(_observed is MonoBehaviour)) { DebugEx.LogError("Only MonoBehaviours can be observed using Photon: type: " + _observed.GetType() + " name: " + _observed.name); } registeredRPCNVs = null; } return; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.observed: " + name); return; } _nv.observed = value; } }
     
-    public NetworkPlayerEx owner { get { if (NetworkEx.Type != NetworkEx.NetType.UNET) { DebugEx.LogWarning("owner not implemented without using Unity Networking"); return new NetworkPlayerEx(-1); } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.owner: " + name); return new NetworkPlayerEx(-1); } return new NetworkPlayerEx(_nv.owner); } }
+    public NetworkPlayerEx owner { get { if (NetworkEx.Type != NetType.Unity) { DebugEx.LogWarning("owner not implemented without using Unity Networking"); return new NetworkPlayerEx(-1); } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.owner: " + name); return new NetworkPlayerEx(-1); } return new NetworkPlayerEx(_nv.owner); } }
     
-    public NetworkStateSynchronization stateSynchronization { get { if (NetworkEx.Type != NetworkEx.NetType.UNET) { return _stateSynchronization; } if (_nv == null) { DebugEx.LogError("null _nv in NetworkViewEx.stateSynchronization: " + name); return NetworkStateSynchronization.Off; } return _nv.stateSynchronization; } set {  if (NetworkEx.Type != NetworkEx.NetType.UNET) { _stateSynchronization = value; return; } if (_nv == null) { DebugEx.LogError("null _nv in NetworkViewEx.stateSynchronization: " + name); return; } _nv.stateSynchronization = value; } }
+    public NetworkStateSynchronization stateSynchronization { get { if (NetworkEx.Type != NetType.Unity) { return _stateSynchronization; } if (_nv == null) { DebugEx.LogError("null _nv in NetworkViewEx.stateSynchronization: " + name); return NetworkStateSynchronization.Off; } return _nv.stateSynchronization; } set {  if (NetworkEx.Type != NetType.Unity) { _stateSynchronization = value; return; } if (_nv == null) { DebugEx.LogError("null _nv in NetworkViewEx.stateSynchronization: " + name); return; } _nv.stateSynchronization = value; } }
     
     
-    public NetworkViewIDEx viewID { get { if (NetworkEx.Type != NetworkEx.NetType.UNET) { return _viewID; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.viewID: " + name); return NetworkViewIDEx.unassigned; } return new NetworkViewIDEx(_nv.viewID); } set { if (NetworkEx.Type != NetworkEx.NetType.UNET) { if (_viewID != value) { if (idToNV.ContainsKey(_viewID)) { idToNV.Remove(_viewID); } _viewID = value; if (_viewID != NetworkViewIDEx.unassigned) { if (idToNV.ContainsKey(_viewID)) { NetworkViewEx other = idToNV[_viewID]; if (other != null) { DebugEx.LogError("There already exist a NetworkView with this ID: " + _viewID + " NV:" + other.Info); DebugEx.Log("It was replaced by: " + Info); } } idToNV.Remove(_viewID); idToNV.Add(_viewID, this); } } return; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.viewID: " + name); return; } _nv.viewID = value.nvid; } }
+    public NetworkViewIDEx viewID { get { if (NetworkEx.Type != NetType.Unity) { return _viewID; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.viewID: " + name); return NetworkViewIDEx.unassigned; } return new NetworkViewIDEx(_nv.viewID); } set { if (NetworkEx.Type != NetType.Unity) { if (_viewID != value) { if (idToNV.ContainsKey(_viewID)) { idToNV.Remove(_viewID); } _viewID = value; if (_viewID != NetworkViewIDEx.unassigned) { if (idToNV.ContainsKey(_viewID)) { NetworkViewEx other = idToNV[_viewID]; if (other != null) { DebugEx.LogError("There already exist a NetworkView with this ID: " + _viewID + " NV:" + other.Info); DebugEx.Log("It was replaced by: " + Info); } } idToNV.Remove(_viewID); idToNV.Add(_viewID, this); } } return; } if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.viewID: " + name); return; } _nv.viewID = value.nvid; } }
     
     public void RPC(string name, RPCMode mode, params object[] args)
     {
-        if (NetworkEx.Type == NetworkEx.NetType.UNET)
+        if (NetworkEx.Type == NetType.Unity)
         {
             if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.RPC: " + name); return; }
             _nv.RPC(name, mode, ConvertArgs(args));
@@ -256,7 +256,7 @@ public class NetworkViewEx : MonoBehaviour
     
     public void RPC(string name, NetworkPlayerEx target, params object[] args)
     {
-        if (NetworkEx.Type == NetworkEx.NetType.UNET)
+        if (NetworkEx.Type == NetType.Unity)
         {
             if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.RPC: " + name); return; }
             _nv.RPC(name, target.np, ConvertArgs(args));
@@ -293,7 +293,7 @@ public class NetworkViewEx : MonoBehaviour
     
     public bool SetScope(NetworkPlayerEx player, bool relevancy)
     {
-        if (NetworkEx.Type != NetworkEx.NetType.UNET) { return false; }
+        if (NetworkEx.Type != NetType.Unity) { return false; }
         
         if (_nv == null) { DebugEx.LogError("null _nv on NetworkViewEx.RPC: " + name); return false; }
         return (_nv.SetScope(player.np, relevancy));
@@ -385,7 +385,7 @@ public class NetworkViewEx : MonoBehaviour
     void Update()
     {
 		updateStamp.Start();
-		if (NetworkEx.Type != NetworkEx.NetType.UNET)
+		if (NetworkEx.Type != NetType.Unity)
 		{
 			if (isMine)
 			{
@@ -859,7 +859,7 @@ public class NetworkViewEx : MonoBehaviour
             if (nv.observed == observed)
             {
                 NetworkViewEx nvEx = Convert(nv);
-                if (NetworkEx.Type != NetworkEx.NetType.UNET)
+                if (NetworkEx.Type != NetType.Unity)
                 {
                     nvEx.viewID = NetworkEx.AllocateSceneViewID((int)sceneID);
                     nvEx.RegisterRPCNames();

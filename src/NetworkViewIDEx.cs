@@ -42,7 +42,7 @@ public struct NetworkViewIDEx
 	
 	public bool isMine{
 		get{
-			if(NetworkEx.Type==NetType.UNet)return _nvid.isMine;
+			if(NetworkEx.Type==NetType.Unity)return _nvid.isMine;
 			if(NetworkEx.player.actorNr<0)return false;
 			return _ownerID == NetworkEx.player.actorNr || (_ownerID==-1 && _customID!=-1 && NetworkEx.isServer);
 		}
@@ -50,7 +50,7 @@ public struct NetworkViewIDEx
 	
 	public NetworkPlayerEx owner{
 		get{
-			if(NetworkEx.Type!=NetType.UNet){
+			if(NetworkEx.Type!=NetType.Unity){
 				DebugEx.LogError("owner not implemented without using Unity Networking");
 				return new NetworkPlayerEx(-1);
 			}
@@ -61,7 +61,7 @@ public struct NetworkViewIDEx
 	
 	public static NetworkViewIDEx unassigned{
 		get{
-			if(NetworkEx.Type!=NetType.UNet){
+			if(NetworkEx.Type!=NetType.Unity){
 				return _unassignedCustom;
 			}
 			return _unassigned;
@@ -73,7 +73,7 @@ public struct NetworkViewIDEx
 	{
 		if(other is NetworkViewIDEx){
 				var nvidEx = (NetworkViewIDEx)other;
-				if(NetworkEx.Type!=NetType.UNet){
+				if(NetworkEx.Type!=NetType.Unity){
 					return nvidEx._customID == _customID && nvidEx._ownerID == _ownerID;
 				}else{
 					return _nvid.Equals(nvidEx._nvid);
@@ -85,7 +85,7 @@ public struct NetworkViewIDEx
 
 	public override int GetHashCode ()
 	{
-		if(NetworkEx.Type!=NetType.UNet){
+		if(NetworkEx.Type!=NetType.Unity){
 			return _customID.GetHashCode() + _ownerID.GetHashCode();
 		}else{
 			return _nvid.GetHashCode();
@@ -94,7 +94,7 @@ public struct NetworkViewIDEx
 	
 	public override string ToString ()
 	{
-		if(NetworkEx.Type!=NetType.UNet){
+		if(NetworkEx.Type!=NetType.Unity){
 			string val = "("+_ownerID+", "+_customID+")";
 			val += ":\""+Description+"\"";
 			return val;
@@ -112,7 +112,7 @@ public struct NetworkViewIDEx
 	
 	public static bool operator != (NetworkViewIDEx lhs, NetworkViewIDEx rhs)
 	{
-		if(NetworkEx.Type!=NetType.UNet){
+		if(NetworkEx.Type!=NetType.Unity){
 			return lhs._customID != rhs._customID || lhs._ownerID != rhs._ownerID;
 		}else{
 			return lhs._nvid != rhs._nvid;
@@ -121,7 +121,7 @@ public struct NetworkViewIDEx
 	
 	public static bool operator == (NetworkViewIDEx lhs, NetworkViewIDEx rhs)
 	{
-		if(NetworkEx.Type!=NetType.UNet){
+		if(NetworkEx.Type!=NetType.Unity){
 			return lhs._customID == rhs._customID && lhs._ownerID == rhs._ownerID;
 		}else{
 			return lhs._nvid == rhs._nvid;

@@ -139,7 +139,7 @@ public class Packages : MonoBehaviourEx {
   void Update()
   {
     // Don't do anything when offline.
-    if (NetworkEx.Type == NetType.Disconnected)
+    if (NetworkEx.Type == NetType.None)
     {
       return;
     }

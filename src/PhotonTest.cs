@@ -1,14 +1,9 @@
-using ClientEx;
 using ICSharpCode.SharpZipLib.Zip;
-using LoggerEx;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using UConfig;
 using UnityEngine;
-using XmlEx;
-using ZipEx;
 
 /// <summary>
 /// Developer test screens for Photon. All state is static so the dialog callbacks can be static;

@@ -1,12 +1,5 @@
-using ClientEx;
-using UConfig;
 using UnityEngine;
-using NetEx;
 using ICSharpCode.SharpZipLib.Zip;
-using ZipEx;
-using LoggerEx;
-using APIEx;
-using JSONEx;
 
 
 /// <summary>

@@ -371,7 +371,7 @@ public class PlayerProfile : MonoBehaviour
 		ProfilePopup = Popup.Create(instance,
 									new Popup.Draw(DrawProfile), 
 									new Rect((Screen.width - 693) * 0.5f, (Screen.height - 287) * 0.5f, 693, 287), 
-									DialogBehaviour.draggableModal);
+									DialogBehaviour.CanBeDragged | DialogBehaviour.IsModal);
 		ProfilePopup.backgroundColor = backgroundColor;
 		// Presence is only fetched for other players; the local player's status comes from
 		// Game.CurrentStatus. The shared presence object is cleared first so the previous player's
@@ -460,7 +460,7 @@ public class PlayerProfile : MonoBehaviour
 		
 		// In the local-user browser the search runs at once; from anywhere else a confirm dialog
 		// is shown first, since leaving loses unsaved progress.
-		if(LevelBrowser.IsActive && LevelBrowser.CurrentMode == LevelBrowserMode.LocalUser)
+		if(LevelBrowser.IsActive && LevelBrowser.CurrentMode == LevelBrowserMode.Solo)
 		{	
 			LevelBrowser.FindSoloLevelsByState();	
 			Hide();
@@ -473,7 +473,7 @@ public class PlayerProfile : MonoBehaviour
 		Popup.Create(instance,
 					new Popup.Draw(DrawGoToLevelBrowser), 
 					new Rect(Screen.width / 2 - 175, Screen.height / 2 - 100, 350, 200), 
-					DialogBehaviour.alwaysOnTop | DialogBehaviour.modal | DialogBehaviour.dialog);
+					DialogBehaviour.alwaysOnTop | DialogBehaviour.IsModal | DialogBehaviour.dialog);
 	}
 	
 	static void GetLevelsByDesigner()
@@ -482,7 +482,7 @@ public class PlayerProfile : MonoBehaviour
 		// dialog.
 		if(LevelBrowser.IsActive)
 		{
-			if (LevelBrowser.CurrentMode == LevelBrowserMode.LocalUser)
+			if (LevelBrowser.CurrentMode == LevelBrowserMode.Solo)
 			{
 				LevelBrowser.FindAllSoloLevelsByDesigner();	
 			}
@@ -498,7 +498,7 @@ public class PlayerProfile : MonoBehaviour
 		Popup.Create(instance,
 					new Popup.Draw(DrawGoToLevelBrowser), 
 					new Rect(Screen.width / 2 - 175, Screen.height / 2 - 100, 350, 200), 
-					DialogBehaviour.alwaysOnTop | DialogBehaviour.modal | DialogBehaviour.dialog);
+					DialogBehaviour.alwaysOnTop | DialogBehaviour.IsModal | DialogBehaviour.dialog);
 	}
 	
 	private static bool wantToFindLevelsByState = false;

@@ -234,6 +234,11 @@ public class Popup : MonoBehaviour
 		get { return (behaviour & DialogBehaviour.HasCloseLabel) != 0; }
 	}
 
+	public bool KillsLoadingScreen
+	{
+		get { return (behaviour & DialogBehaviour.KillsLoadingScreen) != 0; }
+	}
+
 	public bool CanUseEvent
 	{
 		get
@@ -736,6 +741,13 @@ public class Popup : MonoBehaviour
 			}
 		}
 		
+		// Popups draw above the loading screen (depth -10 and lower against its -9), so these
+		// close once it is fully shown.
+		if(KillsLoadingScreen && LoadingScreen.IsShown)
+		{
+			enabled = false;
+		}
+
 		if(!KeepsCursorLocked)
 		{
 			if(dialogState == DialogState.FadingIn || dialogState == DialogState.Showing)

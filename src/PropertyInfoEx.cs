@@ -1,8 +1,5 @@
-using XmlEx;
 using UnityEngine;
 using System.Collections.Generic;
-using UConfig;
-using ClientEx;
 using System.Reflection;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using System;
-using New.Items;
 using UnityEngine;
 
 /// <summary>

@@ -542,7 +542,7 @@ public class RedCarpet : MonoBehaviour {
 		// The dialog starts fully off screen to the left, at x=-480, and
 		// CharacterCustomizationDialog slides it in.
 		redCarpetPopup = Popup.Create(instance, instance.CharacterCustomizationDialog, 
-			new Rect(-480, 0, 480, Screen.height), DialogBehaviour.CLOSE, null, "CCDialog");
+			new Rect(-480, 0, 480, Screen.height), DialogBehaviour.HasCloseLabel, null, "CCDialog");
 	}
 	
 	private DialogAction CharacterCustomizationDialog(Popup popup) 

@@ -41,6 +41,10 @@ public class Request : MonoBehaviour {
 	public const int ATMO_CURRENCY_ID	= 12;
 	public const int STRATO_CURRENCY_ID	= 13;
 
+	public enum AppId {
+		ThePlatform = APPLICATION_ID,
+	}
+
 	private const string PASS_KEY		= "PASS_KEY_16BYTES";
 
 	public static bool requestingGameContext	= false;
@@ -813,7 +817,7 @@ public class Request : MonoBehaviour {
 			(new PurchaseSubscriptionRequest(amount, success_cb, error_cb));
 	}
 
-	public static void GetPlayerAccounts(PlayerInfo player, RequestCallback success_cb, RequestCallback error_cb) {
+	public static void GetPlayerAccounts(PlayerInfo player, RequestCallback success_cb = null, RequestCallback error_cb = null) {
 		
 		Coroutiner.Start
 			(new AccountsRequest(player, success_cb, error_cb));
@@ -955,7 +959,7 @@ public class Request : MonoBehaviour {
 		Coroutiner.Start(new GetMapTagsRequest(mapInfo, tags, success_cb, error_cb));
 	}
 
-	public static void SetLevelTags(MapInfo mapInfo, string newTags, List<string> tags, RequestCallback success_cb, RequestCallback error_cb) {
+	public static void SetLevelTags(MapInfo mapInfo, string newTags, List<string> tags, RequestCallback success_cb = null, RequestCallback error_cb = null) {
 		if(!string.IsNullOrEmpty(newTags)) {
 			Coroutiner.Start(new SetMapTagsRequest(mapInfo, newTags, tags, success_cb, error_cb));
 		}
@@ -971,7 +975,7 @@ public class Request : MonoBehaviour {
 	// UTIL
 
 	// generic function to show lite error messages
-	public static void ShowRequestError(string req, bool goToMainMenu) {
+	public static void ShowRequestError(string req, bool goToMainMenu = false) {
 		Interface.ShowErrorLite(req);
 	}
 

@@ -11,6 +11,9 @@ public class Response : MonoBehaviour
 {
     static Response instance = null;
 
+    // The CheckError code of a reply without error.
+    public const int RESULT_OK = 0;
+
     //================================
     // INSTANCE
     //================================
@@ -195,7 +198,7 @@ public class Response : MonoBehaviour
                     string str_editMode = (string)levelProps["editMode"];
                     // The text is compared with the enum names. Any unknown text falls through to
                     // OnlyMe.
-                    map.editMode = (str_editMode == MapEditMode.Everyone.ToString() ? MapEditMode.Everyone : str_editMode == MapEditMode.FriendsOnly.ToString() ? MapEditMode.FriendsOnly : MapEditMode.OnlyMe);
+                    map.editMode = (str_editMode == MapEditMode.Everyone.ToString() ? MapEditMode.Everyone : str_editMode == MapEditMode.FriendsOnly.ToString() ? MapEditMode.FriendsOnly : MapEditMode.JustMe);
                 }
                 else
                 {
@@ -279,7 +282,7 @@ public class Response : MonoBehaviour
                         if (mapProps["editMode"] != null)
                         {
                             string str_editMode = (string)mapProps["editMode"];
-                            mapInfo.editMode = (str_editMode == MapEditMode.Everyone.ToString() ? MapEditMode.Everyone : str_editMode == MapEditMode.FriendsOnly.ToString() ? MapEditMode.FriendsOnly : MapEditMode.OnlyMe);
+                            mapInfo.editMode = (str_editMode == MapEditMode.Everyone.ToString() ? MapEditMode.Everyone : str_editMode == MapEditMode.FriendsOnly.ToString() ? MapEditMode.FriendsOnly : MapEditMode.JustMe);
                         }
                         else
                         {
@@ -462,7 +465,7 @@ public class Response : MonoBehaviour
 
         // Only Thing offers are counted toward totalOffers. OffersReceived flips once the count
         // reaches that total.
-        if (itemType == ItemValueType.Thing)
+        if (itemType == ItemValueType.BuyValue)
         {
             RENSADEXItems.receivedOffers++;
         }

@@ -27,7 +27,7 @@ public class Rulebook : BaseProp
 
     public static int flagCapturedScore = 1000;
 
-    private TakedPictureCamera takedPicCameraVals = null;
+    private TakedPictureCamera takedPicCameraVals;
     [HintPrivate]
     public TakedPictureCamera TakedPicCameraVals
     {
@@ -436,7 +436,7 @@ public class Rulebook : BaseProp
                 BPInstance bpi = value as BPInstance;
                 if (bpi != null)
                 {
-                    if (AtmoResources.Get(bpi.Name, Exclude.Behaviours, "AreBPInstancesLoaded") == null)
+                    if (AtmoResources.Get(bpi.Name, 0, "AreBPInstancesLoaded") == null)
                     {
                         float now = Time.realtimeSinceStartup;
                         // The warning is throttled to once every 10 s of real time, because this

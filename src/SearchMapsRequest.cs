@@ -209,7 +209,7 @@ public class SearchMapsRequest : RequestRoutine
 							// Any text other than Everyone or FriendsOnly maps to Private; a
 							// missing editMode on an editable level means Everyone.
 							mapInfo.editMode = (editModeString == MapEditMode.Everyone.ToString() ? MapEditMode.Everyone : (
-													editModeString == MapEditMode.FriendsOnly.ToString() ? MapEditMode.FriendsOnly : MapEditMode.Private));
+													editModeString == MapEditMode.FriendsOnly.ToString() ? MapEditMode.FriendsOnly : MapEditMode.JustMe));
 						}
 						else
 						{

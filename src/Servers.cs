@@ -7,10 +7,6 @@ using Random = UnityEngine.Random;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-using Engine;
-using Engine.Utility;
-using Engine.Networking;
-
 using Color = UnityEngine.Color;
 
 public class Servers : MonoBehaviour, ExitGames.Client.Photon.IPhotonPeerListener

@@ -142,7 +142,7 @@ public class SoccerGoal : BaseProp
 					{
 						netPlayer.AddScore(points);
 					}
-					NetEvent.Send((component3.TeamName != team) ? NetEventType.FlagCaptured : NetEventType.KilledByOtherTeam, netPlayer);
+					NetEvent.Send((component3.TeamName != team) ? NetEventType.goal_scored : NetEventType.own_goal_scored, netPlayer);
 				}
 			}
 		}

@@ -13,11 +13,11 @@ public class Teleporter : BaseProp
     
     [HintTitled("Destinations", "Positions on the level where you can be teleported.")]
     public List<Vector3> destinationCells = new List<Vector3>();
-    [Hint("Sequenced Destinations", "If enabled, it will use the destinations in sequence. Otherwise it will teleport to a random destination. Note: the destination cell must be empty to allow the teleport.")]
+    [HintTitled("Sequenced Destinations", "If enabled, it will use the destinations in sequence. Otherwise it will teleport to a random destination. Note: the destination cell must be empty to allow the teleport.")]
     public bool sequencedDestinations = true;
     [Hint("Charge Time", "Time it takes since you step on the teleporter until it actually teleports you", "0:10:0.25")]
     public float teleportChargeTime = 1.0f;
-    [Hint("Players Only", "If this check is on, only the players can activate the teleport. Otherwise, enemies and interactive items can activate it.")]
+    [HintTitled("Players Only", "If this check is on, only the players can activate the teleport. Otherwise, enemies and interactive items can activate it.")]
     public bool teleportPlayersOnly = false;
     
     private float maxDistance = 1.0f;

@@ -2,8 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 
-using Engine;
-using Engine.Utility;
 
 /// <summary>
 /// Tracks textures by the last frame they were watched; any texture not watched within 10 frames is

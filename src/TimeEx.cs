@@ -1,5 +1,4 @@
 using UnityEngine;
-using Engine.Networking;
 
 public class TimeEx : MonoBehaviour
 {

@@ -14,7 +14,7 @@ public class Toggler : BaseProp
     [HideInInspector]
     [Condition( "Active", "Is it activated?" )]
     public bool togglerActive;
-    [Hint( "Players Only", "If this check is on, only the players can activate this. Otherwise, enemies and interactive items can activate it." )]
+    [HintTitled( "Players Only", "If this check is on, only the players can activate this. Otherwise, enemies and interactive items can activate it." )]
     public bool toggledOnlyByPlayers;
     [HideInInspector]
     [Condition( "Colliding","It this item colliding with something that may activate it?" )]

@@ -34,7 +34,7 @@ public class UpdateMapSessionRequest : RequestRoutine
 		sendBody.Add ("usedPerc", dissallowedPerkUsed);
 
         // None and Test sessions send no mode; any mode besides Solo and Coop is sent as "COMP".
-        if (session.mode != GameMode.None &&
+        if (session.mode != GameMode.Unset &&
             session.mode != GameMode.Test)
         {
             string mode = session.mode == GameMode.Solo ? "SOLO" :

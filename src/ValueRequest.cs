@@ -39,7 +39,7 @@ public class ValueRequest : RequestRoutine {
 		sendBody.Add("_t", "findValueByIdReq");
 		// A Buy value is read from the offer's sell value id, and any other type from its buy
 		// value id.
-		sendBody.Add("vid", (valueType == ItemValueType.Buy ? offer.sellValueId : offer.buyValueId));
+		sendBody.Add("vid", (valueType == ItemValueType.SellValue ? offer.sellValueId : offer.buyValueId));
 
 		AddBody();
 

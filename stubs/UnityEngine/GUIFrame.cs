@@ -1,0 +1,465 @@
+// Stand-in for UnityEngine's native GUI machinery: runs the OnGUI passes of a frame (Layout, the host's input
+// events, Repaint), keeps a plain layout (controls stacked in their groups, sized by GUIStyle.CalcSize), records
+// what each control shows, and applies the host's clicks, typed text and keys (see EngineHostGUI.cs).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+	public static class GUIFrame
+	{
+		// One control or drawn text of a pass. Rects are in screen (GUI) coordinates.
+		internal sealed class Record
+		{
+			public string text;
+			public Rect rect;
+			public bool clickable, visible;
+			public MonoBehaviour script;
+			public int occurrence, depth;
+		}
+
+		// The click delivered this frame: a control (script + text + occurrence) and/or a point.
+		sealed class Target
+		{
+			public MonoBehaviour script;
+			public string text;
+			public int occurrence;
+			public bool pointOnly, downReceived;
+		}
+
+		sealed class Group
+		{
+			public enum Kind { Root, Horizontal, Vertical, Area, ScrollView }
+			public Kind kind;
+			public float x, y, cx, cy, availWidth = -1f, contentW, contentH;
+			public float fixedW = -1f, fixedH = -1f, minW, maxW = float.MaxValue, minH, maxH = float.MaxValue;
+			public bool stretchW;
+			public RectOffset pad = new RectOffset();
+			public bool vertical { get { return kind != Kind.Horizontal; } }
+		}
+
+		// Host input (EngineHost).
+		internal static string s_ClickText;
+		internal static bool s_ClickAtPoint;
+		internal static Vector2 s_ClickPoint;
+		internal static readonly Queue<KeyCode> s_Keys = new Queue<KeyCode>();
+		internal static readonly List<KeyValuePair<string, string>> s_Typed = new List<KeyValuePair<string, string>>();
+		internal static List<string> s_ScreenText = new List<string>();
+
+		// Frame state.
+		static Target s_Target;
+		static KeyCode s_KeyDown, s_KeyUp;
+		static bool s_MouseUpNext;
+		static List<Record> s_LastRepaint = new List<Record>();
+		static List<Record> s_Records;
+		static readonly Dictionary<MonoBehaviour, int> s_Depths = new Dictionary<MonoBehaviour, int>();
+		static readonly Dictionary<MonoBehaviour, int> s_Serials = new Dictionary<MonoBehaviour, int>();
+
+		// Script (one OnGUI call) state.
+		static MonoBehaviour s_Script;
+		static int s_Serial, s_ControlCount;
+		static readonly Dictionary<string, int> s_ClickCounts = new Dictionary<string, int>();
+		static readonly List<Group> s_Groups = new List<Group>();
+		static readonly List<Vector2> s_Origins = new List<Vector2>();
+		static Vector2 s_Origin;
+		static Rect s_LastRect = new Rect(0f, 0f, 1f, 1f);
+		internal static string s_NextControlName, s_FocusName, s_LastLabel;
+		internal static int s_KeyboardControl;
+
+		// ---- Hooks for the core loop (EngineHost.Frame) ----
+
+		/// Start of a frame, before FixedUpdate/Update: this frame's Input (a pressed key, the click's mouse button).
+		public static void BeginFrame()
+		{
+			Input.s_Down.Clear(); Input.s_Held.Clear(); Input.s_Up.Clear();
+			s_Target = null;
+			if (s_KeyDown != KeyCode.None) Input.s_Up.Add(s_KeyDown);
+			s_KeyUp = s_KeyDown;
+			s_KeyDown = s_Keys.Count > 0 ? s_Keys.Dequeue() : KeyCode.None;
+			if (s_KeyDown != KeyCode.None) { Input.s_Down.Add(s_KeyDown); Input.s_Held.Add(s_KeyDown); }
+			if (s_MouseUpNext) { Input.s_Up.Add(KeyCode.Mouse0); s_MouseUpNext = false; }
+
+			if (s_ClickAtPoint)
+			{
+				s_Target = new Target { pointOnly = true };
+				Input.s_GuiMouse = s_ClickPoint;
+				s_ClickAtPoint = false;
+			}
+			else if (s_ClickText != null)
+			{
+				Record r = FindTarget(s_ClickText);
+				if (r != null)
+				{
+					s_Target = new Target { script = r.script, text = r.text, occurrence = r.clickable ? r.occurrence : -1 };
+					Input.s_GuiMouse = r.rect.center;
+					s_ClickText = null;
+				}
+			}
+			if (s_Target != null) { Input.s_Down.Add(KeyCode.Mouse0); Input.s_Held.Add(KeyCode.Mouse0); s_MouseUpNext = true; }
+		}
+
+		/// After LateUpdate: every OnGUI pass of the frame. `behaviours` are the enabled MonoBehaviours with an OnGUI on
+		/// active objects; `invoke(mb)` calls mb's OnGUI (logging its exception) and should skip one no longer enabled.
+		public static void RunOnGUI(IList<MonoBehaviour> behaviours, Action<MonoBehaviour> invoke)
+		{
+			List<MonoBehaviour> backToFront = new List<MonoBehaviour>(behaviours);
+			for (int i = 0; i < backToFront.Count; i++) if (!s_Serials.ContainsKey(backToFront[i])) s_Serials[backToFront[i]] = s_Serials.Count + 1;
+			// Stable sort: higher depth first (drawn behind); input events go the other way round.
+			List<KeyValuePair<int, MonoBehaviour>> keyed = new List<KeyValuePair<int, MonoBehaviour>>();
+			for (int i = 0; i < backToFront.Count; i++) keyed.Add(new KeyValuePair<int, MonoBehaviour>(i, backToFront[i]));
+			keyed.Sort((a, b) => { int c = DepthOf(b.Value).CompareTo(DepthOf(a.Value)); return c != 0 ? c : a.Key.CompareTo(b.Key); });
+			backToFront = keyed.ConvertAll(k => k.Value);
+			List<MonoBehaviour> frontToBack = new List<MonoBehaviour>(backToFront);
+			frontToBack.Reverse();
+
+			try
+			{
+				Pass(new Event { type = EventType.Layout }, backToFront, invoke);
+				if (s_Target != null)
+				{
+					Pass(new Event { type = EventType.MouseDown, button = 0, clickCount = 1 }, frontToBack, invoke);
+					Pass(new Event { type = EventType.MouseUp, button = 0, clickCount = 1 }, frontToBack, invoke);
+				}
+				if (s_KeyDown != KeyCode.None)
+					Pass(new Event { type = EventType.KeyDown, keyCode = s_KeyDown, character = CharOf(s_KeyDown), modifiers = ModifierOf(s_KeyDown) }, frontToBack, invoke);
+				if (s_KeyUp != KeyCode.None)
+					Pass(new Event { type = EventType.KeyUp, keyCode = s_KeyUp }, frontToBack, invoke);
+				s_Records = new List<Record>();
+				Pass(new Event { type = EventType.Repaint }, backToFront, invoke);
+				s_LastRepaint = s_Records;
+				List<string> text = new List<string>();
+				foreach (Record r in s_Records) if (r.visible && !string.IsNullOrEmpty(r.text)) text.Add(r.text);
+				s_ScreenText = text;
+			}
+			finally
+			{
+				s_Records = null;
+				s_Script = null;
+				Event.current = null;
+			}
+		}
+
+		/// Forget all GUI state and pending input (EngineHost.Reset).
+		public static void Reset()
+		{
+			s_ClickText = null; s_ClickAtPoint = false; s_Keys.Clear(); s_Typed.Clear(); s_ScreenText = new List<string>();
+			s_Target = null; s_KeyDown = s_KeyUp = KeyCode.None; s_MouseUpNext = false; s_LastRepaint = new List<Record>();
+			s_Depths.Clear(); s_Serials.Clear(); s_FocusName = null; s_KeyboardControl = 0;
+			Input.ResetInputAxes(); Input.s_GuiMouse = new Vector2(-100f, -100f);
+			GUI.skin = null;
+		}
+
+		// ---- Passes ----
+
+		static int DepthOf(MonoBehaviour mb) { int d; return s_Depths.TryGetValue(mb, out d) ? d : 0; }
+
+		static void Pass(Event ev, List<MonoBehaviour> order, Action<MonoBehaviour> invoke)
+		{
+			Event.current = ev;
+			bool input = ev.type != EventType.Layout && ev.type != EventType.Repaint;
+			foreach (MonoBehaviour mb in order)
+			{
+				if (input && ev.type == EventType.Used) break;
+				BeginScript(mb);
+				try { invoke(mb); }
+				finally { s_Depths[mb] = GUI.depth; }
+			}
+		}
+
+		static void BeginScript(MonoBehaviour mb)
+		{
+			s_Script = mb;
+			s_Serial = s_Serials[mb];
+			s_ControlCount = 0;
+			s_ClickCounts.Clear();
+			s_Groups.Clear(); s_Origins.Clear(); s_Origin = Vector2.zero;
+			s_LastRect = new Rect(0f, 0f, 1f, 1f);
+			s_NextControlName = null; s_LastLabel = null;
+			Event.current.mousePosition = Input.s_GuiMouse;
+			GUI.ResetState(DepthOf(mb));
+		}
+
+		static char CharOf(KeyCode k)
+		{
+			if (k >= KeyCode.A && k <= KeyCode.Z) return (char)k;
+			if (k >= KeyCode.Space && k <= KeyCode.BackQuote) return (char)k;
+			if (k >= KeyCode.Keypad0 && k <= KeyCode.Keypad9) return (char)('0' + (k - KeyCode.Keypad0));
+			if (k == KeyCode.Return || k == KeyCode.KeypadEnter) return '\n';
+			return '\0';
+		}
+		static EventModifiers ModifierOf(KeyCode k)
+		{
+			if (k == KeyCode.LeftShift || k == KeyCode.RightShift) return EventModifiers.Shift;
+			if (k == KeyCode.LeftControl || k == KeyCode.RightControl) return EventModifiers.Control;
+			if (k == KeyCode.LeftAlt || k == KeyCode.RightAlt) return EventModifiers.Alt;
+			if (k >= KeyCode.F1 && k <= KeyCode.F15 || k >= KeyCode.UpArrow && k <= KeyCode.PageDown) return EventModifiers.FunctionKey;
+			if (k >= KeyCode.Keypad0 && k <= KeyCode.KeypadEquals) return EventModifiers.Numeric;
+			return EventModifiers.None;
+		}
+
+		// The control a click by text goes to, from the last Repaint: front-most first; an equal text before a
+		// containing one; a clickable control before a drawn text.
+		static Record FindTarget(string text)
+		{
+			List<Record> byFront = new List<Record>(s_LastRepaint);
+			List<KeyValuePair<int, Record>> keyed = new List<KeyValuePair<int, Record>>();
+			for (int i = 0; i < byFront.Count; i++) keyed.Add(new KeyValuePair<int, Record>(i, byFront[i]));
+			keyed.Sort((a, b) => { int c = a.Value.depth.CompareTo(b.Value.depth); return c != 0 ? c : a.Key.CompareTo(b.Key); });
+			for (int tier = 0; tier < 4; tier++)
+				foreach (KeyValuePair<int, Record> k in keyed)
+				{
+					Record r = k.Value;
+					if (!r.visible || string.IsNullOrEmpty(r.text) || (tier % 2 == 0 && !r.clickable)) continue;
+					bool match = tier < 2 ? r.text == text : r.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
+					if (match) return r;
+				}
+			return null;
+		}
+
+		// ---- Control support (GUI, GUILayout, GUIStyle) ----
+
+		internal static Event Current
+		{
+			get
+			{
+				if (Event.current == null || s_Script == null) throw new ArgumentException("You can only call GUI functions from inside OnGUI.");
+				return Event.current;
+			}
+		}
+
+		internal static int NextControlID() { return s_Serial * 100000 + ++s_ControlCount; }
+
+		internal static string TakeControlName()
+		{
+			string n = s_NextControlName;
+			s_NextControlName = null;
+			return n;
+		}
+
+		// Records a control's text; returns the record (its occurrence among this script's clickables of that text).
+		internal static Record Rec(Rect local, GUIContent content, bool clickable)
+		{
+			Event ev = Current;
+			string text = content == null ? string.Empty : content.text;
+			Record r = new Record { text = text, rect = ToScreen(local), clickable = clickable, script = s_Script, depth = GUI.depth };
+			r.visible = GUI.color.a > 0f && GUI.contentColor.a > 0f;
+			if (clickable)
+			{
+				int n;
+				s_ClickCounts.TryGetValue(text, out n);
+				r.occurrence = n;
+				s_ClickCounts[text] = n + 1;
+			}
+			else if (text.Length > 0) s_LastLabel = text;
+			if (content != null && content.tooltip.Length > 0 && local.Contains(ev.mousePosition)) GUI.tooltip = content.tooltip;
+			if (s_Records != null && ev.type == EventType.Repaint) s_Records.Add(r);
+			return r;
+		}
+
+		// A GUIStyle.Draw call: recorded on Repaint only, as a drawn (not clickable) text.
+		internal static void Drawn(Rect position, string text)
+		{
+			if (Event.current == null || Event.current.type != EventType.Repaint || s_Script == null || string.IsNullOrEmpty(text)) return;
+			Rec(position, new GUIContent(text), false);
+		}
+
+		// A click on a built-in control: MouseDown marks it hot, MouseUp reports the click (once).
+		internal static bool Clicked(Record r, Rect local)
+		{
+			Event ev = Current;
+			if (s_Target == null || (ev.type != EventType.MouseDown && ev.type != EventType.MouseUp)) return false;
+			bool isTarget = s_Target.pointOnly ? local.Contains(ev.mousePosition)
+				: s_Target.script == r.script && r.clickable && s_Target.occurrence == r.occurrence && s_Target.text == r.text;
+			if (!isTarget) return false;
+			if (ev.type == EventType.MouseDown) { s_Target.downReceived = true; ev.Use(); return false; }
+			if (!s_Target.downReceived) return false;
+			s_Target.downReceived = false;
+			ev.Use();
+			GUI.changed = true;
+			return true;
+		}
+
+		// Text field input: the host's typed text, then keys while it has keyboard focus.
+		internal static string EditText(string text, int id, string controlName, bool multiline)
+		{
+			Event ev = Current;
+			if (text == null) text = string.Empty;
+			if (s_FocusName != null && s_KeyboardControl == -1 && controlName == s_FocusName) s_KeyboardControl = id;
+			if (s_Typed.Count > 0)
+			{
+				string key = s_Typed[0].Key;
+				bool match = key == null || key == controlName
+					|| (s_LastLabel != null && s_LastLabel.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0);
+				if (match)
+				{
+					text = s_Typed[0].Value;
+					s_Typed.RemoveAt(0);
+					s_KeyboardControl = id;
+					s_FocusName = controlName ?? string.Empty;
+					GUI.changed = true;
+				}
+			}
+			if (ev.type == EventType.KeyDown && s_KeyboardControl == id)
+			{
+				if (ev.keyCode == KeyCode.Backspace) { if (text.Length > 0) text = text.Substring(0, text.Length - 1); ev.Use(); GUI.changed = true; }
+				else if (ev.character == '\n') { if (multiline) { text += "\n"; ev.Use(); GUI.changed = true; } }
+				else if (ev.character >= ' ') { text += ev.character; ev.Use(); GUI.changed = true; }
+			}
+			return text;
+		}
+
+		internal static Vector2 ToScreen(Vector2 local) { return local + s_Origin; }
+		static Rect ToScreen(Rect local) { return new Rect(local.x + s_Origin.x, local.y + s_Origin.y, local.width, local.height); }
+
+		internal static void PushOrigin(Vector2 offset)
+		{
+			s_Origins.Add(s_Origin);
+			s_Origin += offset;
+			Event.current.mousePosition -= offset;
+		}
+		internal static void PopOrigin()
+		{
+			if (s_Origins.Count == 0) return;
+			Vector2 prev = s_Origins[s_Origins.Count - 1];
+			s_Origins.RemoveAt(s_Origins.Count - 1);
+			Event.current.mousePosition += s_Origin - prev;
+			s_Origin = prev;
+		}
+
+		// ---- Layout ----
+
+		internal static Rect LastRect { get { return s_LastRect; } }
+
+		static Group Top
+		{
+			get
+			{
+				Current.GetType();
+				if (s_Groups.Count == 0) s_Groups.Add(new Group { kind = Group.Kind.Root, availWidth = Screen.width, stretchW = true });
+				return s_Groups[s_Groups.Count - 1];
+			}
+		}
+
+		static void ApplyOptions(Group g, GUILayoutOption[] options)
+		{
+			if (options == null) return;
+			foreach (GUILayoutOption o in options)
+			{
+				if (o == null) continue;
+				switch (o.type)
+				{
+					case GUILayoutOption.Type.fixedWidth: g.fixedW = o.value; break;
+					case GUILayoutOption.Type.fixedHeight: g.fixedH = o.value; break;
+					case GUILayoutOption.Type.minWidth: g.minW = o.value; break;
+					case GUILayoutOption.Type.maxWidth: g.maxW = o.value; break;
+					case GUILayoutOption.Type.minHeight: g.minH = o.value; break;
+					case GUILayoutOption.Type.maxHeight: g.maxH = o.value; break;
+					case GUILayoutOption.Type.stretchWidth: g.stretchW = o.value != 0f; break;
+				}
+			}
+		}
+
+		// Width a child may stretch to inside g (unknown: -1).
+		static float Avail(Group g) { return g.vertical && g.availWidth > 0f ? g.availWidth - g.pad.horizontal : -1f; }
+
+		// Reserves a rect of the given natural size in the current layout group.
+		internal static Rect Place(float width, float height, GUIStyle style, GUILayoutOption[] options)
+		{
+			Group g = Top;
+			Group o = new Group { stretchW = style != null && style.stretchWidth };
+			if (style != null && style.fixedWidth != 0f) { width = style.fixedWidth; o.stretchW = false; }
+			if (style != null && style.fixedHeight != 0f) height = style.fixedHeight;
+			ApplyOptions(o, options);
+			RectOffset m = style != null ? style.margin : new RectOffset();
+			float avail = Avail(g);
+			if (o.fixedW >= 0f) width = o.fixedW;
+			else if (o.stretchW && avail > 0f) width = Math.Max(width, avail - m.horizontal);
+			if (o.fixedH >= 0f) height = o.fixedH;
+			width = Mathf.Clamp(width, o.minW, Math.Max(o.minW, o.maxW));
+			height = Mathf.Clamp(height, o.minH, Math.Max(o.minH, o.maxH));
+			Rect r = new Rect(g.cx + m.left, g.cy + m.top, width, height);
+			Advance(g, r, m);
+			s_LastRect = r;
+			return r;
+		}
+
+		static void Advance(Group g, Rect r, RectOffset m)
+		{
+			if (g.vertical) g.cy = r.yMax + m.bottom; else g.cx = r.xMax + m.right;
+			g.contentW = Math.Max(g.contentW, r.xMax + m.right - g.x);
+			g.contentH = Math.Max(g.contentH, r.yMax + m.bottom - g.y);
+		}
+
+		internal static void Space(float pixels)
+		{
+			Group g = Top;
+			if (g.vertical) g.cy += pixels; else g.cx += pixels;
+			g.contentW = Math.Max(g.contentW, g.cx - g.x);
+			g.contentH = Math.Max(g.contentH, g.cy - g.y);
+		}
+
+		internal static void BeginGroup(bool vertical, GUIStyle style, GUILayoutOption[] options)
+		{
+			Group parent = Top;
+			Group g = new Group { kind = vertical ? Group.Kind.Vertical : Group.Kind.Horizontal, x = parent.cx, y = parent.cy, stretchW = parent.vertical };
+			if (style != null) { g.pad = style.padding; if (style.fixedWidth != 0f) g.fixedW = style.fixedWidth; if (style.fixedHeight != 0f) g.fixedH = style.fixedHeight; }
+			ApplyOptions(g, options);
+			g.availWidth = g.fixedW >= 0f ? g.fixedW : g.stretchW ? Avail(parent) : -1f;
+			g.cx = g.x + g.pad.left; g.cy = g.y + g.pad.top;
+			s_Groups.Add(g);
+		}
+
+		internal static Rect EndGroup()
+		{
+			if (s_Groups.Count == 0) return s_LastRect;
+			Group g = s_Groups[s_Groups.Count - 1];
+			if (g.kind == Group.Kind.Root || g.kind == Group.Kind.Area) return s_LastRect;
+			s_Groups.RemoveAt(s_Groups.Count - 1);
+			float w = g.fixedW >= 0f ? g.fixedW : g.stretchW && g.availWidth > 0f ? g.availWidth : g.contentW + g.pad.right;
+			float h = g.fixedH >= 0f ? g.fixedH : g.contentH + g.pad.bottom;
+			Rect r = new Rect(g.x, g.y, Mathf.Clamp(w, g.minW, Math.Max(g.minW, g.maxW)), Mathf.Clamp(h, g.minH, Math.Max(g.minH, g.maxH)));
+			if (s_Groups.Count > 0) Advance(s_Groups[s_Groups.Count - 1], r, new RectOffset());
+			s_LastRect = r;
+			return r;
+		}
+
+		internal static void BeginArea(Rect screenRect)
+		{
+			Current.GetType();
+			PushOrigin(new Vector2(screenRect.x, screenRect.y));
+			Group g = new Group { kind = Group.Kind.Area, availWidth = screenRect.width, fixedW = screenRect.width, fixedH = screenRect.height, stretchW = true };
+			s_Groups.Add(g);
+		}
+
+		internal static void EndArea()
+		{
+			if (!s_Groups.Exists(g => g.kind == Group.Kind.Area)) return;
+			while (s_Groups[s_Groups.Count - 1].kind != Group.Kind.Area) s_Groups.RemoveAt(s_Groups.Count - 1);
+			s_Groups.RemoveAt(s_Groups.Count - 1);
+			PopOrigin();
+		}
+
+		// A scroll view is a vertical group in its parent holding an inner content group in its own clip space.
+		// Scrolling is not simulated: the content is laid out unshifted.
+		internal static void BeginScrollView(GUIStyle style, GUILayoutOption[] options)
+		{
+			BeginGroup(true, style, options);
+			Group outer = s_Groups[s_Groups.Count - 1];
+			outer.kind = Group.Kind.ScrollView;
+			PushOrigin(new Vector2(outer.cx, outer.cy));
+			s_Groups.Add(new Group { kind = Group.Kind.Vertical, availWidth = Avail(outer), stretchW = true });
+		}
+
+		internal static void EndScrollView()
+		{
+			if (s_Groups.Count < 2) return;
+			Group inner = s_Groups[s_Groups.Count - 1];
+			s_Groups.RemoveAt(s_Groups.Count - 1);
+			PopOrigin();
+			Group outer = s_Groups[s_Groups.Count - 1];
+			outer.contentW = Math.Max(outer.contentW, inner.contentW + outer.pad.left);
+			outer.contentH = Math.Max(outer.contentH, inner.contentH + outer.pad.top);
+			EndGroup();
+		}
+	}
+}
