@@ -163,7 +163,7 @@ public class Activator : MonoBehaviour
 	/// <summary>
 	/// Returns an existing activator unchanged, ignoring startOn and priorityFactor.
 	/// </summary>
-	public static Activator Add(GameObject where, bool startOn, float priorityFactor)
+	public static Activator Add(GameObject where, bool startOn = true, float priorityFactor = 1)
 	{
 		Activator activator = where.GetComponent<Activator>();
 		if(activator)

@@ -702,7 +702,7 @@ public class CharacterAI : BaseProp {
 			}
 			if (grabbingTarget != null) {
 				if (cah && (cah.IsPlaying(AnimationTag.grabbing_transition) || cah.IsPlaying(AnimationTag.grabbing_holding))) {
-					Vector3 targetPosition = grabbingTarget.transform.position;
+					Vector3 grabPosition = grabbingTarget.transform.position;
 					Vector3 newPosition = transform.position;
 					Vector3 targetForward = grabbingTarget.transform.forward;
 					CharacterBehaviour grabbedCB = grabbingTarget.GetComponent<CharacterBehaviour>();
@@ -711,7 +711,7 @@ public class CharacterAI : BaseProp {
 						if (br) {
 							Transform t = br.grabTransform;
 							if (t) {
-								targetPosition = t.position;
+								grabPosition = t.position;
 								targetForward = MathfEx.QuaternionForward(t.rotation);
 							}
 						}
@@ -721,7 +721,7 @@ public class CharacterAI : BaseProp {
 					// once and reset in the else branch below whenever no grab is active.
 					if (grabbingStartTime == 0f) {
 						grabbingStartTime = Time.time;
-						grabbingDistance = Vector3.Distance(targetPosition, transform.position);
+						grabbingDistance = Vector3.Distance(grabPosition, transform.position);
 					}
 					float dt = Time.time - grabbingStartTime;
 					const float linearTransitionDuration = 0.2f;
@@ -730,14 +730,14 @@ public class CharacterAI : BaseProp {
 					// is only pulled in, never pushed out. The 0.0001 guard avoids normalizing a
 					// near-zero vector.
 					if (dt < linearTransitionDuration) {
-						var grabbedDistance = Vector3.Distance(targetPosition, transform.position);
+						var grabbedDistance = Vector3.Distance(grabPosition, transform.position);
 						var goalDistance = (1f - Mathf.Clamp01(dt / linearTransitionDuration)) * grabbingDistance;
 						if (grabbedDistance > goalDistance && grabbedDistance > 0.0001f) {
-							var dir = (transform.position - targetPosition).normalized;
-							newPosition = targetPosition + dir * goalDistance;
+							var dir = (transform.position - grabPosition).normalized;
+							newPosition = grabPosition + dir * goalDistance;
 						}
 					} else {
-						newPosition = targetPosition;
+						newPosition = grabPosition;
 						if (cah.IsPlaying(AnimationTag.grabbing_transition)) {
 							cah.Play(AnimationTag.grabbing_holding);
 						}

@@ -459,7 +459,8 @@ public class CharacterBehaviour : MonoBehaviourEx {
 			PlayJump();
 			return wallNormal * RunSpeed * 0.5f + up * JumpSpeed * 0.5f;
 		}
-		if (Time.time - ladderContactTime > 0.2f || (ladderSpeed < 0f && onFloor)) {
+		RaycastHit floorHit;
+		if (Time.time - ladderContactTime > 0.2f || (ladderSpeed < 0f && ProbeFloor(up, false, out floorHit))) {
 			ReleaseLadder();
 		}
 		return up * ladderSpeed;

@@ -1605,7 +1605,7 @@ public class CharacterUserInput : MonoBehaviourEx
 						// The smaller of the two solution angles is chosen.
 						num5 = ((!(num9 < num10)) ? num10 : num9);
 						Vector3 vector6 = (vector4 - Vector3.Project(vector4, normalized)).normalized;
-						Quaternion quaternion = Quaternion.LookRotation(vector6, 0f - normalized) * localRotation;
+						Quaternion quaternion = Quaternion.LookRotation(vector6, -normalized) * localRotation;
 						// The angle is converted from radians to degrees (57.29578 per radian) as
 						// pitch.
 						quaternion *= Quaternion.Euler((0f - num5) * 57.29578f, 0f, 0f);

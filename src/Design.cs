@@ -51,6 +51,7 @@ public class Design : MonoBehaviour
 	Vector2 draftsScroll = Vector2.zero;
 	string draftName = string.Empty;
 	string selectedDraft = string.Empty;
+	List<string> drafts = new List<string>();
 	string publishDescription = string.Empty;
 	MapEditMode publishEditMode = MapEditMode.JustMe;
 	Popup dialog = null;
@@ -314,7 +315,10 @@ public class Design : MonoBehaviour
 		if(GUILayoutEx.Button("SAVE", ButtonSound.yes))
 			OpenDialog(SaveDraftDialog, 350, 180);
 		if(GUILayoutEx.Button("LOAD", ButtonSound.yes))
+		{
+			drafts = GetDraftNames();
 			OpenDialog(LoadDraftDialog, 350, 400);
+		}
 		if(GUILayoutEx.Button("PUBLISH", ButtonSound.yes))
 			Publish();
 		if(GUILayoutEx.Button("TEST", ButtonSound.yes))
@@ -338,7 +342,7 @@ public class Design : MonoBehaviour
 		}
 		
 		GUILayout.FlexibleSpace();
-		selectedCameraControl = GUILayout.SelectionGrid(selectedCameraControl, CAMERA_CONTROLS, CAMERA_CONTROLS.Length);
+		selectedCameraControl = GUILayout.SelectionGrid(selectedCameraControl, CAMERA_CONTROLS, CAMERA_CONTROLS.Length, GUI.skin.button);
 		visibilityType = (VisibilityType)GUILayout.SelectionGrid((int)visibilityType, Enum.GetNames(typeof(VisibilityType)), 4, Skins.DesignSkin.VisibilityGroupButton);
 		Rulebook.previewSun = GUILayout.Toggle(Rulebook.previewSun, "SUN", Skins.DesignSkin.PreviewSunButton);
 		Rulebook.previewFog = GUILayout.Toggle(Rulebook.previewFog, "FOG", Skins.DesignSkin.PreviewFogButton);
@@ -371,7 +375,7 @@ public class Design : MonoBehaviour
 		
 		Rect area = new Rect(0, Screen.height - 150, Screen.width, 150);
 		GUILayout.BeginArea(area);
-		selectedCategory = GUILayout.SelectionGrid(selectedCategory, names, names.Length);
+		selectedCategory = GUILayout.SelectionGrid(selectedCategory, names, names.Length, GUI.skin.button);
 		paletteScroll = GUILayout.BeginScrollView(paletteScroll);
 		GUILayout.BeginHorizontal();
 		GameObject brush = GridMouse.Instance ? GridMouse.Instance.Brush : null;
@@ -482,8 +486,8 @@ public class Design : MonoBehaviour
 		
 		GUILayoutEx.DrawTitle(popup.area, "Load Draft");
 		GUILayoutEx.BeginDialog(popup.area);
-		draftsScroll = GUILayout.BeginScrollView(draftsScroll, Skins.DesignSkin.DraftScrollView);
-		foreach(string name in GetDraftNames())
+		draftsScroll = GUILayout.BeginScrollView(draftsScroll);
+		foreach(string name in drafts)
 		{
 			if(GUILayout.Button(name, name == selectedDraft ? Skins.DesignSkin.SelectedListItem : Skins.DesignSkin.ListItem))
 				selectedDraft = name;
@@ -557,8 +561,11 @@ public class Design : MonoBehaviour
 		}
 		if(draftName == string.Empty)
 			draftName = Map.CurrentMapName;
-		if(Map.currentMap != null && Map.currentMap.description != null)
-			publishDescription = Map.currentMap.description;
+		if(Map.currentMap != null)
+		{
+			publishDescription = Map.currentMap.description != null ? Map.currentMap.description : string.Empty;
+			publishEditMode = Map.currentMap.editMode;
+		}
 		OpenPublishDialog();
 	}
 	
@@ -577,9 +584,9 @@ public class Design : MonoBehaviour
 		GUILayout.Label("Name:");
 		draftName = GUILayout.TextField(draftName, 40, Skins.DesignSkin.TextField);
 		GUILayout.Label("Description:");
-		publishDescription = GUILayout.TextArea(publishDescription, 250, Skins.DesignSkin.DescArea, GUILayout.Height(60));
+		publishDescription = GUILayout.TextArea(publishDescription, GUILayout.Height(60));
 		GUILayout.Label("Who can edit it:");
-		publishEditMode = (MapEditMode)GUILayout.SelectionGrid((int)publishEditMode, Enum.GetNames(typeof(MapEditMode)), 3);
+		publishEditMode = (MapEditMode)GUILayout.SelectionGrid((int)publishEditMode, Enum.GetNames(typeof(MapEditMode)), 3, GUI.skin.button);
 		if(!isEditing && map != null && map.id > 0)
 			isOverwriting = GUILayout.Toggle(isOverwriting, "Replace the published level");
 		
@@ -613,7 +620,7 @@ public class Design : MonoBehaviour
 			Map.currentMap = map;
 			Map.SetMapConfig(map.configInfo);
 			Map.Upload(map);
-			publishing = true;
+			publishing = Map.IsUploading;
 			action = DialogAction.Close;
 		}
 		GUILayoutEx.EndDialogButtonArea();

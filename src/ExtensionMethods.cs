@@ -62,6 +62,7 @@ public static class ExtensionMethods
   public static void SetTextSize(this GameObject go, float size) { GameObjectEx.SetTextSize(go, size); }
   public static void PrintLn(this GameObject go, string text) { GameObjectEx.PrintLn(go, text); }
   public static void LogAnimations(this GameObject go) { GameObjectEx.LogAnimations(go); }
+  public static void Destroy(this GameObject go) { GameObjectEx.Destroy(go); }
   public static Collider GetBestCBInColliders(this Collider[] colliders, CharacterBehaviour cb, Vector3 myPosition, Vector3 forward, float angleMax, float dotPriority, Collider prioritizeThisCollider, float withThisValue) { return GameObjectEx.GetBestCBInColliders(colliders, cb, myPosition, forward, angleMax, dotPriority, prioritizeThisCollider, withThisValue); }
   public static void UpdateIsMine(this GameObject go) { MonoBehaviourEx.UpdateIsMine(go); }
   public static Vector3 GetUsedGravity(this GameObject go) { return Gravitable.GetUsedGravity(go); }

@@ -338,7 +338,7 @@ public class GUILayoutEx
 		}
 	}
 
-    public static bool Button(string text, ButtonSound sound, params GUILayoutOption[] options)
+    public static bool Button(string text, ButtonSound sound = ButtonSound.yes, params GUILayoutOption[] options)
     {
         return Button(text, (bool)(Interface.Skin) ? Interface.Skin.button : null, sound, options);
     }

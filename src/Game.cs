@@ -1406,7 +1406,7 @@ public class Game : MonoBehaviour
             }
             GUILayoutEx.Label(s, Interface.Skin.GetStyle("Label12"), Color.white, Color.black);
 
-            if (NetworkEx.Type == NetworkPeerType.Client && !LoadingScreen.IsShown)
+            if (NetworkEx.peerType == NetworkPeerType.Client && !LoadingScreen.IsShown)
             {
                 GUILayout.Space(5);
                 GUILayoutEx.Label("Net status: " + Net.ConnectionStatus, Interface.Skin.GetStyle("Label12"), Color.white, Color.black, GUILayout.ExpandWidth(false));

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Net = NetworkEx;
 
 /// <summary>
 /// Process-wide undo and redo stacks, held in static fields so every caller shares one history.
@@ -210,7 +209,7 @@ public class History {
     /// instead.
     /// </summary>
     public static HistoryType GetHistoryType(NetworkPlayerEx networkPlayer){
-        if(networkPlayer == Net.player){
+        if(networkPlayer == NetworkEx.player){
             return HistoryType.update;
         }else{
             return HistoryType.invalidate;

@@ -26,6 +26,7 @@ public class Ingame : MonoBehaviour
 	static float goAnimationStartTime = -100f;
 	static int lastUpdateFrame = -100;
 	static bool pausedTheMap = false;
+	static bool leaving = false;
 	static int oldLevel = 0;
 	static long oldXP = 0;
 	
@@ -138,6 +139,8 @@ public class Ingame : MonoBehaviour
 	/// </summary>
 	public static void ResetOldLevel()
 	{
+		if(!Net.LoggedIn)
+			return;
 		oldLevel = (int)User.LocalPlayerInfo.Level;
 		oldXP = (long)User.LocalPlayerInfo.XP;
 	}
@@ -184,6 +187,7 @@ public class Ingame : MonoBehaviour
 	
 	void OnEnable()
 	{
+		leaving = false;
 		showGameEnd = showGamePaused = showPickAnotherLevel = false;
 		ResetOldLevel();
 		LockRequest();
@@ -195,6 +199,8 @@ public class Ingame : MonoBehaviour
 		if(!showGameEnd && Rulebook.GameMode == GameMode.Solo && Rulebook.GameState == GameState.Playing)
 			SendMapSession("ABANDONED");
 		
+		// The popups on this object close with it; the screen is being left already
+		leaving = true;
 		if(ccPopup)
 			ccPopup.Close();
 		showGameEnd = showGamePaused = showCCMenu = showPickAnotherLevel = false;
@@ -294,6 +300,9 @@ public class Ingame : MonoBehaviour
 		MapSessionInfo session = Map.currentSession;
 		if(session == null || session.id <= 0 || Game.GuestMode || Game.OfflineMode || Map.currentMap == null)
 			return;
+		// A session left from another level is not this level's
+		if(session.levelId != 0 && session.levelId != Map.currentMap.id)
+			return;
 		
 		session.state = state;
 		session.levelId = Map.currentMap.id;
@@ -387,6 +396,8 @@ public class Ingame : MonoBehaviour
 		if(FollowCamera.Instance)
 			FollowCamera.Instance.ViewportRequestSetNormalized(new Rect(0, 0, 1, 1));
 		
+		if(leaving)
+			return;
 		if(ccBackToDesign)
 			Game.SwitchToDesign();
 		else if(Rulebook.GameMode == GameMode.CC)

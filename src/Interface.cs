@@ -31,9 +31,6 @@ public class Interface : MonoBehaviour {
 	public GUISkin customSkin;
 	public GUISkin ccExtendedSkin;
 
-	public GUIStyle ratingBackground;
-	public static GUIStyle RatingBackground { get { return instance.ratingBackground; } }
-
 	#region Ping Icons
 	public static Texture2D PingVeryLow { get { return instance.pingVL; } }
 	public static Texture2D PingLow { get { return instance.pingL; } }
@@ -95,6 +92,7 @@ public class Interface : MonoBehaviour {
 	public Color xF56A17 = Color.white;
 	public Color x666666 = Color.white;
 	public Color headerTextColor = Color.white;
+	public Color ratingBackground = Color.white;
 
 	public static Color X0C81BC { get { return instance.x0C81BC; } }
 	public static Color XB2B2B2 { get { return instance.xB2B2B2; } }
@@ -109,6 +107,7 @@ public class Interface : MonoBehaviour {
 	public static Color XF56A17 { get { return instance.xF56A17; } }
 	public static Color X666666 { get { return instance.x666666; } }
 	public static Color HeaderTextColor { get { return instance.headerTextColor; } }
+	public static Color RatingBackground { get { return instance.ratingBackground; } }
 	#endregion
 
 	#region GUISkin dynamic label sizes

@@ -107,7 +107,7 @@ public class Music : MonoBehaviour
 
     static float lastDancingPeriod = 0;
 
-    public static void SetIngameMusic(object music, float priority)
+    public static void SetIngameMusic(object music, float priority = 0)
     {
         if (priority > ingameMusicPriority)
         {

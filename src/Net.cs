@@ -2747,7 +2747,7 @@ public class Net : MonoBehaviourEx {
 		}
 	}
 	
-	public static void PlaySound(AudioSource source, AudioClip clip, bool oneShoot) {
+	public static void PlaySound(AudioSource source, AudioClip clip, bool oneShoot = true) {
 		if (clip) {
 			PlaySound(source, clip.name, oneShoot);
 		}
@@ -2792,7 +2792,7 @@ public class Net : MonoBehaviourEx {
 		rpcNV.RPC("NPS", RPCMode.Others, soundName, oneShoot, ni.viewID);
 	}
 	
-	public static void PlaySoundLocal(AudioSource source, AudioClip clip, bool oneShoot) {
+	public static void PlaySoundLocal(AudioSource source, AudioClip clip, bool oneShoot = true) {
 		if (clip) {
 			PlaySoundLocal(source, clip.name, oneShoot);
 		}

@@ -127,7 +127,7 @@ public class NetHit : MonoBehaviour
 		Destroy(gob, 0.2f);
 	}
 
-	public static void SphereDamage(Vector3 damagePosition, float damage, string data, Vector3 impulsePosition, float impulse, float radius, SphereDamageType sphereDamageType, NetInstance sender, string handlerFunctionName)
+	public static void SphereDamage(Vector3 damagePosition, float damage, string data, Vector3 impulsePosition, float impulse, float radius, SphereDamageType sphereDamageType, NetInstance sender, string handlerFunctionName = "")
 	{
 		if(handlerFunctionName == null)
 		{

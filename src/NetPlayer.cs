@@ -854,7 +854,7 @@ public class NetPlayer : MonoBehaviourEx
         return false;
     }
 
-    public int GetAmmo(AmmoType ammoType, bool includeMutation)
+    public int GetAmmo(AmmoType ammoType, bool includeMutation = false)
     {
         if (ammoType == AmmoType.none)
         {

@@ -97,7 +97,7 @@ public class Popup : MonoBehaviour
 		return Create (mb, drawingFunc, new Rect(0, 0, 0, 0), DialogBehaviour.FadesIn | DialogBehaviour.AutoResizes | DialogBehaviour.CanBeDragged | DialogBehaviour.CloseOnKeyOutOfFocus | DialogBehaviour.ClosesOnLostFocus | DialogBehaviour.DisableEnsureOnScreen | DialogBehaviour.ESCClosesDialog | DialogBehaviour.FadesBackground, (CloseCallback)null, string.Empty, events);
 	}
 
-	public static Popup Create (MonoBehaviour mb, Popup.Draw drawingFunc, Rect area, DialogBehaviour behaviour, params EventType[] events) 
+	public static Popup Create (MonoBehaviour mb, Popup.Draw drawingFunc, Rect area, DialogBehaviour behaviour = DialogBehaviour.standard, params EventType[] events) 
 	{
 		return Create(mb, drawingFunc, area, behaviour, (CloseCallback)null, string.Empty, events);
 	}

@@ -474,7 +474,7 @@ public class Request : MonoBehaviour {
 			(new SearchMapsRequest(maps, filter, success_cb, error_cb));
 	}
 
-	public static void GetMap( long id, MapInfo map, RequestCallback success_cb, RequestCallback error_cb ) {
+	public static void GetMap( long id, MapInfo map, RequestCallback success_cb = null, RequestCallback error_cb = null ) {
         if (Game.OfflineMode) return;
         Coroutiner.Start
 			(new MapRequest(id, map, success_cb, error_cb));

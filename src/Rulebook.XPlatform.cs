@@ -1298,7 +1298,7 @@ public class Rulebook : BaseProp
     }
     #endregion
 
-    public static bool CanShowGizmos(bool alwaysVisibleAtDesign)
+    public static bool CanShowGizmos(bool alwaysVisibleAtDesign = true)
     {
         return (Design.IsActive && !Design.TakingPicture && (alwaysVisibleAtDesign || showGizmos) ||
                  (Ingame.IsActive && showGizmos && GameMode == GameMode.Test && !Customizer.TakingScreenshot));
@@ -1423,7 +1423,7 @@ public class Rulebook : BaseProp
             case GameMode.FC:
                 int playersWithLives = 0;
                 NetPlayer FC_winner = null;
-                foreach (var np in Net.NetPlayers)
+                foreach (NetPlayer np in Net.NetPlayers)
                 {
                     if (!np.HasLostAllLives)
                     {

@@ -18,7 +18,7 @@ public class Stamp {
 		get { return stamps; }
 	}
 	public enum Type { Normal, Accum, MinMaxAvg }
-	public static Stamp New(string name, bool accum) {
+	public static Stamp New(string name, bool accum = true) {
 		// historyTime 0 turns off history trimming and the per-second rate.
 		Stamp ret = new Stamp(name, accum ? Type.Accum : Type.Normal, 0);
 		stamps.Add(ret);

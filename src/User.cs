@@ -275,7 +275,7 @@ public class User : MonoBehaviour
 		GetInfo(Net.LoginId, true);
 	}
     // refresh the user stats
-    public static void RefreshStats(long uid, bool refreshLevelStats)
+    public static void RefreshStats(long uid, bool refreshLevelStats = false)
     {
         fetchedUser = GetInfo(uid);
 

@@ -39,21 +39,15 @@ namespace UnityEngine
 		public static void Label(Rect position, Texture image) { Label(position, GUIContent.Temp(image), skin.label); }
 		public static void Label(Rect position, GUIContent content) { Label(position, content, skin.label); }
 		public static void Label(Rect position, string text, GUIStyle style) { Label(position, GUIContent.Temp(text), style); }
-		public static void Label(Rect position, Texture image, GUIStyle style) { Label(position, GUIContent.Temp(image), style); }
 		public static void Label(Rect position, GUIContent content, GUIStyle style) { GUIFrame.Rec(position, content, false); }
 
 		public static void Box(Rect position, string text) { Box(position, GUIContent.Temp(text), skin.box); }
-		public static void Box(Rect position, Texture image) { Box(position, GUIContent.Temp(image), skin.box); }
-		public static void Box(Rect position, GUIContent content) { Box(position, content, skin.box); }
 		public static void Box(Rect position, string text, GUIStyle style) { Box(position, GUIContent.Temp(text), style); }
 		public static void Box(Rect position, Texture image, GUIStyle style) { Box(position, GUIContent.Temp(image), style); }
 		public static void Box(Rect position, GUIContent content, GUIStyle style) { GUIFrame.Rec(position, content, false); }
 
 		public static bool Button(Rect position, string text) { return Button(position, GUIContent.Temp(text), skin.button); }
-		public static bool Button(Rect position, Texture image) { return Button(position, GUIContent.Temp(image), skin.button); }
-		public static bool Button(Rect position, GUIContent content) { return Button(position, content, skin.button); }
 		public static bool Button(Rect position, string text, GUIStyle style) { return Button(position, GUIContent.Temp(text), style); }
-		public static bool Button(Rect position, Texture image, GUIStyle style) { return Button(position, GUIContent.Temp(image), style); }
 		public static bool Button(Rect position, GUIContent content, GUIStyle style)
 		{
 			GUIFrame.NextControlID();
@@ -69,10 +63,7 @@ namespace UnityEngine
 		public static void DrawTexture(Rect position, Texture image) { }
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
 		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-		public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
 
-		public static string TextField(Rect position, string text) { return TextField(position, text, -1, skin.textField); }
-		public static string TextField(Rect position, string text, int maxLength) { return TextField(position, text, maxLength, skin.textField); }
 		public static string TextField(Rect position, string text, GUIStyle style) { return TextField(position, text, -1, style); }
 		public static string TextField(Rect position, string text, int maxLength, GUIStyle style) { return DoTextField(position, text, maxLength, false); }
 
@@ -85,13 +76,7 @@ namespace UnityEngine
 			return text;
 		}
 
-		public static void BeginGroup(Rect position) { BeginGroup(position, GUIContent.none, GUIStyle.none); }
-		public static void BeginGroup(Rect position, GUIStyle style) { BeginGroup(position, GUIContent.none, style); }
-		public static void BeginGroup(Rect position, GUIContent content, GUIStyle style)
-		{
-			GUIFrame.Rec(position, content, false);
-			GUIFrame.PushOrigin(new Vector2(position.x, position.y));
-		}
+		public static void BeginGroup(Rect position) { GUIFrame.PushOrigin(new Vector2(position.x, position.y)); }
 		public static void EndGroup() { GUIFrame.PopOrigin(); }
 
 		public static void EndScrollView() { GUIFrame.EndScrollView(); }

@@ -91,7 +91,7 @@ namespace UnityEngine
 				if (r != null)
 				{
 					s_Target = new Target { script = r.script, text = r.text, occurrence = r.clickable ? r.occurrence : -1 };
-					Input.s_GuiMouse = r.rect.center;
+					Input.s_GuiMouse = new Vector2(r.rect.x + r.rect.width / 2f, r.rect.y + r.rect.height / 2f);
 					s_ClickText = null;
 				}
 			}
@@ -121,7 +121,7 @@ namespace UnityEngine
 					Pass(new Event { type = EventType.MouseUp, button = 0, clickCount = 1 }, frontToBack, invoke);
 				}
 				if (s_KeyDown != KeyCode.None)
-					Pass(new Event { type = EventType.KeyDown, keyCode = s_KeyDown, character = CharOf(s_KeyDown), modifiers = ModifierOf(s_KeyDown) }, frontToBack, invoke);
+					Pass(new Event { type = EventType.KeyDown, keyCode = s_KeyDown, character = CharOf(s_KeyDown) }, frontToBack, invoke);
 				if (s_KeyUp != KeyCode.None)
 					Pass(new Event { type = EventType.KeyUp, keyCode = s_KeyUp }, frontToBack, invoke);
 				s_Records = new List<Record>();
@@ -186,15 +186,6 @@ namespace UnityEngine
 			if (k >= KeyCode.Keypad0 && k <= KeyCode.Keypad9) return (char)('0' + (k - KeyCode.Keypad0));
 			if (k == KeyCode.Return || k == KeyCode.KeypadEnter) return '\n';
 			return '\0';
-		}
-		static EventModifiers ModifierOf(KeyCode k)
-		{
-			if (k == KeyCode.LeftShift || k == KeyCode.RightShift) return EventModifiers.Shift;
-			if (k == KeyCode.LeftControl || k == KeyCode.RightControl) return EventModifiers.Control;
-			if (k == KeyCode.LeftAlt || k == KeyCode.RightAlt) return EventModifiers.Alt;
-			if (k >= KeyCode.F1 && k <= KeyCode.F15 || k >= KeyCode.UpArrow && k <= KeyCode.PageDown) return EventModifiers.FunctionKey;
-			if (k >= KeyCode.Keypad0 && k <= KeyCode.KeypadEquals) return EventModifiers.Numeric;
-			return EventModifiers.None;
 		}
 
 		// The control a click by text goes to, from the last Repaint: front-most first; an equal text before a

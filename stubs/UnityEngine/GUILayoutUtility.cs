@@ -12,7 +12,6 @@ namespace UnityEngine
 		public static Rect GetRect(float width, float height, params GUILayoutOption[] options) { return GUIFrame.Place(width, height, null, options); }
 		public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) { return GUIFrame.Place(width, height, GUI.S(style), options); }
 		public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight, params GUILayoutOption[] options) { return GUIFrame.Place(minWidth, minHeight, null, options); }
-		public static Rect GetRect(float minWidth, float maxWidth, float minHeight, float maxHeight, GUIStyle style, params GUILayoutOption[] options) { return GUIFrame.Place(minWidth, minHeight, GUI.S(style), options); }
 		public static Rect GetLastRect() { return GUIFrame.LastRect; }
 	}
 }

@@ -9,10 +9,6 @@ namespace UnityEngine
 	public sealed class GUISettings
 	{
 		public Color cursorColor { get; set; }
-		public float cursorFlashSpeed { get; set; }
-		public Color selectionColor { get; set; }
-		public bool doubleClickSelectsWord { get; set; }
-		public bool tripleClickSelectsLine { get; set; }
 	}
 
 	[Serializable]
@@ -24,14 +20,13 @@ namespace UnityEngine
 		{
 			box = Style("box", 4, 4, 6, 6); label = Style("label", 3, 3, 4, 4); textField = Style("textfield", 3, 3, 4, 4);
 			textArea = Style("textarea", 3, 3, 4, 4); button = Style("button", 6, 3, 4, 4); toggle = Style("toggle", 15, 3, 4, 4);
-			window = Style("window", 8, 18, 0, 0); scrollView = Style("scrollview", 0, 0, 0, 0);
+			scrollView = Style("scrollview", 0, 0, 0, 0);
 			horizontalSlider = Style("horizontalslider", 0, 0, 4, 4); horizontalSliderThumb = Style("horizontalsliderthumb", 7, 0, 0, 0);
-			horizontalScrollbar = Style("horizontalscrollbar", 0, 0, 4, 0); verticalScrollbar = Style("verticalscrollbar", 0, 0, 0, 4);
 			box.alignment = button.alignment = TextAnchor.MiddleCenter;
 			textArea.wordWrap = true;
 			horizontalSlider.fixedHeight = 12f; horizontalSliderThumb.fixedWidth = 10f; horizontalSliderThumb.fixedHeight = 12f;
 			customStyles = new GUIStyle[0];
-			settings = new GUISettings { cursorColor = Color.white, cursorFlashSpeed = -1f, selectionColor = new Color(0.5f, 0.5f, 1f), doubleClickSelectsWord = true, tripleClickSelectsLine = true };
+			settings = new GUISettings { cursorColor = Color.white };
 		}
 
 		static GUIStyle Style(string name, int padX, int padY, int marginX, int marginY)
@@ -49,18 +44,15 @@ namespace UnityEngine
 		public GUIStyle textArea { get; set; }
 		public GUIStyle button { get; set; }
 		public GUIStyle toggle { get; set; }
-		public GUIStyle window { get; set; }
 		public GUIStyle horizontalSlider { get; set; }
 		public GUIStyle horizontalSliderThumb { get; set; }
-		public GUIStyle horizontalScrollbar { get; set; }
-		public GUIStyle verticalScrollbar { get; set; }
 		public GUIStyle scrollView { get; set; }
 		public GUIStyle[] customStyles { get; set; }
 		public GUISettings settings { get; private set; }
 
 		public GUIStyle FindStyle(string styleName)
 		{
-			foreach (GUIStyle s in new GUIStyle[] { box, label, textField, textArea, button, toggle, window, horizontalSlider, horizontalSliderThumb, horizontalScrollbar, verticalScrollbar, scrollView })
+			foreach (GUIStyle s in new GUIStyle[] { box, label, textField, textArea, button, toggle, horizontalSlider, horizontalSliderThumb, scrollView })
 				if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
 			if (customStyles != null)
 				foreach (GUIStyle s in customStyles)

@@ -21,8 +21,8 @@ namespace UnityEngine
 		{
 			name = string.Empty;
 			normal = new GUIStyleState(); hover = new GUIStyleState(); active = new GUIStyleState(); focused = new GUIStyleState();
-			onNormal = new GUIStyleState(); onHover = new GUIStyleState(); onActive = new GUIStyleState(); onFocused = new GUIStyleState();
-			border = new RectOffset(); margin = new RectOffset(); padding = new RectOffset(); overflow = new RectOffset();
+			onNormal = new GUIStyleState(); onHover = new GUIStyleState();
+			border = new RectOffset(); margin = new RectOffset(); padding = new RectOffset();
 			stretchWidth = true;
 		}
 		public GUIStyle(GUIStyle other)
@@ -30,11 +30,11 @@ namespace UnityEngine
 			if (other == null) other = none;
 			name = other.name;
 			normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
-			onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-			border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
+			onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy();
+			border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy();
 			imagePosition = other.imagePosition; alignment = other.alignment; wordWrap = other.wordWrap;
-			contentOffset = other.contentOffset; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
-			stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight; fontSize = other.fontSize; fontStyle = other.fontStyle;
+			fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+			stretchWidth = other.stretchWidth; fontSize = other.fontSize; fontStyle = other.fontStyle;
 		}
 
 		public static GUIStyle none { get { return new GUIStyle { name = "none", stretchWidth = false }; } }
@@ -47,25 +47,20 @@ namespace UnityEngine
 		public GUIStyleState focused { get; set; }
 		public GUIStyleState onNormal { get; set; }
 		public GUIStyleState onHover { get; set; }
-		public GUIStyleState onActive { get; set; }
-		public GUIStyleState onFocused { get; set; }
 		public RectOffset border { get; set; }
 		public RectOffset margin { get; set; }
 		public RectOffset padding { get; set; }
-		public RectOffset overflow { get; set; }
 		public ImagePosition imagePosition { get; set; }
 		public TextAnchor alignment { get; set; }
 		public bool wordWrap { get; set; }
-		public Vector2 contentOffset { get; set; }
 		public float fixedWidth { get; set; }
 		public float fixedHeight { get; set; }
 		public bool stretchWidth { get; set; }
-		public bool stretchHeight { get; set; }
 		public int fontSize { get; set; }
 		public FontStyle fontStyle { get; set; }
 
 		float FontPx { get { return fontSize > 0 ? fontSize : 13f; } }
-		public float lineHeight { get { return Mathf.Round(FontPx * 1.25f); } }
+		float LineHeight { get { return Mathf.Round(FontPx * 1.25f); } }
 		float CharWidth { get { return FontPx * (fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.55f : 0.5f); } }
 
 		// Size of the text and image without padding.
@@ -83,7 +78,7 @@ namespace UnityEngine
 					else lines++;
 					w = Math.Max(w, lw);
 				}
-				h = lines * lineHeight;
+				h = lines * LineHeight;
 			}
 			Texture image = content == null ? null : content.image;
 			if (image != null && imagePosition != ImagePosition.TextOnly)
@@ -91,7 +86,7 @@ namespace UnityEngine
 				if (imagePosition == ImagePosition.ImageAbove) { w = Math.Max(w, image.width); h += image.height; }
 				else { w += image.width; h = Math.Max(h, image.height); }
 			}
-			if (h == 0f && imagePosition != ImagePosition.ImageOnly) h = lineHeight;
+			if (h == 0f && imagePosition != ImagePosition.ImageOnly) h = LineHeight;
 			return new Vector2(w, h);
 		}
 
@@ -113,12 +108,8 @@ namespace UnityEngine
 		}
 
 		// Drawing only reports the text to the screen record (on Repaint, as Unity draws only then).
-		public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUIFrame.Drawn(position, null); }
 		public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUIFrame.Drawn(position, text); }
-		public void Draw(Rect position, Texture image, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUIFrame.Drawn(position, null); }
 		public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { GUIFrame.Drawn(position, content == null ? null : content.text); }
-		public void Draw(Rect position, GUIContent content, int controlID) { GUIFrame.Drawn(position, content == null ? null : content.text); }
-		public void Draw(Rect position, GUIContent content, int controlID, bool on) { GUIFrame.Drawn(position, content == null ? null : content.text); }
 
 		public override string ToString() { return string.Format("GUIStyle '{0}'", name); }
 	}

@@ -15,9 +15,7 @@ namespace UnityEngine
 		public static bool GetKey(KeyCode key) { return s_Held.Contains(key); }
 		public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
 		public static bool GetKeyUp(KeyCode key) { return s_Up.Contains(key); }
-		public static bool GetKey(string name) { return GetKey(KeyFromName(name)); }
 		public static bool GetKeyDown(string name) { return GetKeyDown(KeyFromName(name)); }
-		public static bool GetKeyUp(string name) { return GetKeyUp(KeyFromName(name)); }
 		public static bool GetMouseButton(int button) { return GetKey(KeyCode.Mouse0 + button); }
 		public static bool GetMouseButtonDown(int button) { return GetKeyDown(KeyCode.Mouse0 + button); }
 		public static bool GetMouseButtonUp(int button) { return GetKeyUp(KeyCode.Mouse0 + button); }
@@ -25,8 +23,7 @@ namespace UnityEngine
 		public static bool anyKeyDown { get { return s_Down.Count > 0; } }
 		public static Vector3 mousePosition { get { return new Vector3(s_GuiMouse.x, Screen.height - s_GuiMouse.y, 0f); } }
 
-		public static float GetAxis(string axisName) { return GetAxisRaw(axisName); }
-		public static float GetAxisRaw(string axisName)
+		public static float GetAxis(string axisName)
 		{
 			switch (axisName)
 			{

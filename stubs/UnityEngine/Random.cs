@@ -1,14 +1,13 @@
-// Stand-in for UnityEngine's Random: uniform values, ranges, unit-sphere/circle points and rotations (System.Random underneath).
+// Stand-in for UnityEngine's Random: uniform values, ranges, unit-sphere points and rotations (System.Random underneath).
 using System;
 
 namespace UnityEngine
 {
 	public sealed class Random
 	{
-		static int s_Seed = Environment.TickCount;
-		static System.Random s_Rng = new System.Random(s_Seed);
+		static readonly System.Random s_Rng = new System.Random();
 
-		public static int seed { get { return s_Seed; } set { s_Seed = value; s_Rng = new System.Random(value); } }
+		// In [0, 1], both ends included, as Unity's.
 		public static float value { get { return (float)(s_Rng.Next(0x1000000 + 1) / (double)0x1000000); } }
 
 		public static float Range(float min, float max) { return min + (max - min) * value; }
@@ -24,15 +23,6 @@ namespace UnityEngine
 			{
 				Vector3 v;
 				do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f);
-				return v;
-			}
-		}
-		public static Vector2 insideUnitCircle
-		{
-			get
-			{
-				Vector2 v;
-				do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f);
 				return v;
 			}
 		}

@@ -342,9 +342,9 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         public bool useWorldSpace = true;
-        public Vector3[] positions = new Vector3[0];
-        public float startWidth = 1f, endWidth = 1f;
-        public Color startColor = Color.white, endColor = Color.white;
+        internal Vector3[] positions = new Vector3[0];
+        internal float startWidth = 1f, endWidth = 1f;
+        internal Color startColor = Color.white, endColor = Color.white;
         public void SetVertexCount(int count) { Array.Resize(ref positions, Math.Max(count, 0)); }
         public void SetPosition(int index, Vector3 position) { if (index >= 0 && index < positions.Length) positions[index] = position; }
         public void SetWidth(float start, float end) { startWidth = start; endWidth = end; }

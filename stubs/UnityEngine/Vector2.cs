@@ -13,6 +13,12 @@ namespace UnityEngine
 		public static Vector2 zero { get { return new Vector2(0f, 0f); } }
 		public float sqrMagnitude { get { return x * x + y * y; } }
 
+		public void Normalize()
+		{
+			float m = (float)Math.Sqrt(x * x + y * y);
+			this = m > 1E-05f ? new Vector2(x / m, y / m) : zero;
+		}
+
 		public static Vector2 Max(Vector2 lhs, Vector2 rhs) { return new Vector2(Math.Max(lhs.x, rhs.x), Math.Max(lhs.y, rhs.y)); }
 
 		public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }

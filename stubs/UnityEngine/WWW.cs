@@ -18,7 +18,7 @@ namespace UnityEngine
 
     public sealed class WWW : IDisposable
     {
-        static readonly HttpClient client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        static readonly HttpClient client = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = Timeout.InfiniteTimeSpan };
 
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
         volatile bool done;
@@ -272,15 +272,15 @@ namespace UnityEngine
         static void Write(MemoryStream ms, string s) { byte[] b = Encoding.UTF8.GetBytes(s); ms.Write(b, 0, b.Length); }
     }
 
-    // Unity's web player cache; here nothing is cached.
+    // Unity's web player cache; here nothing is cached, and its licence check (Authorize) always refuses.
     public static class Caching
     {
         public static bool enabled = true;
         public static int expirationDelay = 150 * 24 * 3600;
         public static long spaceFree { get { return 50L * 1024 * 1024; } }
         public static long spaceOccupied { get { return 0; } }
-        public static bool Authorize(string name, string domain, long size, string signature) { return true; }
-        public static bool Authorize(string name, string domain, int size, string signature) { return true; }
+        public static bool Authorize(string name, string domain, long size, string signature) { return false; }
+        public static bool Authorize(string name, string domain, int size, string signature) { return false; }
         public static bool CleanCache() { return true; }
         public static bool IsVersionCached(string url, int version) { return false; }
     }

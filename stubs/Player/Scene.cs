@@ -1,0 +1,79 @@
+// Stand-in for the Unity player's startup scene: builds in code the objects that the scene held
+// (the root "Game" with its screen children, and the scene singletons that the scripts find or read),
+// with the inspector values that a run needs.
+using System;
+using UnityEngine;
+using Photon = ExitGames.Client.Photon;
+
+public class SceneSettings
+{
+    public string ServiceURL = "http://127.0.0.1:8080/api/json/v1";
+    public string AssetsURL = "http://127.0.0.1:8080/asset/stream";
+    public string RelayAddress;            // host:port of the room relay; default: the service host, port + 1
+    public RuntimePlatform Platform = RuntimePlatform.WindowsPlayer;
+    public string DataPath;                // PlayerPrefs and data folder
+    public bool LiveLogin = true;
+}
+
+public static class Scene
+{
+    public static GameObject Root;
+
+    public static GameObject Build(SceneSettings s)
+    {
+        EngineHost.Platform = s.Platform;
+        if (s.DataPath != null) EngineHost.DataPath = s.DataPath;
+        Photon.PhotonPeer.RelayAddress = s.RelayAddress ?? DefaultRelay(s.ServiceURL);
+
+        // Every object is built inactive and turned on once the scene is whole, so that each Awake
+        // finds the others, as when Unity loads a scene.
+        built.Clear();
+        Root = Add(null, "Game", typeof(Game), typeof(IPCFile));
+        Root.GetComponent<Game>().ipcFile = Root.GetComponent<IPCFile>();
+        foreach (Type screen in new Type[] { typeof(About), typeof(LevelBrowser), typeof(Design), typeof(RedCarpet), typeof(Ingame), typeof(WebCC) })
+            Add(Root, screen.Name, screen);
+
+        BuildFlags flags = Add(null, "BuildFlags", typeof(BuildFlags)).GetComponent<BuildFlags>();
+        flags.liveLogin = s.LiveLogin;
+        Add(null, "DebugEx", typeof(DebugEx));
+        Request request = Add(null, "Request", typeof(Request), typeof(Response), typeof(Coroutiner)).GetComponent<Request>();
+        request.defaultSite = Request.DefaultSite.custom;
+        request.customServiceURL = s.ServiceURL;
+        request.customAssestsURL = s.AssetsURL;
+
+        foreach (Type t in new Type[] {
+            typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
+            typeof(FollowCamera), typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers), typeof(MapTime),
+            typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
+            typeof(GameHUD), typeof(Ammunition), typeof(Sun), typeof(Music), typeof(AudioEx), typeof(InputEx),
+            typeof(Materials), typeof(Shaders), typeof(Particles), typeof(GridMouse), typeof(FPSProfiler) })
+            Add(null, t.Name, t);
+
+        // The networked singletons carry their NetworkView.
+        foreach (Type t in new Type[] { typeof(Net), typeof(MapNet), typeof(NetHit), typeof(NetEvent), typeof(Chat), typeof(Rulebook) })
+            Add(null, t.Name, t, typeof(NetworkView));
+        Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer));
+
+        foreach (GameObject go in built) go.active = true;
+        return Root;
+    }
+
+    static readonly System.Collections.Generic.List<GameObject> built = new System.Collections.Generic.List<GameObject>();
+
+    static GameObject Add(GameObject parent, string name, params Type[] components)
+    {
+        GameObject go = new GameObject(name);
+        go.active = false;
+        built.Add(go);
+        if (parent) go.transform.parent = parent.transform;
+        foreach (Type t in components)
+            if (!go.GetComponent(t)) go.AddComponent(t);
+        return go;
+    }
+
+    static string DefaultRelay(string serviceURL)
+    {
+        Uri uri = new Uri(serviceURL);
+        return uri.Host + ":" + (uri.Port + 1);
+    }
+}
