@@ -7,10 +7,8 @@ namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        float _length;
         public AudioClip() { name = string.Empty; }
-        internal AudioClip(string name, float length) { this.name = name; _length = length; }
-        public float length { get { return _length; } }
+        public float length { get { return 0f; } }    // no sound data exists
     }
 
     public class AudioSource : Behaviour

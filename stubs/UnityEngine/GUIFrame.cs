@@ -52,8 +52,10 @@ namespace UnityEngine
 		static bool s_MouseUpNext;
 		static List<Record> s_LastRepaint = new List<Record>();
 		static List<Record> s_Records;
-		static readonly Dictionary<MonoBehaviour, int> s_Depths = new Dictionary<MonoBehaviour, int>();
-		static readonly Dictionary<MonoBehaviour, int> s_Serials = new Dictionary<MonoBehaviour, int>();
+		// Per script: GUI.depth of its last OnGUI, and the serial that makes its control IDs unique.
+		static Dictionary<MonoBehaviour, int> s_Depths = new Dictionary<MonoBehaviour, int>(ReferenceEqualityComparer.Instance);
+		static Dictionary<MonoBehaviour, int> s_Serials = new Dictionary<MonoBehaviour, int>(ReferenceEqualityComparer.Instance);
+		static int s_LastSerial;
 
 		// Script (one OnGUI call) state.
 		static MonoBehaviour s_Script;
@@ -103,7 +105,16 @@ namespace UnityEngine
 		public static void RunOnGUI(IList<MonoBehaviour> behaviours, Action<MonoBehaviour> invoke)
 		{
 			List<MonoBehaviour> backToFront = new List<MonoBehaviour>(behaviours);
-			for (int i = 0; i < backToFront.Count; i++) if (!s_Serials.ContainsKey(backToFront[i])) s_Serials[backToFront[i]] = s_Serials.Count + 1;
+			Dictionary<MonoBehaviour, int> depths = new Dictionary<MonoBehaviour, int>(ReferenceEqualityComparer.Instance);
+			Dictionary<MonoBehaviour, int> serials = new Dictionary<MonoBehaviour, int>(ReferenceEqualityComparer.Instance);
+			foreach (MonoBehaviour mb in backToFront)
+			{
+				int v;
+				if (s_Depths.TryGetValue(mb, out v)) depths[mb] = v;
+				serials[mb] = s_Serials.TryGetValue(mb, out v) ? v : ++s_LastSerial;
+			}
+			s_Depths = depths;
+			s_Serials = serials;
 			// Stable sort: higher depth first (drawn behind); input events go the other way round.
 			List<KeyValuePair<int, MonoBehaviour>> keyed = new List<KeyValuePair<int, MonoBehaviour>>();
 			for (int i = 0; i < backToFront.Count; i++) keyed.Add(new KeyValuePair<int, MonoBehaviour>(i, backToFront[i]));
@@ -213,9 +224,13 @@ namespace UnityEngine
 		{
 			get
 			{
-				if (Event.current == null || s_Script == null) throw new ArgumentException("You can only call GUI functions from inside OnGUI.");
+				CheckInOnGUI();
 				return Event.current;
 			}
+		}
+		static void CheckInOnGUI()
+		{
+			if (Event.current == null || s_Script == null) throw new ArgumentException("You can only call GUI functions from inside OnGUI.");
 		}
 
 		internal static int NextControlID() { return s_Serial * 100000 + ++s_ControlCount; }
@@ -260,7 +275,7 @@ namespace UnityEngine
 			Event ev = Current;
 			if (s_Target == null || (ev.type != EventType.MouseDown && ev.type != EventType.MouseUp)) return false;
 			bool isTarget = s_Target.pointOnly ? local.Contains(ev.mousePosition)
-				: s_Target.script == r.script && r.clickable && s_Target.occurrence == r.occurrence && s_Target.text == r.text;
+				: ReferenceEquals(s_Target.script, r.script) && r.clickable && s_Target.occurrence == r.occurrence && s_Target.text == r.text;
 			if (!isTarget) return false;
 			if (ev.type == EventType.MouseDown) { s_Target.downReceived = true; ev.Use(); return false; }
 			if (!s_Target.downReceived) return false;
@@ -325,7 +340,7 @@ namespace UnityEngine
 		{
 			get
 			{
-				Current.GetType();
+				CheckInOnGUI();
 				if (s_Groups.Count == 0) s_Groups.Add(new Group { kind = Group.Kind.Root, availWidth = Screen.width, stretchW = true });
 				return s_Groups[s_Groups.Count - 1];
 			}
@@ -416,7 +431,7 @@ namespace UnityEngine
 
 		internal static void BeginArea(Rect screenRect)
 		{
-			Current.GetType();
+			CheckInOnGUI();
 			PushOrigin(new Vector2(screenRect.x, screenRect.y));
 			Group g = new Group { kind = Group.Kind.Area, availWidth = screenRect.width, fixedW = screenRect.width, fixedH = screenRect.height, stretchW = true };
 			s_Groups.Add(g);

@@ -132,6 +132,13 @@ namespace UnityEngine
         public float spring, damper, targetPosition;
     }
 
+    public struct WheelHit
+    {
+        public Collider collider;
+        public Vector3 point, normal, forwardDir, sidewaysDir;
+        public float force, forwardSlip, sidewaysSlip;
+    }
+
     public class WheelCollider : Collider
     {
         public Vector3 center;
@@ -143,6 +150,7 @@ namespace UnityEngine
         public float motorTorque, brakeTorque, steerAngle;
         public bool isGrounded { get { return false; } }
         public float rpm { get { return 0f; } }
+        public bool GetGroundHit(out WheelHit hit) { hit = new WheelHit(); return false; }
         protected override Vector3 LocalCenter { get { return center; } }
         protected override Vector3 LocalSize { get { return Vector3.one * (radius * 2f); } }
     }

@@ -398,6 +398,7 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation) { }
+        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
     }
 
     public static class RenderSettings

@@ -160,7 +160,7 @@ namespace UnityEngine
         }
         public void LoadImageIntoTexture(Texture2D tex) { if (done && tex != null) tex.LoadImage(data); }
 
-        public AudioClip audioClip { get { return done && err == null ? new AudioClip(string.Empty, 0f) : null; } }
+        public AudioClip audioClip { get { return done && err == null ? new AudioClip() : null; } }
 
         // The placeholder form of AssetBundle.CreateFromMemory (see AssetBundle.cs); null when not one.
         public AssetBundle assetBundle
