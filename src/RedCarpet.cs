@@ -757,7 +757,7 @@ public class RedCarpet : MonoBehaviour {
 	
 	public static void OnGetPlayerItemsSuccessful() {
 		if(Customization.MyCustomizer) {
-			RENSADEXItems.ComputeCurrentItems(Customization.MyCustomizer.GetResourcesList());
+			RENSADEXItems.ComputeCurrentItems(Customization.MyCustomizer.GetResourcesList(false));
 			Request.UpdatePlayerItems( User.LocalPlayerInfo, OnSavedCharSucessful, OnSavedCharFailure);
 		}
 	}

@@ -2,6 +2,7 @@
 // (the root "Game" with its screen children, and the scene singletons that the scripts find or read),
 // with the inspector values that a run needs.
 using System;
+using System.Reflection;
 using UnityEngine;
 using Photon = ExitGames.Client.Photon;
 
@@ -67,8 +68,21 @@ public static class Scene
         built.Add(go);
         if (parent) go.transform.parent = parent.transform;
         foreach (Type t in components)
-            if (!go.GetComponent(t)) go.AddComponent(t);
+            if (!go.GetComponent(t)) Deserialized(go.AddComponent(t));
         return go;
+    }
+
+    // A scene object comes from Unity's serializer, which never leaves an inspector array, list or
+    // string null: they load empty.
+    static void Deserialized(Component c)
+    {
+        foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+        {
+            if (f.GetValue(c) != null || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.IsDefined(typeof(NonSerializedAttribute), true)) continue;
+            if (f.FieldType == typeof(string)) f.SetValue(c, string.Empty);
+            else if (f.FieldType.IsArray) f.SetValue(c, Array.CreateInstance(f.FieldType.GetElementType(), 0));
+            else if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)) f.SetValue(c, System.Activator.CreateInstance(f.FieldType));
+        }
     }
 
     static string DefaultRelay(string serviceURL)
