@@ -72,10 +72,11 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             if (componentType == typeof(Transform)) return transform;
+            // attached before its required components, so that two that require each other end
+            Component c = Attach(componentType);
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                     if (t != null && GetComponent(t) == null) AddComponent(t);
-            Component c = Attach(componentType);
             if (c is MonoBehaviour mb && activeFlag) EngineHost.Awaken(mb);
             return c;
         }
