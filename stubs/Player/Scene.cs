@@ -29,11 +29,6 @@ public static class Scene
         // Every object is built inactive and turned on once the scene is whole, so that each Awake
         // finds the others, as when Unity loads a scene.
         built.Clear();
-        Root = Add(null, "Game", typeof(Game), typeof(IPCFile));
-        Root.GetComponent<Game>().ipcFile = Root.GetComponent<IPCFile>();
-        foreach (Type screen in new Type[] { typeof(About), typeof(LevelBrowser), typeof(Design), typeof(RedCarpet), typeof(Ingame), typeof(WebCC) })
-            Add(Root, screen.Name, screen);
-
         BuildFlags flags = Add(null, "BuildFlags", typeof(BuildFlags)).GetComponent<BuildFlags>();
         flags.liveLogin = s.LiveLogin;
         Add(null, "DebugEx", typeof(DebugEx));
@@ -44,16 +39,43 @@ public static class Scene
 
         foreach (Type t in new Type[] {
             typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
-            typeof(FollowCamera), typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers), typeof(MapTime),
+            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers), typeof(MapTime),
             typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
             typeof(GameHUD), typeof(Ammunition), typeof(Sun), typeof(Music), typeof(AudioEx), typeof(InputEx),
-            typeof(Materials), typeof(Shaders), typeof(Particles), typeof(GridMouse), typeof(FPSProfiler) })
+            typeof(Materials), typeof(Shaders), typeof(Particles), typeof(FPSProfiler) })
             Add(null, t.Name, t);
+        GameObject camera = Add(null, "Main Camera", typeof(Camera), typeof(AudioListener), typeof(FollowCamera));
+        camera.tag = "MainCamera";
 
-        // The networked singletons carry their NetworkView.
+        // The editor's grid and its cursor objects, which GridMouse holds in its inspector.
+        GridMouse grid = Add(null, "GridMouse", typeof(GridMouse)).GetComponent<GridMouse>();
+        grid.grid = Add(grid.gameObject, "Grid").transform;
+        grid.selector = Add(grid.gameObject, "Selector").transform;
+        grid.selection = Add(grid.gameObject, "Selection", typeof(BoxCollider)).transform;
+        grid.selectionCollider = grid.selection.collider;
+        grid.selectionBundle = Add(grid.gameObject, "SelectionBundle").transform;
+        grid.axisGuizmo = Add(grid.gameObject, "AxisGizmo", typeof(Camera), typeof(AxisGizmo)).GetComponent<AxisGizmo>();
+
+        // The networked singletons carry their NetworkView, which observes them.
+        Net net = null;
         foreach (Type t in new Type[] { typeof(Net), typeof(MapNet), typeof(NetHit), typeof(NetEvent), typeof(Chat), typeof(Rulebook) })
-            Add(null, t.Name, t, typeof(NetworkView));
+        {
+            GameObject go = Add(null, t.Name, t, typeof(NetworkView));
+            go.GetComponent<NetworkView>().observed = go.GetComponent(t);
+            net = net ?? go.GetComponent<Net>();
+        }
+        net.players = Add(net.gameObject, "Players");
+        net.playerCharacters = Add(net.gameObject, "PlayerCharacters");
+        net.enemyCharacters = Add(net.gameObject, "EnemyCharacters");
+        net.others = Add(net.gameObject, "Others");
+        net.teams = Add(net.gameObject, "Teams");
         Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer));
+
+        // The root and its screens come last, so the singletons are awake when the screens wake.
+        Root = Add(null, "Game", typeof(Game), typeof(IPCFile));
+        Root.GetComponent<Game>().ipcFile = Root.GetComponent<IPCFile>();
+        foreach (Type screen in new Type[] { typeof(About), typeof(LevelBrowser), typeof(Design), typeof(RedCarpet), typeof(Ingame), typeof(WebCC) })
+            Add(Root, screen.Name, screen);
 
         foreach (GameObject go in built) go.active = true;
         return Root;
