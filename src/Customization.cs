@@ -342,14 +342,14 @@ public static class Customization
 		GUILayoutEx.DrawTitle(area, title);
 		GUILayoutEx.BeginDialog(area);
 		
-		if (c == null) {
+		if (redCarpet && step >= RedCarpetStep.fillIn) {
+			RegistrationForm();
+		}
+		else if (c == null) {
 			GUILayout.Label("Waiting for the character" + Game.MsgPoints);
 		}
 		else if (redCarpet && step == RedCarpetStep.ccIntroduction) {
 			GUILayout.Label("This is your character. Dress it up with the items of each step; you can change them anytime later.", Skins.AtmoSkin.Label14);
-		}
-		else if (redCarpet && step >= RedCarpetStep.fillIn) {
-			RegistrationForm();
 		}
 		else {
 			ItemsPanel(c, area);
