@@ -2,6 +2,7 @@
 // (the root "Game" with its screen children, and the scene singletons that the scripts find or read),
 // with the inspector values that a run needs.
 using System;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
 using Photon = ExitGames.Client.Photon;
@@ -24,6 +25,7 @@ public static class Scene
     {
         EngineHost.Platform = s.Platform;
         if (s.DataPath != null) EngineHost.DataPath = s.DataPath;
+        InstallAssetBundles();
         Photon.PhotonPeer.RelayAddress = s.RelayAddress ?? DefaultRelay(s.ServiceURL);
 
         // Every object is built inactive and turned on once the scene is whole, so that each Awake
@@ -90,20 +92,32 @@ public static class Scene
         built.Add(go);
         if (parent) go.transform.parent = parent.transform;
         foreach (Type t in components)
-            if (!go.GetComponent(t)) Deserialized(go.AddComponent(t));
+            if (!go.GetComponent(t)) BlankArt(EngineHost.Deserialized(go.AddComponent(t)));
         return go;
     }
 
-    // A scene object comes from Unity's serializer, which never leaves an inspector array, list or
-    // string null: they load empty.
-    static void Deserialized(Component c)
+    // The art that the scene's inspector held (skins, textures) is missing: a blank one stands in.
+    static void BlankArt(Component c)
     {
-        foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+        foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
         {
-            if (f.GetValue(c) != null || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.IsDefined(typeof(NonSerializedAttribute), true)) continue;
-            if (f.FieldType == typeof(string)) f.SetValue(c, string.Empty);
-            else if (f.FieldType.IsArray) f.SetValue(c, Array.CreateInstance(f.FieldType.GetElementType(), 0));
-            else if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)) f.SetValue(c, System.Activator.CreateInstance(f.FieldType));
+            if (f.GetValue(c) != null) continue;
+            if (f.FieldType == typeof(GUISkin)) f.SetValue(c, new GUISkin());
+            else if (f.FieldType == typeof(Texture2D) || f.FieldType == typeof(Texture)) f.SetValue(c, new Texture2D(4, 4));
+        }
+    }
+
+    // The placeholder asset bundles (AssetBundles/ beside this program) go where the installed game
+    // keeps its bundles and the standalone player reads them: Application.dataPath/AssetBundles.
+    static void InstallAssetBundles()
+    {
+        string from = Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "AssetBundles");
+        string to = Path.Combine(EngineHost.DataPath, "AssetBundles");
+        if (!Directory.Exists(from)) return;
+        Directory.CreateDirectory(to);
+        foreach (string file in Directory.GetFiles(from, "*.unity3d"))
+        {
+            File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
         }
     }
 

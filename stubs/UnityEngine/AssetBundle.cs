@@ -1,11 +1,17 @@
 // Stand-in for UnityEngine's AssetBundle, AssetBundleCreateRequest and TextAsset.
 // No art exists, so a bundle is a placeholder: a small UTF-8 text file instead of a Unity .unity3d file.
-// Placeholder bundle format, one "key: value" per line; blank lines and lines starting with # are skipped:
+// Placeholder bundle format, one entry per line; blank lines and lines starting with # are skipped,
+// and an indented line goes on with the entry above it:
 //     name: asset_list          the main object's name (optional; default "placeholder")
 //     component: AssetList      a game component type (short or full name) that the main object carries;
 //     component: Badges         one line per component, added in this order
-// mainAsset (and Load of any name, LoadAll) is one blank GameObject with those components, found by
-// reflection over the loaded assemblies. Data in any other form (a real bundle) gives no bundle (null).
+//     AssetList.assets = [ {"resourceName": "AtmoSkin", "usageFlags": {"gui": true}} ]
+//                               an inspector value: Component.field = JSON (string, number, bool, enum
+//                               name, array, or object of a [Serializable] class's fields)
+// mainAsset (and Load of any name, LoadAll) is one blank GameObject with those components, loaded as
+// Unity loads a prefab: the serialized fields not given are blank (never null: EngineHost.Deserialized),
+// and it is an asset, not a scene object (no Awake or Update; Instantiate makes the live copy).
+// Data in any other form (a real bundle) gives no bundle (null).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -41,11 +47,14 @@ namespace UnityEngine
             if (data == null) return null;
             string objectName = "placeholder";
             List<string> components = new List<string>();
-            foreach (string raw in Encoding.UTF8.GetString(data).Split('\n'))
+            List<string> values = new List<string>();
+            foreach (string raw in Encoding.UTF8.GetString(data).Replace("\r", string.Empty).Split('\n'))
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
-                int colon = line.IndexOf(':');
+                if (char.IsWhiteSpace(raw[0]) && values.Count > 0) { values[values.Count - 1] += " " + line; continue; }
+                int colon = line.IndexOf(':'), eq = line.IndexOf('=');
+                if (eq > 0 && (colon < 0 || eq < colon)) { values.Add(line); continue; }
                 if (colon < 0) return null;
                 string key = line.Substring(0, colon).Trim(), value = line.Substring(colon + 1).Trim();
                 if (key == "name") objectName = value;
@@ -53,6 +62,7 @@ namespace UnityEngine
                 else return null;
             }
             GameObject go = new GameObject(objectName);
+            go.active = false;
             foreach (string c in components)
             {
                 Type t = null;
@@ -60,6 +70,17 @@ namespace UnityEngine
                 if (t == null) Debug.LogWarning("Placeholder asset bundle: no component type " + c);
                 else go.AddComponent(t);
             }
+            foreach (string entry in values)
+            {
+                int eq = entry.IndexOf('='), dot = entry.IndexOf('.');
+                string type = entry.Substring(0, dot).Trim(), field = entry.Substring(dot + 1, eq - dot - 1).Trim();
+                Component target = null;
+                foreach (Component c in go.components) if (c.GetType().Name == type || c.GetType().FullName == type) target = c;
+                if (target == null) Debug.LogWarning("Placeholder asset bundle " + objectName + ": no component " + type);
+                else EngineHost.SetSerialized(target, field, entry.Substring(eq + 1).Trim());
+            }
+            foreach (Component c in go.components) EngineHost.Deserialized(c);
+            EngineHost.MakeAsset(go);
             AssetBundle bundle = new AssetBundle();
             bundle.name = objectName;
             bundle.main = go;

@@ -80,7 +80,7 @@ namespace UnityEngine
             }
         }
 
-        static bool IsSerialized(FieldInfo f)
+        internal static bool IsSerialized(FieldInfo f)
         {
             if (f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))) return false;
             return IsSerializableType(f.FieldType);
@@ -94,7 +94,7 @@ namespace UnityEngine
             return IsUserSerializable(t);
         }
 
-        static bool IsUserSerializable(Type t)
+        internal static bool IsUserSerializable(Type t)
         {
             if (!t.IsSerializable || t.IsAbstract || t.IsInterface || t.IsGenericType || typeof(Delegate).IsAssignableFrom(t)) return false;
             string ns = t.Namespace ?? string.Empty;

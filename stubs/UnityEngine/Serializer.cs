@@ -1,0 +1,102 @@
+// Stand-in for Unity's deserializer, the part that scene objects and placeholder asset bundles need:
+// a loaded object's serialized fields are never null (strings load empty, arrays and lists empty,
+// a script's [Serializable] classes and GUIStyle as new objects, down to Unity's depth of 7), and
+// inspector values given as JSON are written into the serialized fields by name.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+    public static partial class EngineHost
+    {
+        const BindingFlags SerializedFields = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        /// Fills the serialized fields left null, as Unity's deserializer leaves a loaded object.
+        public static T Deserialized<T>(T target) { Deserialized(target, 0); return target; }
+
+        static void Deserialized(object target, int depth)
+        {
+            if (target == null || depth >= 7) return;
+            foreach (FieldInfo f in Serialized(target.GetType()))
+            {
+                object value = f.GetValue(target);
+                if (value == null)
+                {
+                    value = NewLoaded(f.FieldType);
+                    if (value == null) continue;
+                    f.SetValue(target, value);
+                }
+                if (value is IList list) { foreach (object item in list) if (item != null && Loadable(item.GetType())) Deserialized(item, depth + 1); }
+                else if (Loadable(value.GetType())) Deserialized(value, depth + 1);
+            }
+        }
+
+        static IEnumerable<FieldInfo> Serialized(Type type)
+        {
+            for (Type t = type; t != null && t != typeof(object) && t.Namespace != "UnityEngine"; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(SerializedFields))
+                    if (!f.IsLiteral && !f.IsInitOnly && ObjectCloner.IsSerialized(f)) yield return f;
+        }
+
+        static bool Loadable(Type t) { return t.IsClass && t.Namespace != "UnityEngine" && ObjectCloner.IsUserSerializable(t); }
+
+        /// The value Unity loads for a missing field of the type; null for object references and values.
+        static object NewLoaded(Type t)
+        {
+            if (t == typeof(string)) return string.Empty;
+            if (t.IsArray) return Array.CreateInstance(t.GetElementType(), 0);
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return System.Activator.CreateInstance(t);
+            if (t == typeof(GUIStyle)) return new GUIStyle();
+            if (Loadable(t) && t.GetConstructor(Type.EmptyTypes) != null) return System.Activator.CreateInstance(t);
+            return null;
+        }
+
+        /// Writes an inspector value given as JSON (string, number, bool, enum name, array, object of fields) into a serialized field.
+        public static void SetSerialized(object target, string field, string json)
+        {
+            FieldInfo f = null;
+            foreach (FieldInfo candidate in Serialized(target.GetType())) if (candidate.Name == field) { f = candidate; break; }
+            if (f == null) throw new ArgumentException("no serialized field " + field + " in " + target.GetType().Name);
+            using (JsonDocument doc = JsonDocument.Parse(json))
+                f.SetValue(target, FromJson(doc.RootElement, f.FieldType));
+        }
+
+        static object FromJson(JsonElement e, Type t)
+        {
+            if (e.ValueKind == JsonValueKind.Null) return null;
+            if (t == typeof(string)) return e.ValueKind == JsonValueKind.String ? e.GetString() : e.GetRawText();
+            if (t.IsEnum) return e.ValueKind == JsonValueKind.String ? Enum.Parse(t, e.GetString()) : Enum.ToObject(t, e.GetInt64());
+            if (t.IsPrimitive) return Convert.ChangeType(e.ValueKind == JsonValueKind.String ? (object)e.GetString() : e.ValueKind == JsonValueKind.True || e.ValueKind == JsonValueKind.False ? (object)e.GetBoolean() : e.GetDouble(), t, System.Globalization.CultureInfo.InvariantCulture);
+            if (t.IsArray || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                Type element = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
+                IList items = (IList)System.Activator.CreateInstance(typeof(List<>).MakeGenericType(element));
+                foreach (JsonElement item in e.EnumerateArray()) items.Add(FromJson(item, element));
+                if (!t.IsArray) return items;
+                Array array = Array.CreateInstance(element, items.Count);
+                items.CopyTo(array, 0);
+                return array;
+            }
+            object value = System.Activator.CreateInstance(t);
+            foreach (JsonProperty p in e.EnumerateObject())
+            {
+                FieldInfo f = null;
+                foreach (FieldInfo candidate in Serialized(t)) if (candidate.Name == p.Name) { f = candidate; break; }
+                if (f == null) throw new ArgumentException("no serialized field " + p.Name + " in " + t.Name);
+                f.SetValue(value, FromJson(p.Value, f.FieldType));
+            }
+            return value;
+        }
+
+        /// A loaded prefab is an asset, not a scene object: active, but never awake, updated or found.
+        internal static void MakeAsset(GameObject go)
+        {
+            go.activeFlag = true;
+            gameObjects.Remove(go);
+            foreach (Component c in go.components) if (c is MonoBehaviour mb) behaviours.Remove(mb);
+        }
+    }
+}
