@@ -43,10 +43,11 @@ public static class Scene
             typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
             typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers), typeof(MapTime),
             typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
-            typeof(GameHUD), typeof(Ammunition), typeof(Sun), typeof(Music), typeof(AudioEx), typeof(InputEx),
+            typeof(GameHUD), typeof(Ammunition), typeof(Music), typeof(AudioEx), typeof(InputEx),
             typeof(Materials), typeof(Shaders), typeof(Particles), typeof(FPSProfiler) })
             Add(null, t.Name, t);
-        GameObject camera = Add(null, "Main Camera", typeof(Camera), typeof(AudioListener), typeof(FollowCamera));
+        Add(null, "Sun", typeof(Sun), typeof(Light));
+        GameObject camera = Add(null, "Main Camera", typeof(Camera), typeof(Skybox), typeof(AudioListener), typeof(FollowCamera));
         camera.tag = "MainCamera";
 
         // The editor's grid and its cursor objects, which GridMouse holds in its inspector.
@@ -92,19 +93,8 @@ public static class Scene
         built.Add(go);
         if (parent) go.transform.parent = parent.transform;
         foreach (Type t in components)
-            if (!go.GetComponent(t)) BlankArt(EngineHost.Deserialized(go.AddComponent(t)));
+            if (!go.GetComponent(t)) EngineHost.BlankArt(EngineHost.Deserialized(go.AddComponent(t)));
         return go;
-    }
-
-    // The art that the scene's inspector held (skins, textures) is missing: a blank one stands in.
-    static void BlankArt(Component c)
-    {
-        foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
-        {
-            if (f.GetValue(c) != null) continue;
-            if (f.FieldType == typeof(GUISkin)) f.SetValue(c, new GUISkin());
-            else if (f.FieldType == typeof(Texture2D) || f.FieldType == typeof(Texture)) f.SetValue(c, new Texture2D(4, 4));
-        }
     }
 
     // The placeholder asset bundles (AssetBundles/ beside this program) go where the installed game

@@ -9,7 +9,8 @@
 //                               an inspector value: Component.field = JSON (string, number, bool, enum
 //                               name, array, or object of a [Serializable] class's fields)
 // mainAsset (and Load of any name, LoadAll) is one blank GameObject with those components, loaded as
-// Unity loads a prefab: the serialized fields not given are blank (never null: EngineHost.Deserialized),
+// Unity loads a prefab: the serialized fields not given are blank (never null: EngineHost.Deserialized;
+// the art it referenced: EngineHost.BlankArt),
 // and it is an asset, not a scene object (no Awake or Update; Instantiate makes the live copy).
 // Data in any other form (a real bundle) gives no bundle (null).
 using System;
@@ -79,7 +80,7 @@ namespace UnityEngine
                 if (target == null) Debug.LogWarning("Placeholder asset bundle " + objectName + ": no component " + type);
                 else EngineHost.SetSerialized(target, field, entry.Substring(eq + 1).Trim());
             }
-            foreach (Component c in go.components) EngineHost.Deserialized(c);
+            foreach (Component c in go.components) EngineHost.BlankArt(EngineHost.Deserialized(c));
             EngineHost.MakeAsset(go);
             AssetBundle bundle = new AssetBundle();
             bundle.name = objectName;

@@ -1,7 +1,8 @@
 // Stand-in for Unity's deserializer, the part that scene objects and placeholder asset bundles need:
 // a loaded object's serialized fields are never null (strings load empty, arrays and lists empty,
 // a script's [Serializable] classes and GUIStyle as new objects, down to Unity's depth of 7), and
-// inspector values given as JSON are written into the serialized fields by name.
+// inspector values given as JSON are written into the serialized fields by name. Missing art
+// (BlankArt) is a blank placeholder.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -89,6 +90,20 @@ namespace UnityEngine
                 f.SetValue(value, FromJson(p.Value, f.FieldType));
             }
             return value;
+        }
+
+        /// No art exists: the art references that a placeholder object's inspector held (skins, textures,
+        /// materials) get a blank one each.
+        public static T BlankArt<T>(T target) where T : Component
+        {
+            foreach (FieldInfo f in Serialized(target.GetType()))
+            {
+                if (f.GetValue(target) != null) continue;
+                if (f.FieldType == typeof(GUISkin)) f.SetValue(target, new GUISkin());
+                else if (f.FieldType == typeof(Texture2D) || f.FieldType == typeof(Texture)) f.SetValue(target, new Texture2D(4, 4));
+                else if (f.FieldType == typeof(Material)) f.SetValue(target, new Material(new Shader(string.Empty)));
+            }
+            return target;
         }
 
         /// A loaded prefab is an asset, not a scene object: active, but never awake, updated or found.
