@@ -2,6 +2,7 @@
 // (the root "Game" with its screen children, and the scene singletons that the scripts find or read),
 // with the inspector values that a run needs.
 using System;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
 using Photon = ExitGames.Client.Photon;
@@ -24,6 +25,7 @@ public static class Scene
     {
         EngineHost.Platform = s.Platform;
         if (s.DataPath != null) EngineHost.DataPath = s.DataPath;
+        InstallAssetBundles();
         Photon.PhotonPeer.RelayAddress = s.RelayAddress ?? DefaultRelay(s.ServiceURL);
 
         // Every object is built inactive and turned on once the scene is whole, so that each Awake
@@ -41,10 +43,11 @@ public static class Scene
             typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
             typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers), typeof(MapTime),
             typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
-            typeof(GameHUD), typeof(Ammunition), typeof(Sun), typeof(Music), typeof(AudioEx), typeof(InputEx),
+            typeof(GameHUD), typeof(Ammunition), typeof(Music), typeof(AudioEx), typeof(InputEx),
             typeof(Materials), typeof(Shaders), typeof(Particles), typeof(FPSProfiler) })
             Add(null, t.Name, t);
-        GameObject camera = Add(null, "Main Camera", typeof(Camera), typeof(AudioListener), typeof(FollowCamera));
+        Add(null, "Sun", typeof(Sun), typeof(Light));
+        GameObject camera = Add(null, "Main Camera", typeof(Camera), typeof(Skybox), typeof(AudioListener), typeof(FollowCamera));
         camera.tag = "MainCamera";
 
         // The editor's grid and its cursor objects, which GridMouse holds in its inspector.
@@ -90,20 +93,21 @@ public static class Scene
         built.Add(go);
         if (parent) go.transform.parent = parent.transform;
         foreach (Type t in components)
-            if (!go.GetComponent(t)) Deserialized(go.AddComponent(t));
+            if (!go.GetComponent(t)) EngineHost.BlankArt(EngineHost.Deserialized(go.AddComponent(t)));
         return go;
     }
 
-    // A scene object comes from Unity's serializer, which never leaves an inspector array, list or
-    // string null: they load empty.
-    static void Deserialized(Component c)
+    // The placeholder asset bundles (AssetBundles/ beside this program) go where the installed game
+    // keeps its bundles and the standalone player reads them: Application.dataPath/AssetBundles.
+    static void InstallAssetBundles()
     {
-        foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+        string from = Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "AssetBundles");
+        string to = Path.Combine(EngineHost.DataPath, "AssetBundles");
+        if (!Directory.Exists(from)) return;
+        Directory.CreateDirectory(to);
+        foreach (string file in Directory.GetFiles(from, "*.unity3d"))
         {
-            if (f.GetValue(c) != null || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true)) || f.IsDefined(typeof(NonSerializedAttribute), true)) continue;
-            if (f.FieldType == typeof(string)) f.SetValue(c, string.Empty);
-            else if (f.FieldType.IsArray) f.SetValue(c, Array.CreateInstance(f.FieldType.GetElementType(), 0));
-            else if (f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(System.Collections.Generic.List<>)) f.SetValue(c, System.Activator.CreateInstance(f.FieldType));
+            File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
         }
     }
 
