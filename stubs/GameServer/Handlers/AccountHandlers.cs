@@ -184,7 +184,10 @@ namespace GameServer.Handlers
         {
             JsonNode sent = c["profile"];
             User u = c.RequireSelf(J.L(sent?["uid"]));
-            if (c.S.Profiles.Values.Any(p => p.UserId == u.Id)) throw new ApiError(Err.Duplicate, "the user has a profile");
+            // One profile per user: the client may ask twice at once (each of its profile reads that
+            // finds none adds one), and both get the same profile.
+            Profile existing = c.S.Profiles.Values.FirstOrDefault(p => p.UserId == u.Id);
+            if (existing != null) return new JsonObject { ["profile"] = ProfileJson(existing) };
             Profile profile = new Profile { Id = c.S.NewId(), UserId = u.Id, Created = Store.Now(), Props = J.StrDict(sent["props"]) };
             c.S.Profiles[profile.Id] = profile;
             return new JsonObject { ["profile"] = ProfileJson(profile) };
