@@ -12,7 +12,7 @@ public class WebTests
     /// A fresh scene whose own start-up (ping, guest game context, start maps) has settled, so that
     /// the newest exclusive request it sends does not replace the test's. The game's statics that a
     /// killed start-up of an earlier test leaves behind are cleared first.
-    static void Start(GameServerProcess server)
+    static void Start(GameServerProcess server, Action beforeFirstFrame = null)
     {
         foreach (string list in new[] { "exclusiveRoutines", "runningRoutines", "waitingRoutines" })
             ((IEnumerable)Static(typeof(Coroutiner), list).GetValue(null)).GetType().GetMethod("Clear").Invoke(Static(typeof(Coroutiner), list).GetValue(null), null);
@@ -26,6 +26,7 @@ public class WebTests
         Login.rememberMe = false;
         Login.username = Login.password = string.Empty;
         Harness.StartGame(server);
+        if (beforeFirstFrame != null) beforeFirstFrame();
         Harness.Until(() => Request.gameContextRequested && !Login.InitializeEnvironmentRoutineRunning, 20f, "the start-up");
     }
 
@@ -203,5 +204,74 @@ public class WebTests
         Request.GetProfanityList();
         Harness.Until(() => StringUtils.ProfanityList.Length > 0, 10f, "the profanity list");
         Assert.Equal("what the ****", StringUtils.ProfanityReplace("what the heck"));
+    }
+
+    [Theory]
+    [InlineData("tester", "new@example.com", 8)]             // USER_ALREADY_USED
+    [InlineData("darnit99", "new@example.com", 4)]           // USER_PROFANITY
+    [InlineData("newplayer", "tester@example.com", 32)]      // EMAIL_ALREADY_USED
+    public void RegistrationErrors_SetTheFormsErrorBits(string name, string email, int bits)
+    {
+        using GameServerProcess server = new GameServerProcess();
+        Start(server);
+        RedCarpet.fillInErrors = 0;
+        Assert.False(Harness.Call((s, e) => Request.RegisterNewUser(name, "password1", email, s, e)));
+        Assert.Equal(bits, RedCarpet.fillInErrors);
+        Assert.False(Net.LoggedIn);
+    }
+
+    [Fact]
+    public void RenameErrors_SetTheFormsErrorBits_AndCheckErrorReadsTheEnvelope()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        Start(server);
+        LogIn();
+        RedCarpet.fillInErrors = 0;
+        Assert.False(Harness.Call((s, e) => Request.ChangeUsername(Player(Net.LoginId), "another_name", s, e)));
+        Assert.Equal(1024, RedCarpet.fillInErrors);                // USER_NOT_EXTERNAL
+
+        Assert.Equal(101, Response.CheckError(Response.GetBody((Hashtable)JSON.JsonDecode(
+            "{\"header\":{\"enc\":0},\"body\":{\"_t\":\"mferror\",\"props\":{\"errcode\":\"101\"}}}"))));
+        Assert.Equal("AUTH_FAILED (101)", Response.GetErrorText(101));
+        Assert.Equal(-1, Response.CheckError(Response.GetBody((Hashtable)JSON.JsonDecode("{\"header\":{}}"))));
+        Assert.Equal(-2, Response.CheckError(Response.GetBody((Hashtable)JSON.JsonDecode("{\"header\":{},\"body\":{\"_t\":\"mferror\"}}"))));
+    }
+
+    /// The token the login gave goes in every later request's header; without it the server
+    /// refuses what acts for a user.
+    [Fact]
+    public void LoginToken_IsSentWithLaterRequests()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        Start(server);
+        Assert.False(Harness.Call((s, e) => Request.AddPlayerFriend(1, 3, s, e)));
+        LogIn();
+        Assert.StartsWith("u=1,", Request.SecurityToken);
+        Assert.True(Harness.Call((s, e) => Request.AddPlayerFriend(1, 3, s, e)));
+        Request.SecurityToken = string.Empty;
+        Assert.False(Harness.Call((s, e) => Request.RemovePlayerFriend(1, 3, s, e)));
+    }
+
+    /// Remember Me on a standalone build keeps the password ciphered in PlayerPrefs, and the next
+    /// start deciphers it and logs in by itself.
+    [Fact]
+    public void SavedPassword_RoundTripsThroughPlayerPrefs()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        Start(server);
+        Login.rememberMe = true;
+        Login.username = "tester";
+        Login.password = "secret1";
+        Request.GetLogin(Login.username, Login.password, true, Login.OnLoginSuccesful, Login.OnLoginFailure);
+        Harness.Until(() => Net.LoggedIn, 10f, "the login");
+        string nickname = PlayerPrefs.GetString("nickname"), saved = PlayerPrefs.GetString("password");
+        Assert.Equal("tester", nickname);
+        Assert.False(string.IsNullOrEmpty(saved));
+        Assert.DoesNotContain("secret1", saved);
+
+        Start(server, () => { PlayerPrefs.SetString("nickname", nickname); PlayerPrefs.SetString("password", saved); });
+        Harness.Until(() => Net.LoggedIn, 10f, "the login from the saved password");
+        Assert.Equal("tester", Net.LoginName);
+        Assert.Equal("secret1", Login.password);
     }
 }
