@@ -39,7 +39,7 @@ public static class Scene
 
         foreach (Type t in new Type[] {
             typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
-            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers), typeof(MapTime),
+            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers),
             typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
             typeof(GameHUD), typeof(Ammunition), typeof(Sun), typeof(Music), typeof(AudioEx), typeof(InputEx),
             typeof(Materials), typeof(Shaders), typeof(Particles), typeof(FPSProfiler) })
@@ -58,7 +58,7 @@ public static class Scene
 
         // The networked singletons carry their NetworkView, which observes them.
         Net net = null;
-        foreach (Type t in new Type[] { typeof(Net), typeof(MapNet), typeof(NetHit), typeof(NetEvent), typeof(Chat), typeof(Rulebook) })
+        foreach (Type t in new Type[] { typeof(Net), typeof(MapNet), typeof(NetHit), typeof(NetEvent), typeof(Chat) })
         {
             GameObject go = Add(null, t.Name, t, typeof(NetworkView));
             go.GetComponent<NetworkView>().observed = go.GetComponent(t);
@@ -69,7 +69,10 @@ public static class Scene
         net.enemyCharacters = Add(net.gameObject, "EnemyCharacters");
         net.others = Add(net.gameObject, "Others");
         net.teams = Add(net.gameObject, "Teams");
-        Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer));
+        // The map object also holds the map's clock and its rulebook (Map.MapTime, MapSerializer
+        // writes map.GetComponent<Rulebook>()), the rulebook with its observing NetworkView.
+        GameObject map = Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer), typeof(MapTime), typeof(Rulebook), typeof(NetworkView));
+        map.GetComponent<NetworkView>().observed = map.GetComponent<Rulebook>();
 
         // The root and its screens come last, so the singletons are awake when the screens wake.
         Root = Add(null, "Game", typeof(Game), typeof(IPCFile));
