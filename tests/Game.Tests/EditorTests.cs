@@ -1,0 +1,217 @@
+// Level editor (issue 7): brush edits on the Map, undo/redo through History, drafts, the map format
+// (MapSerializer, MapConverter), publishing with Map.Upload, and the rules under them.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using UnityEngine;
+using Xunit;
+
+public class EditorTests
+{
+    const string Block = "test_block", Prop = "test_prop";
+
+    // The editor opened from the main menu (MainMenu.SwitchToDesign). The resources come from an
+    // included AssetList with no bundles (AtmoResources' own fallback), and the map items are
+    // registered the way MapItemBuilder registers the items it builds (AtmoResources.AddRuntimePrefab).
+    static void OpenEditor(GameServerProcess server)
+    {
+        Harness.StartGame(server, false);
+        new GameObject("asset_list").AddComponent<AssetList>();
+        EngineHost.RunFrames(2);
+        AtmoResources.FetchAndLoadAll();
+        Harness.Until(() => AtmoResources.IsReady && AtmoResources.AreResourcesLoaded(Exportable.INGAME), 10, "the resources");
+        foreach (string name in new string[] { Block, Prop, "mi_floor_1", "mi_path_stop" })
+            if (AtmoResources.Get(name) == null) AtmoResources.AddRuntimePrefab(MakeItem(name, name == Prop ? MapLayer.prop : MapLayer.floor));
+        MainMenu.SwitchToDesign();
+        EngineHost.RunFrames(2);
+        Assert.True(Design.IsActive);
+    }
+
+    static GameObject MakeItem(string name, MapLayer layer)
+    {
+        GameObject go = new GameObject(name);
+        MapItem mi = go.AddComponent<MapItem>();
+        mi.type = MapItemTypeEnum.released;
+        mi.layer = layer;
+        mi.title = name;
+        return go;
+    }
+
+    static Vector3 Cell(int x, int y, int z) { return Map.CellToWorldCenterPosition(new Vector3(x, y, z)); }
+
+    static MapItem At(Vector3 world, MapLayer layer = MapLayer.floor) { return Map.Get(world, Quaternion.identity, layer); }
+
+    static void Put(string name, Vector3 world) { Map.Set(AtmoResources.Get(name), world, Quaternion.identity, 1f, ""); }
+
+    static int Count() { return Map.GameObject.GetComponentsInChildren<MapItem>(true).Length; }
+
+    // J20: the brush places its item with its rotation; erasing empties the cell.
+    [Fact]
+    public void BrushPlacesRotatesAndErasesItems()
+    {
+        OpenEditor(null);
+        GridMouse.Instance.Brush = AtmoResources.Get(Block);
+        GridMouse.Instance.RotateBrush(true, Vector3.up);
+        EngineHost.RunFrames(1);
+        Quaternion rotation = GridMouse.BrushRotation;
+        Assert.Equal(90f, rotation.eulerAngles.y, 1);
+
+        Map.Set(GridMouse.Instance.Brush, Cell(1, 0, 2), rotation, 1f, "");
+        Put(Prop, Cell(1, 0, 2));
+        MapItem placed = At(Cell(1, 0, 2));
+        Assert.NotNull(placed);
+        Assert.Equal(Block, placed.ResourceName);
+        Assert.Equal(90f, placed.WorldRotation.eulerAngles.y, 1);
+        Assert.NotNull(At(Cell(1, 0, 2), MapLayer.prop));
+
+        // Delete erases the item of the first layer found (a partial mask), the full mask every layer
+        Map.Erase(Cell(1, 0, 2), Quaternion.identity, placed.LayerMask);
+        Assert.Null(At(Cell(1, 0, 2)));
+        Assert.NotNull(At(Cell(1, 0, 2), MapLayer.prop));
+        Map.Erase(Cell(1, 0, 2), Quaternion.identity, 255);
+        Assert.Equal(0, Count());
+    }
+
+    // J21: undo and redo single edits, and a MultiCommand group as one step.
+    [Fact]
+    public void UndoAndRedoSingleEditsAndGroups()
+    {
+        OpenEditor(null);
+        Put(Block, Cell(0, 0, 0));
+        Put(Prop, Cell(0, 0, 0));
+        History.Undo();
+        Assert.Null(At(Cell(0, 0, 0), MapLayer.prop));
+        Assert.NotNull(At(Cell(0, 0, 0)));
+        History.Redo();
+        Assert.NotNull(At(Cell(0, 0, 0), MapLayer.prop));
+
+        // a pasted group, bracketed as GridMouse brackets it
+        History.Do(new BrushCommand(CommandAction.MultiCommand), HistoryType.update);
+        Put(Block, Cell(3, 0, 0));
+        Put(Block, Cell(4, 0, 0));
+        Map.Erase(Cell(0, 0, 0), Quaternion.identity, 255);
+        History.Do(new BrushCommand(CommandAction.MultiCommand), HistoryType.update);
+        Assert.Equal(2, Count());
+        History.Undo();
+        Assert.Equal(2, Count());
+        Assert.NotNull(At(Cell(0, 0, 0)));
+        Assert.NotNull(At(Cell(0, 0, 0), MapLayer.prop));
+        Assert.Null(At(Cell(3, 0, 0)));
+        History.Redo();
+        Assert.Equal(2, Count());
+        Assert.NotNull(At(Cell(4, 0, 0)));
+        Assert.Null(At(Cell(0, 0, 0)));
+
+        // an edit after an undo drops the redo list
+        History.Undo();
+        Put(Block, Cell(5, 0, 0));
+        History.Redo();
+        Assert.Null(At(Cell(3, 0, 0)));
+    }
+
+    // J22: a draft saved to the drafts folder loads back with the same items.
+    [Fact]
+    public void DraftSavesAndLoadsBack()
+    {
+        OpenEditor(null);
+        Put(Block, Cell(1, 0, 1));
+        Map.Set(AtmoResources.Get(Prop), Cell(2, 1, 1), Quaternion.Euler(0, 180, 0), 1f, "");
+        bool saved = false;
+        Map.Instance.StartCoroutine(Map.SaveDraft(new MapInfo("my draft"), false, () => saved = true));
+        Harness.Until(() => saved, 5, "the draft");
+        Assert.True(File.Exists(MapSerializer.DraftsPath + "my draft.atmo"));
+
+        Map.EraseAll();
+        Assert.Equal(0, Count());
+        Map.LoadLocal("my draft", false);
+        Assert.Equal(string.Empty, Map.LastLoadDraftError);
+        Assert.Equal(2, Count());
+        Assert.Equal(Block, At(Cell(1, 0, 1)).ResourceName);
+        Assert.Equal(180f, At(Cell(2, 1, 1), MapLayer.prop).WorldRotation.eulerAngles.y, 1);
+
+        Map.LoadLocal("no such draft", false);
+        Assert.Equal("draft not found", Map.LastLoadDraftError);
+    }
+
+    // J24: the map format round trip, compressed (uploads, drafts) and not (rulebook sync).
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void MapSerializesAndReadsBack(bool compress)
+    {
+        OpenEditor(null);
+        Map.Set(AtmoResources.Get(Block), Cell(-3, 2, 4), Quaternion.Euler(0, 270, 0), 2f, "");
+        Put(Prop, Cell(-3, 2, 4));
+        Stream stream = MapSerializer.Serialize(Map.GameObject, compress, true);
+        Map.EraseAllLocal();
+        stream.Position = 0;
+        MapSerializer.Deserialize(stream);
+        Assert.Null(MapSerializer.error);
+        Assert.Equal(2, Count());
+        MapItem block = At(Cell(-3, 2, 4));
+        Assert.Equal(270f, block.WorldRotation.eulerAngles.y, 1);
+        Assert.Equal(2f, block.Scale);
+        Assert.Equal(Prop, At(Cell(-3, 2, 4), MapLayer.prop).ResourceName);
+    }
+
+    // J26: an old Atmosphir map (floors by content pack and name) is converted into new items.
+    [Fact]
+    public void OldMapIsConverted()
+    {
+        OpenEditor(null);
+        MemoryStream old = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(old);
+        OldString(w, "Atmosphir::Map");
+        OldString(w, "cp_index"); w.Write((byte)24); w.Write(1u); w.Write((byte)4); OldString(w, "pack");
+        OldString(w, "floor_cp_index"); w.Write((byte)20); w.Write(1u); w.Write(0u);
+        OldString(w, "floor_name_index"); w.Write((byte)22); w.Write(1u); OldString(w, "my_piso");
+        // floor 50, row 47: one cell, column 53, floor index 0, orientation 0
+        OldString(w, "floor/50"); w.Write((byte)20); w.Write(3u); w.Write(47u); w.Write(1u); w.Write((uint)((53 << 24) | (0 << 8) | 0));
+        OldString(w, "");
+        old.Position = 0;
+
+        MapSerializer.Deserialize(old, true, false, true);
+        Harness.Until(() => !MapSerializer.IsLoading, 10, "the conversion");
+        MapItem[] items = Map.GameObject.GetComponentsInChildren<MapItem>(true);
+        Assert.Single(items);
+        Assert.Equal("mi_floor_1", items[0].ResourceName);
+        Assert.Equal(new Vector3(3, 0, 2), items[0].CellPosition);
+    }
+
+    static void OldString(BinaryWriter w, string s) { w.Write((uint)s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }
+
+    // J23: a level published with Map.Upload (as Design's publish does) is listed on the server.
+    [Fact]
+    public void PublishedLevelIsListed()
+    {
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            OpenEditor(server);
+            Assert.True(Harness.Call((ok, err) => Request.GetLogin("tester", "secret1", false, ok, err)));
+            Game.OfflineMode = false;
+            Put(Block, Cell(0, 0, 0));
+            Put(Block, Cell(1, 0, 0));
+            Design.Instance.editCount = 3;
+            MapInfo map = new MapInfo("Editor Test Level");
+            map.designerId = Net.LoginId;
+            map.designerName = Net.LoginName;
+            map.ImageOverview = new Texture2D(400, 280);
+            Map.currentMap = map;
+            Map.SetMapConfig(map.configInfo);
+            Map.Upload(map);
+            Harness.Until(() => !Map.IsUploading, 20, "the upload");
+            Assert.False(Map.uploadedWithError);
+            Assert.True(map.id > 0);
+
+            List<MapInfo> maps = new List<MapInfo>();
+            AllLevelsByUserFilter filter = new AllLevelsByUserFilter();
+            filter.uid = Net.LoginId;
+            filter.Apply();
+            Assert.True(Harness.Call((ok, err) => Request.GetMapList(maps, filter, ok, err)));
+            MapInfo listed = maps.Find(m => m.id == map.id);
+            Assert.NotNull(listed);
+            Assert.Equal("Editor Test Level", listed.name);
+        }
+    }
+}
