@@ -14,8 +14,10 @@ public class BrowserTests : IDisposable
     /// Starts the scene and logs in as Login does: Request.GetLogin, then the local player's info.
     void StartAs(string user, string password)
     {
+        // the guest start (ping, game context) settles first, as a player logs in after it
+        Request.gameContextRequested = false;
         Harness.StartGame(server);
-        Harness.Until(() => Request.Instance != null, 10f, "Request");
+        Harness.Until(() => Request.gameContextRequested, 10f, "the game context");
         Assert.True(Harness.Call((ok, err) => Request.GetLogin(user, password, false, ok, err)), "login");
         Game.GuestMode = false;
         Game.OfflineMode = false;
@@ -49,5 +51,218 @@ public class BrowserTests : IDisposable
         List<MapInfo> found = new List<MapInfo>();
         Assert.True(Harness.Call((ok, err) => LevelFilters.List(found, ok, err)));
         Assert.Equal(new[] { mine.id }, found.ConvertAll(m => m.id));
+    }
+
+    /// Lists with the browser's current filter as LevelBrowser.StartListing does.
+    List<long> List(BaseLevelFilter filter)
+    {
+        LevelFilters.CurrentFilter = filter;
+        List<MapInfo> found = new List<MapInfo>();
+        Assert.True(Harness.Call((ok, err) => LevelFilters.List(found, ok, err)), "listing");
+        return found.ConvertAll(m => m.id);
+    }
+
+    static BaseLevelFilter Filter(Type type)
+    {
+        LevelBrowser.CurrentMode = LevelBrowserMode.Solo;
+        BaseLevelFilter filter = LevelFilters.GetLevelFilterByType(type);
+        filter.FilterInfo.currentPage = 0;
+        return filter;
+    }
+
+    [Fact]
+    public void SearchLevelsByTag()
+    {
+        StartAs("tester", "secret1");
+        MapInfo tagged = Upload("Lava Castle", "hot jumps");
+        Upload("Ice Cave", "cold");
+        List<string> tags = new List<string>();
+        Assert.True(Harness.Call((ok, err) => Request.SetLevelTags(tagged, "lava, castle", tags, ok, err)));
+        LevelBrowser.CurrentMode = LevelBrowserMode.Solo;
+        LevelFilters.SetTagFilter("tag:lava");
+        List<MapInfo> found = new List<MapInfo>();
+        Assert.True(Harness.Call((ok, err) => LevelFilters.List(found, ok, err)));
+        Assert.Equal(new[] { tagged.id }, found.ConvertAll(m => m.id));
+    }
+
+    [Fact]
+    public void ListNewestLevelsPageByPage()
+    {
+        StartAs("tester", "secret1");
+        MapInfo a = Upload("First", "1"), b = Upload("Second", "2"), c = Upload("Third", "3");
+        BaseLevelFilter newest = Filter(typeof(NewestSoloLevelsFilter));
+        newest.FilterInfo.maxResults = 2;
+        Assert.Equal(new[] { c.id, b.id }, List(newest));
+        newest.FilterInfo.currentPage = 1;
+        // the seed's level 10 is older than the three
+        Assert.Equal(new[] { a.id, 10L }, List(newest));
+    }
+
+    [Fact]
+    public void ListLevelsByDesigner()
+    {
+        StartAs("tester", "secret1");
+        MapInfo mine = Upload("Mine", "by tester");
+        LevelBrowser.CurrentMode = LevelBrowserMode.Solo;
+        LevelFilters.SetDesignFilter("designer:Tutorial");
+        Assert.Equal(new[] { 10L }, List(LevelFilters.CurrentFilter));
+        LevelFilters.SetDesignFilter("designer:tester");
+        Assert.Equal(new[] { mine.id }, List(LevelFilters.CurrentFilter));
+    }
+
+    [Fact]
+    public void ListMyLevels()
+    {
+        StartAs("tester", "secret1");
+        MapInfo mine = Upload("Mine", "by tester");
+        Assert.Equal(new[] { mine.id }, List(Filter(typeof(MySoloLevelsFilter))));
+    }
+
+    [Fact]
+    public void ListTutorialLevels()
+    {
+        StartAs("tester", "secret1");
+        Upload("Mine", "by tester");
+        Assert.True(Harness.Call((ok, err) => Request.GetGameContext(ok, err)), "context");
+        Assert.Equal(new[] { 10L }, List(Filter(typeof(TutorialsFilter))));
+    }
+
+    [Fact]
+    public void OpenLevelCard()
+    {
+        StartAs("tester", "secret1");
+        MapInfo uploaded = Upload("Card Level", "a card");
+        List<string> tags = new List<string>();
+        Assert.True(Harness.Call((ok, err) => Request.SetLevelTags(uploaded, "jump", tags, ok, err)));
+        LevelBrowser.CurrentMode = LevelBrowserMode.Solo;
+        LevelBrowser.selectedMap = new MapInfo { id = uploaded.id };
+        LevelBrowser.OnLevelClick();
+        Harness.Until(() => LevelBrowser.selectedMap.name == "Card Level" && LevelBrowser.selectedMap.configInfo.canPlaySolo, 10f, "map info and config");
+        MapInfo card = LevelBrowser.selectedMap;
+        Assert.Equal("a card", card.description);
+        Assert.Equal(Net.LoginId, card.designerId);
+        List<string> cardTags = new List<string>();
+        Assert.True(Harness.Call((ok, err) => Request.GetLevelTags(card, cardTags, ok, err)));
+        Assert.Equal(new[] { "jump" }, cardTags);
+        // the card's play state: no session yet
+        List<MapSessionInfo> sessions = new List<MapSessionInfo>();
+        bool? got = null;
+        Request.GetMapSessionsBatch(new List<MapInfo> { card }, sessions, p => got = true, p => got = false);
+        Harness.Until(() => got.HasValue, 10f, "sessions");
+        Assert.True(got.Value);
+        Assert.DoesNotContain(sessions, s => s.levelId == card.id && s.state == "WON");
+    }
+
+    [Fact]
+    public void RateLevel()
+    {
+        StartAs("tester", "secret1");
+        MapInfo map = Upload("Rated", "stars");
+        Request.AddMapRating(map.id, new RatingInfo { id = map.id, starRating = 4, difficultyRating = 2 });
+        RatingInfo read = new RatingInfo();
+        Harness.Until(() =>
+        {
+            if (read.starRating == 0 || read.difficultyRating == 0) Request.GetMapRating(map.id, read);
+            EngineHost.RunFrames(5);
+            return read.starRating > 0 && read.difficultyRating > 0;
+        }, 10f, "the rating");
+        Assert.Equal(4f, read.starRating);
+        Assert.Equal(2f, read.difficultyRating);
+    }
+
+    [Fact]
+    public void UnverifiedPlayerCannotRate()
+    {
+        StartAs("tester", "secret1");
+        MapInfo map = Upload("Rated", "stars");
+        Assert.True(Harness.Call((ok, err) => Request.GetLogin("portal_user", "portal1", false, ok, err)), "login");
+        User.ForceRequestLocalPlayer();
+        Harness.Until(() => !User.isUpdatingLocalPlayerInfo && User.LocalPlayerInfo.name == "portal_user", 10f, "local player");
+        Request.AddMapRating(map.id, new RatingInfo { id = map.id, starRating = 5, difficultyRating = 5 });
+        EngineHost.RunFrames(30);
+        RatingInfo read = new RatingInfo();
+        Request.GetMapRating(map.id, read);
+        EngineHost.RunFrames(60);
+        Assert.Equal(0f, read.starRating);
+    }
+
+    [Fact]
+    public void PostListAndDeleteComments()
+    {
+        StartAs("tester", "secret1");
+        MapInfo map = Upload("Talked about", "comments");
+        Assert.True(Harness.Call((ok, err) => Request.PostMapComment(map, "Nice <jumps>\nreally", ok, err)));
+        Assert.True(Harness.Call((ok, err) => Request.PostMapComment(map, "second", ok, err)));
+        List<MessageInfo> comments = new List<MessageInfo>();
+        MessageFilterInfo filter = new MessageFilterInfo { maxResults = 10 };
+        Assert.True(Harness.Call((ok, err) => Request.GetMapComments(map, comments, filter, ok, err)));
+        Assert.Equal(new[] { "second", "Nice <jumps>\nreally" }, comments.ConvertAll(m => m.message));
+        Assert.All(comments, m => Assert.Equal(Net.LoginId, m.userId));
+        Assert.True(Harness.Call((ok, err) => Request.DeleteMapComment(map, comments[0], ok, err)));
+        Assert.True(Harness.Call((ok, err) => Request.GetMapComments(map, comments, filter, ok, err)));
+        Assert.Equal(new[] { "Nice <jumps>\nreally" }, comments.ConvertAll(m => m.message));
+    }
+
+    [Fact]
+    public void PostReadAndResetLeaderboard()
+    {
+        StartAs("tester", "secret1");
+        MapInfo map = Upload("Scored", "race");
+        RecordInfo score = new RecordInfo { userId = Net.LoginId, score = 1500 };
+        Assert.True(Harness.Call((ok, err) => Request.PostToMapLeaderBoard(score, map, ok, err)));
+        Assert.True(map.configId > 0);
+        List<RecordInfo> records = new List<RecordInfo>();
+        Assert.True(Harness.Call((ok, err) => Request.GetMapLeaderBoard(map.configId, new LeaderboardFilterInfo { maxResults = 10 }, records, ok, err)));
+        Assert.Equal(1500, Assert.Single(records).score);
+        Assert.Equal(Net.LoginId, records[0].userId);
+        Assert.True(Harness.Call((ok, err) => Request.DeleteMapLeaderBoard(map, ok, err)));
+        records.Clear();
+        Assert.True(Harness.Call((ok, err) => Request.GetMapLeaderBoard(map.configId, new LeaderboardFilterInfo { maxResults = 10 }, records, ok, err)));
+        Assert.Empty(records);
+    }
+
+    [Fact]
+    public void ReportLevelTwice()
+    {
+        StartAs("tester", "secret1");
+        object[] failure = null;
+        bool? first = null;
+        Request.ReportMap(new MapInfo { id = 10 }, User.LocalPlayerInfo, () => first = true, p => { first = false; failure = p; });
+        Harness.Until(() => first.HasValue, 10f, "first report");
+        Assert.True(first.Value);
+        bool? second = null;
+        Request.ReportMap(new MapInfo { id = 10 }, User.LocalPlayerInfo, () => second = true, p => { second = false; failure = p; });
+        Harness.Until(() => second.HasValue, 10f, "second report");
+        Assert.False(second.Value);
+        // LevelBrowser.OnReportMapFailed reads 53 as "already reported"
+        Assert.Equal(53, (int)failure[0]);
+    }
+
+    [Fact]
+    public void DeleteLevel()
+    {
+        StartAs("tester", "secret1");
+        MapInfo gone = Upload("Gone", "soon"), kept = Upload("Kept", "stays");
+        Assert.True(Harness.Call((ok, err) => Request.DeleteMap(gone, ok, err)));
+        Assert.Equal(new[] { kept.id }, List(Filter(typeof(MySoloLevelsFilter))));
+    }
+
+    [Fact]
+    public void OpenProfileAndBefriend()
+    {
+        StartAs("tester", "secret1");
+        PlayerProfile.Show(4);
+        PlayerInfo tutorial = User.GetInfo(4);
+        Harness.Until(() => tutorial.name == "Tutorial" && tutorial.totalLevelsOwned == 1, 10f, "profile stats");
+        AvatarInfo avatar = User.GetAvatar(4);
+        Harness.Until(() => avatar.image != null, 10f, "avatar");
+
+        Assert.True(Harness.Call((ok, err) => Request.AddPlayerFriend(Net.LoginId, 4, ok, err)), "add friend");
+        User.RefreshLocalFriends();
+        Harness.Until(() => User.GetFriends(Net.LoginId).Contains(4), 10f, "friend listed");
+        Assert.True(Harness.Call((ok, err) => Request.RemovePlayerFriend(Net.LoginId, 4, ok, err)), "remove friend");
+        User.RefreshLocalFriends();
+        EngineHost.RunFrames(30);
+        Assert.DoesNotContain(4L, User.GetFriends(Net.LoginId));
     }
 }
