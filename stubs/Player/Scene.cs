@@ -39,7 +39,7 @@ public static class Scene
 
         foreach (Type t in new Type[] {
             typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
-            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers), typeof(MapTime),
+            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers),
             typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
             typeof(GameHUD), typeof(Ammunition), typeof(Sun), typeof(Music), typeof(AudioEx), typeof(InputEx),
             typeof(Materials), typeof(Shaders), typeof(Particles), typeof(FPSProfiler) })
@@ -69,7 +69,7 @@ public static class Scene
         net.enemyCharacters = Add(net.gameObject, "EnemyCharacters");
         net.others = Add(net.gameObject, "Others");
         net.teams = Add(net.gameObject, "Teams");
-        Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer));
+        Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer), typeof(MapTime));
 
         // The root and its screens come last, so the singletons are awake when the screens wake.
         Root = Add(null, "Game", typeof(Game), typeof(IPCFile));

@@ -1,0 +1,190 @@
+// Playing a level (issue 8, jobs J13–J15): the Ingame screen, the character, the rules' end
+// evaluation and what goes to the server at the end of a solo level.
+using System;
+using UnityEngine;
+using Xunit;
+
+public class PlayTests
+{
+    // The player and character art is not shipped yet: minimal prefabs carrying the game's own
+    // components are registered the way the game registers built ones (AtmoResources.AddRuntimePrefab).
+    static void RegisterPrefabs()
+    {
+        if (AtmoResources.Get("player") != null) return;
+        GameObject player = new GameObject("player");
+        player.AddComponent<NetPlayer>();
+        AtmoResources.AddRuntimePrefab(player);
+    }
+
+    static void LogIn(string user, string password)
+    {
+        Assert.True(Harness.Call((ok, err) => Request.GetLogin(user, password, false, ok, err)), "login");
+        global::Login.OnLoginSuccesful();
+        Harness.Until(() => User.LocalPlayerInfo != null && User.LocalPlayerInfo.id == Net.LoginId, 20f, "the player info");
+        // the login goes on to the red carpet check and back to the level browser
+        EngineHost.RunUntil(() => false, 1f);
+        Harness.Until(() => LevelBrowser.IsActive, 20f, "the level browser");
+    }
+
+    /// Logged in as tester, level 10 picked in the browser and played (Play Now!): the Ingame
+    /// screen with the local player created and the rules in play.
+    static MapInfo PlayLevel10(GameServerProcess server)
+    {
+        Harness.StartGame(server);
+        RegisterPrefabs();
+        LogIn("tester", "secret1");
+        MapInfo map = new MapInfo();
+        Assert.True(Harness.Call((ok, err) => Request.GetMap(10, map, ok, err)), "the level");
+        MapSessionInfo session = GetSession(map);
+        LevelBrowser.PlayLevel(map, session);
+        Harness.Until(() => Ingame.IsActive, 10f, "the Ingame screen");
+        // the map data loads with the art (asset list, skybox, music) that the start branch ships;
+        // without it the load waits for the ingame resources, and the level is restored here
+        EngineHost.RunUntil(() => Map.IsReady || MapSerializer.Status == "WaitingIngameRes", 10f);
+        if (!Map.IsReady) Map.Restore();
+        Assert.True(NetPlayer.CreateMe(), "the local player");
+        Assert.Equal(GameState.Playing, Rulebook.GameState);
+        Assert.Equal(GameMode.Solo, Rulebook.GameMode);
+        return map;
+    }
+
+    static MapSessionInfo GetSession(MapInfo map)
+    {
+        MapSessionInfo session = new MapSessionInfo();
+        bool? got = null;
+        Request.GetMapSession(User.LocalPlayerInfo, map, session, a => got = true, a => got = false);
+        Harness.Until(() => got.HasValue, 20f, "the map session");
+        Assert.True(got.Value, "the map session");
+        return session;
+    }
+
+    [Fact]
+    public void SoloLevel_FinishReached_EndsWonAndSendsSessionAndScore()
+    {
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            MapInfo map = PlayLevel10(server);
+            NetPlayer me = NetPlayer.Me;
+            Harness.Until(() => me.Lives == Rulebook.InitialLives, 5f, "the lives");
+            me.AddScore(150);     // what a collected coin's "points" data does
+            Harness.Until(() => me.Score == 150, 5f, "the score");
+            me.FoundFinishFlag = true;   // what the finish flag sets when reached
+            Rulebook.SoloGameEndEvaluation();
+
+            Assert.Equal(GameState.Ended, Rulebook.GameState);
+            Assert.True(Rulebook.Won);
+            int finalScore = Rulebook.ComputeFinalScore(me);
+            Assert.Equal(Rulebook.InitialLives * Rulebook.MultiplierLivesLeft + Mathf.RoundToInt(150 * Rulebook.MultiplierScore)
+                + Mathf.CeilToInt(Rulebook.RemainingTime) * Rulebook.MultiplierTimeLeft, finalScore);
+            Harness.Until(() => Ingame.showGameEnd, 5f, "the end of the game");
+
+            // the server has the session won and the score on the level's leaderboard
+            Harness.Until(() => GetSession(map).state == "WON", 10f, "the session won");
+            Harness.Until(() => map.configId > 0 || Map.currentMap.configId > 0, 10f, "the level's game config");
+            long cid = Math.Max(map.configId, Map.currentMap.configId);
+            System.Collections.Generic.List<RecordInfo> records = new System.Collections.Generic.List<RecordInfo>();
+            Harness.Until(() =>
+            {
+                records.Clear();
+                Harness.Call((ok, err) => Request.GetMapLeaderBoard(cid, new LeaderboardFilterInfo { maxResults = 10 }, records, ok, err));
+                return records.Exists(r => r.userId == Net.LoginId);
+            }, 10f, "the score on the leaderboard");
+            Assert.Equal(finalScore, records.Find(r => r.userId == Net.LoginId).score);
+        }
+    }
+
+    [Fact]
+    public void SoloLevel_OutOfTime_EndsLostAndSendsSession()
+    {
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            MapInfo map = PlayLevel10(server);
+            Rulebook.vTimer = MapTime.WorldTime;   // the time limit is reached
+            Rulebook.SoloGameEndEvaluation();
+
+            Assert.Equal(GameState.Ended, Rulebook.GameState);
+            Assert.False(Rulebook.Won);
+            Assert.True(Rulebook.Lost);
+            Harness.Until(() => GetSession(map).state == "LOST", 10f, "the session lost");
+        }
+    }
+
+    [Fact]
+    public void TimedPowerUps_RunOut()
+    {
+        Harness.StartGame(null, false);
+        GameObject character = new GameObject("character");
+        character.AddComponent<Gravitable>();
+        CharacterBehaviour cb = character.AddComponent<CharacterBehaviour>();
+        EngineHost.RunFrames(2);
+        float baseRun = cb.RunSpeed, baseJump = cb.JumpSpeed;
+
+        cb.EnableRunTimed(2f, 0.3f);
+        cb.EnableJumpTimed(3f, 0.3f);
+        cb.EnableStickyTimed(0.3f);
+        Assert.Equal(baseRun + 2f, cb.RunSpeed);
+        Assert.Equal(baseJump + 3f, cb.JumpSpeed);
+        Assert.True(cb.RunTimeLeft > 0f && cb.StickyTimeLeft > 0f);
+        Assert.True(character.GetComponent<Gravitable>().sticky);
+
+        Harness.Until(() => cb.RunTimeLeft == 0f && cb.JumpTimeLeft == 0f && cb.StickyTimeLeft == 0f, 5f, "the power-ups to run out");
+        EngineHost.RunFrames(2);
+        Assert.Equal(baseRun, cb.RunSpeed);
+        Assert.Equal(baseJump, cb.JumpSpeed);
+        Assert.False(character.GetComponent<Gravitable>().sticky);
+    }
+
+    [Fact]
+    public void EndEvaluation_FinishOnTheLastLife_StillWins()
+    {
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            PlayLevel10(server);
+            NetPlayer me = NetPlayer.Me;
+            Harness.Until(() => me.Lives == Rulebook.InitialLives, 5f, "the lives");
+            me.Lives = 0;
+            Harness.Until(() => me.HasLostAllLives, 5f, "all lives lost");
+            me.FoundFinishFlag = true;
+            Rulebook.SoloGameEndEvaluation();
+            Assert.Equal(GameState.Ended, Rulebook.GameState);
+            Assert.True(Rulebook.Won);
+            // no lives left: the final score is the points and the time left only
+            Assert.Equal(Mathf.CeilToInt(Rulebook.RemainingTime) * Rulebook.MultiplierTimeLeft, Rulebook.ComputeFinalScore(me));
+        }
+    }
+
+    [Theory]
+    [InlineData("1|0&0", true)]     // AND binds tighter than OR
+    [InlineData("[1|0]&0", false)]  // brackets group first
+    [InlineData("0&1|1", true)]     // left to right: (0&1)|1
+    [InlineData("", false)]         // no condition is false
+    public void TriggerConditions_EvaluatedByPostfix(string infix, bool expected)
+    {
+        Assert.Equal(expected, Postfix.Evaluate(Postfix.ConvertInfixToPostfix(infix)));
+    }
+
+    [Fact]
+    public void Damage_ThroughHitableBase_TakesHitpointsKillsOnceAndIgnoresTheDead()
+    {
+        Harness.StartGame(null, false);
+        GameObject target = new GameObject("target");
+        Hitable hitable = target.AddComponent<Hitable>();
+        hitable.startHitpoints = 10f;
+        hitable.damagedParticles = "none";
+        EngineHost.RunFrames(2);
+
+        HitResultInfo hit = hitable.Hit(new HitSourceInfo { damage = 4f, data = "test", position = Vector3.forward });
+        Assert.Equal(4f, hit.damage);
+        Assert.False(hit.killed);
+        Assert.Equal(6f, hitable.Hitpoints);
+
+        hit = hitable.Hit(new HitSourceInfo { damage = -1f, data = "test", position = Vector3.forward });   // -1 kills outright
+        Assert.Equal(6f, hit.damage);
+        Assert.True(hit.killed);
+        Assert.False(hitable.Alive);
+
+        hit = hitable.Hit(new HitSourceInfo { damage = 5f, data = "test", position = Vector3.forward });
+        Assert.Equal(0f, hit.damage);
+        Assert.False(hit.killed);
+    }
+}
