@@ -1,0 +1,119 @@
+// Items, the character store, customization and the red carpet (issue 6: J27, J28): the item chain
+// that Game.Update runs after the login, equipping and saving the outfit, buying offers, timed
+// items, and the red carpet's registration, against the server stand-in. The character resources
+// are runtime prefabs named as the client's items (the art is placeholder).
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+public class ItemsTests : IDisposable
+{
+    readonly GameServerProcess server = new GameServerProcess();
+
+    public void Dispose() { server.Dispose(); }
+
+    /// A fresh scene with the character resources the tests use, and no player logged in.
+    void StartScene()
+    {
+        Harness.StartGame(server);
+        Harness.Until(() => Request.Instance != null && AtmoResources.Instance != null, 10f, "Request and AtmoResources");
+        Login.LogOut();
+        Game.requestingItems = Game.requestingItemSets = Game.requestingPlayerItems = Game.requestingMultiplierItems = false;
+        Game.multiplierItemsRequested = false;
+        RedCarpet.registerNewUserRequest = RedCarpet.buyNewUserItemsRequest = RedCarpet.saveNewUserCharacterRequest = false;
+        // the engine is new, the caches of the resources of an earlier scene go
+        typeof(AtmoResources).GetField("storeItems", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        typeof(AtmoResources).GetField("includedPrefabCache", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        GameObject included = new GameObject("p_included");
+        included.AddComponent<Exportable>();
+        AtmoResources.Instance.includedPrefabs = new GameObject[] { included };
+
+        CharItem(CharCategory.gender, "ci_gender_male");
+        CharItem(CharCategory.upperBody, "ci_raider_shirt_m_atmosphir");
+        CharItem(CharCategory.lowerBody, "ci_adventure_shorts_m_blue");
+        CharItem(CharCategory.hair, "ci_hair_m_01_brown");
+        CharItem(CharCategory.legs, "ci_adventure_boots_m_brown");
+        CharItem(CharCategory.meleeWeapon, "ci_w_wooden_sword");
+        Resource<StoreItem>("Booster_XP_2x");
+        Resource<StoreItem>("Booster_Coins_2x");
+    }
+
+    static T Resource<T>(string name) where T : CResource
+    {
+        GameObject go = new GameObject(name);
+        T res = go.AddComponent<T>();
+        res.dependencies = new string[0];
+        AtmoResources.AddRuntimePrefab(go);
+        return res;
+    }
+
+    static void CharItem(CharCategory category, string name)
+    {
+        Resource<CharItem>(name).category = category;
+    }
+
+    /// Logs in as the login dialog does (Login.OnLoginSuccesful) and waits for Game.Update's item chain.
+    void LogIn(string user, string password)
+    {
+        Login.username = user;
+        Login.password = password;
+        Request.GetLogin(user, password, false, Login.OnLoginSuccesful, Login.OnLoginFailure);
+        Harness.Until(() => Game.profileUpdated && RENSADEXItems.OffersReceived && RENSADEXItems.PlayerItemsAreReady && RENSADEXItems.MultiplierItemsAreReady, 20f, "the item chain");
+    }
+
+    static CResource Res(string name)
+    {
+        return AtmoResources.GetComponentFromResource<CResource>(name);
+    }
+
+    /// The local player's balances and items as the server has them now.
+    static void Refresh()
+    {
+        Assert.True(Harness.Call((ok, err) => Request.GetPlayerAccounts(User.LocalPlayerInfo, ok, err)));
+        Assert.True(Harness.Call((ok, err) => Request.GetPlayerItems(User.LocalPlayerInfo, ok, err)));
+        RENSADEXItems.UpdateOwnedItems();
+        Assert.True(Harness.Call((ok, err) => Request.GetPlayerMultiplierItems(User.LocalPlayerInfo, ok, err)));
+    }
+
+    /// The character that the customization dialog works on, dressed as the player's equipped set.
+    static Customizer MyCharacter()
+    {
+        GameObject go = new GameObject("character");
+        Customizer c = go.AddComponent<Customizer>();
+        Customization.MyCharacterGO = go;
+        c.SetResources(RENSADEXItems.EquippedItems);
+        EngineHost.RunFrames(2);
+        return c;
+    }
+
+    /// What NetPlayer.SaveCharItems sends: the difference between the character and the equipped set.
+    static void SaveOutfit(Customizer c)
+    {
+        RENSADEXItems.ComputeCurrentItems(c.GetResourcesList(false));
+        Assert.True(Harness.Call((ok, err) => Request.UpdatePlayerItems(User.LocalPlayerInfo, ok, err)));
+    }
+
+    [Fact]
+    public void ItemChain_AfterLogin_FillsCatalogueOffersAndInventory()
+    {
+        StartScene();
+        LogIn("tester", "secret1");
+
+        Assert.Equal(11, RENSADEXItems.Items.Count);
+        Assert.Equal(new long[] { 104, 105 }, RENSADEXItems.ItemSets["set_adventurer"].items);
+        Assert.Equal(8, RENSADEXItems.AtmosOffersForSale.Count);
+        Assert.Equal(new[] { 101L, 102, 103, 107, 110 }, new List<long>(RENSADEXItems.ItemInstancesByItemId.Keys).ToArray());
+        Assert.Equal(new[] { "ci_adventure_shorts_m_blue", "ci_gender_male", "ci_raider_shirt_m_atmosphir", "ci_w_wooden_sword" }, RENSADEXItems.EquippedItemsNames);
+
+        CResource sword = Res("ci_w_wooden_sword");
+        Assert.Equal(107, sword.Id);
+        Assert.True(sword.Owned);
+        CResource hair = Res("ci_hair_m_01_brown");
+        Assert.False(hair.Owned);
+        Assert.Equal(100, hair.AtmoCost);
+        Assert.Equal(301, hair.AtmosOfferId);
+        Assert.Equal("Brown hair", hair.Title);
+    }
+}
