@@ -2,10 +2,13 @@
 // startup scene built in this process by the host's Scene.Build, driven by the engine's frame loop.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
@@ -52,6 +55,7 @@ public static class Harness
     public static GameObject StartGame(GameServerProcess server, bool liveLogin = true)
     {
         EngineHost.Reset();
+        GameStatics.Restore();
         string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(data);
         SceneSettings settings = new SceneSettings { DataPath = data, LiveLogin = liveLogin };
@@ -80,5 +84,47 @@ public static class Harness
     public static bool Screen(string text)
     {
         return EngineHost.ScreenText.Exists(t => t != null && t.Contains(text));
+    }
+}
+
+/// The game keeps its state in statics, and every test runs in this one process: the statics of the
+/// game's assembly are saved as they are before any test, and put back before each scene is built,
+/// as if the game started anew.
+static class GameStatics
+{
+    const BindingFlags Statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+    static readonly List<KeyValuePair<FieldInfo, object>> saved = new List<KeyValuePair<FieldInfo, object>>();
+
+    [ModuleInitializer]
+    internal static void Save()
+    {
+        foreach (Type t in typeof(Game).Assembly.GetTypes())
+        {
+            if (t.ContainsGenericParameters) continue;
+            try { RuntimeHelpers.RunClassConstructor(t.TypeHandle); } catch (TypeInitializationException) { continue; }
+            foreach (FieldInfo f in t.GetFields(Statics))
+                if (!f.IsLiteral) saved.Add(new KeyValuePair<FieldInfo, object>(f, Copy(f.GetValue(null))));
+        }
+    }
+
+    public static void Restore()
+    {
+        foreach (KeyValuePair<FieldInfo, object> pair in saved)
+        {
+            FieldInfo f = pair.Key;
+            if (!f.IsInitOnly) { f.SetValue(null, Copy(pair.Value)); continue; }
+            // a readonly collection is refilled in place
+            object now = f.GetValue(null);
+            if (now is IDictionary d && pair.Value is IDictionary sd) { d.Clear(); foreach (DictionaryEntry e in sd) d[e.Key] = e.Value; }
+            else if (now is IList l && !(now is Array) && pair.Value is IList sl) { l.Clear(); foreach (object o in sl) l.Add(o); }
+        }
+    }
+
+    static object Copy(object value)
+    {
+        if (value is Array a) return a.Clone();
+        if (!(value is IList || value is IDictionary || value is ICollection)) return value;
+        try { return System.Activator.CreateInstance(value.GetType(), value); }
+        catch (MissingMethodException) { return value; }
     }
 }
