@@ -14,12 +14,12 @@ public class WebTests
     /// killed start-up of an earlier test leaves behind are cleared first.
     static void Start(GameServerProcess server, Action beforeFirstFrame = null)
     {
-        foreach (string list in new[] { "exclusiveRoutines", "runningRoutines", "waitingRoutines" })
-            ((IEnumerable)Static(typeof(Coroutiner), list).GetValue(null)).GetType().GetMethod("Clear").Invoke(Static(typeof(Coroutiner), list).GetValue(null), null);
+        ((IDictionary)Static(typeof(Coroutiner), "exclusiveRoutines").GetValue(null)).Clear();
+        ((IList)Static(typeof(Coroutiner), "runningRoutines").GetValue(null)).Clear();
+        ((IList)Static(typeof(Coroutiner), "waitingRoutines").GetValue(null)).Clear();
         Static(typeof(Coroutiner), "currentlyRunning").SetValue(null, 0);
         Static(typeof(Login), "initializeEnvironmentRoutineRunning").SetValue(null, false);
         Request.gameContextRequested = Request.requestingGameContext = false;
-        Request.USE_ENCRYPTION = false;
         Net.LoginId = -1;
         User.ResetLocal();
         Game.profileUpdated = false;
