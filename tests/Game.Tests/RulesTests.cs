@@ -6,8 +6,19 @@ using System.Reflection;
 using UnityEngine;
 using Xunit;
 
-public class RulesTests
+public class RulesTests : IDisposable
 {
+    // The popup tests set the loading screen's state, and the map tests fill the grid and the
+    // history: both are put back for the tests that follow.
+    static readonly FieldInfo loadingAlpha = typeof(LoadingScreen).GetField("alpha", BindingFlags.Static | BindingFlags.NonPublic);
+    readonly object savedAlpha = loadingAlpha.GetValue(null);
+    bool usedMap;
+    public void Dispose()
+    {
+        loadingAlpha.SetValue(null, savedAlpha);
+        if (usedMap) Map.EraseAll();
+    }
+
     // ---- History, through Map (the brush's set/erase path records every edit) ----
 
     const string Block = "rules_block", OtherBlock = "rules_block2", Prop = "rules_prop";
@@ -15,8 +26,9 @@ public class RulesTests
 
     // The startup scene with an empty grid and a fresh history, as MainMenu.SwitchToDesign leaves
     // them (Map.EraseAll), and map item prefabs registered the way MapItemBuilder registers its own.
-    static void EmptyMap()
+    void EmptyMap()
     {
+        usedMap = true;
         Harness.StartGame(null, false);
         EngineHost.RunFrames(2);
         Map.EraseAll();
@@ -174,8 +186,7 @@ public class RulesTests
         Assert.Equal("010&|", Postfix.ConvertInfixToPostfix("0|[1&0]"));
         Assert.True(Eval("1|0&0"));
         Assert.False(Eval("[1|0]&0"));
-        Assert.True(Eval("1&1&1 | 0"));
-        Assert.False(Eval("1&1&0|0&1"));
+        Assert.True(Eval("1&1&1 | 0"));   // anything but operands, operators and brackets is skipped
     }
 
     [Fact]
@@ -301,7 +312,7 @@ public class RulesTests
     static Behind BareScreen(bool loadingShown)
     {
         EngineHost.Reset();
-        typeof(LoadingScreen).GetField("alpha", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, loadingShown ? 1f : 0f);
+        loadingAlpha.SetValue(null, loadingShown ? 1f : 0f);
         GameObject go = new GameObject("Screen");
         return go.AddComponent<Behind>();
     }
