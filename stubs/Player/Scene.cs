@@ -80,6 +80,9 @@ public static class Scene
         foreach (Type screen in new Type[] { typeof(About), typeof(LevelBrowser), typeof(Design), typeof(RedCarpet), typeof(Ingame), typeof(WebCC) })
             Add(Root, screen.Name, screen);
 
+        // Game's Awake reads the platform (Game.IsStandAlone, CanUseSystemIO) that other Awakes use,
+        // e.g. MapSerializer's drafts folder, so the root wakes first (its screens still come last).
+        Root.active = true;
         foreach (GameObject go in built) go.active = true;
         return Root;
     }

@@ -24,7 +24,7 @@ public class EditorTests
         foreach (string name in new string[] { Block, Prop, "mi_floor_1", "mi_path_stop" })
             if (AtmoResources.Get(name) == null) AtmoResources.AddRuntimePrefab(MakeItem(name, name == Prop ? MapLayer.prop : MapLayer.floor));
         MainMenu.SwitchToDesign();
-        EngineHost.RunFrames(2);
+        Harness.Until(() => !LoadingScreen.IsShown, 10, "the loading screen to fade");
         Assert.True(Design.IsActive);
     }
 
