@@ -214,4 +214,101 @@ public class EditorTests
             Assert.Equal("Editor Test Level", listed.name);
         }
     }
+
+    // History keeps 1000 commands: the oldest go first, and a bracketed group goes whole.
+    [Fact]
+    public void HistoryDropsTheOldestCommandsPastItsLimit()
+    {
+        OpenEditor(null);
+        History.Do(new BrushCommand(CommandAction.MultiCommand), HistoryType.update);
+        Put(Prop, Cell(0, 0, 0));
+        Put(Prop, Cell(1, 0, 0));
+        History.Do(new BrushCommand(CommandAction.MultiCommand), HistoryType.update);
+        for (int i = 0; i < 997; i++)
+            Put(Block, Cell(i % 40 - 20, i / 40, 5));
+        Assert.Equal(999, Count());
+        for (int i = 0; i < 1100; i++)
+            History.Undo();
+        // the 1000th command pushed the group out: its items stay, every later edit is undone
+        Assert.Equal(2, Count());
+        Assert.NotNull(At(Cell(0, 0, 0), MapLayer.prop));
+    }
+
+    // Another player's edit on a cell (HistoryType.invalidate) removes the local commands there.
+    [Fact]
+    public void RemoteEditInvalidatesLocalHistoryOfItsCell()
+    {
+        OpenEditor(null);
+        Put(Block, Cell(2, 0, 0));
+        Put(Block, Cell(3, 0, 0));
+        Map.SetLocal(AtmoResources.Get(Block), Cell(3, 0, 0), Quaternion.identity, 1f, History.GetHistoryType(new NetworkPlayerEx(7)));
+        History.Undo();
+        Assert.NotNull(At(Cell(3, 0, 0)));
+        Assert.Null(At(Cell(2, 0, 0)));
+    }
+
+    // The map format: a short stream or a wrong header loads nothing (the header error goes to the
+    // caller's callback); maps before version 3 store the scale in tenths, before 4 have no abilities.
+    [Fact]
+    public void MapFormatChecksHeaderAndVersion()
+    {
+        OpenEditor(null);
+        bool failed = false;
+        MapSerializer.Deserialize(new MemoryStream(new byte[10]), false, false, false, false, () => failed = true);
+        Assert.False(failed);
+        MemoryStream wrong = new MemoryStream();
+        new BinaryWriter(wrong).Write("NotAMap-------------------------------");
+        wrong.Position = 0;
+        MapSerializer.Deserialize(wrong, false, false, false, false, () => failed = true);
+        Assert.True(failed);
+        Assert.Equal("It's not an AtmoMap!", MapSerializer.error);
+        Assert.Equal(0, Count());
+
+        Rulebook.abilities.currentState = AbilitiesOptions.AbilitiesState.On;
+        MemoryStream v2 = new MemoryStream();
+        BinaryWriter w = new BinaryWriter(v2);
+        w.Write(MapSerializer.header); w.Write("2"); w.Write(false);
+        w.Write(1); w.Write(Block);
+        w.Write("0"); w.Write(1f); w.Write(1f); w.Write(1f); w.Write((byte)0); w.Write((byte)45); w.Write((byte)0); w.Write(20f); w.Write((byte)0);
+        w.Write("EOF"); w.Write((byte)0);
+        v2.Position = 0;
+        MapSerializer.Deserialize(v2);
+        Assert.Null(MapSerializer.error);
+        MapItem item = At(new Vector3(1f, 1f, 1f));
+        Assert.Equal(2f, item.Scale);
+        Assert.Equal(90f, item.WorldRotation.eulerAngles.y, 1);
+        Assert.Equal(AbilitiesOptions.AbilitiesState.Off, Rulebook.abilities.currentState);
+    }
+
+    // Map.TestEditMode: the designer may edit, anyone may edit an Everyone level, a FriendsOnly
+    // level only the designer's friends, a JustMe level nobody else.
+    [Fact]
+    public void EditPermissionFollowsTheLevelEditMode()
+    {
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            OpenEditor(server);
+            Assert.True(Harness.Call((ok, err) => Request.GetLogin("portal_user", "portal1", false, ok, err)));
+            Assert.True(Harness.Call((ok, err) => Request.AddPlayerFriend(3, 1, ok, err)));
+            Assert.True(Harness.Call((ok, err) => Request.GetLogin("tester", "secret1", false, ok, err)));
+            Assert.Equal(1, Net.LoginId);
+
+            Assert.True(CanEdit(1, MapEditMode.JustMe));
+            Assert.True(CanEdit(4, MapEditMode.Everyone));
+            Assert.False(CanEdit(4, MapEditMode.JustMe));
+            Assert.True(CanEdit(3, MapEditMode.FriendsOnly));
+            Assert.False(CanEdit(4, MapEditMode.FriendsOnly));
+        }
+    }
+
+    static bool CanEdit(long designer, MapEditMode mode)
+    {
+        MapInfo map = new MapInfo("level");
+        map.designerId = designer;
+        map.editMode = mode;
+        bool? result = null;
+        Map.TestEditMode(map, (m, r) => result = r);
+        Harness.Until(() => result.HasValue, 10, "the edit permission");
+        return result.Value;
+    }
 }
