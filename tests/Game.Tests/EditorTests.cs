@@ -110,7 +110,7 @@ public class EditorTests
         Assert.Null(At(Cell(3, 0, 0)));
     }
 
-    // J22: a draft saved to the drafts folder loads back with the same items.
+    // J22: a draft saved to the drafts folder loads back with the same items; so does the backup draft.
     [Fact]
     public void DraftSavesAndLoadsBack()
     {
@@ -132,6 +132,17 @@ public class EditorTests
 
         Map.LoadLocal("no such draft", false);
         Assert.Equal("draft not found", Map.LastLoadDraftError);
+        Assert.Equal(0, Count());
+
+        // an edit allows the editor's backup draft (in the cookies), which loads back
+        Put(Block, Cell(4, 0, 4));
+        Design.AutoSave();
+        Harness.Until(() => !Map.IsSaving, 5, "the backup draft");
+        Map.EraseAll();
+        Design.LoadBackupDraft();
+        Harness.Until(() => !Map.IsBusy, 10, "the backup draft to load");
+        Assert.Equal(string.Empty, Map.LastLoadDraftError);
+        Assert.Equal(Block, At(Cell(4, 0, 4)).ResourceName);
     }
 
     // J24: the map format round trip, compressed (uploads, drafts) and not (rulebook sync).
