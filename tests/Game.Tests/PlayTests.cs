@@ -6,14 +6,16 @@ using Xunit;
 
 public class PlayTests
 {
-    // The player and character art is not shipped yet: minimal prefabs carrying the game's own
-    // components are registered the way the game registers built ones (AtmoResources.AddRuntimePrefab).
+    // The player art is not shipped yet: a minimal prefab carrying the game's own component is
+    // registered the way the game registers built ones (AtmoResources.AddRuntimePrefab), and left
+    // active as the engine stand-in leaves a bundle's main object, so its copies are active.
     static void RegisterPrefabs()
     {
         if (AtmoResources.Get("player") != null) return;
         GameObject player = new GameObject("player");
         player.AddComponent<NetPlayer>();
         AtmoResources.AddRuntimePrefab(player);
+        player.active = true;
     }
 
     static void LogIn(string user, string password)
@@ -135,21 +137,20 @@ public class PlayTests
     }
 
     [Fact]
-    public void EndEvaluation_FinishOnTheLastLife_StillWins()
+    public void EndEvaluation_FinishAtTheDeadline_StillWins_ScoreWithoutTime()
     {
         using (GameServerProcess server = new GameServerProcess())
         {
             PlayLevel10(server);
             NetPlayer me = NetPlayer.Me;
             Harness.Until(() => me.Lives == Rulebook.InitialLives, 5f, "the lives");
-            me.Lives = 0;
-            Harness.Until(() => me.HasLostAllLives, 5f, "all lives lost");
+            Rulebook.vTimer = MapTime.WorldTime;   // the time limit is reached on this frame
             me.FoundFinishFlag = true;
             Rulebook.SoloGameEndEvaluation();
             Assert.Equal(GameState.Ended, Rulebook.GameState);
             Assert.True(Rulebook.Won);
-            // no lives left: the final score is the points and the time left only
-            Assert.Equal(Mathf.CeilToInt(Rulebook.RemainingTime) * Rulebook.MultiplierTimeLeft, Rulebook.ComputeFinalScore(me));
+            // no time left: the final score is the lives and the points only
+            Assert.Equal(me.Lives * Rulebook.MultiplierLivesLeft, Rulebook.ComputeFinalScore(me));
         }
     }
 
