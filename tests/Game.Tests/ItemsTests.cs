@@ -40,27 +40,35 @@ public class ItemsTests : IDisposable
         Resource<StoreItem>("Booster_Coins_2x");
     }
 
+    /// A resource as a bundle holds it: an active prefab.
     static T Resource<T>(string name) where T : CResource
     {
         GameObject go = new GameObject(name);
         T res = go.AddComponent<T>();
         res.dependencies = new string[0];
         AtmoResources.AddRuntimePrefab(go);
+        go.active = true;
         return res;
     }
 
+    /// A worn item: the slot it shows in (weapons take the right hand).
     static void CharItem(CharCategory category, string name)
     {
-        Resource<CharItem>(name).category = category;
+        CharItem item = Resource<CharItem>(name);
+        item.category = category;
+        CharSlots slots = item.gameObject.AddComponent<CharSlots>();
+        if (category == CharCategory.meleeWeapon) slots.handRight = SlotType.physic;
+        else slots.back = SlotType.visibility;
     }
 
     /// Logs in as the login dialog does (Login.OnLoginSuccesful) and waits for Game.Update's item chain.
-    void LogIn(string user, string password)
+    /// (A player who has not been down the red carpet gets the catalogue and the offers only.)
+    void LogIn(string user, string password, bool redCarpetDone = true)
     {
         Login.username = user;
         Login.password = password;
         Request.GetLogin(user, password, false, Login.OnLoginSuccesful, Login.OnLoginFailure);
-        Harness.Until(() => Game.profileUpdated && RENSADEXItems.OffersReceived && RENSADEXItems.PlayerItemsAreReady && RENSADEXItems.MultiplierItemsAreReady, 20f, "the item chain");
+        Harness.Until(() => Game.profileUpdated && RENSADEXItems.OffersReceived && (!redCarpetDone || RENSADEXItems.PlayerItemsAreReady && RENSADEXItems.MultiplierItemsAreReady), 20f, "the item chain");
     }
 
     static CResource Res(string name)
@@ -84,7 +92,6 @@ public class ItemsTests : IDisposable
         Customizer c = go.AddComponent<Customizer>();
         Customization.MyCharacterGO = go;
         c.SetResources(RENSADEXItems.EquippedItems);
-        EngineHost.RunFrames(2);
         return c;
     }
 
@@ -115,5 +122,71 @@ public class ItemsTests : IDisposable
         Assert.Equal(100, hair.AtmoCost);
         Assert.Equal(301, hair.AtmosOfferId);
         Assert.Equal("Brown hair", hair.Title);
+    }
+
+    [Fact]
+    public void EquipAndUnequip_SaveTheOutfit()
+    {
+        StartScene();
+        LogIn("tester", "secret1");
+        Customizer c = MyCharacter();
+        Assert.True(c.IsEquipped("ci_w_wooden_sword"));
+
+        Assert.True(c.TryToUnequip("ci_w_wooden_sword"));
+        SaveOutfit(c);
+        Assert.Equal(new long[] { RENSADEXItems.ItemInstancesByItemId[107] }, RENSADEXItems.RemovedItems);
+        Refresh();
+        Assert.DoesNotContain("ci_w_wooden_sword", RENSADEXItems.EquippedItemsNames);
+
+        c.Equip("ci_w_wooden_sword");
+        c.Equip("ci_hair_m_01_brown");   // not owned: not saved
+        SaveOutfit(c);
+        Refresh();
+        Assert.Equal(new[] { "ci_adventure_shorts_m_blue", "ci_gender_male", "ci_raider_shirt_m_atmosphir", "ci_w_wooden_sword" }, RENSADEXItems.EquippedItemsNames);
+    }
+
+    [Fact]
+    public void BuyOffer_TakesThePriceAndTheItemIsOwned()
+    {
+        StartScene();
+        LogIn("tester", "secret1");
+        Customizer c = MyCharacter();
+        c.Equip("ci_hair_m_01_brown");
+        long[] offers = Customization.GetOffersToBuy();
+        Assert.Equal(new long[] { 301 }, offers);
+
+        Assert.True(Harness.Call((ok, err) => Request.PurchaseOffers(offers, ok, err)));
+        Refresh();
+        Assert.Equal(900, User.LocalPlayerInfo.atmoAccount.amount);
+        Assert.True(Res("ci_hair_m_01_brown").Owned);
+        Assert.DoesNotContain(301L, Customization.GetOffersToBuy());
+    }
+
+    [Fact]
+    public void BuyOffer_WithTooLittleFails_AndNothingIsTaken()
+    {
+        StartScene();
+        LogIn("portal_user", "portal1", false);
+        Customizer c = MyCharacter();
+        c.Equip("ci_adventure_boots_m_brown");   // 250 ATMO; the player has 150
+        long[] offers = Customization.GetOffersToBuy();
+        Assert.Equal(new long[] { 302 }, offers);
+
+        Assert.False(Harness.Call((ok, err) => Request.PurchaseOffers(offers, ok, err)));
+        Refresh();
+        Assert.Equal(150, User.LocalPlayerInfo.atmoAccount.amount);
+        Assert.False(Res("ci_adventure_boots_m_brown").Owned);
+    }
+
+    [Fact]
+    public void TimedItem_PastItsDuration_ShowsExpired()
+    {
+        StartScene();
+        LogIn("tester", "secret1");
+        CResource booster = Res("Booster_XP_2x");   // bought two hours ago, lasts one
+        Assert.Equal(3600, booster.Duration);
+        Assert.True(booster.PurchasedTimestamp > 0);
+        Assert.True(booster.IsExpired);
+        Assert.False(booster.Owned);
     }
 }
