@@ -189,4 +189,49 @@ public class ItemsTests : IDisposable
         Assert.True(booster.IsExpired);
         Assert.False(booster.Owned);
     }
+
+    /// The red carpet for a new player (REGISTER in the level browser): the steps, the form, then
+    /// what Customization's REGISTER button sends with REGISTER_USERS on: RegisterUserRequest, whose
+    /// success saves the outfit, puts the weapon on the quick bar and sets the red carpet done.
+    [Fact]
+    public void RedCarpet_NewPlayerRegisters_SavesAndIsDone()
+    {
+        StartScene();
+        Assert.True(Harness.Call((ok, err) => Request.GetGameContext(ok, err)));
+        Game.OfflineMode = false;   // as the start's answered ping leaves it
+        Login.GoToRedCarpet();
+        Harness.Until(() => RedCarpet.IsActive && RENSADEXItems.OffersReceived, 20f, "the red carpet and the offers");
+        Assert.Equal(RedCarpetStep.welcome, RedCarpet.Step);
+        Customizer c = MyCharacter();   // the avatar chosen from the lineup
+        c.SetResources("ci_adventure_shorts_m_blue#ci_gender_male#ci_raider_shirt_m_atmosphir#ci_w_wooden_sword#");
+        RedCarpet.Step = RedCarpetStep.fillIn;   // SelectAvatar, lite registration, not logged in
+        Assert.Equal("Step 4/4: Registration", RedCarpet.RedCarpetStepString());
+
+        RedCarpet.username = "newcomer";
+        RedCarpet.password = "secret22";
+        RedCarpet.email = "newcomer@example.com";
+        Customization.agreedTOS = false;
+        RedCarpet.fillInErrors = 0;
+        Assert.False(RedCarpet.ValidFillIn());
+        Assert.Equal(0x100, RedCarpet.fillInErrors);
+        Customization.agreedTOS = true;
+        RedCarpet.fillInErrors = 0;
+        Assert.True(RedCarpet.ValidFillIn());
+        Assert.True(Customization.REGISTER_USERS);
+
+        RedCarpet.registerNewUserRequest = true;
+        Request.RegisterNewUser(RedCarpet.username, RedCarpet.password, RedCarpet.email, RedCarpet.OnRegisterSuccessful, RedCarpet.OnRegisterFailure);
+        Harness.Until(() => RedCarpet.Step == RedCarpetStep.fillInSucess && !RedCarpet.saveNewUserCharacterRequest, 20f, "the registration");
+        Assert.True(Net.LoggedIn);
+        Assert.Equal("newcomer", Net.LoginName);
+        Assert.Equal("ci_w_wooden_sword", QuickBar.Items[1]);
+
+        ProfileInfo profile = new ProfileInfo(User.LocalPlayerInfo);
+        Assert.True(Harness.Call((ok, err) => Request.GetProfile(profile, ok, err)));
+        Harness.Until(() => Harness.Call((ok, err) => Request.GetRedCarpet(profile, ok, err)) && profile.redCarpetDone, 10f, "the red carpet done");
+        Refresh();
+        // lite registration (Game.LiteRegistration) skips the purchase: the sword is not owned and not saved
+        Assert.Equal(150, User.LocalPlayerInfo.atmoAccount.amount);
+        Assert.Equal(new[] { "ci_adventure_shorts_m_blue", "ci_gender_male", "ci_raider_shirt_m_atmosphir" }, RENSADEXItems.EquippedItemsNames);
+    }
 }
