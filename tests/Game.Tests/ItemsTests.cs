@@ -234,4 +234,26 @@ public class ItemsTests : IDisposable
         Assert.Equal(150, User.LocalPlayerInfo.atmoAccount.amount);
         Assert.Equal(new[] { "ci_adventure_shorts_m_blue", "ci_gender_male", "ci_raider_shirt_m_atmosphir" }, RENSADEXItems.EquippedItemsNames);
     }
+
+    /// A timed store item is locked while another one runs; an item needing another is locked until
+    /// that one is owned; a bought booster is owned and not expired.
+    [Fact]
+    public void Locking_TimedStoreItemsAndDependencies()
+    {
+        StartScene();
+        CharItem hat = Resource<CharItem>("ci_hat_needs_hair");
+        hat.dependencies = new[] { "ci_hair_m_01_brown" };
+        LogIn("tester", "secret1");
+        StoreItem xp = (StoreItem)Res("Booster_XP_2x"), coins = (StoreItem)Res("Booster_Coins_2x");
+        Assert.False(xp.IsLocked);   // nothing runs: the expired one and the never bought one
+        Assert.True(hat.IsLocked);
+
+        Assert.True(Harness.Call((ok, err) => Request.PurchaseOffers(new long[] { 308, 301 }, ok, err)));
+        Refresh();
+        Assert.True(coins.Owned);
+        Assert.False(coins.IsExpired);
+        Assert.True(xp.IsLocked);
+        Assert.False(hat.IsLocked);
+        Assert.Equal(18, User.LocalPlayerInfo.stratoAccount.amount);
+    }
 }
