@@ -197,7 +197,10 @@ public class ItemsTests : IDisposable
     public void RedCarpet_NewPlayerRegisters_SavesAndIsDone()
     {
         StartScene();
-        Assert.True(Harness.Call((ok, err) => Request.GetGameContext(ok, err)));
+        // the game context as the start fetches it (a second context request can stop the first)
+        Request.gameContextRequested = false;
+        Request.GetGameContext(null, null);
+        Harness.Until(() => Request.gameContextRequested, 20f, "the game context");
         Game.OfflineMode = false;   // as the start's answered ping leaves it
         Login.GoToRedCarpet();
         Harness.Until(() => RedCarpet.IsActive && RENSADEXItems.OffersReceived, 20f, "the red carpet and the offers");
