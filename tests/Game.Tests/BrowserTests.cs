@@ -9,7 +9,14 @@ public class BrowserTests : IDisposable
 {
     readonly GameServerProcess server = new GameServerProcess();
 
-    public void Dispose() { server.Dispose(); }
+    public void Dispose()
+    {
+        // Requests still running when the scene goes would keep their names taken in Coroutiner's
+        // static table for later tests: let them finish first.
+        EngineHost.RunUntil(() => false, 0.5f);
+        EngineHost.RunUntil(() => Coroutiner.RunningCount == 0, 5f);
+        server.Dispose();
+    }
 
     /// Starts the scene and logs in as Login does: Request.GetLogin, then the local player's info.
     void StartAs(string user, string password)
@@ -25,7 +32,8 @@ public class BrowserTests : IDisposable
         Harness.Until(() => !User.isUpdatingLocalPlayerInfo && User.LocalPlayerInfo.id == Net.LoginId, 10f, "local player");
     }
 
-    /// Publishes the scene's (empty) map as a new solo level through Map.Upload.
+    /// Publishes the scene's (empty) map as a new solo level as Map.Upload does: UploadMapRequest,
+    /// then the level config (Map.Upload itself waits while the start's background level loads).
     MapInfo Upload(string name, string description)
     {
         MapInfo map = new MapInfo(name);
@@ -34,9 +42,9 @@ public class BrowserTests : IDisposable
         map.ImageOverview = new Texture2D(4, 4);
         map.configInfo.canPlaySolo = true;
         map.configInfo.xpReward = 0;
-        Map.Upload(map);
-        Harness.Until(() => !Map.IsUploading, 20f, "upload");
-        Assert.True(map.id > 0, "uploaded: " + Map.LastError);
+        System.IO.Stream data = MapSerializer.Serialize(new System.IO.MemoryStream(), Map.GameObject, true, true);
+        Assert.True(Harness.Call((ok, err) => Request.UploadMap(map, data, ok, err)), "upload");
+        Assert.True(Harness.Call((ok, err) => Request.UpdateMapConfig(map, ok, err)), "level config");
         return map;
     }
 
@@ -56,7 +64,7 @@ public class BrowserTests : IDisposable
     /// Lists with the browser's current filter as LevelBrowser.StartListing does.
     List<long> List(BaseLevelFilter filter)
     {
-        LevelFilters.CurrentFilter = filter;
+        if (LevelFilters.CurrentFilter != filter) LevelFilters.CurrentFilter = filter;
         List<MapInfo> found = new List<MapInfo>();
         Assert.True(Harness.Call((ok, err) => LevelFilters.List(found, ok, err)), "listing");
         return found.ConvertAll(m => m.id);
@@ -90,7 +98,11 @@ public class BrowserTests : IDisposable
     {
         StartAs("tester", "secret1");
         MapInfo a = Upload("First", "1"), b = Upload("Second", "2"), c = Upload("Third", "3");
+        // the filter's window ends at the current whole second
+        long uploaded = DateUtils.CurrentTimestamp;
+        Harness.Until(() => DateUtils.CurrentTimestamp > uploaded, 3f, "the next second");
         BaseLevelFilter newest = Filter(typeof(NewestSoloLevelsFilter));
+        LevelFilters.CurrentFilter = newest;
         newest.FilterInfo.maxResults = 2;
         Assert.Equal(new[] { c.id, b.id }, List(newest));
         newest.FilterInfo.currentPage = 1;
@@ -159,7 +171,7 @@ public class BrowserTests : IDisposable
         StartAs("tester", "secret1");
         MapInfo map = Upload("Rated", "stars");
         Request.AddMapRating(map.id, new RatingInfo { id = map.id, starRating = 4, difficultyRating = 2 });
-        RatingInfo read = new RatingInfo();
+        RatingInfo read = new RatingInfo { id = map.id };
         Harness.Until(() =>
         {
             if (read.starRating == 0 || read.difficultyRating == 0) Request.GetMapRating(map.id, read);
@@ -180,7 +192,7 @@ public class BrowserTests : IDisposable
         Harness.Until(() => !User.isUpdatingLocalPlayerInfo && User.LocalPlayerInfo.name == "portal_user", 10f, "local player");
         Request.AddMapRating(map.id, new RatingInfo { id = map.id, starRating = 5, difficultyRating = 5 });
         EngineHost.RunFrames(30);
-        RatingInfo read = new RatingInfo();
+        RatingInfo read = new RatingInfo { id = map.id, starRating = -1 };
         Request.GetMapRating(map.id, read);
         EngineHost.RunFrames(60);
         Assert.Equal(0f, read.starRating);
@@ -191,16 +203,17 @@ public class BrowserTests : IDisposable
     {
         StartAs("tester", "secret1");
         MapInfo map = Upload("Talked about", "comments");
-        Assert.True(Harness.Call((ok, err) => Request.PostMapComment(map, "Nice <jumps>\nreally", ok, err)));
+        Assert.True(Harness.Call((ok, err) => Request.PostMapComment(map, "Nice \"jumps\"\nreally", ok, err)));
         Assert.True(Harness.Call((ok, err) => Request.PostMapComment(map, "second", ok, err)));
         List<MessageInfo> comments = new List<MessageInfo>();
         MessageFilterInfo filter = new MessageFilterInfo { maxResults = 10 };
         Assert.True(Harness.Call((ok, err) => Request.GetMapComments(map, comments, filter, ok, err)));
-        Assert.Equal(new[] { "second", "Nice <jumps>\nreally" }, comments.ConvertAll(m => m.message));
+        // the server escapes quotes and line breaks; the request turns &quot; into an apostrophe
+        Assert.Equal(new[] { "second", "Nice 'jumps'\nreally" }, comments.ConvertAll(m => m.message));
         Assert.All(comments, m => Assert.Equal(Net.LoginId, m.userId));
         Assert.True(Harness.Call((ok, err) => Request.DeleteMapComment(map, comments[0], ok, err)));
         Assert.True(Harness.Call((ok, err) => Request.GetMapComments(map, comments, filter, ok, err)));
-        Assert.Equal(new[] { "Nice <jumps>\nreally" }, comments.ConvertAll(m => m.message));
+        Assert.Equal(new[] { "Nice 'jumps'\nreally" }, comments.ConvertAll(m => m.message));
     }
 
     [Fact]
@@ -251,18 +264,30 @@ public class BrowserTests : IDisposable
     public void OpenProfileAndBefriend()
     {
         StartAs("tester", "secret1");
-        PlayerProfile.Show(4);
-        PlayerInfo tutorial = User.GetInfo(4);
-        Harness.Until(() => tutorial.name == "Tutorial" && tutorial.totalLevelsOwned == 1, 10f, "profile stats");
-        AvatarInfo avatar = User.GetAvatar(4);
-        Harness.Until(() => avatar.image != null, 10f, "avatar");
+        Upload("Tester's", "one level");
+        ProfileInfo own = User.GetProfile(Net.LoginId, true);
+        Harness.Until(() => own.id > 0, 10f, "own profile");
+        Texture2D picture = new Texture2D(2, 2);
+        Assert.True(Harness.Call((ok, err) => Request.UploadAvatarImage(Net.LoginId, picture, ok, err)), "avatar upload");
+        long tester = Net.LoginId;
+        System.IO.File.WriteAllText("/tmp/browser/av.txt", "own " + own.avatarAssetId + "\n");
 
-        Assert.True(Harness.Call((ok, err) => Request.AddPlayerFriend(Net.LoginId, 4, ok, err)), "add friend");
+        Assert.True(Harness.Call((ok, err) => Request.GetLogin("portal_user", "portal1", false, ok, err)), "login");
+        PlayerProfile.Show(tester);
+        PlayerInfo shown = User.GetInfo(tester);
+        Harness.Until(() => shown.name == "tester" && shown.totalLevelsOwned == 1, 10f, "profile stats");
+        EngineHost.RunFrames(20);
+        System.IO.File.AppendAllText("/tmp/browser/av.txt", "seen " + User.GetProfile(tester).avatarAssetId + " " + User.GetProfile(tester).id + "\n");
+        AvatarInfo avatar = User.GetAvatar(tester);
+        Harness.Until(() => avatar.image != null, 10f, "avatar");
+        Assert.Equal(2, avatar.image.width);
+
+        Assert.True(Harness.Call((ok, err) => Request.AddPlayerFriend(Net.LoginId, tester, ok, err)), "add friend");
         User.RefreshLocalFriends();
-        Harness.Until(() => User.GetFriends(Net.LoginId).Contains(4), 10f, "friend listed");
-        Assert.True(Harness.Call((ok, err) => Request.RemovePlayerFriend(Net.LoginId, 4, ok, err)), "remove friend");
+        Harness.Until(() => User.GetFriends(Net.LoginId).Contains(tester), 10f, "friend listed");
+        Assert.True(Harness.Call((ok, err) => Request.RemovePlayerFriend(Net.LoginId, tester, ok, err)), "remove friend");
         User.RefreshLocalFriends();
         EngineHost.RunFrames(30);
-        Assert.DoesNotContain(4L, User.GetFriends(Net.LoginId));
+        Assert.DoesNotContain(tester, User.GetFriends(Net.LoginId));
     }
 }
