@@ -69,7 +69,7 @@ public static class Scene
         net.enemyCharacters = Add(net.gameObject, "EnemyCharacters");
         net.others = Add(net.gameObject, "Others");
         net.teams = Add(net.gameObject, "Teams");
-        Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer));
+        Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer), typeof(MapTime));
 
         // The root and its screens come last, so the singletons are awake when the screens wake.
         Root = Add(null, "Game", typeof(Game), typeof(IPCFile));

@@ -1,0 +1,248 @@
+// The multiplayer jobs: the game (this process, the startup scene) and a second player (a raw LitePeer of
+// stubs/Photon driven by the test with the game's own wire codes and package classes) in one room of the
+// server stand-in's relay, with the lobby session on its web API.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using ExitGames.Client.Photon;
+using UnityEngine;
+using Xunit;
+
+public class MultiplayerTests : IDisposable
+{
+    // PhotonEx's event codes and data keys (internal there)
+    const byte EV_CLOSE_CONNECTION = 111, EV_PACKAGE_STREAM_RELIABLE = 112, EV_PACKAGE_STREAM_UNRELIABLE = 113, EV_PACKAGE_RPC = 114;
+    const byte TABLE_PACKAGE_DATA = 68;
+
+    /// The second player: a LitePeer whose callbacks are kept for the test to look at.
+    sealed class OtherPlayer : IPhotonPeerListener
+    {
+        public readonly LitePeer Peer;
+        public bool Connected;
+        public int ActorNr = -1;
+        public int[] Actors = new int[0];
+        public readonly List<int> Left = new List<int>();
+        public readonly List<Packages.RPCPackage> Rpcs = new List<Packages.RPCPackage>();
+        public readonly List<Packages.StreamDataPackage> Streams = new List<Packages.StreamDataPackage>();
+
+        public OtherPlayer(GameServerProcess server)
+        {
+            PhotonPeer.RelayAddress = "127.0.0.1:" + server.RelayPort;
+            Peer = new LitePeer(this, true);
+            Assert.True(Peer.Connect("usa.server.example:4530", "Lite"));
+            Pump(() => Connected, "the second player's connection");
+        }
+
+        /// Runs the game's frames while serving this peer too.
+        public void Pump(Func<bool> cond, string what)
+        {
+            Harness.Until(() => { Peer.Service(); return cond(); }, 15f, what);
+        }
+
+        public void Join(string room)
+        {
+            Peer.OpJoin(room);
+            Pump(() => ActorNr != -1, "the second player's join");
+        }
+
+        /// Sends an RPC as the game's Packages do (event 114, Data{68: bytes}).
+        public void SendRpc(string name, NetworkPlayerEx target, byte group, params object[] args)
+        {
+            Packages.RPCPackage p = new Packages.RPCPackage();
+            p.group = group;
+            p.sender = new NetworkPlayerEx(ActorNr);
+            p.target = target;
+            p.name = name;
+            p.parameters = args;
+            Hashtable data = new Hashtable();
+            data[TABLE_PACKAGE_DATA] = p.ToByteArray(false);
+            Peer.OpRaiseEvent(EV_PACKAGE_RPC, data, true);
+        }
+
+        public void DebugReturn(DebugLevel level, string debug) { }
+
+        public void PeerStatusCallback(StatusCode returnCode)
+        {
+            Connected = returnCode == StatusCode.Connect;
+        }
+
+        public void OperationResult(byte opCode, int returnCode, Hashtable returnValues, short invocID)
+        {
+            if (opCode == (byte)LiteOpCode.Join) ActorNr = (int)returnValues[(byte)LiteOpKey.ActorNr];
+        }
+
+        public void EventAction(byte eventCode, Hashtable ev)
+        {
+            int actor = (int)ev[(byte)LiteEventKey.ActorNr];
+            Hashtable data = ev[(byte)LiteEventKey.Data] as Hashtable;
+            switch (eventCode)
+            {
+                case (byte)LiteEventCode.Join: Actors = (int[])ev[(byte)LiteEventKey.ActorList]; break;
+                case (byte)LiteEventCode.Leave: Left.Add(actor); break;
+                case EV_PACKAGE_RPC:
+                    Packages.RPCPackage rpc = new Packages.RPCPackage();
+                    rpc.Parse((byte[])data[TABLE_PACKAGE_DATA], false);
+                    Rpcs.Add(rpc);
+                    break;
+                case EV_PACKAGE_STREAM_RELIABLE:
+                case EV_PACKAGE_STREAM_UNRELIABLE:
+                    Packages.StreamDataPackage s = new Packages.StreamDataPackage();
+                    s.reliable = eventCode == EV_PACKAGE_STREAM_RELIABLE;
+                    s.Parse((byte[])data[TABLE_PACKAGE_DATA], false);
+                    Streams.Add(s);
+                    break;
+            }
+        }
+    }
+
+    static void StartAndLogIn(GameServerProcess server)
+    {
+        if (Environment.GetEnvironmentVariable("MP_DEBUG") != null)
+        {
+            var w = new System.IO.StreamWriter("/tmp/mp.log") { AutoFlush = true }; Console.SetOut(w); Console.SetError(w);
+            EngineHost.Reset();
+            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(data);
+            Scene.Build(new SceneSettings { DataPath = data, ServiceURL = server.ServiceURL, AssetsURL = server.AssetsURL, RelayAddress = "127.0.0.1:" + server.RelayPort, Platform = RuntimePlatform.WindowsEditor });
+        }
+        else Harness.StartGame(server);
+        Harness.Until(() => Request.Instance != null, 5f, "the Request instance");
+        Assert.True(Harness.Call((ok, err) => Request.GetLogin("tester", "secret1", false, ok, err)));
+        // the login screen's own steps (profile, red carpet) settle before the player goes to the coop browser
+        Harness.Until(() => User.LocalProfile != null && User.LocalProfile.id > 0, 20f, "the player's profile");
+        EngineHost.RunUntil(() => false, 1f);
+        Game.SwitchToLevelBrowser(LevelBrowserMode.Coop);
+    }
+
+    /// Hosts a Coop session on level 10 as the level browser's "Create Now!" does.
+    static void HostCoop(string name)
+    {
+        MapInfo map = new MapInfo();
+        Assert.True(Harness.Call((ok, err) => Request.GetMap(10, map, ok, err)));
+        Map.currentMap = map;
+        Rulebook.GameMode = GameMode.Coop;
+        LevelBrowser.sessionName = name;
+        Net.InitializeServer(name, 4);
+        Harness.Until(() => NetworkEx.isServer && Net.CurrentSession != null && Net.CurrentSession.sessionId > 0, 20f, "the hosted session");
+    }
+    /// The lobby's session list as the level browser asks for it.
+    static SessionInfo FindSession(long sessionId)
+    {
+        Assert.True(Harness.Call((ok, err) => Request.GetSessionsList(new SessionsFilterInfo { maxResults = 30, state = "ACTIVE" }, ok, err)));
+        return Array.Find(Net.SessionList, s => s.sessionId == sessionId);
+    }
+
+    /// The game hosting, the second player in its room.
+    static OtherPlayer HostWithSecondPlayer(GameServerProcess server)
+    {
+        StartAndLogIn(server);
+        HostCoop("coop two");
+        OtherPlayer other = new OtherPlayer(server);
+        other.Join("game" + Net.CurrentSession.sessionId);
+        other.Pump(() => NetworkEx.connections.Length == 2, "the host to see the second player");
+        return other;
+    }
+
+    static T Rpc<T>(OtherPlayer other, string name, int index)
+    {
+        Packages.RPCPackage p = other.Rpcs.Find(r => r.name == name);
+        return (T)p.parameters[index];
+    }
+
+    /// Leaves the room so the next test's game starts disconnected (the networking classes are static).
+    public void Dispose()
+    {
+        Net.Disconnect();
+        PhotonEx.Disconnect();
+    }
+
+    [Fact]
+    public void Host_CoopSession_CreatesTheWebSessionAndJoinsItsRoom()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        StartAndLogIn(server);
+        HostCoop("coop one");
+
+        Assert.Equal("game" + Net.CurrentSession.sessionId, PhotonEx.GameName);
+        Assert.Equal(1, PhotonEx.MyActorNr);
+        SessionInfo listed = FindSession(Net.CurrentSession.sessionId);
+        Assert.NotNull(listed);
+        Assert.Equal("coop one", listed.name);
+        Assert.Equal(GameMode.Coop, listed.mode);
+        Assert.Equal(Net.LoginId, listed.ownerId);
+        Assert.Equal(",1,", listed.connectedPlayers);
+    }
+
+    [Fact]
+    public void Join_SecondPlayerFindsTheSessionInTheListAndJoinsItsRoom()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        StartAndLogIn(server);
+        HostCoop("coop two");
+        SessionInfo found = FindSession(Net.CurrentSession.sessionId);
+        Assert.Equal("usa.server.example", found.ipAddressLocal);
+        Assert.Equal(4530, found.port);
+
+        OtherPlayer other = new OtherPlayer(server);
+        other.Join("game" + found.sessionId);
+        Assert.Equal(2, other.ActorNr);
+        other.Pump(() => other.Actors.Length == 2, "the join event");
+        Assert.Equal(new[] { 1, 2 }, other.Actors);
+        other.Pump(() => NetworkEx.connections.Length == 2, "the host to see the second player");
+        Assert.True(NetworkEx.isServer);
+    }
+
+    [Fact]
+    public void Sync_AnRpcAndAStateChangeReachTheOtherPlayer()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        OtherPlayer other = HostWithSecondPlayer(server);
+
+        // an RPC from the second player to the host, which answers it to that player
+        other.SendRpc("Net_Ping", NetworkPlayerEx.Server, (byte)Net.RPCNV.group, 12.5f);
+        other.Pump(() => other.Rpcs.Exists(r => r.name == "Net_PingResponse"), "the ping's answer");
+        Assert.Equal(12.5f, Rpc<float>(other, "Net_PingResponse", 0));
+        Assert.Equal(2, other.Rpcs.Find(r => r.name == "Net_PingResponse").target.actorNr);
+
+        // the host's map clock state, then its change after a restore
+        NetworkViewIDEx time = MapTime.GetViewID();
+        other.Pump(() => other.Streams.Exists(p => p.networkViewID == time), "the map time stream");
+        other.Streams.Clear();
+        Map.MapTime.Restore();
+        other.Pump(() => other.Streams.Exists(p => p.networkViewID == time), "the changed map time stream");
+    }
+
+    [Fact]
+    public void Chat_ReachesTheOtherPlayer_BothWays()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        OtherPlayer other = HostWithSecondPlayer(server);
+
+        Chat.SendMessage("tester", "hello two");
+        other.Pump(() => other.Rpcs.Exists(r => r.name == "Chat_Message" && (string)r.parameters[1] == "hello two"), "the host's chat line");
+
+        other.SendRpc("Chat_Message", NetworkPlayerEx.All, 4, "second", "hello host");
+        other.Pump(() => Chat.chatLog.Exists(m => m.message.Contains("hello host")), "the second player's chat line");
+    }
+
+    [Fact]
+    public void HostLeaves_TheOtherPlayerIsDisconnected()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        StartAndLogIn(server);
+        SessionInfo session = new SessionInfo { name = "their game", mode = GameMode.Coop, levelId = 10, maxUsers = 4, ownerId = Net.LoginId, state = "ACTIVE",
+            ipAddressLocal = "usa.server.example", ipAddressExternal = "usa.server.example", ipAddressNat = "usa.server.example", port = 4530, connectedPlayers = ",4," };
+        Assert.True(Harness.Call((ok, err) => Request.CreateSession(session, ok, err)));
+        OtherPlayer host = new OtherPlayer(server);
+        host.Join("game" + session.sessionId);
+
+        SessionInfo found = FindSession(session.sessionId);
+        Assert.True(Net.Connect(found));
+        host.Pump(() => NetworkEx.isClient, "the game to join as a client");
+        Assert.Equal(2, PhotonEx.MyActorNr);
+
+        host.Peer.Disconnect();
+        Harness.Until(() => !NetworkEx.isClientOrServer && PhotonEx.Disconnected, 10f, "the game to see the host leave");
+        Harness.Until(() => LevelBrowser.IsActive, 10f, "the level browser");
+    }
+}
