@@ -261,7 +261,7 @@ public class Packages : MonoBehaviourEx {
           if (package != null)
           {
             bool compress = false;            
-            var bytes = package.ToByteArray(package.reliable);
+            var bytes = package.ToByteArray(compress);
             if (NetworkEx.Type == NetType.Photon)
             {
               PhotonEx.SendPackage(bytes, compress, package.reliable, false);
@@ -278,7 +278,7 @@ public class Packages : MonoBehaviourEx {
           if (package2 != null)
           {
             bool compress = false;            
-            var bytes = package2.ToByteArray(true);
+            var bytes = package2.ToByteArray(compress);
             if (NetworkEx.Type == NetType.Photon)
             {              
               PhotonEx.SendPackage(bytes, compress, true, true);

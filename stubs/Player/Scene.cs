@@ -39,7 +39,7 @@ public static class Scene
 
         foreach (Type t in new Type[] {
             typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
-            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers), typeof(MapTime),
+            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Packages), typeof(Servers),
             typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
             typeof(GameHUD), typeof(Ammunition), typeof(Sun), typeof(Music), typeof(AudioEx), typeof(InputEx),
             typeof(Materials), typeof(Shaders), typeof(Particles), typeof(FPSProfiler) })
@@ -56,12 +56,13 @@ public static class Scene
         grid.selectionBundle = Add(grid.gameObject, "SelectionBundle").transform;
         grid.axisGuizmo = Add(grid.gameObject, "AxisGizmo", typeof(Camera), typeof(AxisGizmo)).GetComponent<AxisGizmo>();
 
-        // The networked singletons carry their NetworkView, which observes them.
+        // The networked singletons carry their NetworkView, which observes them (RPCs only, no state stream).
         Net net = null;
         foreach (Type t in new Type[] { typeof(Net), typeof(MapNet), typeof(NetHit), typeof(NetEvent), typeof(Chat), typeof(Rulebook) })
         {
             GameObject go = Add(null, t.Name, t, typeof(NetworkView));
             go.GetComponent<NetworkView>().observed = go.GetComponent(t);
+            go.GetComponent<NetworkView>().stateSynchronization = NetworkStateSynchronization.Off; // RPC-only views: NetworkViewEx gathers RPCs only then
             net = net ?? go.GetComponent<Net>();
         }
         net.players = Add(net.gameObject, "Players");

@@ -36,7 +36,8 @@ public class MultiplayerTests : IDisposable
         /// Runs the game's frames while serving this peer too.
         public void Pump(Func<bool> cond, string what)
         {
-            Harness.Until(() => { Peer.Service(); return cond(); }, 15f, what);
+            bool done = EngineHost.RunUntil(() => { Peer.Service(); return cond(); }, 15f);
+            Assert.True(done, "timed out waiting for " + what + " [events " + string.Join(",", Events) + " rpcs " + string.Join(",", Rpcs.ConvertAll(r => r.name)) + "]");
         }
 
         public void Join(string room)
@@ -71,8 +72,10 @@ public class MultiplayerTests : IDisposable
             if (opCode == (byte)LiteOpCode.Join) ActorNr = (int)returnValues[(byte)LiteOpKey.ActorNr];
         }
 
+        public readonly List<byte> Events = new List<byte>();
         public void EventAction(byte eventCode, Hashtable ev)
         {
+            Events.Add(eventCode);
             int actor = (int)ev[(byte)LiteEventKey.ActorNr];
             Hashtable data = ev[(byte)LiteEventKey.Data] as Hashtable;
             switch (eventCode)
@@ -81,7 +84,7 @@ public class MultiplayerTests : IDisposable
                 case (byte)LiteEventCode.Leave: Left.Add(actor); break;
                 case EV_PACKAGE_RPC:
                     Packages.RPCPackage rpc = new Packages.RPCPackage();
-                    rpc.Parse((byte[])data[TABLE_PACKAGE_DATA], false);
+                    try { rpc.Parse((byte[])data[TABLE_PACKAGE_DATA], false); } catch (Exception e) { throw new Exception(BitConverter.ToString((byte[])data[TABLE_PACKAGE_DATA]), e); }
                     Rpcs.Add(rpc);
                     break;
                 case EV_PACKAGE_STREAM_RELIABLE:
@@ -97,6 +100,8 @@ public class MultiplayerTests : IDisposable
 
     static void StartAndLogIn(GameServerProcess server)
     {
+        // RPC names stay registered to the previous test's (destroyed) views: the game has one scene per process
+        ((IDictionary)typeof(NetworkViewEx).GetField("rpcNameToNV", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         if (Environment.GetEnvironmentVariable("MP_DEBUG") != null)
         {
             var w = new System.IO.StreamWriter("/tmp/mp.log") { AutoFlush = true }; Console.SetOut(w); Console.SetError(w);
