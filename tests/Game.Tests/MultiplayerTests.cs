@@ -209,12 +209,51 @@ public class MultiplayerTests : IDisposable
         Assert.Equal(12.5f, Rpc<float>(other, "Net_PingResponse", 0));
         Assert.Equal(2, other.Rpcs.Find(r => r.name == "Net_PingResponse").target.actorNr);
 
-        // the host's map clock state, then its change after a restore
+        // the host's map clock state (sent whole on the player's request, as a joining client asks), then its change
         NetworkViewIDEx time = MapTime.GetViewID();
+        other.SendRpc("Net_InvalidateAllStreamDatas", NetworkPlayerEx.All, (byte)Net.RPCNV.group);
         other.Pump(() => other.Streams.Exists(p => p.networkViewID == time), "the map time stream");
+        Packages.StreamDataPackage whole = other.Streams.Find(p => p.networkViewID == time);
+        Assert.True(whole.reliable);
+        Assert.Equal(0, whole.data[0]);
+        byte[] state = whole.data[1..];
+        Assert.Equal(MapTime.RestoreCount, ReadMapTime(state).restoreCount);
+
         other.Streams.Clear();
         Map.MapTime.Restore();
         other.Pump(() => other.Streams.Exists(p => p.networkViewID == time), "the changed map time stream");
+        Packages.StreamDataPackage delta = other.Streams.Find(p => p.networkViewID == time);
+        Assert.Equal(1, delta.data[0]);
+        byte[] changed = ApplyDelta(state, delta.data[1..]);
+        Assert.Equal(MapTime.RestoreCount, ReadMapTime(changed).restoreCount);
+    }
+
+    /// MapTime's stream: the network time it started at and its restore count.
+    static (double start, int restoreCount) ReadMapTime(byte[] data)
+    {
+        BitStreamEx reader = new BitStreamEx(false);
+        reader.Data = data;
+        double start = 0;
+        int count = 0;
+        reader.Serialize(ref start);
+        reader.Serialize(ref count);
+        return (start, count);
+    }
+
+    /// A reliable stream's delta on the wire: item count, then per item start, deleted, inserted and the inserted bytes.
+    static byte[] ApplyDelta(byte[] last, byte[] delta)
+    {
+        List<byte> result = new List<byte>();
+        int i = 0, at = 1;
+        for (int n = 0; n < delta[0]; n++)
+        {
+            int start = delta[at++], deleted = delta[at++], inserted = delta[at++];
+            while (i < start) result.Add(last[i++]);
+            i += deleted;
+            for (int j = 0; j < inserted; j++) result.Add(delta[at++]);
+        }
+        while (i < last.Length) result.Add(last[i++]);
+        return result.ToArray();
     }
 
     [Fact]
