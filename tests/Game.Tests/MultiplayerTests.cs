@@ -11,7 +11,7 @@ using Xunit;
 public class MultiplayerTests : IDisposable
 {
     // PhotonEx's event codes and data keys (internal there)
-    const byte EV_CLOSE_CONNECTION = 111, EV_PACKAGE_STREAM_RELIABLE = 112, EV_PACKAGE_STREAM_UNRELIABLE = 113, EV_PACKAGE_RPC = 114;
+    const byte EV_PACKAGE_STREAM_RELIABLE = 112, EV_PACKAGE_STREAM_UNRELIABLE = 113, EV_PACKAGE_RPC = 114;
     const byte TABLE_PACKAGE_DATA = 68;
 
     /// The second player: a LitePeer whose callbacks are kept for the test to look at.
@@ -102,15 +102,7 @@ public class MultiplayerTests : IDisposable
     {
         // RPC names stay registered to the previous test's (destroyed) views: the game has one scene per process
         ((IDictionary)typeof(NetworkViewEx).GetField("rpcNameToNV", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
-        if (Environment.GetEnvironmentVariable("MP_DEBUG") != null)
-        {
-            var w = new System.IO.StreamWriter("/tmp/mp.log") { AutoFlush = true }; Console.SetOut(w); Console.SetError(w);
-            EngineHost.Reset();
-            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(data);
-            Scene.Build(new SceneSettings { DataPath = data, ServiceURL = server.ServiceURL, AssetsURL = server.AssetsURL, RelayAddress = "127.0.0.1:" + server.RelayPort, Platform = RuntimePlatform.WindowsEditor });
-        }
-        else Harness.StartGame(server);
+        Harness.StartGame(server);
         Harness.Until(() => Request.Instance != null, 5f, "the Request instance");
         Assert.True(Harness.Call((ok, err) => Request.GetLogin("tester", "secret1", false, ok, err)));
         // the login screen's own steps (profile, red carpet) settle before the player goes to the coop browser
@@ -288,5 +280,78 @@ public class MultiplayerTests : IDisposable
         host.Peer.Disconnect();
         Harness.Until(() => !NetworkEx.isClientOrServer && PhotonEx.Disconnected, 10f, "the game to see the host leave");
         Harness.Until(() => LevelBrowser.IsActive, 10f, "the level browser");
+    }
+
+    [Fact]
+    public void BitStreamEx_PacksEachValueTypeWithItsTag_AndReadsItBack()
+    {
+        object[] sent = { true, 'x', "plain text", (short)-3, 70000, 1.5f, new Vector3(1, 2, 3), new Quaternion(0, 0.5f, 0, 1),
+            new NetworkViewIDEx(2, 7), new NetworkPlayerEx(5), null };
+        BitStreamEx writer = new BitStreamEx(true);
+        writer.Serialize(ref sent);
+        object[] got = null;
+        BitStreamEx reader = new BitStreamEx(false);
+        reader.Data = writer.Data;
+        reader.Serialize(ref got);
+        Assert.Equal(sent, got);
+
+        // a null string goes as length 0 and comes back empty
+        string none = null;
+        writer = new BitStreamEx(true);
+        writer.Serialize(ref none);
+        reader = new BitStreamEx(false);
+        reader.Data = writer.Data;
+        reader.Serialize(ref none);
+        Assert.Equal(string.Empty, none);
+
+        // a corrupt length is refused before reading past the end
+        reader = new BitStreamEx(false);
+        reader.Data = new byte[] { 100, 0, 0, 0, 65 };
+        Assert.Throws<System.IO.EndOfStreamException>(() => reader.Serialize(ref none));
+    }
+
+    [Fact]
+    public void BitStreamEx_PacksFloatsIntoOneChar()
+    {
+        Assert.Equal(127, (int)BitStreamEx.FloatToChar(0.5f, 0f, 1f));
+        Assert.Equal(255, (int)BitStreamEx.FloatToChar(2f, 0f, 1f));
+        Assert.Equal(10f + 20f * 127 / 256f, BitStreamEx.CharToFloat((char)127, 10f, 30f), 4);
+
+        // [-1, 1] on 0..254: the reader gets the quantized value, the writer keeps its own
+        float f = 0.5f;
+        BitStreamEx writer = new BitStreamEx(true);
+        writer.SerializeAsCharMax1(ref f);
+        Assert.Equal(0.5f, f);
+        float read = 0f;
+        BitStreamEx reader = new BitStreamEx(false);
+        reader.Data = writer.Data;
+        reader.SerializeAsCharMax1(ref read);
+        Assert.Equal(63f / 127f, read, 5);
+    }
+
+    [Fact]
+    public void Packages_CompressOnlyWhenAllowed_AndParseTheirOwnCompression()
+    {
+        Harness.StartGame(null, false);
+        Packages.RPCPackage rpc = new Packages.RPCPackage();
+        rpc.sender = new NetworkPlayerEx(3);
+        rpc.target = NetworkPlayerEx.All;
+        rpc.name = "Chat_Message";
+        rpc.parameters = new object[] { "someone", new string('a', 200) };
+
+        DebugEx.Instance.debugCompressPackages = false;
+        byte[] plain = rpc.ToByteArray(true);
+        DebugEx.Instance.debugCompressPackages = true;
+        byte[] zipped = rpc.ToByteArray(true);
+        Assert.True(zipped.Length < plain.Length);
+
+        Packages.RPCPackage back = new Packages.RPCPackage();
+        back.Parse(zipped, true);
+        Assert.Equal("Chat_Message", back.name);
+        Assert.Equal(3, back.sender.actorNr);
+        Assert.Equal(rpc.parameters, back.parameters);
+        Packages.RPCPackage same = new Packages.RPCPackage();
+        same.Parse(plain, false);
+        Assert.Equal(rpc.parameters, same.parameters);
     }
 }
