@@ -41,7 +41,7 @@ public static class Scene
 
         foreach (Type t in new Type[] {
             typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
-            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Servers),
+            typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Packages), typeof(Servers),
             typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
             typeof(GameHUD), typeof(Ammunition), typeof(Music), typeof(AudioEx), typeof(InputEx),
             typeof(Materials), typeof(Shaders), typeof(Particles), typeof(FPSProfiler) })
@@ -59,12 +59,13 @@ public static class Scene
         grid.selectionBundle = Add(grid.gameObject, "SelectionBundle").transform;
         grid.axisGuizmo = Add(grid.gameObject, "AxisGizmo", typeof(Camera), typeof(AxisGizmo)).GetComponent<AxisGizmo>();
 
-        // The networked singletons carry their NetworkView, which observes them.
+        // The networked singletons carry their NetworkView, which observes them (RPCs only, no state stream).
         Net net = null;
-        foreach (Type t in new Type[] { typeof(Net), typeof(MapNet), typeof(NetHit), typeof(NetEvent), typeof(Chat) })
+        foreach (Type t in new Type[] { typeof(Net), typeof(NetHit), typeof(NetEvent), typeof(Chat) })
         {
             GameObject go = Add(null, t.Name, t, typeof(NetworkView));
             go.GetComponent<NetworkView>().observed = go.GetComponent(t);
+            go.GetComponent<NetworkView>().stateSynchronization = NetworkStateSynchronization.Off; // RPC-only views: NetworkViewEx gathers RPCs only then
             net = net ?? go.GetComponent<Net>();
         }
         net.players = Add(net.gameObject, "Players");
@@ -72,10 +73,16 @@ public static class Scene
         net.enemyCharacters = Add(net.gameObject, "EnemyCharacters");
         net.others = Add(net.gameObject, "Others");
         net.teams = Add(net.gameObject, "Teams");
-        // The map object also holds the map's clock and its rulebook (Map.MapTime, MapSerializer
-        // writes map.GetComponent<Rulebook>()), the rulebook with its observing NetworkView.
-        GameObject map = Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer), typeof(MapTime), typeof(Rulebook), typeof(NetworkView));
-        map.GetComponent<NetworkView>().observed = map.GetComponent<Rulebook>();
+        // The map object also holds the map's clock, its rulebook and MapNet (Map.MapTime, MapSerializer
+        // writes map.GetComponent<Rulebook>(), MapNet reads its own GetComponent<Rulebook>()); the
+        // rulebook and MapNet each with the NetworkView that observes it.
+        GameObject map = Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer), typeof(MapTime), typeof(Rulebook), typeof(MapNet));
+        foreach (Type t in new Type[] { typeof(Rulebook), typeof(MapNet) })
+        {
+            NetworkView view = map.AddComponent<NetworkView>();
+            view.observed = map.GetComponent(t);
+            view.stateSynchronization = NetworkStateSynchronization.Off;
+        }
 
         // The root and its screens come last, so the singletons are awake when the screens wake.
         Root = Add(null, "Game", typeof(Game), typeof(IPCFile));

@@ -11,7 +11,7 @@ using Xunit;
 public class MultiplayerTests : IDisposable
 {
     // PhotonEx's event codes and data keys (internal there)
-    const byte EV_CLOSE_CONNECTION = 111, EV_PACKAGE_STREAM_RELIABLE = 112, EV_PACKAGE_STREAM_UNRELIABLE = 113, EV_PACKAGE_RPC = 114;
+    const byte EV_PACKAGE_STREAM_RELIABLE = 112, EV_PACKAGE_STREAM_UNRELIABLE = 113, EV_PACKAGE_RPC = 114;
     const byte TABLE_PACKAGE_DATA = 68;
 
     /// The second player: a LitePeer whose callbacks are kept for the test to look at.
@@ -36,7 +36,8 @@ public class MultiplayerTests : IDisposable
         /// Runs the game's frames while serving this peer too.
         public void Pump(Func<bool> cond, string what)
         {
-            Harness.Until(() => { Peer.Service(); return cond(); }, 15f, what);
+            bool done = EngineHost.RunUntil(() => { Peer.Service(); return cond(); }, 15f);
+            Assert.True(done, "timed out waiting for " + what + " [events " + string.Join(",", Events) + " rpcs " + string.Join(",", Rpcs.ConvertAll(r => r.name)) + "]");
         }
 
         public void Join(string room)
@@ -71,8 +72,10 @@ public class MultiplayerTests : IDisposable
             if (opCode == (byte)LiteOpCode.Join) ActorNr = (int)returnValues[(byte)LiteOpKey.ActorNr];
         }
 
+        public readonly List<byte> Events = new List<byte>();
         public void EventAction(byte eventCode, Hashtable ev)
         {
+            Events.Add(eventCode);
             int actor = (int)ev[(byte)LiteEventKey.ActorNr];
             Hashtable data = ev[(byte)LiteEventKey.Data] as Hashtable;
             switch (eventCode)
@@ -81,7 +84,7 @@ public class MultiplayerTests : IDisposable
                 case (byte)LiteEventCode.Leave: Left.Add(actor); break;
                 case EV_PACKAGE_RPC:
                     Packages.RPCPackage rpc = new Packages.RPCPackage();
-                    rpc.Parse((byte[])data[TABLE_PACKAGE_DATA], false);
+                    try { rpc.Parse((byte[])data[TABLE_PACKAGE_DATA], false); } catch (Exception e) { throw new Exception(BitConverter.ToString((byte[])data[TABLE_PACKAGE_DATA]), e); }
                     Rpcs.Add(rpc);
                     break;
                 case EV_PACKAGE_STREAM_RELIABLE:
@@ -97,15 +100,9 @@ public class MultiplayerTests : IDisposable
 
     static void StartAndLogIn(GameServerProcess server)
     {
-        if (Environment.GetEnvironmentVariable("MP_DEBUG") != null)
-        {
-            var w = new System.IO.StreamWriter("/tmp/mp.log") { AutoFlush = true }; Console.SetOut(w); Console.SetError(w);
-            EngineHost.Reset();
-            string data = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(data);
-            Scene.Build(new SceneSettings { DataPath = data, ServiceURL = server.ServiceURL, AssetsURL = server.AssetsURL, RelayAddress = "127.0.0.1:" + server.RelayPort, Platform = RuntimePlatform.WindowsEditor });
-        }
-        else Harness.StartGame(server);
+        // RPC names stay registered to the previous test's (destroyed) views: the game has one scene per process
+        ((IDictionary)typeof(NetworkViewEx).GetField("rpcNameToNV", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        Harness.StartGame(server);
         Harness.Until(() => Request.Instance != null, 5f, "the Request instance");
         Assert.True(Harness.Call((ok, err) => Request.GetLogin("tester", "secret1", false, ok, err)));
         // the login screen's own steps (profile, red carpet) settle before the player goes to the coop browser
@@ -204,12 +201,51 @@ public class MultiplayerTests : IDisposable
         Assert.Equal(12.5f, Rpc<float>(other, "Net_PingResponse", 0));
         Assert.Equal(2, other.Rpcs.Find(r => r.name == "Net_PingResponse").target.actorNr);
 
-        // the host's map clock state, then its change after a restore
+        // the host's map clock state (sent whole on the player's request, as a joining client asks), then its change
         NetworkViewIDEx time = MapTime.GetViewID();
+        other.SendRpc("Net_InvalidateAllStreamDatas", NetworkPlayerEx.All, (byte)Net.RPCNV.group);
         other.Pump(() => other.Streams.Exists(p => p.networkViewID == time), "the map time stream");
+        Packages.StreamDataPackage whole = other.Streams.Find(p => p.networkViewID == time);
+        Assert.True(whole.reliable);
+        Assert.Equal(0, whole.data[0]);
+        byte[] state = whole.data[1..];
+        Assert.Equal(MapTime.RestoreCount, ReadMapTime(state).restoreCount);
+
         other.Streams.Clear();
         Map.MapTime.Restore();
         other.Pump(() => other.Streams.Exists(p => p.networkViewID == time), "the changed map time stream");
+        Packages.StreamDataPackage delta = other.Streams.Find(p => p.networkViewID == time);
+        Assert.Equal(1, delta.data[0]);
+        byte[] changed = ApplyDelta(state, delta.data[1..]);
+        Assert.Equal(MapTime.RestoreCount, ReadMapTime(changed).restoreCount);
+    }
+
+    /// MapTime's stream: the network time it started at and its restore count.
+    static (double start, int restoreCount) ReadMapTime(byte[] data)
+    {
+        BitStreamEx reader = new BitStreamEx(false);
+        reader.Data = data;
+        double start = 0;
+        int count = 0;
+        reader.Serialize(ref start);
+        reader.Serialize(ref count);
+        return (start, count);
+    }
+
+    /// A reliable stream's delta on the wire: item count, then per item start, deleted, inserted and the inserted bytes.
+    static byte[] ApplyDelta(byte[] last, byte[] delta)
+    {
+        List<byte> result = new List<byte>();
+        int i = 0, at = 1;
+        for (int n = 0; n < delta[0]; n++)
+        {
+            int start = delta[at++], deleted = delta[at++], inserted = delta[at++];
+            while (i < start) result.Add(last[i++]);
+            i += deleted;
+            for (int j = 0; j < inserted; j++) result.Add(delta[at++]);
+        }
+        while (i < last.Length) result.Add(last[i++]);
+        return result.ToArray();
     }
 
     [Fact]
@@ -244,5 +280,78 @@ public class MultiplayerTests : IDisposable
         host.Peer.Disconnect();
         Harness.Until(() => !NetworkEx.isClientOrServer && PhotonEx.Disconnected, 10f, "the game to see the host leave");
         Harness.Until(() => LevelBrowser.IsActive, 10f, "the level browser");
+    }
+
+    [Fact]
+    public void BitStreamEx_PacksEachValueTypeWithItsTag_AndReadsItBack()
+    {
+        object[] sent = { true, 'x', "plain text", (short)-3, 70000, 1.5f, new Vector3(1, 2, 3), new Quaternion(0, 0.5f, 0, 1),
+            new NetworkViewIDEx(2, 7), new NetworkPlayerEx(5), null };
+        BitStreamEx writer = new BitStreamEx(true);
+        writer.Serialize(ref sent);
+        object[] got = null;
+        BitStreamEx reader = new BitStreamEx(false);
+        reader.Data = writer.Data;
+        reader.Serialize(ref got);
+        Assert.Equal(sent, got);
+
+        // a null string goes as length 0 and comes back empty
+        string none = null;
+        writer = new BitStreamEx(true);
+        writer.Serialize(ref none);
+        reader = new BitStreamEx(false);
+        reader.Data = writer.Data;
+        reader.Serialize(ref none);
+        Assert.Equal(string.Empty, none);
+
+        // a corrupt length is refused before reading past the end
+        reader = new BitStreamEx(false);
+        reader.Data = new byte[] { 100, 0, 0, 0, 65 };
+        Assert.Throws<System.IO.EndOfStreamException>(() => reader.Serialize(ref none));
+    }
+
+    [Fact]
+    public void BitStreamEx_PacksFloatsIntoOneChar()
+    {
+        Assert.Equal(127, (int)BitStreamEx.FloatToChar(0.5f, 0f, 1f));
+        Assert.Equal(255, (int)BitStreamEx.FloatToChar(2f, 0f, 1f));
+        Assert.Equal(10f + 20f * 127 / 256f, BitStreamEx.CharToFloat((char)127, 10f, 30f), 4);
+
+        // [-1, 1] on 0..254: the reader gets the quantized value, the writer keeps its own
+        float f = 0.5f;
+        BitStreamEx writer = new BitStreamEx(true);
+        writer.SerializeAsCharMax1(ref f);
+        Assert.Equal(0.5f, f);
+        float read = 0f;
+        BitStreamEx reader = new BitStreamEx(false);
+        reader.Data = writer.Data;
+        reader.SerializeAsCharMax1(ref read);
+        Assert.Equal(63f / 127f, read, 5);
+    }
+
+    [Fact]
+    public void Packages_CompressOnlyWhenAllowed_AndParseTheirOwnCompression()
+    {
+        Harness.StartGame(null, false);
+        Packages.RPCPackage rpc = new Packages.RPCPackage();
+        rpc.sender = new NetworkPlayerEx(3);
+        rpc.target = NetworkPlayerEx.All;
+        rpc.name = "Chat_Message";
+        rpc.parameters = new object[] { "someone", new string('a', 200) };
+
+        DebugEx.Instance.debugCompressPackages = false;
+        byte[] plain = rpc.ToByteArray(true);
+        DebugEx.Instance.debugCompressPackages = true;
+        byte[] zipped = rpc.ToByteArray(true);
+        Assert.True(zipped.Length < plain.Length);
+
+        Packages.RPCPackage back = new Packages.RPCPackage();
+        back.Parse(zipped, true);
+        Assert.Equal("Chat_Message", back.name);
+        Assert.Equal(3, back.sender.actorNr);
+        Assert.Equal(rpc.parameters, back.parameters);
+        Packages.RPCPackage same = new Packages.RPCPackage();
+        same.Parse(plain, false);
+        Assert.Equal(rpc.parameters, same.parameters);
     }
 }
