@@ -539,7 +539,7 @@ public class ProfileInfo
   public PlayerInfo playerInfo;
   public long     id;
   public DateTime created;
-  public long     avatarAssetId;
+  public long     avatarAssetId     = -1;  // negative until the profile is fetched (ImageCache, UploadAvatarRequest wait on it)
   public string   signature         = string.Empty;
   public string   sessionToken      = string.Empty;
   public string   cheatString       = string.Empty;

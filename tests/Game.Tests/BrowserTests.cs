@@ -194,7 +194,7 @@ public class BrowserTests : IDisposable
         EngineHost.RunFrames(30);
         RatingInfo read = new RatingInfo { id = map.id, starRating = -1 };
         Request.GetMapRating(map.id, read);
-        EngineHost.RunFrames(60);
+        Harness.Until(() => read.starRating >= 0, 10f, "the rating");
         Assert.Equal(0f, read.starRating);
     }
 
@@ -265,19 +265,17 @@ public class BrowserTests : IDisposable
     {
         StartAs("tester", "secret1");
         Upload("Tester's", "one level");
-        ProfileInfo own = User.GetProfile(Net.LoginId, true);
-        Harness.Until(() => own.id > 0, 10f, "own profile");
+        // the start creates and updates the player's profile after the login; the avatar goes on it
+        Harness.Until(() => Game.profileUpdated, 10f, "own profile");
         Texture2D picture = new Texture2D(2, 2);
         Assert.True(Harness.Call((ok, err) => Request.UploadAvatarImage(Net.LoginId, picture, ok, err)), "avatar upload");
         long tester = Net.LoginId;
-        System.IO.File.WriteAllText("/tmp/browser/av.txt", "own " + own.avatarAssetId + "\n");
+        Harness.Until(() => User.LocalProfile.avatarAssetId > 0 && Coroutiner.RunningCount == 0, 10f, "avatar on the profile");
 
         Assert.True(Harness.Call((ok, err) => Request.GetLogin("portal_user", "portal1", false, ok, err)), "login");
         PlayerProfile.Show(tester);
         PlayerInfo shown = User.GetInfo(tester);
         Harness.Until(() => shown.name == "tester" && shown.totalLevelsOwned == 1, 10f, "profile stats");
-        EngineHost.RunFrames(20);
-        System.IO.File.AppendAllText("/tmp/browser/av.txt", "seen " + User.GetProfile(tester).avatarAssetId + " " + User.GetProfile(tester).id + "\n");
         AvatarInfo avatar = User.GetAvatar(tester);
         Harness.Until(() => avatar.image != null, 10f, "avatar");
         Assert.Equal(2, avatar.image.width);
