@@ -288,4 +288,84 @@ public class BrowserTests : IDisposable
         EngineHost.RunFrames(30);
         Assert.DoesNotContain(tester, User.GetFriends(Net.LoginId));
     }
+
+    bool CanEdit(MapInfo map)
+    {
+        bool? result = null;
+        Map.TestEditMode(map, (m, r) => result = r);
+        Harness.Until(() => result.HasValue, 10f, "the edit test");
+        return result.Value;
+    }
+
+    [Fact]
+    public void EditPermissionFollowsTheLevelsEditMode()
+    {
+        StartAs("tester", "secret1");
+        Assert.True(Harness.Call((ok, err) => Request.GetLogin("portal_user", "portal1", false, ok, err)), "login");
+        long portal = Net.LoginId;
+        Assert.True(CanEdit(new MapInfo { id = 1, designerId = portal, editMode = MapEditMode.JustMe }), "owner");
+        Assert.True(Harness.Call((ok, err) => Request.AddPlayerFriend(portal, 1, ok, err)), "befriend tester");
+        Assert.True(Harness.Call((ok, err) => Request.GetLogin("tester", "secret1", false, ok, err)), "login");
+        Assert.False(CanEdit(new MapInfo { id = 1, designerId = portal, editMode = MapEditMode.JustMe }), "just the owner");
+        Assert.True(CanEdit(new MapInfo { id = 1, designerId = portal, editMode = MapEditMode.Everyone }), "everyone");
+        Assert.True(CanEdit(new MapInfo { id = 1, designerId = portal, editMode = MapEditMode.FriendsOnly }), "a friend of the designer");
+        Assert.False(CanEdit(new MapInfo { id = 1, designerId = 4, editMode = MapEditMode.FriendsOnly }), "not a friend of the designer");
+    }
+}
+
+/// The rules under the browser that need no server: the Lucene queries and the play-state cache.
+public class BrowserRuleTests
+{
+
+    [Theory]
+    [InlineData(typeof(MySoloLevelsFilter), "ownerId:7")]
+    [InlineData(typeof(LOTDsFilter), "xis.lotd:1")]
+    [InlineData(typeof(XPFilter), "((is.lotd:true) OR xp.level:true)")]
+    [InlineData(typeof(StringSearchFilter), "(name:lava OR description:lava OR author:lava)")]
+    [InlineData(typeof(DesignerFilter), "(author:bob)")]
+    [InlineData(typeof(TopRatedLevelsFilter), "(rating:4 OR rating:5) AND -playedBy:7")]
+    public void FilterBuildsItsLuceneQuery(Type type, string expected)
+    {
+        Net.LoginId = 7;
+        BaseLevelFilter filter = (BaseLevelFilter)(type == typeof(StringSearchFilter)
+            ? new StringSearchFilter(LevelBrowserMode.Solo) : System.Activator.CreateInstance(type));
+        filter.FilterInfo.searchString = type == typeof(DesignerFilter) ? "designer:bob" : "lava";
+        filter.Apply();
+        // a second Apply starts from a cleared query
+        filter.Apply();
+        Assert.Equal(expected, filter.QueryBuilder.Query);
+    }
+
+    [Fact]
+    public void QueryJoinsSubqueriesRangesAndValueLists()
+    {
+        LuceneQueryBuilder query = new LuceneQueryBuilder();
+        LuceneQueryBuilder sub = new LuceneQueryBuilder();
+        sub.AddEquals("a", 1);
+        query.AddSubQuery(sub);
+        query.AddRangeEquals("ct", 10, 20);
+        query.AddMultipleInclusiveEquals("tag", new List<object> { "x", "y" });
+        query.AddFuzzyEquals("name", "bob");
+        Assert.Equal("(a:1) AND ct:[10 TO 20] AND tag:(+x +y ) AND name:bob~", query.Query);
+        query.Clear();
+        Assert.Equal(string.Empty, query.Query);
+        Assert.Equal("AND", query.JoinType);
+    }
+
+    [Fact]
+    public void MapCacheKeepsTheBestPlayState()
+    {
+        MapCache.Clear();
+        MapCache.UpdateMapState(new MapSessionInfo(0, 5, 1, "LOST"));
+        MapCache.UpdateMapState(new MapSessionInfo(41, 5, 1, "ABANDONED"));
+        Assert.Equal("LOST", MapCache.GetMapState(5));
+        Assert.Equal(41, MapCache.GetMapSessionId(5));
+        MapCache.UpdateMapState(new MapSessionInfo(42, 5, 1, "WON"));
+        MapCache.UpdateMapState(new MapSessionInfo(43, 5, 1, "LOST"));
+        // a later LOST is kept beside WON, but the state shown stays WON
+        Assert.Equal("WON", MapCache.GetMapState(5));
+        Assert.Equal(41, MapCache.GetMapSessionId(5));
+        Assert.Equal("NULL", MapCache.GetMapState(6));
+        Assert.False(MapCache.IsCached(6));
+    }
 }
