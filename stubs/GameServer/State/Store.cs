@@ -254,9 +254,12 @@ namespace GameServer.State
                 };
                 l.Props["editMode"] = J.S(n["editMode"]) ?? "JustMe";
                 foreach (JsonNode t in (n["tags"] as JsonArray) ?? new JsonArray()) l.Tags.Add(J.S(t));
-                if (J.S(n["data"]) == "empty")
+                // "data": "empty" (an empty map) or the name of a map file in the client's format beside the seed file
+                string data = J.S(n["data"]);
+                if (data != null)
                 {
-                    Asset a = new Asset { Id = s.NewId(), OwnerId = l.OwnerId, Kind = "asset", Name = "MapData_" + l.Id, Filename = "MapData_" + l.Id + ".atmo", MimeType = "text/plain", Created = now, Data = EmptyMap() };
+                    byte[] bytes = data == "empty" ? EmptyMap() : File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), data));
+                    Asset a = new Asset { Id = s.NewId(), OwnerId = l.OwnerId, Kind = "asset", Name = "MapData_" + l.Id, Filename = "MapData_" + l.Id + ".atmo", MimeType = "text/plain", Created = now, Data = bytes };
                     s.Assets[a.Id] = a;
                     l.DataId = a.Id;
                 }
