@@ -2,8 +2,9 @@
 //   Player [--service URL] [--assets URL] [--relay HOST:PORT] [--platform NAME] [--data DIR]
 //          [--offline-start] [--frames N] [--fps N] [--print] [--script FILE] [--at FRAME:ACTION:ARG]...
 //          [launcher arguments, e.g. standalone atmo://...]
-// ACTION is click (a control by its text), type (text into the next text field; ARG may be
-// "label=text"), key (a KeyCode name) or print. Other arguments are left for the game, which reads
+// ACTION is click (a control by its text), clickat (a point "X,Y" in GUI space, for a control
+// without text), type (text into the next text field; ARG may be "label=text"), key (a KeyCode
+// name) or print. Other arguments are left for the game, which reads
 // the launcher's arguments from the command line.
 using System;
 using System.Collections.Generic;
@@ -82,6 +83,10 @@ public static class Program
         switch (step.Action)
         {
             case "click": EngineHost.Click(step.Arg); break;
+            case "clickat":
+                string[] xy = step.Arg.Split(',');
+                EngineHost.MouseClickAt(new Vector2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture)));
+                break;
             case "key": EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), step.Arg)); break;
             case "type":
                 int eq = step.Arg.IndexOf('=');

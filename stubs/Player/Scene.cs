@@ -52,7 +52,7 @@ public static class Scene
 
         // The editor's grid and its cursor objects, which GridMouse holds in its inspector.
         GridMouse grid = Add(null, "GridMouse", typeof(GridMouse)).GetComponent<GridMouse>();
-        grid.grid = Add(grid.gameObject, "Grid").transform;
+        grid.grid = Add(grid.gameObject, "Grid", typeof(BoxCollider)).transform;   // the plane the cursor is cast on
         grid.selector = Add(grid.gameObject, "Selector").transform;
         grid.selection = Add(grid.gameObject, "Selection", typeof(BoxCollider)).transform;
         grid.selectionCollider = grid.selection.collider;

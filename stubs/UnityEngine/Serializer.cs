@@ -55,7 +55,7 @@ namespace UnityEngine
             return null;
         }
 
-        /// Writes an inspector value given as JSON (string, number, bool, enum name, array, object of fields) into a serialized field.
+        /// Writes an inspector value given as JSON (string, number, bool, enum name, array, object of fields, or of an engine type's properties) into a serialized field.
         public static void SetSerialized(object target, string field, string json)
         {
             FieldInfo f = null;
@@ -86,6 +86,9 @@ namespace UnityEngine
             {
                 FieldInfo f = null;
                 foreach (FieldInfo candidate in Serialized(t)) if (candidate.Name == p.Name) { f = candidate; break; }
+                // an engine type (e.g. GUIStyle) keeps its serialized values behind properties
+                PropertyInfo property = f == null && t.Namespace == "UnityEngine" ? t.GetProperty(p.Name) : null;
+                if (property != null && property.CanWrite) { property.SetValue(value, FromJson(p.Value, property.PropertyType)); continue; }
                 if (f == null) throw new ArgumentException("no serialized field " + p.Name + " in " + t.Name);
                 f.SetValue(value, FromJson(p.Value, f.FieldType));
             }
