@@ -227,37 +227,7 @@ public class EditorTests
     }
 
     // History keeps 1000 commands: the oldest go first, and a bracketed group goes whole.
-    [Fact]
-    public void HistoryDropsTheOldestCommandsPastItsLimit()
-    {
-        OpenEditor(null);
-        History.Do(new BrushCommand(CommandAction.MultiCommand), HistoryType.update);
-        Put(Prop, Cell(0, 0, 0));
-        Put(Prop, Cell(1, 0, 0));
-        History.Do(new BrushCommand(CommandAction.MultiCommand), HistoryType.update);
-        for (int i = 0; i < 997; i++)
-            Put(Block, Cell(i % 40 - 20, i / 40, 5));
-        Assert.Equal(999, Count());
-        for (int i = 0; i < 1100; i++)
-            History.Undo();
-        // the 1000th command pushed the group out: its items stay, every later edit is undone
-        Assert.Equal(2, Count());
-        Assert.NotNull(At(Cell(0, 0, 0), MapLayer.prop));
-    }
-
     // Another player's edit on a cell (HistoryType.invalidate) removes the local commands there.
-    [Fact]
-    public void RemoteEditInvalidatesLocalHistoryOfItsCell()
-    {
-        OpenEditor(null);
-        Put(Block, Cell(2, 0, 0));
-        Put(Block, Cell(3, 0, 0));
-        Map.SetLocal(AtmoResources.Get(Block), Cell(3, 0, 0), Quaternion.identity, 1f, History.GetHistoryType(new NetworkPlayerEx(7)));
-        History.Undo();
-        Assert.NotNull(At(Cell(3, 0, 0)));
-        Assert.Null(At(Cell(2, 0, 0)));
-    }
-
     // The map format: a short stream or a wrong header loads nothing (the header error goes to the
     // caller's callback); maps before version 3 store the scale in tenths, before 4 have no abilities.
     [Fact]

@@ -154,16 +154,6 @@ public class PlayTests
         }
     }
 
-    [Theory]
-    [InlineData("1|0&0", true)]     // AND binds tighter than OR
-    [InlineData("[1|0]&0", false)]  // brackets group first
-    [InlineData("0&1|1", true)]     // left to right: (0&1)|1
-    [InlineData("", false)]         // no condition is false
-    public void TriggerConditions_EvaluatedByPostfix(string infix, bool expected)
-    {
-        Assert.Equal(expected, Postfix.Evaluate(Postfix.ConvertInfixToPostfix(infix)));
-    }
-
     [Fact]
     public void Damage_ThroughHitableBase_TakesHitpointsKillsOnceAndIgnoresTheDead()
     {

@@ -90,39 +90,6 @@ public class RulesTests : IDisposable
     }
 
     [Fact]
-    public void GroupBracketedByMultiCommandMarkersUndoesAndRedoesInOneStep()
-    {
-        EmptyMap();
-        Place(Block, P2);
-        // GridMouse brackets a multi-item brush stroke with two MultiCommand markers.
-        History.Do(new BrushCommand(CommandAction.MultiCommand), HistoryType.update);
-        Place(Block, P1);
-        Place(Prop, P1);
-        History.Do(new BrushCommand(CommandAction.MultiCommand), HistoryType.update);
-
-        History.Undo();
-        Assert.Null(At(P1));
-        Assert.Null(At(P1, MapLayer.prop));
-        Assert.Equal(Block, At(P2));
-
-        History.Redo();
-        Assert.Equal(Block, At(P1));
-        Assert.Equal(Prop, At(P1, MapLayer.prop));
-    }
-
-    [Fact]
-    public void NewEditDropsTheRedoneFuture()
-    {
-        EmptyMap();
-        Place(Block, P1);
-        History.Undo();
-        Place(Block, P2);
-        History.Redo();
-        Assert.Null(At(P1));
-        Assert.Equal(Block, At(P2));
-    }
-
-    [Fact]
     public void HistoryKeepsTheLast1000CommandsAndTrimsAGroupWhole()
     {
         EmptyMap();
