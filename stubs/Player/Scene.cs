@@ -76,6 +76,8 @@ public static class Scene
         // writes map.GetComponent<Rulebook>()), the rulebook with its observing NetworkView.
         GameObject map = Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer), typeof(MapTime), typeof(Rulebook), typeof(NetworkView));
         map.GetComponent<NetworkView>().observed = map.GetComponent<Rulebook>();
+        // The level the map falls back to when a level's data cannot be fetched (e.g. offline).
+        map.GetComponent<Map>().hardcodedMap = new TextAsset(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "Data", "HardcodedMap.atmo")));
 
         // The root and its screens come last, so the singletons are awake when the screens wake.
         Root = Add(null, "Game", typeof(Game), typeof(IPCFile));

@@ -101,6 +101,7 @@ namespace UnityEngine
         byte[] data;
         public TextAsset() : this(string.Empty) { }
         public TextAsset(string text) { name = string.Empty; data = Encoding.UTF8.GetBytes(text ?? string.Empty); }
+        public TextAsset(byte[] bytes) { name = string.Empty; data = bytes; }   // the host's scene: a binary text asset
         public string text { get { return Encoding.UTF8.GetString(data); } }
         public byte[] bytes { get { return data; } }
         public override string ToString() { return text; }
