@@ -1,6 +1,6 @@
 // Stand-in for the Unity player: builds the startup scene (Scene.cs) and runs the frame loop.
 //   Player [--service URL] [--assets URL] [--relay HOST:PORT] [--platform NAME] [--data DIR]
-//          [--offline-start] [--frames N] [--fps N] [--print] [--script FILE] [--at FRAME:ACTION:ARG]...
+//          [--offline-start] [--dev-build] [--frames N] [--fps N] [--print] [--script FILE] [--at FRAME:ACTION:ARG]...
 //          [launcher arguments, e.g. standalone atmo://...]
 // ACTION is click (a control by its text), clickat (a point "X,Y" in GUI space, for a control
 // without text), type (text into the next text field; ARG may be "label=text"), key (a KeyCode
@@ -30,6 +30,7 @@ public static class Program
                 case "--platform": settings.Platform = (RuntimePlatform)Enum.Parse(typeof(RuntimePlatform), args[++i]); break;
                 case "--data": settings.DataPath = args[++i]; break;
                 case "--offline-start": settings.LiveLogin = false; break;
+                case "--dev-build": settings.DevBuild = true; break;
                 case "--frames": frames = int.Parse(args[++i]); break;
                 case "--fps": fps = int.Parse(args[++i]); break;
                 case "--print": print = true; break;

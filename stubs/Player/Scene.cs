@@ -15,6 +15,7 @@ public class SceneSettings
     public RuntimePlatform Platform = RuntimePlatform.WindowsPlayer;
     public string DataPath;                // PlayerPrefs and data folder
     public bool LiveLogin = true;
+    public bool DevBuild;                  // a developers' build: dev mode allowed (BuildFlags.disableDevMode off)
 }
 
 public static class Scene
@@ -33,6 +34,7 @@ public static class Scene
         built.Clear();
         BuildFlags flags = Add(null, "BuildFlags", typeof(BuildFlags)).GetComponent<BuildFlags>();
         flags.liveLogin = s.LiveLogin;
+        flags.disableDevMode = !s.DevBuild;
         Add(null, "DebugEx", typeof(DebugEx));
         Request request = Add(null, "Request", typeof(Request), typeof(Response), typeof(Coroutiner)).GetComponent<Request>();
         request.defaultSite = Request.DefaultSite.custom;
