@@ -56,6 +56,12 @@ namespace UnityEngine
             FlushDestroys();
             CallAll("LateUpdate");
             FlushDestroys();
+            // Rendering draws nothing, but each enabled camera's scripts get OnPreRender and OnPostRender.
+            foreach (Camera cam in Camera.allCameras)
+                foreach (string message in new[] { "OnPreRender", "OnPostRender" })
+                    foreach (MonoBehaviour mb in behaviours.FindAll(b => b.gameObject == cam.gameObject && b.started && IsLive(b) && Messages.Has(b, message)))
+                        if (IsLive(mb)) Messages.Call(mb, message);
+            FlushDestroys();
             var withGUI = behaviours.FindAll(mb => mb.started && IsLive(mb) && Messages.Has(mb, "OnGUI"));
             GUIFrame.RunOnGUI(withGUI, mb => { if (IsLive(mb)) Messages.Call(mb, "OnGUI"); });
             Scheduler.ResumeEndOfFrame();
