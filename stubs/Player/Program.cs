@@ -4,7 +4,8 @@
 //          [launcher arguments, e.g. standalone atmo://...]
 // ACTION is click (a control by its text), clickat (a point "X,Y" in GUI space, for a control
 // without text), type (text into the next text field; ARG may be "label=text"), key (a KeyCode
-// name) or print. Other arguments are left for the game, which reads
+// name), wait (hold the rest of the script until the screen shows the text, or with "!TEXT" until
+// it no longer does; later frames count from then) or print. Other arguments are left for the game, which reads
 // the launcher's arguments from the command line.
 using System;
 using System.Collections.Generic;
@@ -63,11 +64,14 @@ public static class Program
     public static void Run(int frames, int fps, List<Step> steps, TextWriter output)
     {
         string shown = null;
-        int next = 0;
+        int next = 0, held = 0;
         for (int frame = 0; frame < frames && !EngineHost.QuitRequested; frame++)
         {
-            for (; next < steps.Count && steps[next].Frame <= frame; next++)
+            for (; next < steps.Count && steps[next].Frame + held <= frame; next++)
+            {
+                if (steps[next].Action == "wait" && !Shows(steps[next].Arg)) { held++; break; }
                 Feed(steps[next], output);
+            }
             EngineHost.Frame();
             if (output != null)
             {
@@ -77,6 +81,13 @@ public static class Program
             }
             if (fps > 0) Thread.Sleep(1000 / fps);
         }
+    }
+
+    static bool Shows(string text)
+    {
+        bool not = text.StartsWith("!");
+        if (not) text = text.Substring(1);
+        return EngineHost.ScreenText.Exists(t => t != null && t.Contains(text)) != not;
     }
 
     static void Feed(Step step, TextWriter output)

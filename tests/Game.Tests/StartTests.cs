@@ -1,8 +1,13 @@
 // Jobs of the start (issue 10): the host's startup scene with the placeholder art, from the launcher's
-// start to the level browser as a guest, and the error 1024 without the launcher's argument.
+// start to the level browser as a guest, and the error 1024 without the launcher's argument; offline
+// start and the developer panel; the login dialog (wrong password, remember-me), options kept for the
+// next start, and the main-menu bar's screens. The game reads the launcher's argument from its own
+// command line, so these run the Player program as a subprocess with `standalone`.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
@@ -13,18 +18,9 @@ public class StartTests
     {
         using (GameServerProcess server = new GameServerProcess())
         {
-            string data = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-            ProcessStartInfo psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" --service " + server.ServiceURL
-                + " --assets " + server.AssetsURL + " --relay 127.0.0.1:" + server.RelayPort + " --data \"" + data + "\" --frames 200 --print standalone")
-            { RedirectStandardOutput = true, UseShellExecute = false };
-            using (Process player = Process.Start(psi))
-            {
-                string output = player.StandardOutput.ReadToEnd();
-                player.WaitForExit();
-                Assert.Contains("You are playing as a guest.", output);
-                Assert.Contains("Solo Play Browser", output);
-                Assert.DoesNotContain("Error code: 1024", output);
-            }
+            List<Shown> shown = Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, NewData(), 200);
+            Assert.True(First(shown, 0, "You are playing as a guest.", "Solo Play Browser") >= 0);
+            Assert.Equal(-1, First(shown, 0, "Error code: 1024"));
         }
     }
 
@@ -37,5 +33,123 @@ public class StartTests
             Harness.StartGame(server);
             Harness.Until(() => Harness.Screen("Error code: 1024"), 60f, "the error 1024");
         }
+    }
+
+    [Fact]
+    public void ServerDown_GoesOfflineToTheLevelBrowser_AndTheKeySequenceOpensTheDeveloperPanel()
+    {
+        // A developers' build (dev mode allowed); no server on the port. The ping fails, the level
+        // browser's default level cannot be fetched and the scene's hardcoded level is loaded.
+        string closed = "http://127.0.0.1:" + GameServerProcess.FreePort();
+        List<string> script = new List<string> { "1:wait:CONNECT" };
+        int frame = 10;
+        foreach (char c in "QWEPOIZXCMNB") script.Add((frame += 2) + ":key:" + c);
+        script.Add("40:click:Dev OFF");        // shown in the top-left corner once the sequence is typed
+        script.Add("41:wait:Dev ON");
+        script.Add("42:click:errors");         // "More..." counts the errors logged (the failed pings)
+        List<Shown> shown = Run(closed + "/api/json/v1", closed + "/asset/stream", "--dev-build", NewData(), 560, script.ToArray());
+
+        int offline = First(shown, 0, "Running in offline mode.", "CONNECT", "Solo Play Browser");
+        Assert.True(offline > 0, "the offline level browser");
+        Assert.True(First(shown, 0, "Dev OFF") > offline, "the dev button only after the key sequence");
+        Assert.True(First(shown, offline, "Dev ON", "Turn OFF", "OfflineMode") > 0, "the developer panel");
+    }
+
+    [Fact]
+    public void LoginDialog_WrongPasswordThenRememberMe_KeepsLoginAndOptionsForTheNextStart_AndTheMainMenuOpensItsScreens()
+    {
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            string data = NewData();
+            string relay = "--relay 127.0.0.1:" + server.RelayPort;
+            // First start (a guest): the welcome dialog's LOG IN; a wrong password, then the right one
+            // with Remember Me (the dialog's check box, at its place on the 900x600 screen); then
+            // OPTIONS: quality Highest -> Low, SAVE. ("wait" holds the script until the screen shows a text.)
+            List<Shown> first = Run(server.ServiceURL, server.AssetsURL, relay, data, 400,
+                "1:wait:LOG IN", "1:click:LOG IN", "2:wait:Remember Me",
+                "3:type:Username=tester", "4:type:Password=wrong", "5:click:LOGIN", "6:wait:Oops, invalid",
+                "7:type:Password=secret1", "8:clickat:283,312", "9:click:LOGIN", "10:wait:LOGOUT", "11:wait:!Now Loading",
+                "30:click:Main Menu", "31:wait:OPTIONS", "32:click:OPTIONS", "33:wait:Quality settings",
+                "34:click:Highest", "35:wait:Medium", "36:click:Low", "37:wait:!Medium", "38:click:SAVE");
+            int error = First(first, 0, "Oops, invalid username or password.", "Username", "tester");
+            Assert.True(error > 0, "the login dialog's error");
+            int loggedIn = First(first, error, "tester", "LOGOUT", "ATMOS", "1000");
+            Assert.True(loggedIn > 0, "logged in as tester");
+            Assert.True(First(first, loggedIn, "Quality settings", "Low") > 0, "quality Low");
+            string prefs = File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"));
+            Assert.Contains("\"nickname\":[\"string\",\"tester\"]", prefs);
+            Match password = Regex.Match(prefs, "\"password\":\\[\"string\",\"([^\"]+)\"\\]");
+            Assert.True(password.Success, "a saved password");
+            Assert.NotEqual("secret1", password.Groups[1].Value);
+
+            // Next start: logged in from PlayerPrefs, the option loaded; then the main-menu bar's
+            // PLAY SOLO and TUTORIAL (each switches to the level browser, which lists its levels anew)
+            // and DESIGN (the editor).
+            List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 360,
+                "1:wait:OPTIONS", "2:click:OPTIONS", "3:wait:Quality settings", "10:click:CANCEL", "11:wait:!Quality settings",
+                "30:click:Main Menu", "31:wait:CHARACTER STORE", "32:click:PLAY", "33:wait:PLAY SOLO", "34:click:PLAY SOLO", "35:wait:!PLAY SOLO",
+                "55:click:Main Menu", "56:wait:CHARACTER STORE", "57:click:PLAY", "58:wait:TUTORIAL", "59:click:TUTORIAL", "60:wait:!TUTORIAL",
+                "80:click:Main Menu", "81:wait:CHARACTER STORE", "82:click:DESIGN", "83:wait:PUBLISH");
+            Assert.True(First(next, 0, "tester", "LOGOUT") > 0, "logged in again");
+            Assert.Equal(-1, First(next, 0, "Remember Me"));
+            int options = First(next, 0, "Quality settings");
+            Assert.True(options > 0 && First(next, 0, "Quality settings", "Low") == options, "the option loaded");
+            int solo = First(next, options, "PLAY SOLO", "TUTORIAL");
+            int relisted = Relisted(next, solo);
+            Assert.True(relisted > 0, "PLAY SOLO: the level browser anew");
+            int tutorial = Relisted(next, First(next, relisted + 1, "PLAY SOLO", "TUTORIAL"));
+            Assert.True(tutorial > relisted, "TUTORIAL: the level browser anew");
+            Assert.True(First(next, tutorial, "MAIN MENU", "SAVE", "PUBLISH", "TEST", "RULES") > 0, "DESIGN: the editor");
+        }
+    }
+
+    /// From `from` on: the level browser without its level list (listing), then with the level again.
+    static int Relisted(List<Shown> shown, int from)
+    {
+        if (from < 0) return -1;
+        Shown empty = shown.Find(s => s.Frame >= from && Has(s, "Solo Play Browser") && !Has(s, "Welcome"));
+        return empty == null ? -1 : First(shown, empty.Frame, "Solo Play Browser", "Welcome");
+    }
+
+    /// One screen the Player printed: its frame and its texts.
+    class Shown { public int Frame; public string[] Texts; }
+
+    static string NewData()
+    {
+        return Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+    }
+
+    /// Runs the Player with the launcher's argument for the given frames and scripted input; returns the screens it printed.
+    static List<Shown> Run(string service, string assets, string options, string data, int frames, params string[] script)
+    {
+        string args = "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" --service " + service + " --assets " + assets
+            + " " + options + " --data \"" + data + "\" --frames " + frames + " --print";
+        foreach (string step in script) args += " --at \"" + step + "\"";
+        ProcessStartInfo psi = new ProcessStartInfo("dotnet", args + " standalone") { RedirectStandardOutput = true, UseShellExecute = false };
+        List<Shown> shown = new List<Shown>();
+        using (Process player = Process.Start(psi))
+        {
+            string line;
+            while ((line = player.StandardOutput.ReadLine()) != null)
+            {
+                Match m = Regex.Match(line, @"^\[frame (\d+)\] (.*)$");
+                if (m.Success) shown.Add(new Shown { Frame = int.Parse(m.Groups[1].Value), Texts = m.Groups[2].Value.Split(" | ") });
+            }
+            player.WaitForExit();
+        }
+        return shown;
+    }
+
+    /// The first frame from `from` on whose screen shows every one of the texts (within a control's text), or -1.
+    static int First(List<Shown> shown, int from, params string[] texts)
+    {
+        foreach (Shown s in shown)
+            if (s.Frame >= from && Array.TrueForAll(texts, t => Has(s, t))) return s.Frame;
+        return -1;
+    }
+
+    static bool Has(Shown s, string text)
+    {
+        return Array.Exists(s.Texts, t => t.Contains(text));
     }
 }
