@@ -15,6 +15,7 @@ public class SceneSettings
     public RuntimePlatform Platform = RuntimePlatform.WindowsPlayer;
     public string DataPath;                // PlayerPrefs and data folder
     public bool LiveLogin = true;
+    public bool DevBuild;                  // a developers' build: dev mode allowed (BuildFlags.disableDevMode off)
 }
 
 public static class Scene
@@ -33,6 +34,7 @@ public static class Scene
         built.Clear();
         BuildFlags flags = Add(null, "BuildFlags", typeof(BuildFlags)).GetComponent<BuildFlags>();
         flags.liveLogin = s.LiveLogin;
+        flags.disableDevMode = !s.DevBuild;
         Add(null, "DebugEx", typeof(DebugEx));
         Request request = Add(null, "Request", typeof(Request), typeof(Response), typeof(Coroutiner)).GetComponent<Request>();
         request.defaultSite = Request.DefaultSite.custom;
@@ -83,6 +85,8 @@ public static class Scene
             view.observed = map.GetComponent(t);
             view.stateSynchronization = NetworkStateSynchronization.Off;
         }
+        // The level the map falls back to when a level's data cannot be fetched (e.g. offline).
+        map.GetComponent<Map>().hardcodedMap = new TextAsset(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "Data", "HardcodedMap.atmo")));
 
         // The root and its screens come last, so the singletons are awake when the screens wake.
         Root = Add(null, "Game", typeof(Game), typeof(IPCFile));
