@@ -45,7 +45,7 @@ public static class Scene
             typeof(AtmoResources), typeof(Interface), typeof(LoadingScreen), typeof(Transition), typeof(User),
             typeof(LevelFilters), typeof(NetworkEx), typeof(PhotonEx), typeof(Packages), typeof(Servers),
             typeof(Miniprofile), typeof(Microprofile), typeof(PlayerProfile), typeof(Leaderboard), typeof(QuickBar),
-            typeof(GameHUD), typeof(Ammunition), typeof(Music), typeof(AudioEx), typeof(InputEx),
+            typeof(Ammunition), typeof(Music), typeof(AudioEx), typeof(InputEx),
             typeof(Materials), typeof(Shaders), typeof(Particles), typeof(FPSProfiler) })
             Add(null, t.Name, t);
         Add(null, "Sun", typeof(Sun), typeof(Light));
@@ -93,6 +93,8 @@ public static class Scene
         Root.GetComponent<Game>().ipcFile = Root.GetComponent<IPCFile>();
         foreach (Type screen in new Type[] { typeof(About), typeof(LevelBrowser), typeof(Design), typeof(RedCarpet), typeof(Ingame), typeof(WebCC) })
             Add(Root, screen.Name, screen);
+        // the play screen's HUD is on only while the play screen is
+        Add(Root.transform.Find("Ingame").gameObject, "GameHUD", typeof(GameHUD));
 
         // Game's Awake reads the platform (Game.IsStandAlone, CanUseSystemIO) that other Awakes use,
         // e.g. MapSerializer's drafts folder, so the root wakes first (its screens still come last).
