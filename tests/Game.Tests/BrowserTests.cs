@@ -2,6 +2,7 @@
 // J15, J30–J36) against the server stand-in, with levels put there by the game's own upload.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -18,18 +19,19 @@ public class BrowserTests : IDisposable
         server.Dispose();
     }
 
-    /// Starts the scene and logs in as Login does: Request.GetLogin, then the local player's info.
+    /// Starts the scene and logs in as the login dialog does: the guest start settles in the level
+    /// browser, then Request.GetLogin and Login.OnLoginSuccesful, whose logged-in start (context,
+    /// player, profile, session, red carpet) settles before the test's own requests, so that the
+    /// game's newest exclusive request does not replace the test's.
     void StartAs(string user, string password)
     {
-        // the guest start (ping, game context) settles first, as a player logs in after it
-        Request.gameContextRequested = false;
         Harness.StartGame(server);
-        Harness.Until(() => Request.gameContextRequested, 10f, "the game context");
+        Harness.Until(() => Request.gameContextRequested && !Login.InitializeEnvironmentRoutineRunning
+            && LevelBrowser.IsActive && LevelBrowser.updateNumberOfThumbnailsInvoked, 10f, "the guest start");
         Assert.True(Harness.Call((ok, err) => Request.GetLogin(user, password, false, ok, err)), "login");
-        Game.GuestMode = false;
-        Game.OfflineMode = false;
-        User.ForceRequestLocalPlayer();
-        Harness.Until(() => !User.isUpdatingLocalPlayerInfo && User.LocalPlayerInfo.id == Net.LoginId, 10f, "local player");
+        Login.OnLoginSuccesful();
+        Harness.Until(() => Game.profileUpdated && !Login.InitializeEnvironmentRoutineRunning, 10f, "the logged-in start");
+        Assert.Equal(Net.LoginId, User.LocalPlayerInfo.id);
     }
 
     /// Publishes the scene's (empty) map as a new solo level as Map.Upload does: UploadMapRequest,
@@ -56,9 +58,24 @@ public class BrowserTests : IDisposable
         Upload("Ice Cave", "cold");
         LevelBrowser.CurrentMode = LevelBrowserMode.Solo;
         LevelFilters.SetSearchFilter("Castle");
-        List<MapInfo> found = new List<MapInfo>();
-        Assert.True(Harness.Call((ok, err) => LevelFilters.List(found, ok, err)));
-        Assert.Equal(new[] { mine.id }, found.ConvertAll(m => m.id));
+        SearchInTheBrowser();
+        Assert.False(Harness.Screen("Ice Cave"));
+        Assert.Equal(new[] { mine.id }, ListedIds());
+    }
+
+    /// The live level browser lists with the filter set, as its Search button does after setting it
+    /// (a click could land on the modal welcome or error 1024 popups), and shows what it found.
+    static void SearchInTheBrowser()
+    {
+        LevelBrowser.StartListing();
+        Harness.Until(() => Harness.Screen("Lava Castle"), 10f, "the browser's listing");
+    }
+
+    /// The levels the browser holds, without the empty cells that fill its grid.
+    static List<long> ListedIds()
+    {
+        List<MapInfo> maps = (List<MapInfo>)typeof(LevelBrowser).GetField("maps", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        return maps.FindAll(m => m.id > 0).ConvertAll(m => m.id);
     }
 
     /// Lists with the browser's current filter as LevelBrowser.StartListing does.
@@ -88,9 +105,9 @@ public class BrowserTests : IDisposable
         Assert.True(Harness.Call((ok, err) => Request.SetLevelTags(tagged, "lava, castle", tags, ok, err)));
         LevelBrowser.CurrentMode = LevelBrowserMode.Solo;
         LevelFilters.SetTagFilter("tag:lava");
-        List<MapInfo> found = new List<MapInfo>();
-        Assert.True(Harness.Call((ok, err) => LevelFilters.List(found, ok, err)));
-        Assert.Equal(new[] { tagged.id }, found.ConvertAll(m => m.id));
+        SearchInTheBrowser();
+        Assert.False(Harness.Screen("Ice Cave"));
+        Assert.Equal(new[] { tagged.id }, ListedIds());
     }
 
     [Fact]

@@ -117,6 +117,10 @@ public class WebTests
         using GameServerProcess server = new GameServerProcess();
         Start(server);
         LogIn();
+        // The live game reads the logged-in player's profile itself (Game.Update asks User.ImDev),
+        // creating it on the first read; a second read meanwhile would start a second creation,
+        // which stops the first one's without a callback. The test's own reads follow that one.
+        Harness.Until(() => User.localProfile != null && User.localProfile.id > 0, 10f, "the game's own profile read");
         ProfileInfo elsewhere = new ProfileInfo(Net.LoginId);
         Assert.True(Harness.Call((s, e) => Request.GetProfile(elsewhere, s, e)));
         elsewhere.sessionToken = "4242";
