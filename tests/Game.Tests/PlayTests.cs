@@ -84,6 +84,8 @@ public class PlayTests
             Harness.Until(() => GetSession(map).state == "WON", 10f, "the session won");
             Harness.Until(() => map.configId > 0 || Map.currentMap.configId > 0, 10f, "the level's game config");
             long cid = Math.Max(map.configId, Map.currentMap.configId);
+            // the end screen fetches the leaderboard itself once the score is posted; the test reads after it
+            Harness.Until(() => Leaderboard.LastFetchedConfigId == cid, 10f, "the end screen's leaderboard");
             System.Collections.Generic.List<RecordInfo> records = new System.Collections.Generic.List<RecordInfo>();
             Harness.Until(() =>
             {
