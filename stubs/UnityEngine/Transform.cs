@@ -57,11 +57,11 @@ namespace UnityEngine
             return false;
         }
 
-        /// A child by name, or by path "a/b/c" below this transform.
+        /// A child by name, or by path "a/b/c" below this transform (a null name is passed as "", as Unity's calls pass it).
         public Transform Find(string name)
         {
             Transform t = this;
-            foreach (string part in name.Split('/'))
+            foreach (string part in (name ?? string.Empty).Split('/'))
             {
                 if (part.Length == 0) continue;
                 Transform next = null;
