@@ -1,8 +1,9 @@
 // Jobs of the start (issue 10): the host's startup scene with the placeholder art, from the launcher's
 // start to the level browser as a guest, and the error 1024 without the launcher's argument; offline
 // start and the developer panel; the login dialog (wrong password, remember-me), options kept for the
-// next start, and the main-menu bar's screens. The game reads the launcher's argument from its own
-// command line, so these run the Player program as a subprocess with `standalone`.
+// next start, and the main-menu bar's screens (the character store among them). The game reads the
+// launcher's argument from its own command line, so these run the Player program as a subprocess with
+// `standalone`.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -64,18 +65,23 @@ public class StartTests
             string relay = "--relay 127.0.0.1:" + server.RelayPort;
             // First start (a guest): the welcome dialog's LOG IN; a wrong password, then the right one
             // with Remember Me (the dialog's check box, at its place on the 900x600 screen); then
-            // OPTIONS: quality Highest -> Low, SAVE. ("wait" holds the script until the screen shows a text.)
-            List<Shown> first = Run(server.ServiceURL, server.AssetsURL, relay, data, 400,
+            // OPTIONS: quality Highest -> Low, SAVE; then the CHARACTER STORE (the CC map, where the
+            // player's character is built from the placeholder character art, and the store's dialog).
+            // ("wait" holds the script until the screen shows a text.)
+            List<Shown> first = Run(server.ServiceURL, server.AssetsURL, relay, data, 600,
                 "1:wait:LOG IN", "1:click:LOG IN", "2:wait:Remember Me",
                 "3:type:Username=tester", "4:type:Password=wrong", "5:click:LOGIN", "6:wait:Oops, invalid",
                 "7:type:Password=secret1", "8:clickat:283,312", "9:click:LOGIN", "10:wait:LOGOUT", "11:wait:!Now Loading",
                 "30:click:Main Menu", "31:wait:OPTIONS", "32:click:OPTIONS", "33:wait:Quality settings",
-                "34:click:Highest", "35:wait:Medium", "36:click:Low", "37:wait:!Medium", "38:click:SAVE");
+                "34:click:Highest", "35:wait:Medium", "36:click:Low", "37:wait:!Medium", "38:click:SAVE",
+                "39:wait:!Quality settings", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE");
             int error = First(first, 0, "Oops, invalid username or password.", "Username", "tester");
             Assert.True(error > 0, "the login dialog's error");
             int loggedIn = First(first, error, "tester", "LOGOUT", "ATMOS", "1000");
             Assert.True(loggedIn > 0, "logged in as tester");
-            Assert.True(First(first, loggedIn, "Quality settings", "Low") > 0, "quality Low");
+            int quality = First(first, loggedIn, "Quality settings", "Low");
+            Assert.True(quality > 0, "quality Low");
+            Assert.True(First(first, quality, "BODY", "HAIR", "CLOTHES", "WEAPONS", "EQUIPPED", "SAVE", "CANCEL") > 0, "the character store");
             string prefs = File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"));
             Assert.Contains("\"nickname\":[\"string\",\"tester\"]", prefs);
             Match password = Regex.Match(prefs, "\"password\":\\[\"string\",\"([^\"]+)\"\\]");
