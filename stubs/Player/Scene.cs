@@ -86,7 +86,11 @@ public static class Scene
             view.stateSynchronization = NetworkStateSynchronization.Off;
         }
         // The level the map falls back to when a level's data cannot be fetched (e.g. offline).
-        map.GetComponent<Map>().hardcodedMap = new TextAsset(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "Data", "HardcodedMap.atmo")));
+        TextAsset hardcoded = new TextAsset(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "Data", "HardcodedMap.atmo")));
+        hardcoded.name = "HardcodedMap";   // a text asset is named after its file
+        map.GetComponent<Map>().hardcodedMap = hardcoded;
+        // The same level is the one map built into the client for the developers' QUICK PLAY.
+        built.Find(go => go.name == "AtmoResources").GetComponent<AtmoResources>().hardcodedMaps = new TextAsset[] { hardcoded };
 
         // The root and its screens come last, so the singletons are awake when the screens wake.
         Root = Add(null, "Game", typeof(Game), typeof(IPCFile));
@@ -95,6 +99,11 @@ public static class Scene
             Add(Root, screen.Name, screen);
         // the play screen's HUD is on only while the play screen is
         Add(Root.transform.Find("Ingame").gameObject, "GameHUD", typeof(GameHUD));
+        // the end screen's rating rows (stars and difficulty), with blank images for each difficulty
+        Add(Root.transform.Find("Ingame").gameObject, "StarRating", typeof(StarRating));
+        DifficultyRating difficulty = Add(Root.transform.Find("Ingame").gameObject, "DifficultyRating", typeof(DifficultyRating)).GetComponent<DifficultyRating>();
+        difficulty.difficultyImagesOn = new Texture2D[DifficultyRating.DIFFICULTY_LABELS.Length];
+        for (int i = 0; i < difficulty.difficultyImagesOn.Length; i++) difficulty.difficultyImagesOn[i] = new Texture2D(4, 4);
 
         // Game's Awake reads the platform (Game.IsStandAlone, CanUseSystemIO) that other Awakes use,
         // e.g. MapSerializer's drafts folder, so the root wakes first (its screens still come last).
