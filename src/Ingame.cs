@@ -292,6 +292,7 @@ public class Ingame : MonoBehaviour
 		Request.UpdateMapPlaycount(map);
 		
 		userRating = new RatingInfo();
+		userRating.id = map.id;   // the reply is kept only for the info's own level
 		Request.GetMapUserRating(Net.LoginId, map.id, userRating, OnUserRatingArrived, null);
 	}
 	

@@ -180,4 +180,52 @@ public class PlayTests
         Assert.Equal(0f, hit.damage);
         Assert.False(hit.killed);
     }
+
+    [Fact]
+    public void DevQuickPlay_MapBuiltIntoTheClient_StartsTheLevel()
+    {
+        // a developers' build (--dev-build) with dev mode on, without the live login and offline: the main menu
+        Harness.StartGame(null, false);
+        RegisterPrefabs();
+        ((BuildFlags)UnityEngine.Object.FindObjectOfType(typeof(BuildFlags))).disableDevMode = false;
+        Game.DevMode = true;
+        Harness.Until(() => !Harness.Screen("Now Loading") && Harness.Screen("QUICK PLAY"), 20f, "the main menu");
+        EngineHost.Click("QUICK PLAY");
+        Harness.Until(() => Harness.Screen("HardcodedMap"), 10f, "the quick play popup");
+        EngineHost.Click("HardcodedMap");
+        Harness.Until(() => Ingame.IsActive, 10f, "the Ingame screen");
+        EngineHost.RunUntil(() => Map.IsReady || MapSerializer.Status == "WaitingIngameRes", 10f);
+        if (!Map.IsReady) Map.Restore();
+        Assert.True(Map.IsReady, "the map loaded");
+        Assert.True(NetPlayer.CreateMe(), "the local player");
+        Assert.Equal(GameMode.Solo, Rulebook.GameMode);
+        Assert.Equal(GameState.Playing, Rulebook.GameState);
+    }
+
+    [Fact]
+    public void SoloLevelWon_PlayersRating_GoesToTheServerAndTheEndScreenRowsShowIt()
+    {
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            MapInfo map = PlayLevel10(server);
+            // what the rows send for the fourth star (GREAT) and the second box (Beginner)
+            Request.AddMapRating(map.id, new RatingInfo { starRating = 80, difficultyRating = 40 });
+            RatingInfo rating = null;
+            Harness.Until(() =>
+            {
+                rating = new RatingInfo { id = map.id };
+                Harness.Call((ok, err) => Request.GetMapUserRating(Net.LoginId, map.id, rating, ok, err));
+                return rating.starRating == 80 && rating.difficultyRating == 40;
+            }, 10f, "the rating on the server");
+
+            // at the end of the level the end screen reads the player's rating into its rows
+            NetPlayer.Me.FoundFinishFlag = true;
+            Rulebook.SoloGameEndEvaluation();
+            Assert.True(Rulebook.Won);
+            Harness.Until(() => Ingame.showGameEnd, 5f, "the end of the game");
+            GameObject ingame = Scene.Root.transform.Find("Ingame").gameObject;
+            Harness.Until(() => ingame.GetComponentInChildren<StarRating>().CurrentRate == 3
+                && ingame.GetComponentInChildren<DifficultyRating>().CurrentRate == 1, 10f, "the rows showing the rating");
+        }
+    }
 }

@@ -339,7 +339,8 @@ namespace GameServer.Handlers
             (long, int) key = ThingKey(rk["thingKey"]);
             c.LevelById(key.Item1);
             double rating = J.D(c["rating"]);
-            if (rating <= 0 || rating > 5) throw new ApiError(Err.Invalid, "a rating is 1 to 5");
+            // the end screen's rows (StarRating, DifficultyRating) send 20..100
+            if (rating <= 0 || rating > 100) throw new ApiError(Err.Invalid, "a rating is 1 to 100");
             Dictionary<long, double> r;
             if (!c.S.Ratings.TryGetValue(key, out r)) c.S.Ratings[key] = r = new Dictionary<long, double>();
             r[u.Id] = rating;
