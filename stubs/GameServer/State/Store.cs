@@ -250,7 +250,7 @@ namespace GameServer.State
                 {
                     Id = J.L(n["id"]), OwnerId = J.L(n["ownerId"]), Name = J.S(n["name"]), Description = J.S(n["description"]) ?? string.Empty,
                     Editable = J.B(n["editable"]), Featured = J.B(n["featured"]), Version = (int)J.L(n["version"], 2), ClientVersion = 1,
-                    Created = now - 86400000L, Config = n["config"] != null ? J.StrDict(n["config"]) : null,
+                    Created = now - 86400000L * J.L(n["daysOld"], 1), Config = n["config"] != null ? J.StrDict(n["config"]) : null,
                 };
                 l.Props["editMode"] = J.S(n["editMode"]) ?? "JustMe";
                 foreach (JsonNode t in (n["tags"] as JsonArray) ?? new JsonArray()) l.Tags.Add(J.S(t));
