@@ -28,22 +28,27 @@ public class PlayTests
         Harness.Until(() => LevelBrowser.IsActive, 20f, "the level browser");
     }
 
-    /// Logged in as tester, level 10 picked in the browser and played (Play Now!): the Ingame
-    /// screen with the local player created and the rules in play.
     static MapInfo PlayLevel10(GameServerProcess server)
+    {
+        return PlayLevel(server, 10);
+    }
+
+    /// Logged in as tester, the level picked in the browser and played (Play Now!): the Ingame
+    /// screen with the local player created and the rules in play.
+    static MapInfo PlayLevel(GameServerProcess server, long id)
     {
         Harness.StartGame(server);
         RegisterPrefabs();
         LogIn("tester", "secret1");
         MapInfo map = new MapInfo();
-        Assert.True(Harness.Call((ok, err) => Request.GetMap(10, map, ok, err)), "the level");
+        Assert.True(Harness.Call((ok, err) => Request.GetMap(id, map, ok, err)), "the level");
         MapSessionInfo session = GetSession(map);
+        // the browser's background level loads first; a load while it is busy is refused
+        Harness.Until(() => !Map.IsBusyWithoutRPC, 10f, "the background level");
         LevelBrowser.PlayLevel(map, session);
         Harness.Until(() => Ingame.IsActive, 10f, "the Ingame screen");
-        // the map data loads with the art (asset list, skybox, music) that the start branch ships;
-        // without it the load waits for the ingame resources, and the level is restored here
-        EngineHost.RunUntil(() => Map.IsReady || MapSerializer.Status == "WaitingIngameRes", 10f);
-        if (!Map.IsReady) Map.Restore();
+        // the map data loads once the ingame art (asset list, skybox, music, the map items) is loaded
+        Harness.Until(() => Map.IsReady, 10f, "the level");
         Assert.True(NetPlayer.CreateMe(), "the local player");
         Assert.Equal(GameState.Playing, Rulebook.GameState);
         Assert.Equal(GameMode.Solo, Rulebook.GameMode);
@@ -65,15 +70,29 @@ public class PlayTests
     {
         using (GameServerProcess server = new GameServerProcess())
         {
-            MapInfo map = PlayLevel10(server);
+            // level 11: a start flag, a 150-point coin and a finish flag on a row of floor tiles
+            MapInfo map = PlayLevel(server, 11);
             NetPlayer me = NetPlayer.Me;
             Harness.Until(() => me.Lives == Rulebook.InitialLives, 5f, "the lives");
-            me.AddScore(150);     // what a collected coin's "points" data does
-            Harness.Until(() => me.Score == 150, 5f, "the score");
-            me.FoundFinishFlag = true;   // what the finish flag sets when reached
-            Rulebook.SoloGameEndEvaluation();
 
-            Assert.Equal(GameState.Ended, Rulebook.GameState);
+            // the character spawns half a cell above the start flag (within the spawn's 0.2 scatter)
+            Harness.Until(() => me.LastSpawn != null, 10f, "the character");
+            GameObject character = me.LastSpawn;
+            Vector3 start = MapItem.FindInParents(((FlagStart)Map.GetComponentInItems(typeof(FlagStart))).gameObject).transform.position;
+            Vector3 spawned = character.transform.position - (start + Vector3.up * Map.CellSize * 0.5f);
+            Assert.True(new Vector3(spawned.x, 0f, spawned.z).magnitude <= 0.21f && Mathf.Abs(spawned.y) < 0.5f, "spawned at the start flag: " + spawned);
+
+            // no collisions: the coin's and the finish flag's own trigger handlers get the character
+            // as their trigger contacts would give it
+            Collider body = character.GetComponent<Collider>();
+            Collectable coin = (Collectable)Map.GetComponentInItems(typeof(Collectable));
+            Harness.Until(() => coin.visible, 5f, "the coin shown");
+            coin.SendMessage("OnTriggerStay", body);
+            Harness.Until(() => me.Score == 150, 5f, "the coin's points");
+            Assert.True(coin.collected);
+            Map.GetComponentInItems(typeof(FlagFinish)).SendMessage("OnTriggerStay", body);
+            Assert.True(me.FoundFinishFlag);
+            Harness.Until(() => Rulebook.GameState == GameState.Ended, 5f, "the end evaluation");
             Assert.True(Rulebook.Won);
             int finalScore = Rulebook.ComputeFinalScore(me);
             Assert.Equal(Rulebook.InitialLives * Rulebook.MultiplierLivesLeft + Mathf.RoundToInt(150 * Rulebook.MultiplierScore)
