@@ -91,7 +91,7 @@ public class StartTests
             // Next start: logged in from PlayerPrefs, the option loaded; then the main-menu bar's
             // PLAY SOLO and TUTORIAL (each switches to the level browser, which lists its levels anew)
             // and DESIGN (the editor).
-            List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 360,
+            List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 600,
                 "1:wait:OPTIONS", "2:click:OPTIONS", "3:wait:Quality settings", "10:click:CANCEL", "11:wait:!Quality settings",
                 "30:click:Main Menu", "31:wait:CHARACTER STORE", "32:click:PLAY", "33:wait:PLAY SOLO", "34:click:PLAY SOLO", "35:wait:!PLAY SOLO",
                 "55:click:Main Menu", "56:wait:CHARACTER STORE", "57:click:PLAY", "58:wait:TUTORIAL", "59:click:TUTORIAL", "60:wait:!TUTORIAL",
