@@ -5,7 +5,7 @@
 // ACTION is click (a control by its text), clickat (a point "X,Y" in GUI space, for a control
 // without text), type (text into the next text field; ARG may be "label=text"), key (a KeyCode
 // name), wait (hold the rest of the script until the screen shows the text, or with "!TEXT" until
-// it no longer does; later frames count from then) or print. Other arguments are left for the game, which reads
+// it no longer does; later frames count from then, and the run lasts as much longer, up to 3000 frames) or print. Other arguments are left for the game, which reads
 // the launcher's arguments from the command line.
 using System;
 using System.Collections.Generic;
@@ -69,7 +69,7 @@ public static class Program
         {
             for (; next < steps.Count && steps[next].Frame + held <= frame; next++)
             {
-                if (steps[next].Action == "wait" && !Shows(steps[next].Arg)) { held++; break; }
+                if (steps[next].Action == "wait" && !Shows(steps[next].Arg)) { held++; if (held < 3000) frames++; break; }
                 Feed(steps[next], output);
             }
             EngineHost.Frame();

@@ -89,7 +89,7 @@ public class StartTests
             Assert.NotEqual("secret1", password.Groups[1].Value);
 
             // Next start: logged in from PlayerPrefs, the option loaded; then the main-menu bar's
-            // PLAY SOLO and TUTORIAL (each switches to the level browser, which lists its levels anew)
+            // PLAY SOLO and TUTORIAL (each switches back to the level browser and its levels)
             // and DESIGN (the editor).
             List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 600,
                 "1:wait:OPTIONS", "2:click:OPTIONS", "3:wait:Quality settings", "10:click:CANCEL", "11:wait:!Quality settings",
@@ -100,21 +100,20 @@ public class StartTests
             Assert.Equal(-1, First(next, 0, "Remember Me"));
             int options = First(next, 0, "Quality settings");
             Assert.True(options > 0 && First(next, 0, "Quality settings", "Low") == options, "the option loaded");
-            int solo = First(next, options, "PLAY SOLO", "TUTORIAL");
-            int relisted = Relisted(next, solo);
-            Assert.True(relisted > 0, "PLAY SOLO: the level browser anew");
-            int tutorial = Relisted(next, First(next, relisted + 1, "PLAY SOLO", "TUTORIAL"));
-            Assert.True(tutorial > relisted, "TUTORIAL: the level browser anew");
+            int solo = Browsing(next, First(next, options, "PLAY SOLO", "TUTORIAL"));
+            Assert.True(solo > 0, "PLAY SOLO: the solo level browser");
+            int tutorial = Browsing(next, First(next, solo + 1, "PLAY SOLO", "TUTORIAL"));
+            Assert.True(tutorial > solo, "TUTORIAL: the solo level browser with the tutorial level");
             Assert.True(First(next, tutorial, "MAIN MENU", "SAVE", "PUBLISH", "TEST", "RULES") > 0, "DESIGN: the editor");
         }
     }
 
-    /// From `from` on: the level browser without its level list (listing), then with the level again.
-    static int Relisted(List<Shown> shown, int from)
+    /// From `from` on: the first frame of the solo level browser, its menu closed, listing the tutorial level.
+    static int Browsing(List<Shown> shown, int from)
     {
         if (from < 0) return -1;
-        Shown empty = shown.Find(s => s.Frame >= from && Has(s, "Solo Play Browser") && !Has(s, "Welcome"));
-        return empty == null ? -1 : First(shown, empty.Frame, "Solo Play Browser", "Welcome");
+        Shown s = shown.Find(f => f.Frame > from && Has(f, "Solo Play Browser") && Has(f, "Welcome") && Has(f, "Tutorial") && !Has(f, "PLAY SOLO"));
+        return s == null ? -1 : s.Frame;
     }
 
     /// One screen the Player printed: its frame and its texts.
