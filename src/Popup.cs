@@ -244,9 +244,11 @@ public class Popup : MonoBehaviour
 		get
 		{
 			// Outside OnGUI there is no Event.current, so Input.mousePosition is used and its y
-			// flipped, since Input is bottom-up and GUI is top-down.
-			float x = (Event.current == null) ? Input.mousePosition.x : Event.current.mousePosition.x;
-			float y = (Event.current == null) ? Screen.height - Input.mousePosition.y : Event.current.mousePosition.y;
+			// flipped, since Input is bottom-up and GUI is top-down. Inside a GUI area (the draw
+			// callback runs in BeginArea(area)) Event.current.mousePosition is relative to that
+			// area, so it is turned back to screen space, where area is.
+			float x = (Event.current == null) ? Input.mousePosition.x : GUIUtility.GUIToScreenPoint(Event.current.mousePosition).x;
+			float y = (Event.current == null) ? Screen.height - Input.mousePosition.y : GUIUtility.GUIToScreenPoint(Event.current.mousePosition).y;
 			return area.Contains(new Vector2(x, y)) && !eventUsed;
 		}
 	}
