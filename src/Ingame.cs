@@ -253,10 +253,11 @@ public class Ingame : MonoBehaviour
 		showGamePaused = free && !busy && !lockRequested && !showGameEnd && !ccRoom;
 		skippingPauseMenu = free && !showGamePaused && !showGameEnd && !showCCMenu;
 		
-		// Offline, the world stands still while paused and in the character creator
+		// Offline, the world stands still while paused, in the character creator and once the game
+		// has ended (the end screen shows the time and score it ended with)
 		if(!NetworkEx.isClientOrServer)
 		{
-			bool pause = (showGamePaused && DebugEx.Instance != null && DebugEx.Instance.debugPauseIngame) || ccRoom;
+			bool pause = (showGamePaused && DebugEx.Instance != null && DebugEx.Instance.debugPauseIngame) || ccRoom || showGameEnd;
 			if(pause != pausedTheMap)
 			{
 				pausedTheMap = pause;
