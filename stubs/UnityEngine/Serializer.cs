@@ -60,9 +60,12 @@ namespace UnityEngine
         {
             FieldInfo f = null;
             foreach (FieldInfo candidate in Serialized(target.GetType())) if (candidate.Name == field) { f = candidate; break; }
-            if (f == null) throw new ArgumentException("no serialized field " + field + " in " + target.GetType().Name);
+            // an engine component (e.g. MeshRenderer) keeps its serialized values behind properties
+            PropertyInfo property = f == null && target.GetType().Namespace == "UnityEngine" ? target.GetType().GetProperty(field) : null;
+            if (f == null && (property == null || !property.CanWrite)) throw new ArgumentException("no serialized field " + field + " in " + target.GetType().Name);
             using (JsonDocument doc = JsonDocument.Parse(json))
-                f.SetValue(target, FromJson(doc.RootElement, f.FieldType));
+                if (f == null) property.SetValue(target, FromJson(doc.RootElement, property.PropertyType));
+                else f.SetValue(target, FromJson(doc.RootElement, f.FieldType));
         }
 
         static object FromJson(JsonElement e, Type t)
@@ -81,7 +84,8 @@ namespace UnityEngine
                 items.CopyTo(array, 0);
                 return array;
             }
-            object value = System.Activator.CreateInstance(t);
+            // a material given by its values starts blank, as BlankArt gives one
+            object value = t == typeof(Material) ? new Material(new Shader(string.Empty)) : System.Activator.CreateInstance(t);
             foreach (JsonProperty p in e.EnumerateObject())
             {
                 FieldInfo f = null;
