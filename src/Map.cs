@@ -1348,17 +1348,17 @@ public class Map : MonoBehaviourEx
         // hashes.
         bundleHashList.Sort(BundleHashComparison);
 
-        StringBuilder bundleHashString = new StringBuilder();
+        List<byte> bundleHashBytes = new List<byte>();
         foreach (BundleHash bh in bundleHashList)
         {
-            bundleHashString.Append(bh.hash);
+            bundleHashBytes.AddRange(System.Convert.FromBase64String(bh.hash));
         }
 
         MD5 md5 = new MD5CryptoServiceProvider();
-        // The joined string is decoded from Base64 before hashing, so each bundle hash must be a
-        // Base64 string whose length is a multiple of four, or the concatenation will not decode.
-        // With no bundles the joined string is empty and the MD5 is taken over zero bytes.
-        byte[] hashBundles = md5.ComputeHash(System.Convert.FromBase64String(bundleHashString.ToString()));
+        // Each bundle hash is decoded from Base64 on its own (each ends with its own "==" padding,
+        // so their joined string would not decode) and the decoded bytes are joined before hashing.
+        // With no bundles the MD5 is taken over zero bytes.
+        byte[] hashBundles = md5.ComputeHash(bundleHashBytes.ToArray());
         bundlesHash = System.Convert.ToBase64String(hashBundles);
 
         Bundle.DestroyGeneratedMeshes();
