@@ -89,13 +89,16 @@ public class StartTests
             Assert.NotEqual("secret1", password.Groups[1].Value);
 
             // Next start: logged in from PlayerPrefs, the option loaded; then the main-menu bar's
-            // PLAY SOLO and TUTORIAL (each switches back to the level browser and its levels)
+            // PLAY SOLO and TUTORIAL (each switches back to the level browser and its levels),
+            // PLAY COOP (its choices stay on the bar; CREATE opens the cooperative play browser)
             // and DESIGN (the editor).
-            List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 600,
+            List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 800,
                 "1:wait:OPTIONS", "2:click:OPTIONS", "3:wait:Quality settings", "10:click:CANCEL", "11:wait:!Quality settings",
                 "30:click:Main Menu", "31:wait:CHARACTER STORE", "32:click:PLAY", "33:wait:PLAY SOLO", "34:click:PLAY SOLO", "35:wait:!PLAY SOLO",
                 "55:click:Main Menu", "56:wait:CHARACTER STORE", "57:click:PLAY", "58:wait:TUTORIAL", "59:click:TUTORIAL", "60:wait:!TUTORIAL",
-                "80:click:Main Menu", "81:wait:CHARACTER STORE", "82:click:DESIGN", "83:wait:PUBLISH");
+                "80:click:Main Menu", "81:wait:CHARACTER STORE", "82:click:PLAY", "83:wait:PLAY COOP", "120:click:PLAY COOP",
+                "121:wait:ALL SESSIONS", "160:click:CREATE", "161:wait:Cooperative Play Browser", "162:wait:!CREATE",
+                "180:click:Main Menu", "181:wait:CHARACTER STORE", "182:click:DESIGN", "183:wait:PUBLISH");
             Assert.True(First(next, 0, "tester", "LOGOUT") > 0, "logged in again");
             Assert.Equal(-1, First(next, 0, "Remember Me"));
             int options = First(next, 0, "Quality settings");
@@ -104,7 +107,9 @@ public class StartTests
             Assert.True(solo > 0, "PLAY SOLO: the solo level browser");
             int tutorial = Browsing(next, First(next, solo + 1, "PLAY SOLO", "TUTORIAL"));
             Assert.True(tutorial > solo, "TUTORIAL: the solo level browser with the tutorial level");
-            Assert.True(First(next, tutorial, "MAIN MENU", "SAVE", "PUBLISH", "TEST", "RULES") > 0, "DESIGN: the editor");
+            int coop = First(next, tutorial, "Cooperative Play Browser");
+            Assert.True(coop > tutorial, "PLAY COOP, CREATE: the cooperative play browser");
+            Assert.True(First(next, coop, "MAIN MENU", "SAVE", "PUBLISH", "TEST", "RULES") > 0, "DESIGN: the editor");
         }
     }
 
