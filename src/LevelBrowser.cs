@@ -859,6 +859,9 @@ public class LevelBrowser : MonoBehaviour
 					break;
 				}
 			}
+			// Both are cleared once a frame, here, and set only by OnLevelClick and a tab switch, so
+			// the tab's data is fetched once per click.
+			tabsChanged = mapSelected = false;
 		}
 	}
 
@@ -1214,8 +1217,9 @@ public class LevelBrowser : MonoBehaviour
 			}
 			selectedLevelOverviewTab = LevelOverviewTab.Configuration;
 		}
-		// Tells UpdateLevelOverviewTabs to load data for a tab the player just switched to.
-		tabsChanged = selectedLevelOverviewTab != pendingLevelOverviewTab;
+		// Tells UpdateLevelOverviewTabs to load data for a tab the player just switched to; it
+		// stays set through the frame's later OnGUI passes until Update has loaded it.
+		tabsChanged |= selectedLevelOverviewTab != pendingLevelOverviewTab;
 		GUILayout.EndVertical();
 		
 		GUILayout.Space(22f);
@@ -2543,9 +2547,6 @@ public class LevelBrowser : MonoBehaviour
 		GUILayout.BeginHorizontal();
 		GUILayout.FlexibleSpace();
 		GUILayout.BeginVertical();
-		// Cleared every frame and set only by OnLevelClick, so UpdateLevelOverviewTabs fetches tab
-		// data once per click.
-		mapSelected = false;
 		GUILayout.FlexibleSpace();
 		GUILayout.BeginHorizontal();
 		if(mapListIsEmpty)

@@ -97,8 +97,12 @@ namespace GameServer.Handlers
         {
             Dictionary<long, double> r;
             if (!s.Ratings.TryGetValue((levelId, type), out r) || r.Count == 0) return null;
-            return r.Values.Average();
+            return r.Values.Average(OnFiveScale);
         }
+
+        /// <summary>An entry on the 1..5 scale that the browser and the card read a level's rating on: the end
+        /// screen's rows (StarRating, DifficultyRating) send 20..100, and their entry is kept as sent.</summary>
+        static double OnFiveScale(double rating) { return rating > 5 ? rating / 20 : rating; }
 
         /// <summary>The fields a level is found by in a_llsReq (all text, as the search index holds them).</summary>
         static Dictionary<string, List<string>> SearchFields(Store s, Level l)
@@ -319,7 +323,7 @@ namespace GameServer.Handlers
             Dictionary<long, double> r;
             // No votes yet: the client reads a missing body as "no rating" (MapRatingRequest).
             if (!c.S.Ratings.TryGetValue(key, out r) || r.Count == 0) return null;
-            return new JsonObject { ["rating"] = new JsonObject { ["_t"] = "rating", ["rating"] = r.Values.Sum(), ["count"] = r.Count } };
+            return new JsonObject { ["rating"] = new JsonObject { ["_t"] = "rating", ["rating"] = r.Values.Sum(OnFiveScale), ["count"] = r.Count } };
         }
 
         static JsonObject GetRatingEntry(Ctx c)
