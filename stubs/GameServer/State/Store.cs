@@ -254,6 +254,13 @@ namespace GameServer.State
                 };
                 l.Props["editMode"] = J.S(n["editMode"]) ?? "JustMe";
                 foreach (JsonNode t in (n["tags"] as JsonArray) ?? new JsonArray()) l.Tags.Add(J.S(t));
+                // "ratings": [rater id, star, difficulty] entries, on the scale the rater sent them
+                foreach (JsonNode r in (n["ratings"] as JsonArray) ?? new JsonArray())
+                    for (int type = 3101; type <= 3102; type++)
+                    {
+                        if (!s.Ratings.ContainsKey((l.Id, type))) s.Ratings[(l.Id, type)] = new Dictionary<long, double>();
+                        s.Ratings[(l.Id, type)][J.L(r[0])] = J.D(r[type - 3100]);
+                    }
                 // "data": "empty" (an empty map) or the name of a map file in the client's format beside the seed file
                 string data = J.S(n["data"]);
                 if (data != null)
