@@ -1,5 +1,6 @@
 // Level browser, level card, comments, ratings, leaderboards, reports and profiles (issue 5: J9–J12,
-// J15, J30–J36) against the server stand-in, with levels put there by the game's own upload.
+// J15, J30–J36) against the server stand-in, with levels put there by the game's own upload; the card's
+// jobs through its own clicks (issues 14, 17).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -111,23 +112,6 @@ public class BrowserTests : IDisposable
     }
 
     [Fact]
-    public void ListNewestLevelsPageByPage()
-    {
-        StartAs("tester", "secret1");
-        MapInfo a = Upload("First", "1"), b = Upload("Second", "2"), c = Upload("Third", "3");
-        // the filter's window ends at the current whole second
-        long uploaded = DateUtils.CurrentTimestamp;
-        Harness.Until(() => DateUtils.CurrentTimestamp > uploaded, 3f, "the next second");
-        BaseLevelFilter newest = Filter(typeof(NewestSoloLevelsFilter));
-        LevelFilters.CurrentFilter = newest;
-        newest.FilterInfo.maxResults = 2;
-        Assert.Equal(new[] { c.id, b.id }, List(newest));
-        newest.FilterInfo.currentPage = 1;
-        // the seed's level 10 is older than the three
-        Assert.Equal(new[] { a.id, 10L }, List(newest));
-    }
-
-    [Fact]
     public void ListLevelsByDesigner()
     {
         StartAs("tester", "secret1");
@@ -157,49 +141,6 @@ public class BrowserTests : IDisposable
     }
 
     [Fact]
-    public void OpenLevelCard()
-    {
-        StartAs("tester", "secret1");
-        MapInfo uploaded = Upload("Card Level", "a card");
-        List<string> tags = new List<string>();
-        Assert.True(Harness.Call((ok, err) => Request.SetLevelTags(uploaded, "jump", tags, ok, err)));
-        LevelBrowser.CurrentMode = LevelBrowserMode.Solo;
-        LevelBrowser.selectedMap = new MapInfo { id = uploaded.id };
-        LevelBrowser.OnLevelClick();
-        Harness.Until(() => LevelBrowser.selectedMap.name == "Card Level" && LevelBrowser.selectedMap.configInfo.canPlaySolo, 10f, "map info and config");
-        MapInfo card = LevelBrowser.selectedMap;
-        Assert.Equal("a card", card.description);
-        Assert.Equal(Net.LoginId, card.designerId);
-        List<string> cardTags = new List<string>();
-        Assert.True(Harness.Call((ok, err) => Request.GetLevelTags(card, cardTags, ok, err)));
-        Assert.Equal(new[] { "jump" }, cardTags);
-        // the card's play state: no session yet
-        List<MapSessionInfo> sessions = new List<MapSessionInfo>();
-        bool? got = null;
-        Request.GetMapSessionsBatch(new List<MapInfo> { card }, sessions, p => got = true, p => got = false);
-        Harness.Until(() => got.HasValue, 10f, "sessions");
-        Assert.True(got.Value);
-        Assert.DoesNotContain(sessions, s => s.levelId == card.id && s.state == "WON");
-    }
-
-    [Fact]
-    public void RateLevel()
-    {
-        StartAs("tester", "secret1");
-        MapInfo map = Upload("Rated", "stars");
-        Request.AddMapRating(map.id, new RatingInfo { id = map.id, starRating = 4, difficultyRating = 2 });
-        RatingInfo read = new RatingInfo { id = map.id };
-        Harness.Until(() =>
-        {
-            if (read.starRating == 0 || read.difficultyRating == 0) Request.GetMapRating(map.id, read);
-            EngineHost.RunFrames(5);
-            return read.starRating > 0 && read.difficultyRating > 0;
-        }, 10f, "the rating");
-        Assert.Equal(4f, read.starRating);
-        Assert.Equal(2f, read.difficultyRating);
-    }
-
-    [Fact]
     public void UnverifiedPlayerCannotRate()
     {
         StartAs("tester", "secret1");
@@ -215,95 +156,108 @@ public class BrowserTests : IDisposable
         Assert.Equal(0f, read.starRating);
     }
 
-    [Fact]
-    public void PostListAndDeleteComments()
+    // The card's jobs as a user does them: the Player program (with the launcher's argument, see
+    // StartTests) logged in through the welcome dialog, the browser's search field and Search button,
+    // a click on the first card (the grid's top-left cell on the 900x600 screen), then the card's tabs
+    // down its left side and its buttons.
+    const string CommentsTab = "clickat:150,240", LeaderboardsTab = "clickat:150,289", ConfigurationTab = "clickat:150,338";
+
+    List<StartTests.Shown> RunPlayer(string search, string designer, params string[] steps)
     {
-        StartAs("tester", "secret1");
-        MapInfo map = Upload("Talked about", "comments");
-        Assert.True(Harness.Call((ok, err) => Request.PostMapComment(map, "Nice \"jumps\"\nreally", ok, err)));
-        Assert.True(Harness.Call((ok, err) => Request.PostMapComment(map, "second", ok, err)));
-        List<MessageInfo> comments = new List<MessageInfo>();
-        MessageFilterInfo filter = new MessageFilterInfo { maxResults = 10 };
-        Assert.True(Harness.Call((ok, err) => Request.GetMapComments(map, comments, filter, ok, err)));
-        // the server escapes quotes and line breaks; the request turns &quot; into an apostrophe
-        Assert.Equal(new[] { "second", "Nice 'jumps'\nreally" }, comments.ConvertAll(m => m.message));
-        Assert.All(comments, m => Assert.Equal(Net.LoginId, m.userId));
-        Assert.True(Harness.Call((ok, err) => Request.DeleteMapComment(map, comments[0], ok, err)));
-        Assert.True(Harness.Call((ok, err) => Request.GetMapComments(map, comments, filter, ok, err)));
-        Assert.Equal(new[] { "Nice 'jumps'\nreally" }, comments.ConvertAll(m => m.message));
+        List<string> script = new List<string> { "wait:LOG IN", "wait:!Now Loading", "click:LOG IN", "wait:Remember Me",
+            "type:Username=tester", "type:Password=secret1", "click:LOGIN", "wait:LOGOUT", "wait:!Now Loading",
+            "type:" + search, "click:Search", "wait:" + designer };
+        script.AddRange(steps);
+        string[] numbered = new string[script.Count];
+        for (int i = 0; i < script.Count; i++) numbered[i] = (i * 3 + 1) + ":" + script[i];
+        return StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, StartTests.NewData(), 700, numbered);
+    }
+
+    /// Opens the first card found, then the steps.
+    static string[] Card(params string[] steps)
+    {
+        List<string> script = new List<string> { "clickat:75,60", "wait: Plays" };
+        script.AddRange(steps);
+        return script.ToArray();
+    }
+
+    static void Shows(List<StartTests.Shown> shown, params string[] texts)
+    {
+        Assert.True(StartTests.First(shown, 0, texts) >= 0, "shown: " + string.Join(", ", texts));
     }
 
     [Fact]
-    public void PostReadAndResetLeaderboard()
+    public void CardOpensOnAClickAndItsPlayPlaysTheLevel()
     {
-        StartAs("tester", "secret1");
-        MapInfo map = Upload("Scored", "race");
-        RecordInfo score = new RecordInfo { userId = Net.LoginId, score = 1500 };
-        Assert.True(Harness.Call((ok, err) => Request.PostToMapLeaderBoard(score, map, ok, err)));
-        Assert.True(map.configId > 0);
-        List<RecordInfo> records = new List<RecordInfo>();
-        Assert.True(Harness.Call((ok, err) => Request.GetMapLeaderBoard(map.configId, new LeaderboardFilterInfo { maxResults = 10 }, records, ok, err)));
-        Assert.Equal(1500, Assert.Single(records).score);
-        Assert.Equal(Net.LoginId, records[0].userId);
-        Assert.True(Harness.Call((ok, err) => Request.DeleteMapLeaderBoard(map, ok, err)));
-        records.Clear();
-        Assert.True(Harness.Call((ok, err) => Request.GetMapLeaderBoard(map.configId, new LeaderboardFilterInfo { maxResults = 10 }, records, ok, err)));
-        Assert.Empty(records);
+        List<StartTests.Shown> shown = RunPlayer("Coin Run", "portal_user", Card("click:Play Now!", "wait:FIND THE FINISH FLAG"));
+        Shows(shown, "Take the coin and reach the finish.", "Play Now!");
+        Shows(shown, "FIND THE FINISH FLAG");
     }
 
     [Fact]
-    public void ReportLevelTwice()
+    public void CardShowsTheEndScreensRatingsOnItsScale()
     {
-        StartAs("tester", "secret1");
-        object[] failure = null;
-        bool? first = null;
-        Request.ReportMap(new MapInfo { id = 10 }, User.LocalPlayerInfo, () => first = true, p => { first = false; failure = p; });
-        Harness.Until(() => first.HasValue, 10f, "first report");
-        Assert.True(first.Value);
-        bool? second = null;
-        Request.ReportMap(new MapInfo { id = 10 }, User.LocalPlayerInfo, () => second = true, p => { second = false; failure = p; });
-        Harness.Until(() => second.HasValue, 10f, "second report");
-        Assert.False(second.Value);
-        // LevelBrowser.OnReportMapFailed reads 53 as "already reported"
-        Assert.Equal(53, (int)failure[0]);
+        // the seed's "Well Rated": star entries 80 and 100, difficulty 60 and 20 from two end screens
+        Shows(RunPlayer("Well Rated", "portal_user", Card()), "5 stars", DifficultyRating.DIFFICULTY_LABELS[1], "One floor tile.");
     }
 
     [Fact]
-    public void DeleteLevel()
+    public void CardCommentsComeBackNewestFirst()
     {
-        StartAs("tester", "secret1");
-        MapInfo gone = Upload("Gone", "soon"), kept = Upload("Kept", "stays");
-        Assert.True(Harness.Call((ok, err) => Request.DeleteMap(gone, ok, err)));
-        Assert.Equal(new[] { kept.id }, List(Filter(typeof(MySoloLevelsFilter))));
+        // an empty comment leaves SEND off; the text area comes after the comments' page counter
+        List<StartTests.Shown> shown = RunPlayer("Coin Run", "portal_user", Card(CommentsTab, "wait:Be the first to comment!",
+            "click:POST A COMMENT", "wait:0/500", "click:SEND", "type:1/1=first one", "click:SEND", "wait:DELETE",
+            "click:POST A COMMENT", "wait:0/500", "type:1/1=second one", "click:SEND", "wait:second one"));
+        StartTests.Shown last = shown[shown.Count - 1];
+        Assert.True(Array.IndexOf(last.Texts, "second one") < Array.IndexOf(last.Texts, "first one"), "newest first");
+        Assert.Equal(2, Array.FindAll(last.Texts, t => t == "DELETE").Length);
     }
 
     [Fact]
-    public void OpenProfileAndBefriend()
+    public void OwnersCardShowsTheLeaderboardResetsItAndDeletesTheLevel()
     {
         StartAs("tester", "secret1");
-        Upload("Tester's", "one level");
-        // the start creates and updates the player's profile after the login; the avatar goes on it
-        Harness.Until(() => Game.profileUpdated, 10f, "own profile");
-        Texture2D picture = new Texture2D(2, 2);
-        Assert.True(Harness.Call((ok, err) => Request.UploadAvatarImage(Net.LoginId, picture, ok, err)), "avatar upload");
-        long tester = Net.LoginId;
-        Harness.Until(() => User.LocalProfile.avatarAssetId > 0 && Coroutiner.RunningCount == 0, 10f, "avatar on the profile");
+        MapInfo map = Upload("Raced", "a race");
+        Assert.True(Harness.Call((ok, err) => Request.PostToMapLeaderBoard(new RecordInfo { userId = Net.LoginId, score = 1500 }, map, ok, err)));
+        List<StartTests.Shown> shown = RunPlayer("Raced", "tester", Card(LeaderboardsTab, "wait:1500", ConfigurationTab, "wait:DELETE",
+            "click:RESET", "wait:Would you like to reset", "click:RESET", "wait:have been reseted", "click:OK", "wait:!have been reseted",
+            LeaderboardsTab, "wait:!1500", ConfigurationTab, "wait:DELETE",
+            "click:DELETE", "wait:will be deleted", "click:OK", "wait:Level deleted. Thank you!"));
+        Shows(shown, "Level deleted. Thank you!");
+        Assert.DoesNotContain(map.id, List(Filter(typeof(MySoloLevelsFilter))));
+    }
 
-        Assert.True(Harness.Call((ok, err) => Request.GetLogin("portal_user", "portal1", false, ok, err)), "login");
-        PlayerProfile.Show(tester);
-        PlayerInfo shown = User.GetInfo(tester);
-        Harness.Until(() => shown.name == "tester" && shown.totalLevelsOwned == 1, 10f, "profile stats");
-        AvatarInfo avatar = User.GetAvatar(tester);
-        Harness.Until(() => avatar.image != null, 10f, "avatar");
-        Assert.Equal(2, avatar.image.width);
+    [Fact]
+    public void AnothersCardTagsAndReportsOnlyOnce()
+    {
+        List<StartTests.Shown> shown = RunPlayer("Coin Run", "portal_user", Card(ConfigurationTab, "wait:ADD TAGS",
+            "type:Tags=jump, run", "click:ADD TAGS", "wait:jump",
+            "click:REPORT", "wait:You are about to report", "click:REPORT", "wait:Level reported. Thank you!", "click:OK",
+            "wait:!Thank you", "click:REPORT", "wait:You are about to report", "click:REPORT", "wait:already been reported", "click:OK"));
+        int config = StartTests.First(shown, 0, "ADD TAGS", "REPORT");
+        Assert.True(config > 0, "the Configuration tab");
+        Assert.Equal(-1, StartTests.First(shown, config, "ADD TAGS", "DELETE"));
+        Shows(shown, "coins", "jump", "run");
+        Shows(shown, "Level reported. Thank you!");
+        Shows(shown, "This level has already been reported!");
+    }
 
-        Assert.True(Harness.Call((ok, err) => Request.AddPlayerFriend(Net.LoginId, tester, ok, err)), "add friend");
+    [Fact]
+    public void CardsDesignerLinkOpensTheProfileToBefriend()
+    {
+        StartAs("tester", "secret1");
+        RunPlayer("Coin Run", "portal_user", Card("click:portal_user", "wait:ADD FRIEND", "click:ADD FRIEND", "wait:!ADD FRIEND"));
         User.RefreshLocalFriends();
-        Harness.Until(() => User.GetFriends(Net.LoginId).Contains(tester), 10f, "friend listed");
-        Assert.True(Harness.Call((ok, err) => Request.RemovePlayerFriend(Net.LoginId, tester, ok, err)), "remove friend");
-        User.RefreshLocalFriends();
-        EngineHost.RunFrames(30);
-        Assert.DoesNotContain(tester, User.GetFriends(Net.LoginId));
+        Harness.Until(() => User.GetFriends(Net.LoginId).Contains(3), 10f, "portal_user befriended");
+    }
+
+    [Fact]
+    public void BrowserPagesThroughMoreLevelsThanAPageHolds()
+    {
+        // the seed's 21 levels by portal_user; a page holds 4 rows of 5 cards; the bottom bar's next-page arrow
+        List<StartTests.Shown> shown = RunPlayer("designer:portal_user", "Practice 20", "clickat:513,496", "wait:2/2");
+        Shows(shown, "Coin Run", "Practice 20", "1/2");
+        Shows(shown, "Well Rated", "2/2");
     }
 
     bool CanEdit(MapInfo map)

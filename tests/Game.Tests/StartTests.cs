@@ -117,15 +117,15 @@ public class StartTests
     }
 
     /// One screen the Player printed: its frame and its texts.
-    class Shown { public int Frame; public string[] Texts; }
+    internal class Shown { public int Frame; public string[] Texts; }
 
-    static string NewData()
+    internal static string NewData()
     {
         return Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
     }
 
     /// Runs the Player with the launcher's argument for the given frames and scripted input; returns the screens it printed.
-    static List<Shown> Run(string service, string assets, string options, string data, int frames, params string[] script)
+    internal static List<Shown> Run(string service, string assets, string options, string data, int frames, params string[] script)
     {
         string args = "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" --service " + service + " --assets " + assets
             + " " + options + " --data \"" + data + "\" --frames " + frames + " --print";
@@ -139,6 +139,8 @@ public class StartTests
             {
                 Match m = Regex.Match(line, @"^\[frame (\d+)\] (.*)$");
                 if (m.Success) shown.Add(new Shown { Frame = int.Parse(m.Groups[1].Value), Texts = m.Groups[2].Value.Split(" | ") });
+                // a text with a line break goes on in the next line
+                else if (shown.Count > 0 && !line.StartsWith("[")) shown[shown.Count - 1].Texts = (string.Join(" | ", shown[shown.Count - 1].Texts) + "\n" + line).Split(" | ");
             }
             player.WaitForExit();
         }
@@ -146,7 +148,7 @@ public class StartTests
     }
 
     /// The first frame from `from` on whose screen shows every one of the texts (within a control's text), or -1.
-    static int First(List<Shown> shown, int from, params string[] texts)
+    internal static int First(List<Shown> shown, int from, params string[] texts)
     {
         foreach (Shown s in shown)
             if (s.Frame >= from && Array.TrueForAll(texts, t => Has(s, t))) return s.Frame;

@@ -152,8 +152,8 @@ namespace GameServer.Handlers
             if (l.DataId > 0) o["dataId"] = l.DataId.ToString();
             if (l.ScreenshotId > 0) o["screenshotId"] = l.ScreenshotId.ToString();
             double? star = Average(s, l.Id, 3101), diff = Average(s, l.Id, 3102);
-            if (star.HasValue) o["rating"] = J.Num(star.Value);
-            if (diff.HasValue) o["difficulty"] = J.Num(diff.Value);
+            if (star.HasValue) o["rating"] = star.Value.ToString(CultureInfo.InvariantCulture);
+            if (diff.HasValue) o["difficulty"] = diff.Value.ToString(CultureInfo.InvariantCulture);
             if (l.Config != null)
                 foreach (KeyValuePair<string, string> kv in l.Config) o["x" + kv.Key] = kv.Value;
             return o;
