@@ -246,7 +246,8 @@ public class BrowserTests : IDisposable
     public void CardsDesignerLinkOpensTheProfileToBefriend()
     {
         StartAs("tester", "secret1");
-        RunPlayer("Coin Run", "portal_user", Card("click:portal_user", "wait:ADD FRIEND", "click:ADD FRIEND", "wait:!ADD FRIEND"));
+        // the designer's name below the card's avatar
+        RunPlayer("Coin Run", "portal_user", Card("clickat:293,427", "wait:ADD FRIEND", "click:ADD FRIEND", "wait:!ADD FRIEND"));
         User.RefreshLocalFriends();
         Harness.Until(() => User.GetFriends(Net.LoginId).Contains(3), 10f, "portal_user befriended");
     }
