@@ -97,6 +97,13 @@ public static class Scene
         Root.GetComponent<Game>().ipcFile = Root.GetComponent<IPCFile>();
         foreach (Type screen in new Type[] { typeof(About), typeof(LevelBrowser), typeof(Design), typeof(RedCarpet), typeof(Ingame), typeof(WebCC) })
             Add(Root, screen.Name, screen);
+        // WebCC's inspector values: its bundled map (the red carpet's stage, level 10's data) and the spot on it where the
+        // character stands, at the map's start flag
+        WebCC webCC = Root.transform.Find("WebCC").GetComponent<WebCC>();
+        webCC.map = new TextAsset(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "Data", "WebCCMap.atmo")));
+        webCC.map.name = "WebCCMap";
+        webCC.spawnPosition = Add(webCC.gameObject, "SpawnPosition").transform;
+        webCC.spawnPosition.localPosition = new Vector3(0, 2, 0);
         // the play screen's HUD is on only while the play screen is
         Add(Root.transform.Find("Ingame").gameObject, "GameHUD", typeof(GameHUD));
         // the end screen's rating rows (stars and difficulty), with blank images for each difficulty
