@@ -103,7 +103,7 @@ public static class Scene
         webCC.map = new TextAsset(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "Data", "WebCCMap.atmo")));
         webCC.map.name = "WebCCMap";
         webCC.spawnPosition = Add(webCC.gameObject, "SpawnPosition").transform;
-        webCC.spawnPosition.localPosition = new Vector3(0, 2, 0);
+        webCC.spawnPosition.localPosition = new Vector3(4, 2, 0);
         // the play screen's HUD is on only while the play screen is
         Add(Root.transform.Find("Ingame").gameObject, "GameHUD", typeof(GameHUD));
         // the end screen's rating rows (stars and difficulty), with blank images for each difficulty
