@@ -45,6 +45,7 @@ namespace UnityEngine
                 Time.BeginFixedStep();
                 RunStarts();
                 CallAll("FixedUpdate");
+                Physics.Step();
                 Scheduler.fixedStep++;
                 Scheduler.ResumeAfterFixedUpdate();
                 Time.EndFixedStep();
@@ -102,6 +103,7 @@ namespace UnityEngine
             PlayerPrefs.Unload();
             QuitRequested = false;
             GUIFrame.Reset();
+            Physics.Reset();
         }
 
         // Messages of the loop

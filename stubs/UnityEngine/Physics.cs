@@ -1,6 +1,11 @@
 // Stand-in for UnityEngine's physics types (colliders, Rigidbody, joints, Physics queries, ...): plain
-// holders that keep what is set on them. Nothing is simulated, and queries hit nothing.
+// holders that keep what is set on them. Nothing is simulated (bodies do not move or push each other);
+// but each collider is a box (a box collider's own; a sphere's, capsule's, character controller's or
+// mesh's the box around it) placed by its transform, which Collider.Raycast and Physics.Raycast,
+// RaycastAll and OverlapSphere hit, and each fixed step sends the trigger and collision messages of
+// the boxes that overlap (Physics.Step). Linecast, SphereCast and CheckSphere (no caller) hit nothing.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -68,17 +73,76 @@ namespace UnityEngine
                 return null;
             }
         }
-        // A box of the collider's own size at its world place (the transform's scale applied, rotation ignored).
-        public Bounds bounds { get { return new Bounds(transform.TransformPoint(LocalCenter), Vector3.Scale(LocalSize, transform.lossyScale)); } }
+        // The world box around the collider's box (its corners placed by the transform), as Unity gives it.
+        public Bounds bounds
+        {
+            get
+            {
+                Vector3 e = LocalSize * 0.5f, min = Vector3.one * float.PositiveInfinity, max = -min;
+                for (int i = 0; i < 8; i++)
+                {
+                    Vector3 p = transform.TransformPoint(LocalCenter + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
+                    min = -Vector3.Max(-min, -p);
+                    max = Vector3.Max(max, p);
+                }
+                return new Bounds((min + max) * 0.5f, max - min);
+            }
+        }
         protected virtual Vector3 LocalCenter { get { return Vector3.zero; } }
         protected virtual Vector3 LocalSize { get { return Vector3.zero; } }
+        internal bool HasShape { get { return LocalSize != Vector3.zero; } }
         public Vector3 ClosestPointOnBounds(Vector3 position)
         {
             Bounds b = bounds;
             Vector3 min = b.min, max = b.max;
             return new Vector3(Mathf.Clamp(position.x, min.x, max.x), Mathf.Clamp(position.y, min.y, max.y), Mathf.Clamp(position.z, min.z, max.z));
         }
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float distance)
+        {
+            hitInfo = new RaycastHit();
+            return enabled && gameObject.active && Cast(ray.origin, ray.direction, distance, out hitInfo);
+        }
+
+        // The ray (a unit direction) against the box in the transform's space; as in Unity, a ray that
+        // starts inside does not hit it.
+        internal bool Cast(Vector3 origin, Vector3 direction, float distance, out RaycastHit hit)
+        {
+            hit = new RaycastHit();
+            Vector3 o = transform.InverseTransformPoint(origin), d = transform.InverseTransformPoint(origin + direction) - o;
+            Vector3 lo = LocalCenter - LocalSize * 0.5f, hi = LocalCenter + LocalSize * 0.5f, normal = Vector3.zero;
+            float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
+            for (int i = 0; i < 3; i++)
+            {
+                float oi = Axis(o, i), di = Axis(d, i), l = Axis(lo, i), h = Axis(hi, i);
+                if (di == 0f)
+                {
+                    if (oi < l || oi > h) return false;
+                    continue;
+                }
+                float a = (l - oi) / di, b = (h - oi) / di;
+                if (Math.Min(a, b) > enter)
+                {
+                    enter = Math.Min(a, b);
+                    normal = new Vector3(i == 0 ? -Math.Sign(di) : 0, i == 1 ? -Math.Sign(di) : 0, i == 2 ? -Math.Sign(di) : 0);
+                }
+                exit = Math.Min(exit, Math.Max(a, b));
+            }
+            if (enter < 0f || enter > exit || enter > distance) return false;
+            hit.point = origin + direction * enter;
+            hit.normal = transform.TransformDirection(normal);
+            hit.distance = enter;
+            hit.collider = this;
+            return true;
+        }
+
+        // The point of the box nearest to a world point (the point itself inside it).
+        internal Vector3 ClosestPoint(Vector3 position)
+        {
+            Vector3 p = transform.InverseTransformPoint(position), lo = LocalCenter - LocalSize * 0.5f, hi = LocalCenter + LocalSize * 0.5f;
+            return transform.TransformPoint(new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z)));
+        }
+
+        static float Axis(Vector3 v, int i) { return i == 0 ? v.x : i == 1 ? v.y : v.z; }
     }
 
     public class BoxCollider : Collider
@@ -263,24 +327,41 @@ namespace UnityEngine
     {
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
-        public static bool Raycast(Vector3 origin, Vector3 direction) { return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float distance) { return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float distance, int layerMask) { return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) { hitInfo = new RaycastHit(); return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float distance, int layerMask) { hitInfo = new RaycastHit(); return false; }
-        public static bool Raycast(Ray ray) { return false; }
-        public static bool Raycast(Ray ray, float distance) { return false; }
-        public static bool Raycast(Ray ray, float distance, int layerMask) { return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) { hitInfo = new RaycastHit(); return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance, int layerMask) { hitInfo = new RaycastHit(); return false; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) { return new RaycastHit[0]; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance) { return new RaycastHit[0]; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance, int layerMask) { return new RaycastHit[0]; }
-        public static RaycastHit[] RaycastAll(Ray ray) { return new RaycastHit[0]; }
-        public static RaycastHit[] RaycastAll(Ray ray, float distance) { return new RaycastHit[0]; }
-        public static RaycastHit[] RaycastAll(Ray ray, float distance, int layerMask) { return new RaycastHit[0]; }
+        // Unity's masks: a query without one skips the Ignore Raycast layer (2), except OverlapSphere.
+        const int DefaultRaycastLayers = ~4, AllLayers = -1;
+
+        public static bool Raycast(Vector3 origin, Vector3 direction) { RaycastHit hit; return Raycast(origin, direction, out hit, Mathf.Infinity, DefaultRaycastLayers); }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float distance) { RaycastHit hit; return Raycast(origin, direction, out hit, distance, DefaultRaycastLayers); }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float distance, int layerMask) { RaycastHit hit; return Raycast(origin, direction, out hit, distance, layerMask); }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) { return Raycast(origin, direction, out hitInfo, Mathf.Infinity, DefaultRaycastLayers); }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float distance) { return Raycast(origin, direction, out hitInfo, distance, DefaultRaycastLayers); }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float distance, int layerMask)
+        {
+            RaycastHit[] hits = RaycastAll(origin, direction, distance, layerMask);
+            hitInfo = hits.Length > 0 ? hits[0] : new RaycastHit();
+            return hits.Length > 0;
+        }
+        public static bool Raycast(Ray ray) { return Raycast(ray.origin, ray.direction); }
+        public static bool Raycast(Ray ray, float distance) { return Raycast(ray.origin, ray.direction, distance); }
+        public static bool Raycast(Ray ray, float distance, int layerMask) { return Raycast(ray.origin, ray.direction, distance, layerMask); }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo) { return Raycast(ray.origin, ray.direction, out hitInfo); }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance) { return Raycast(ray.origin, ray.direction, out hitInfo, distance); }
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance, int layerMask) { return Raycast(ray.origin, ray.direction, out hitInfo, distance, layerMask); }
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) { return RaycastAll(origin, direction, Mathf.Infinity, DefaultRaycastLayers); }
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance) { return RaycastAll(origin, direction, distance, DefaultRaycastLayers); }
+        // Every collider on the ray, nearest first.
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float distance, int layerMask)
+        {
+            List<RaycastHit> hits = new List<RaycastHit>();
+            RaycastHit hit;
+            foreach (Collider c in Live(layerMask))
+                if (c.Cast(origin, direction.normalized, distance, out hit)) hits.Add(hit);
+            hits.Sort((a, b) => a.distance.CompareTo(b.distance));
+            return hits.ToArray();
+        }
+        public static RaycastHit[] RaycastAll(Ray ray) { return RaycastAll(ray.origin, ray.direction); }
+        public static RaycastHit[] RaycastAll(Ray ray, float distance) { return RaycastAll(ray.origin, ray.direction, distance); }
+        public static RaycastHit[] RaycastAll(Ray ray, float distance, int layerMask) { return RaycastAll(ray.origin, ray.direction, distance, layerMask); }
         public static bool Linecast(Vector3 start, Vector3 end) { return false; }
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask) { return false; }
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo) { hitInfo = new RaycastHit(); return false; }
@@ -289,11 +370,100 @@ namespace UnityEngine
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float distance, int layerMask) { hitInfo = new RaycastHit(); return false; }
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float distance) { hitInfo = new RaycastHit(); return false; }
-        public static Collider[] OverlapSphere(Vector3 position, float radius) { return new Collider[0]; }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) { return new Collider[0]; }
+        public static Collider[] OverlapSphere(Vector3 position, float radius) { return OverlapSphere(position, radius, AllLayers); }
+        // The colliders whose box reaches into the sphere.
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
+        {
+            return Live(layerMask).FindAll(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
+        }
         public static bool CheckSphere(Vector3 position, float radius) { return false; }
         public static bool CheckSphere(Vector3 position, float radius, int layerMask) { return false; }
-        public static void IgnoreCollision(Collider collider1, Collider collider2) { }
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
+        public static void IgnoreCollision(Collider collider1, Collider collider2) { IgnoreCollision(collider1, collider2, true); }
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
+        {
+            if (ignore) { ignored.Add((collider1, collider2)); ignored.Add((collider2, collider1)); }
+            else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
+        }
+
+        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+
+        // The enabled colliders (with a shape) of the active scene objects on the mask's layers.
+        static List<Collider> Live(int layerMask)
+        {
+            List<Collider> live = new List<Collider>();
+            foreach (GameObject go in EngineHost.GameObjects())
+                if (go.activeFlag && (layerMask & (1 << go.layer)) != 0)
+                    foreach (Component c in go.components)
+                        if (c is Collider collider && !c.destroyed && collider.enabled && collider.HasShape) live.Add(collider);
+            return live;
+        }
+
+        /// The fixed step's contacts (EngineHost.Frame, after FixedUpdate), by Unity's rule: a pair of
+        /// overlapping boxes where one carries a Rigidbody (for triggers a CharacterController counts too)
+        /// gets OnTriggerEnter/Stay/Exit if either is a trigger, else, if a body is not kinematic,
+        /// OnCollisionEnter/Stay/Exit; both objects' scripts get them. Colliders of one body, and pairs
+        /// set to ignore each other, touch nothing.
+        internal static void Step()
+        {
+            List<Collider> live = Live(AllLayers);
+            Bounds[] bounds = live.ConvertAll(c => c.bounds).ToArray();
+            Rigidbody[] bodies = live.ConvertAll(c => c.attachedRigidbody).ToArray();
+            HashSet<(Collider, Collider)> now = new HashSet<(Collider, Collider)>();
+            for (int i = 0; i < live.Count; i++)
+                for (int j = i + 1; j < live.Count; j++)
+                {
+                    Collider a = live[i], b = live[j];
+                    Rigidbody ra = bodies[i], rb = bodies[j];
+                    bool contact = a.isTrigger || b.isTrigger ? ra || rb || a is CharacterController || b is CharacterController
+                        : ra && !ra.isKinematic || rb && !rb.isKinematic;
+                    if (!contact || ra && ra == rb || ignored.Contains((a, b)) || !Overlap(bounds[i], bounds[j])) continue;
+                    now.Add((a, b));
+                }
+            HashSet<(Collider, Collider)> before = touching;
+            touching = now;
+            foreach (var pair in now) Send(pair.Item1, pair.Item2, before.Contains(pair) ? "Stay" : "Enter");
+            foreach (var pair in before)
+                if (!now.Contains(pair) && live.Contains(pair.Item1) && live.Contains(pair.Item2)) Send(pair.Item1, pair.Item2, "Exit");
+        }
+
+        internal static void Reset() { ignored.Clear(); touching.Clear(); }
+
+        static bool Overlap(Bounds a, Bounds b)
+        {
+            Vector3 lo = Vector3.Max(a.min, b.min), hi = -Vector3.Max(-a.max, -b.max);
+            return lo.x <= hi.x && lo.y <= hi.y && lo.z <= hi.z;
+        }
+
+        static void Send(Collider a, Collider b, string phase)
+        {
+            bool trigger = a.isTrigger || b.isTrigger;
+            Tell(a, (trigger ? "OnTrigger" : "OnCollision") + phase, trigger ? (object)b : Contact(a, b));
+            Tell(b, (trigger ? "OnTrigger" : "OnCollision") + phase, trigger ? (object)a : Contact(b, a));
+        }
+
+        // To the collider's object, and to its rigidbody's if that is another one.
+        static void Tell(Collider c, string message, object value)
+        {
+            Messages.Send(c.gameObject, message, value);
+            Rigidbody r = c.attachedRigidbody;
+            if (r && r.gameObject != c.gameObject) Messages.Send(r.gameObject, message, value);
+        }
+
+        // One contact in the middle of the overlap, its normal from the other box to this one along the
+        // axis where they overlap least.
+        static Collision Contact(Collider self, Collider other)
+        {
+            Bounds s = self.bounds, o = other.bounds;
+            Vector3 lo = Vector3.Max(s.min, o.min), hi = -Vector3.Max(-s.max, -o.max), d = hi - lo, away = s.center - o.center;
+            Vector3 normal = d.x <= d.y && d.x <= d.z ? new Vector3(Math.Sign(away.x), 0f, 0f)
+                : d.y <= d.z ? new Vector3(0f, Math.Sign(away.y), 0f) : new Vector3(0f, 0f, Math.Sign(away.z));
+            Collision collision = new Collision();
+            collision.collider = other;
+            collision.rigidbody = other.attachedRigidbody;
+            collision.relativeVelocity = (collision.rigidbody ? collision.rigidbody.velocity : Vector3.zero) - (self.attachedRigidbody ? self.attachedRigidbody.velocity : Vector3.zero);
+            collision.contacts = new ContactPoint[] { new ContactPoint { point = (lo + hi) * 0.5f, normal = normal, thisCollider = self, otherCollider = other } };
+            return collision;
+        }
     }
 }

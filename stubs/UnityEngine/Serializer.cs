@@ -60,6 +60,8 @@ namespace UnityEngine
         {
             FieldInfo f = null;
             foreach (FieldInfo candidate in Serialized(target.GetType())) if (candidate.Name == field) { f = candidate; break; }
+            // an engine component (e.g. a BoxCollider) keeps its serialized values in its public fields
+            if (f == null && target.GetType().Namespace == "UnityEngine") f = target.GetType().GetField(field);
             if (f == null) throw new ArgumentException("no serialized field " + field + " in " + target.GetType().Name);
             using (JsonDocument doc = JsonDocument.Parse(json))
                 f.SetValue(target, FromJson(doc.RootElement, f.FieldType));
@@ -86,6 +88,7 @@ namespace UnityEngine
             {
                 FieldInfo f = null;
                 foreach (FieldInfo candidate in Serialized(t)) if (candidate.Name == p.Name) { f = candidate; break; }
+                if (f == null && t.Namespace == "UnityEngine") f = t.GetField(p.Name);   // an engine value type (e.g. Vector3)
                 // an engine type (e.g. GUIStyle) keeps its serialized values behind properties
                 PropertyInfo property = f == null && t.Namespace == "UnityEngine" ? t.GetProperty(p.Name) : null;
                 if (property != null && property.CanWrite) { property.SetValue(value, FromJson(p.Value, property.PropertyType)); continue; }
