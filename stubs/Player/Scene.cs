@@ -97,6 +97,8 @@ public static class Scene
         Root.GetComponent<Game>().ipcFile = Root.GetComponent<IPCFile>();
         foreach (Type screen in new Type[] { typeof(About), typeof(LevelBrowser), typeof(Design), typeof(RedCarpet), typeof(Ingame), typeof(WebCC) })
             Add(Root, screen.Name, screen);
+        // the red carpet's intro animation of each preset avatar of its lineup (blank: the character has no clips)
+        Root.transform.Find("RedCarpet").GetComponent<RedCarpet>().animations = new string[] { "idle_soft", "idle_weird", "idle_hard", "idle_soft", "idle_weird", "idle_hard" };
         // WebCC's inspector values: its bundled map (the red carpet's stage, level 10's data) and the spot on it where the
         // character stands, at the map's start flag
         WebCC webCC = Root.transform.Find("WebCC").GetComponent<WebCC>();
