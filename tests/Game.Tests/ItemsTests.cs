@@ -286,4 +286,24 @@ public class ItemsTests : IDisposable
         ProfileInfo profile = new ProfileInfo(User.LocalPlayerInfo);
         Harness.Until(() => Harness.Call((ok, err) => Request.GetRedCarpet(profile, ok, err)) && profile.redCarpetDone, 10f, "the red carpet done");
     }
+
+    /// WebCC in a developers' build with dev mode on (issue 16): the guest's character stands on the
+    /// stage's start flag, dressed, and the page equips an item on it.
+    [Fact]
+    public void WebCC_ShowsTheGuestsCharacter_AndEquipsAnItem()
+    {
+        Harness.StartGame(server);
+        ((BuildFlags)UnityEngine.Object.FindObjectOfType(typeof(BuildFlags))).disableDevMode = false;
+        Game.DevMode = true;
+        Harness.Until(() => Harness.Screen("PLAY AS A GUEST") && !Harness.Screen("Now Loading"), 60f, "the welcome dialog");
+        EngineHost.Click("PLAY AS A GUEST");
+        Harness.Until(() => Harness.Screen("WebCC") && !Harness.Screen("PLAY AS A GUEST"), 10f, "the main menu");
+        EngineHost.Click("WebCC");
+        Harness.Until(() => WebCC.IsActive && NetPlayer.MyLastSpawn && !LoadingScreen.IsShown && !Customizer.IsWaitingForResources, 30f, "the character");
+        Customizer c = NetPlayer.MyLastSpawn.GetComponent<Customizer>();
+        Assert.Equal(9, c.GetResourcesList(false).Count);   // a preset guest avatar
+        Assert.InRange(c.transform.position.x, 3f, 5f);   // at the start flag (x 4)
+        WebCC.OnWebEquip("ci_w_laser_blue");
+        Harness.Until(() => c.IsEquipped("ci_w_laser_blue"), 5f, "the item equipped");
+    }
 }
