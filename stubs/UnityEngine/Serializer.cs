@@ -60,7 +60,8 @@ namespace UnityEngine
         {
             FieldInfo f = null;
             foreach (FieldInfo candidate in Serialized(target.GetType())) if (candidate.Name == field) { f = candidate; break; }
-            // an engine component (e.g. MeshRenderer) keeps its serialized values behind properties
+            // an engine component keeps its serialized values in its public fields (e.g. a BoxCollider) or behind properties (e.g. MeshRenderer)
+            if (f == null && target.GetType().Namespace == "UnityEngine") f = target.GetType().GetField(field);
             PropertyInfo property = f == null && target.GetType().Namespace == "UnityEngine" ? target.GetType().GetProperty(field) : null;
             if (f == null && (property == null || !property.CanWrite)) throw new ArgumentException("no serialized field " + field + " in " + target.GetType().Name);
             using (JsonDocument doc = JsonDocument.Parse(json))
@@ -90,6 +91,7 @@ namespace UnityEngine
             {
                 FieldInfo f = null;
                 foreach (FieldInfo candidate in Serialized(t)) if (candidate.Name == p.Name) { f = candidate; break; }
+                if (f == null && t.Namespace == "UnityEngine") f = t.GetField(p.Name);   // an engine value type (e.g. Vector3)
                 // an engine type (e.g. GUIStyle) keeps its serialized values behind properties
                 PropertyInfo property = f == null && t.Namespace == "UnityEngine" ? t.GetProperty(p.Name) : null;
                 if (property != null && property.CanWrite) { property.SetValue(value, FromJson(p.Value, property.PropertyType)); continue; }
