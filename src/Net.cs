@@ -556,7 +556,7 @@ public class Net : MonoBehaviourEx {
 		showConnectionProblem = false;
 		if (NetworkEx.isClientOrServer) {
 			if (Time.realtimeSinceStartup - lastHelloSendTime > 2f) {
-				rpcNV.RPC("Net_Hello" , RPCMode.Others);
+				rpcNV.RPC("Net_Hello" , RPCMode.All);
 				lastHelloSendTime = Time.realtimeSinceStartup;
 			}
 

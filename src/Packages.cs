@@ -715,7 +715,7 @@ public class Packages : MonoBehaviourEx {
         return (target == NetworkPlayerEx.All ||
             target == NetworkEx.player ||
             (target == NetworkPlayerEx.Server && NetworkEx.isServer) ||
-            (target == NetworkPlayerEx.Clients && NetworkEx.isClient));
+            target == NetworkPlayerEx.Clients);
       }
     }
 

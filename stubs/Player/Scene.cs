@@ -75,6 +75,11 @@ public static class Scene
         net.enemyCharacters = Add(net.gameObject, "EnemyCharacters");
         net.others = Add(net.gameObject, "Others");
         net.teams = Add(net.gameObject, "Teams");
+        // the chat's text field, drawn under the chat while the player writes (T)
+        Add(built.Find(go => go.name == "Chat"), "ChatField", typeof(ChatField)).GetComponent<ChatField>().textFieldHeight = 60;
+        // the developers' Photon test dialogs (main menu in dev mode); their custom address field shows the relay
+        Add(null, "PhotonTest", typeof(PhotonTest));
+        typeof(PhotonTest).GetField("ipPort", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Photon.PhotonPeer.RelayAddress);
         // The map object also holds the map's clock, its rulebook and MapNet (Map.MapTime, MapSerializer
         // writes map.GetComponent<Rulebook>(), MapNet reads its own GetComponent<Rulebook>()); the
         // rulebook and MapNet each with the NetworkView that observes it.
