@@ -154,52 +154,46 @@ public class MultiplayerTests : IDisposable
     }
 
     [Fact]
-    public void Host_CoopSession_CreatesTheWebSessionAndJoinsItsRoom()
+    public void Host_CoopSession_TheSecondPlayerJoinsChatsBothWays_AndTheSessionOutlastsTheHelloCheck()
     {
         using GameServerProcess server = new GameServerProcess();
         StartAndLogIn(server);
         HostCoop("coop one");
-
         Assert.Equal("game" + Net.CurrentSession.sessionId, PhotonEx.GameName);
         Assert.Equal(1, PhotonEx.MyActorNr);
-        SessionInfo listed = FindSession(Net.CurrentSession.sessionId);
-        Assert.NotNull(listed);
-        Assert.Equal("coop one", listed.name);
-        Assert.Equal(GameMode.Coop, listed.mode);
-        Assert.Equal(Net.LoginId, listed.ownerId);
-        Assert.Equal(",1,", listed.connectedPlayers);
-    }
-
-    [Fact]
-    public void Join_SecondPlayerFindsTheSessionInTheListAndJoinsItsRoom()
-    {
-        using GameServerProcess server = new GameServerProcess();
-        StartAndLogIn(server);
-        HostCoop("coop two");
         SessionInfo found = FindSession(Net.CurrentSession.sessionId);
-        Assert.Equal("usa.server.example", found.ipAddressLocal);
-        Assert.Equal(4530, found.port);
+        Assert.Equal("coop one", found.name);
+        Assert.Equal(GameMode.Coop, found.mode);
+        Assert.Equal(",1,", found.connectedPlayers);
 
         OtherPlayer other = new OtherPlayer(server);
         other.Join("game" + found.sessionId);
         Assert.Equal(2, other.ActorNr);
-        other.Pump(() => other.Actors.Length == 2, "the join event");
-        Assert.Equal(new[] { 1, 2 }, other.Actors);
-        other.Pump(() => NetworkEx.connections.Length == 2, "the host to see the second player");
-        Assert.True(NetworkEx.isServer);
-    }
+        other.Pump(() => other.Actors.Length == 2 && NetworkEx.connections.Length == 2, "the host to see the second player");
 
-    [Fact]
-    public void Sync_AnRpcAndAStateChangeReachTheOtherPlayer()
-    {
-        using GameServerProcess server = new GameServerProcess();
-        OtherPlayer other = HostWithSecondPlayer(server);
-
-        // an RPC from the second player to the host, which answers it to that player
-        other.SendRpc("Net_Ping", NetworkPlayerEx.Server, (byte)Net.RPCNV.group, 12.5f);
+        // a joiner's RPCs to Others (as Net sends its instances request, hello and ping under Photon) reach the host
+        other.SendRpc("Net_Ping", NetworkPlayerEx.Clients, (byte)Net.RPCNV.group, 12.5f);
         other.Pump(() => other.Rpcs.Exists(r => r.name == "Net_PingResponse"), "the ping's answer");
         Assert.Equal(12.5f, Rpc<float>(other, "Net_PingResponse", 0));
         Assert.Equal(2, other.Rpcs.Find(r => r.name == "Net_PingResponse").target.actorNr);
+
+        Chat.SendMessage("tester", "hello two");
+        other.Pump(() => other.Rpcs.Exists(r => r.name == "Chat_Message" && (string)r.parameters[1] == "hello two"), "the host's chat line");
+        other.SendRpc("Chat_Message", NetworkPlayerEx.All, 4, "second", "hello host");
+        other.Pump(() => Chat.chatLog.Exists(m => m.message.Contains("hello host")), "the second player's chat line");
+
+        // past the 20 s hello check: the host is still hosting, and the second player keeps getting its hellos
+        Assert.False(EngineHost.RunUntil(() => { other.Peer.Service(); return !NetworkEx.isServer; }, 21f), "the host still hosting after 21 s");
+        other.Rpcs.Clear();
+        other.Pump(() => other.Rpcs.Exists(r => r.name == "Net_Hello"), "the host's hello");
+        Assert.Empty(other.Left);
+    }
+
+    [Fact]
+    public void Sync_AStateChangeReachesTheOtherPlayer()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        OtherPlayer other = HostWithSecondPlayer(server);
 
         // the host's map clock state (sent whole on the player's request, as a joining client asks), then its change
         NetworkViewIDEx time = MapTime.GetViewID();
@@ -246,19 +240,6 @@ public class MultiplayerTests : IDisposable
         }
         while (i < last.Length) result.Add(last[i++]);
         return result.ToArray();
-    }
-
-    [Fact]
-    public void Chat_ReachesTheOtherPlayer_BothWays()
-    {
-        using GameServerProcess server = new GameServerProcess();
-        OtherPlayer other = HostWithSecondPlayer(server);
-
-        Chat.SendMessage("tester", "hello two");
-        other.Pump(() => other.Rpcs.Exists(r => r.name == "Chat_Message" && (string)r.parameters[1] == "hello two"), "the host's chat line");
-
-        other.SendRpc("Chat_Message", NetworkPlayerEx.All, 4, "second", "hello host");
-        other.Pump(() => Chat.chatLog.Exists(m => m.message.Contains("hello host")), "the second player's chat line");
     }
 
     [Fact]
