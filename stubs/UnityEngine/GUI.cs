@@ -83,6 +83,8 @@ namespace UnityEngine
 
 		public static void SetNextControlName(string name) { GUIFrame.s_NextControlName = name; }
 		public static string GetNameOfFocusedControl() { return GUIFrame.s_KeyboardControl != 0 && GUIFrame.s_FocusName != null ? GUIFrame.s_FocusName : string.Empty; }
-		public static void FocusControl(string name) { GUIFrame.s_FocusName = name; GUIFrame.s_KeyboardControl = -1; }
+		// keyboardControl until the named control is drawn: no control id, and not -1, which scripts use for "no control"
+		internal const int PendingFocus = int.MinValue;
+		public static void FocusControl(string name) { GUIFrame.s_FocusName = name; GUIFrame.s_KeyboardControl = PendingFocus; }
 	}
 }

@@ -290,7 +290,7 @@ namespace UnityEngine
 		{
 			Event ev = Current;
 			if (text == null) text = string.Empty;
-			if (s_FocusName != null && s_KeyboardControl == -1 && controlName == s_FocusName) s_KeyboardControl = id;
+			if (s_FocusName != null && s_KeyboardControl == GUI.PendingFocus && controlName == s_FocusName) s_KeyboardControl = id;
 			if (s_Typed.Count > 0)
 			{
 				string key = s_Typed[0].Key;
