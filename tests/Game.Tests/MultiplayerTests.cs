@@ -181,9 +181,22 @@ public class MultiplayerTests : IDisposable
         other.Pump(() => other.Rpcs.Exists(r => r.name == "Chat_Message" && (string)r.parameters[1] == "hello two"), "the host's chat line");
         other.SendRpc("Chat_Message", NetworkPlayerEx.All, 4, "second", "hello host");
         other.Pump(() => Chat.chatLog.Exists(m => m.message.Contains("hello host")), "the second player's chat line");
+        // a line typed in the chat field (T, the line, Return) goes to the other player; an empty one sends nothing
+        EngineHost.PressKey(KeyCode.T);
+        other.Pump(() => Harness.Screen("Message:"), "the chat field");
+        EngineHost.TypeText(ChatField.chatFieldControlName, "typed line");
+        other.Pump(() => Chat.chatMessage == "typed line", "the typed line in the field");
+        EngineHost.PressKey(KeyCode.Return);
+        other.Pump(() => other.Rpcs.Exists(r => r.name == "Chat_Message" && (string)r.parameters[1] == "typed line"), "the typed chat line");
+        EngineHost.PressKey(KeyCode.T);
+        other.Pump(() => Harness.Screen("Message:"), "the chat field again");
+        EngineHost.PressKey(KeyCode.Return);
+        other.Pump(() => !Harness.Screen("Message:"), "the chat field to close");
+        int lines = other.Rpcs.FindAll(r => r.name == "Chat_Message").Count;
 
         // past the 20 s hello check: the host is still hosting, and the second player keeps getting its hellos
         Assert.False(EngineHost.RunUntil(() => { other.Peer.Service(); return !NetworkEx.isServer; }, 21f), "the host still hosting after 21 s");
+        Assert.Equal(lines, other.Rpcs.FindAll(r => r.name == "Chat_Message").Count);
         other.Rpcs.Clear();
         other.Pump(() => other.Rpcs.Exists(r => r.name == "Net_Hello"), "the host's hello");
         Assert.Empty(other.Left);
