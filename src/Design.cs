@@ -28,7 +28,7 @@ public class Design : MonoBehaviour
 	public static Texture2D mapScreenshot = null;
 	public static Rect fullscreenButtonRect;
 	public static VisibilityType visibilityType = VisibilityType.all;
-	public static int selectedCameraControl = 0;	// 0 pan, 1 orbit, 2 zoom
+	public static int selectedCameraControl = -1;	// -1 none (the left button paints), 0 pan, 1 orbit, 2 zoom
 	public static Comparison<string> ResourceComparison = CompareResources;
 	
 	const string BACKUP_DRAFT = "designBackupDraft";

@@ -55,6 +55,7 @@ public static class Scene
         // The editor's grid and its cursor objects, which GridMouse holds in its inspector.
         GridMouse grid = Add(null, "GridMouse", typeof(GridMouse)).GetComponent<GridMouse>();
         grid.grid = Add(grid.gameObject, "Grid", typeof(BoxCollider)).transform;   // the plane the cursor is cast on
+        ((BoxCollider)grid.grid.collider).size = new Vector3(200f, 0f, 200f);     // GridMouse's 100 cells of Map.CellSize
         grid.selector = Add(grid.gameObject, "Selector").transform;
         grid.selection = Add(grid.gameObject, "Selection", typeof(BoxCollider)).transform;
         grid.selectionCollider = grid.selection.collider;

@@ -46,31 +46,65 @@ public class EditorTests
 
     static int Count() { return Map.GameObject.GetComponentsInChildren<MapItem>(true).Length; }
 
-    // J20: the brush places its item with its rotation; erasing empties the cell.
+    // J20–J22 as the user does them: DESIGN from the main menu, the first flag picked in the palette
+    // and placed by two clicks in the view, the second turned (R and a click on it), the first
+    // erased (Ctrl+click), UNDO, REDO, then SAVE as a draft that LOAD brings back.
     [Fact]
-    public void BrushPlacesRotatesAndErasesItems()
+    public void ClicksPlaceTurnEraseUndoRedoAndSaveADraft()
     {
-        OpenEditor(null);
-        GridMouse.Instance.Brush = AtmoResources.Get(Block);
-        GridMouse.Instance.RotateBrush(true, Vector3.up);
-        EngineHost.RunFrames(1);
-        Quaternion rotation = GridMouse.BrushRotation;
-        Assert.Equal(90f, rotation.eulerAngles.y, 1);
+        Harness.StartGame(null, false);
+        Harness.Until(() => !Harness.Screen("Now Loading") && Harness.Screen("DESIGN"), 20, "the main menu");
+        EngineHost.Click("DESIGN");
+        Harness.Until(() => Design.IsActive && !LoadingScreen.IsShown && Harness.Screen("FLAG"), 20, "the editor");
+        Press("FLAG");
+        // the palette's icon tiles are under its category buttons; a fading screen may take the first clicks
+        Harness.Until(() => Click(1, Screen.height - 119) && GridMouse.Instance.Brush != null, 10, "the brush");
+        Click(450, 400);
+        Click(700, 400);
+        Assert.Equal(2, Count());
+        EngineHost.PressKey(KeyCode.R);   // turns the brush when let go
+        EngineHost.RunFrames(2);
+        Click(700, 400);
+        MapItem[] items = Map.GameObject.GetComponentsInChildren<MapItem>(true);
+        Assert.Equal(2, items.Length);
+        MapItem turned = Array.Find(items, mi => Mathf.Abs(mi.WorldRotation.eulerAngles.y - 90f) < 1f);
+        Assert.NotNull(turned);
+        Vector3 place = turned.WorldPosition;
+        EngineHost.PressKey(KeyCode.LeftControl);
+        Click(450, 400);
+        Assert.Equal(1, Count());
+        Press("UNDO");
+        Assert.Equal(2, Count());
+        Press("REDO");
+        Assert.Equal(1, Count());
 
-        Map.Set(GridMouse.Instance.Brush, Cell(1, 0, 2), rotation, 1f, "");
-        Put(Prop, Cell(1, 0, 2));
-        MapItem placed = At(Cell(1, 0, 2));
-        Assert.NotNull(placed);
-        Assert.Equal(Block, placed.ResourceName);
-        Assert.Equal(90f, placed.WorldRotation.eulerAngles.y, 1);
-        Assert.NotNull(At(Cell(1, 0, 2), MapLayer.prop));
+        Press("SAVE");
+        EngineHost.TypeText("Draft name", "clicked");
+        EngineHost.RunFrames(2);   // the dialog's SAVE shows once the name is valid
+        Press("SAVE");
+        Harness.Until(() => Harness.Screen("is saved"), 5, "the draft");
+        Press("CLOSE");
+        Map.EraseAll();
+        Press("LOAD");
+        Press("clicked");
+        Press("LOAD");
+        Harness.Until(() => Count() == 1 && !Map.IsBusy, 10, "the draft loaded");
+        Assert.Equal(90f, At(place, MapLayer.interactive).WorldRotation.eulerAngles.y, 1);
+    }
 
-        // Delete erases the item of the first layer found (a partial mask), the full mask every layer
-        Map.Erase(Cell(1, 0, 2), Quaternion.identity, placed.LayerMask);
-        Assert.Null(At(Cell(1, 0, 2)));
-        Assert.NotNull(At(Cell(1, 0, 2), MapLayer.prop));
-        Map.Erase(Cell(1, 0, 2), Quaternion.identity, 255);
-        Assert.Equal(0, Count());
+    static void Press(string text)
+    {
+        EngineHost.Click(text);
+        Harness.Until(() => !EngineHost.ClickPending, 5, text);
+        EngineHost.RunFrames(2);
+    }
+
+    // A click at a point of the screen (GUI space), with the frames it takes to act.
+    static bool Click(float x, float y)
+    {
+        EngineHost.MouseClickAt(new Vector2(x, y));
+        EngineHost.RunFrames(3);
+        return true;
     }
 
     // J21: undo and redo single edits, and a MultiCommand group as one step.

@@ -55,6 +55,13 @@ public class PlayTests
         return map;
     }
 
+    // A key held down: pressed again for every frame.
+    static bool Hold(KeyCode key)
+    {
+        EngineHost.PressKey(key);
+        return true;
+    }
+
     static MapSessionInfo GetSession(MapInfo map)
     {
         MapSessionInfo session = new MapSessionInfo();
@@ -82,16 +89,13 @@ public class PlayTests
             Vector3 spawned = character.transform.position - (start + Vector3.up * Map.CellSize * 0.5f);
             Assert.True(new Vector3(spawned.x, 0f, spawned.z).magnitude <= 0.21f && Mathf.Abs(spawned.y) < 0.5f, "spawned at the start flag: " + spawned);
 
-            // no collisions: the coin's and the finish flag's own trigger handlers get the character
-            // as their trigger contacts would give it
-            Collider body = character.GetComponent<Collider>();
-            Collectable coin = (Collectable)Map.GetComponentInItems(typeof(Collectable));
-            Harness.Until(() => coin.visible, 5f, "the coin shown");
-            coin.SendMessage("OnTriggerStay", body);
-            Harness.Until(() => me.Score == 150, 5f, "the coin's points");
-            Assert.True(coin.collected);
-            Map.GetComponentInItems(typeof(FlagFinish)).SendMessage("OnTriggerStay", body);
-            Assert.True(me.FoundFinishFlag);
+            // standing on the floor, the move key (D: to the right of the camera, the row's way)
+            // takes the character through the coin to the finish flag
+            CharacterBehaviour body = character.GetComponent<CharacterBehaviour>();
+            Harness.Until(() => !LoadingScreen.IsShown && Cursor.Lock && body.IsOnFloor, 10f, "the character standing");
+            Harness.Until(() => Hold(KeyCode.D) && me.Score == 150, 10f, "the coin's points");
+            Assert.True(((Collectable)Map.GetComponentInItems(typeof(Collectable))).collected);
+            Harness.Until(() => Hold(KeyCode.D) && me.FoundFinishFlag, 10f, "the finish flag");
             Harness.Until(() => Rulebook.GameState == GameState.Ended, 5f, "the end evaluation");
             Assert.True(Rulebook.Won);
             int finalScore = Rulebook.ComputeFinalScore(me);
