@@ -98,6 +98,8 @@ public static class Scene
         Root.GetComponent<Game>().ipcFile = Root.GetComponent<IPCFile>();
         foreach (Type screen in new Type[] { typeof(About), typeof(LevelBrowser), typeof(Design), typeof(RedCarpet), typeof(Ingame), typeof(WebCC) })
             Add(Root, screen.Name, screen);
+        // the editor's grid works only in the editor: it is on only while the editor's screen is
+        grid.transform.parent = Root.transform.Find("Design");
         // the play screen's HUD is on only while the play screen is
         Add(Root.transform.Find("Ingame").gameObject, "GameHUD", typeof(GameHUD));
         // the end screen's rating rows (stars and difficulty), with blank images for each difficulty
