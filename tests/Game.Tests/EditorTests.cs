@@ -59,19 +59,23 @@ public class EditorTests
         Press("FLAG");
         // the palette's icon tiles are under its category buttons; a fading screen may take the first clicks
         Harness.Until(() => Click(1, Screen.height - 119) && GridMouse.Instance.Brush != null, 10, "the brush");
-        Click(450, 400);
-        Click(700, 400);
+        // two cells of the grid ahead of the camera, then the second again with the brush turned
+        float x1 = Screen.width * 0.55f, x2 = Screen.width * 0.8f, y = Screen.height * 2f / 3f;
+        Click(x1, y);
+        MapItem first = Map.GameObject.GetComponentInChildren<MapItem>();
+        Click(x2, y);
         Assert.Equal(2, Count());
         EngineHost.PressKey(KeyCode.R);   // turns the brush when let go
         EngineHost.RunFrames(2);
-        Click(700, 400);
+        Click(x2, y);
         MapItem[] items = Map.GameObject.GetComponentsInChildren<MapItem>(true);
         Assert.Equal(2, items.Length);
         MapItem turned = Array.Find(items, mi => Mathf.Abs(mi.WorldRotation.eulerAngles.y - 90f) < 1f);
         Assert.NotNull(turned);
         Vector3 place = turned.WorldPosition;
+        Vector3 onFirst = Camera.main.WorldToScreenPoint(first.collider.bounds.center);
         EngineHost.PressKey(KeyCode.LeftControl);
-        Click(450, 400);
+        Click(onFirst.x, Screen.height - onFirst.y);
         Assert.Equal(1, Count());
         Press("UNDO");
         Assert.Equal(2, Count());
