@@ -53,9 +53,10 @@ public class EditorTests
     public void ClicksPlaceTurnEraseUndoRedoAndSaveADraft()
     {
         Harness.StartGame(null, false);
-        Harness.Until(() => !Harness.Screen("Now Loading") && Harness.Screen("DESIGN"), 20, "the main menu");
+        // the browser's background level loaded first (a load replaces the map)
+        Harness.Until(() => !Harness.Screen("Now Loading") && Harness.Screen("DESIGN") && !Map.IsBusy, 20, "the main menu");
         EngineHost.Click("DESIGN");
-        Harness.Until(() => Design.IsActive && !LoadingScreen.IsShown && Harness.Screen("FLAG"), 20, "the editor");
+        Harness.Until(() => Design.IsActive && !LoadingScreen.IsShown && !Map.IsBusy && Harness.Screen("FLAG"), 20, "the editor");
         Press("FLAG");
         // the palette's icon tiles are under its category buttons; a fading screen may take the first clicks
         Harness.Until(() => Click(1, Screen.height - 119) && GridMouse.Instance.Brush != null, 10, "the brush");
