@@ -38,10 +38,9 @@ public class PlayTests
     static MapInfo PlayLevel(GameServerProcess server, long id)
     {
         Harness.StartGame(server);
-        // as if launched with the launcher's "standalone", which the test host's command line lacks:
-        // else Game's random check (see StartTests) may cover the play with the error 1024
-        EngineHost.RunFrames(1);
-        typeof(Game).GetField("quit", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+        // the test host's command line lacks the launcher's "standalone": Game's random check of such
+        // a start (see StartTests) is put off past the test, so its error 1024 cannot cover the play
+        typeof(Game).GetField("lastQuitTime", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, float.MaxValue);
         RegisterPrefabs();
         LogIn("tester", "secret1");
         MapInfo map = new MapInfo();
