@@ -75,8 +75,7 @@ public class EditorTests
         Assert.NotNull(turned);
         Vector3 place = turned.WorldPosition;
         Vector3 onFirst = Camera.main.WorldToScreenPoint(first.collider.bounds.center);
-        EngineHost.PressKey(KeyCode.LeftControl);
-        Click(onFirst.x, Screen.height - onFirst.y);
+        Click(onFirst.x, Screen.height - onFirst.y, KeyCode.LeftControl);
         Assert.Equal(1, Count());
         Press("UNDO");
         Assert.Equal(2, Count());
@@ -99,14 +98,30 @@ public class EditorTests
 
     static void Press(string text)
     {
+        Idle();
         EngineHost.Click(text);
         Harness.Until(() => !EngineHost.ClickPending, 5, text);
         EngineHost.RunFrames(2);
     }
 
-    // A click at a point of the screen (GUI space), with the frames it takes to act.
-    static bool Click(float x, float y)
+    // Before each input: the map neither loading nor saving (the editor records and undoes no edit
+    // then) and the camera at rest (it settles on the grid after the editor opens).
+    static void Idle()
     {
+        Vector3 was = Vector3.one * 1e6f;
+        Harness.Until(() =>
+        {
+            bool still = !Map.IsBusy && Camera.main.transform.position == was;
+            was = Camera.main.transform.position;
+            return still;
+        }, 10, "the editor at rest");
+    }
+
+    // A click at a point of the screen (GUI space), with a key held on its frame, and the frames it takes to act.
+    static bool Click(float x, float y, KeyCode with = KeyCode.None)
+    {
+        Idle();
+        if (with != KeyCode.None) EngineHost.PressKey(with);
         EngineHost.MouseClickAt(new Vector2(x, y));
         EngineHost.RunFrames(3);
         return true;
