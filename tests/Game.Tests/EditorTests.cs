@@ -63,24 +63,24 @@ public class EditorTests
         // two cells of the grid ahead of the camera, then the second again with the brush turned
         float x1 = Screen.width * 0.55f, x2 = Screen.width * 0.8f, y = Screen.height * 2f / 3f;
         Click(x1, y);
+        Harness.Until(() => Count() == 1, 5, "the first item");
         MapItem first = Map.GameObject.GetComponentInChildren<MapItem>();
         Click(x2, y);
-        Assert.Equal(2, Count());
+        Harness.Until(() => Count() == 2, 5, "the second item");
         EngineHost.PressKey(KeyCode.R);   // turns the brush when let go
         EngineHost.RunFrames(2);
         Click(x2, y);
-        MapItem[] items = Map.GameObject.GetComponentsInChildren<MapItem>(true);
-        Assert.Equal(2, items.Length);
-        MapItem turned = Array.Find(items, mi => Mathf.Abs(mi.WorldRotation.eulerAngles.y - 90f) < 1f);
-        Assert.NotNull(turned);
+        MapItem turned = null;
+        Harness.Until(() => (turned = Array.Find(Map.GameObject.GetComponentsInChildren<MapItem>(true), mi => Mathf.Abs(mi.WorldRotation.eulerAngles.y - 90f) < 1f)) != null, 5, "the item turned");
+        Assert.Equal(2, Count());
         Vector3 place = turned.WorldPosition;
         Vector3 onFirst = Camera.main.WorldToScreenPoint(first.collider.bounds.center);
         Click(onFirst.x, Screen.height - onFirst.y, KeyCode.LeftControl);
-        Assert.Equal(1, Count());
+        Harness.Until(() => Count() == 1, 5, "the erase");
         Press("UNDO");
-        Assert.Equal(2, Count());
+        Harness.Until(() => Count() == 2, 5, "the undo");
         Press("REDO");
-        Assert.Equal(1, Count());
+        Harness.Until(() => Count() == 1, 5, "the redo");
 
         Press("SAVE");
         EngineHost.TypeText("Draft name", "clicked");
@@ -117,7 +117,7 @@ public class EditorTests
         }, 10, "the editor at rest");
     }
 
-    // A click at a point of the screen (GUI space), with a key held on its frame, and the frames it takes to act.
+    // A click at a point of the screen (GUI space), with a key held on its frame.
     static bool Click(float x, float y, KeyCode with = KeyCode.None)
     {
         Idle();
