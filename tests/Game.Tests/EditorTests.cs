@@ -60,23 +60,20 @@ public class EditorTests
         Press("FLAG");
         // the palette's icon tiles are under its category buttons; a fading screen may take the first clicks
         Harness.Until(() => Click(1, Screen.height - 119) && GridMouse.Instance.Brush != null, 10, "the brush");
-        // two cells of the grid ahead of the camera, then the second again with the brush turned
+        // two cells of the grid ahead of the camera, then the second again with the brush turned (the
+        // editor takes a click in the view once the mouse is over it: a click that moves it there may go)
         float x1 = Screen.width * 0.55f, x2 = Screen.width * 0.8f, y = Screen.height * 2f / 3f;
-        Click(x1, y);
-        Harness.Until(() => Count() == 1, 5, "the first item");
+        Harness.Until(() => Click(x1, y) && Count() == 1, 5, "the first item");
         MapItem first = Map.GameObject.GetComponentInChildren<MapItem>();
-        Click(x2, y);
-        Harness.Until(() => Count() == 2, 5, "the second item");
+        Harness.Until(() => Click(x2, y) && Count() == 2, 5, "the second item");
         EngineHost.PressKey(KeyCode.R);   // turns the brush when let go
         EngineHost.RunFrames(2);
-        Click(x2, y);
         MapItem turned = null;
-        Harness.Until(() => (turned = Array.Find(Map.GameObject.GetComponentsInChildren<MapItem>(true), mi => Mathf.Abs(mi.WorldRotation.eulerAngles.y - 90f) < 1f)) != null, 5, "the item turned");
+        Harness.Until(() => Click(x2, y) && (turned = Array.Find(Map.GameObject.GetComponentsInChildren<MapItem>(true), mi => Mathf.Abs(mi.WorldRotation.eulerAngles.y - 90f) < 1f)) != null, 5, "the item turned");
         Assert.Equal(2, Count());
         Vector3 place = turned.WorldPosition;
         Vector3 onFirst = Camera.main.WorldToScreenPoint(first.collider.bounds.center);
-        Click(onFirst.x, Screen.height - onFirst.y, KeyCode.LeftControl);
-        Harness.Until(() => Count() == 1, 5, "the erase");
+        Harness.Until(() => Click(onFirst.x, Screen.height - onFirst.y, KeyCode.LeftControl) && Count() == 1, 5, "the erase");
         Press("UNDO");
         Harness.Until(() => Count() == 2, 5, "the undo");
         Press("REDO");
