@@ -55,6 +55,7 @@ public static class Scene
         // The editor's grid and its cursor objects, which GridMouse holds in its inspector.
         GridMouse grid = Add(null, "GridMouse", typeof(GridMouse)).GetComponent<GridMouse>();
         grid.grid = Add(grid.gameObject, "Grid", typeof(BoxCollider)).transform;   // the plane the cursor is cast on
+        ((BoxCollider)grid.grid.collider).size = new Vector3(200f, 0f, 200f);     // GridMouse's 100 cells of Map.CellSize
         grid.selector = Add(grid.gameObject, "Selector").transform;
         grid.selection = Add(grid.gameObject, "Selection", typeof(BoxCollider)).transform;
         grid.selectionCollider = grid.selection.collider;
@@ -111,6 +112,8 @@ public static class Scene
         webCC.map.name = "WebCCMap";
         webCC.spawnPosition = Add(webCC.gameObject, "SpawnPosition").transform;
         webCC.spawnPosition.localPosition = new Vector3(4, 2, 0);
+        // the editor's grid works only in the editor: it is on only while the editor's screen is
+        grid.transform.parent = Root.transform.Find("Design");
         // the play screen's HUD is on only while the play screen is
         Add(Root.transform.Find("Ingame").gameObject, "GameHUD", typeof(GameHUD));
         // the end screen's rating rows (stars and difficulty), with blank images for each difficulty

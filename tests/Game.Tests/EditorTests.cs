@@ -46,31 +46,82 @@ public class EditorTests
 
     static int Count() { return Map.GameObject.GetComponentsInChildren<MapItem>(true).Length; }
 
-    // J20: the brush places its item with its rotation; erasing empties the cell.
+    // J20–J22 as the user does them: DESIGN from the main menu, the first flag picked in the palette
+    // and placed by two clicks in the view, the second turned (R and a click on it), the first
+    // erased (Ctrl+click), UNDO, REDO, then SAVE as a draft that LOAD brings back.
     [Fact]
-    public void BrushPlacesRotatesAndErasesItems()
+    public void ClicksPlaceTurnEraseUndoRedoAndSaveADraft()
     {
-        OpenEditor(null);
-        GridMouse.Instance.Brush = AtmoResources.Get(Block);
-        GridMouse.Instance.RotateBrush(true, Vector3.up);
-        EngineHost.RunFrames(1);
-        Quaternion rotation = GridMouse.BrushRotation;
-        Assert.Equal(90f, rotation.eulerAngles.y, 1);
+        Harness.StartGame(null, false);
+        // the browser's background level loaded first (a load replaces the map)
+        Harness.Until(() => !Harness.Screen("Now Loading") && Harness.Screen("DESIGN") && !Map.IsBusy, 20, "the main menu");
+        EngineHost.Click("DESIGN");
+        Harness.Until(() => Design.IsActive && !LoadingScreen.IsShown && !Map.IsBusy && Harness.Screen("FLAG"), 20, "the editor");
+        Press("FLAG");
+        // the palette's icon tiles are under its category buttons; a fading screen may take the first clicks
+        Harness.Until(() => Click(1, Screen.height - 119) && GridMouse.Instance.Brush != null, 10, "the brush");
+        // two cells of the grid ahead of the camera, then the second again with the brush turned (the
+        // editor takes a click in the view once the mouse is over it: a click that moves it there may go)
+        float x1 = Screen.width * 0.55f, x2 = Screen.width * 0.8f, y = Screen.height * 2f / 3f;
+        Harness.Until(() => Click(x1, y) && Count() == 1, 5, "the first item");
+        MapItem first = Map.GameObject.GetComponentInChildren<MapItem>();
+        Harness.Until(() => Click(x2, y) && Count() == 2, 5, "the second item");
+        EngineHost.PressKey(KeyCode.R);   // turns the brush when let go
+        EngineHost.RunFrames(2);
+        MapItem turned = null;
+        Harness.Until(() => Click(x2, y) && (turned = Array.Find(Map.GameObject.GetComponentsInChildren<MapItem>(true), mi => Mathf.Abs(mi.WorldRotation.eulerAngles.y - 90f) < 1f)) != null, 5, "the item turned");
+        Assert.Equal(2, Count());
+        Vector3 place = turned.WorldPosition;
+        Vector3 onFirst = Camera.main.WorldToScreenPoint(first.collider.bounds.center);
+        Harness.Until(() => Click(onFirst.x, Screen.height - onFirst.y, KeyCode.LeftControl) && Count() == 1, 5, "the erase");
+        Press("UNDO");
+        Harness.Until(() => Count() == 2, 5, "the undo");
+        Press("REDO");
+        Harness.Until(() => Count() == 1, 5, "the redo");
 
-        Map.Set(GridMouse.Instance.Brush, Cell(1, 0, 2), rotation, 1f, "");
-        Put(Prop, Cell(1, 0, 2));
-        MapItem placed = At(Cell(1, 0, 2));
-        Assert.NotNull(placed);
-        Assert.Equal(Block, placed.ResourceName);
-        Assert.Equal(90f, placed.WorldRotation.eulerAngles.y, 1);
-        Assert.NotNull(At(Cell(1, 0, 2), MapLayer.prop));
+        Press("SAVE");
+        EngineHost.TypeText("Draft name", "clicked");
+        EngineHost.RunFrames(2);   // the dialog's SAVE shows once the name is valid
+        Press("SAVE");
+        Harness.Until(() => Harness.Screen("is saved"), 5, "the draft");
+        Press("CLOSE");
+        Map.EraseAll();
+        Press("LOAD");
+        Press("clicked");
+        Press("LOAD");
+        Harness.Until(() => Count() == 1 && !Map.IsBusy, 10, "the draft loaded");
+        Assert.Equal(90f, At(place, MapLayer.interactive).WorldRotation.eulerAngles.y, 1);
+    }
 
-        // Delete erases the item of the first layer found (a partial mask), the full mask every layer
-        Map.Erase(Cell(1, 0, 2), Quaternion.identity, placed.LayerMask);
-        Assert.Null(At(Cell(1, 0, 2)));
-        Assert.NotNull(At(Cell(1, 0, 2), MapLayer.prop));
-        Map.Erase(Cell(1, 0, 2), Quaternion.identity, 255);
-        Assert.Equal(0, Count());
+    static void Press(string text)
+    {
+        Idle();
+        EngineHost.Click(text);
+        Harness.Until(() => !EngineHost.ClickPending, 5, text);
+        EngineHost.RunFrames(2);
+    }
+
+    // Before each input: the map neither loading nor saving (the editor records and undoes no edit
+    // then) and the camera at rest (it settles on the grid after the editor opens).
+    static void Idle()
+    {
+        Vector3 was = Vector3.one * 1e6f;
+        Harness.Until(() =>
+        {
+            bool still = !Map.IsBusy && Camera.main.transform.position == was;
+            was = Camera.main.transform.position;
+            return still;
+        }, 10, "the editor at rest");
+    }
+
+    // A click at a point of the screen (GUI space), with a key held on its frame.
+    static bool Click(float x, float y, KeyCode with = KeyCode.None)
+    {
+        Idle();
+        if (with != KeyCode.None) EngineHost.PressKey(with);
+        EngineHost.MouseClickAt(new Vector2(x, y));
+        EngineHost.RunFrames(3);
+        return true;
     }
 
     // J21: undo and redo single edits, and a MultiCommand group as one step.
