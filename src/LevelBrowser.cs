@@ -1586,7 +1586,8 @@ public class LevelBrowser : MonoBehaviour
 				if(GUILayoutEx.Button(string.Empty,Skins.LevelBrowserSkin.ButtonConvertOrange))
 				{
 					NetPlayer.DestroyMe();
-					Map.currentMap = selectedMap;
+					// A copy: the conversion resets the listed levels (DestroyTextures) before it loads this one.
+					Map.currentMap = new MapInfo(selectedMap);
 					ConvertMap();
 				}
 			}

@@ -111,6 +111,7 @@ public class LevelFilters : MonoBehaviour
 		soloFilters.Add(new TutorialsFilter());
 		soloFilters.Add(new SeparatorFilter());
 		soloFilters.Add(new MySoloLevelsFilter());
+		soloFilters.Add(new MyOldSoloLevelsFilter());
 		soloFilters.Add(new FriendsLevelsFilter());
 		soloFilters.Add(new SeparatorFilter());
 		soloSearchFilter = new StringSearchFilter(LevelBrowserMode.Solo);

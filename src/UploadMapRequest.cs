@@ -37,9 +37,9 @@ public class UploadMapRequest : RequestRoutine {
         Hashtable sendAsset = new Hashtable();
         Hashtable sendProps = new Hashtable();
         Hashtable sendLevel = new Hashtable();
-        // A published level must have a screenshot; drafts skip the image upload, so they may have
-        // none.
-        if (!map.isDraft && map.ImageOverview == null) {
+        // A new published level must have a screenshot; drafts skip the image upload, so they may
+        // have none, and an update without one (a converted old level) keeps its screenshot.
+        if (!map.isDraft && !isUpdating && map.ImageOverview == null) {
             lastError = "Level Screenshot is invalid";
         }
 

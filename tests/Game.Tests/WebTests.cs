@@ -170,7 +170,7 @@ public class WebTests
         Assert.Equal(0, player.won + player.lost + player.abandoned);
         Assert.True(Harness.Call((s, e) => Request.GetPlayerQuickStats(player, s, e)));
         Assert.True(player.created.Year > 2000);
-        Assert.Equal(0L, player.totalLevelsOwned);
+        Assert.Equal(1L, player.totalLevelsOwned);   // the seed's old level 41
         Assert.True(Harness.Call((s, e) => Request.GetPlayerAccounts(player, s, e)));
         Assert.Equal(1000L, player.atmoAccount.amount);
         Assert.Equal(20L, player.stratoAccount.amount);
