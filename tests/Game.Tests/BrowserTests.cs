@@ -261,6 +261,21 @@ public class BrowserTests : IDisposable
         Shows(shown, "Well Rated", "2/2");
     }
 
+    [Fact]
+    public void OwnersOldLevelConvertsFromMyOldLevels()
+    {
+        // tester's one level, the seed's "Old Times" of map version 1, is in no search but in the filter
+        // drop-down's (its arrow at the search field's right end) "My Old Levels"; its card's CONVERT (45x45), OK
+        List<StartTests.Shown> shown = RunPlayer("designer:tester", "No results found", "clickat:252,13", "wait:My Old Levels",
+            "click:My Old Levels", "wait:Old Times", "clickat:75,60", "wait: Plays", "clickat:381,422", "wait:Old levels needs",
+            "click:OK", "wait:successfully converted");
+        Shows(shown, "The level has been successfully converted. Thanks for your patience.");
+        StartAs("tester", "secret1");
+        MapInfo converted = new MapInfo();
+        Assert.True(Harness.Call((ok, err) => Request.GetMap(41, converted, ok, err)));
+        Assert.Equal(Map.currentVersion, converted.version);
+    }
+
     bool CanEdit(MapInfo map)
     {
         bool? result = null;
