@@ -83,13 +83,13 @@ public static class Scene
         typeof(PhotonTest).GetField("ipPort", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Photon.PhotonPeer.RelayAddress);
         // The map object also holds the map's clock, its rulebook and MapNet (Map.MapTime, MapSerializer
         // writes map.GetComponent<Rulebook>(), MapNet reads its own GetComponent<Rulebook>()); the
-        // rulebook and MapNet each with the NetworkView that observes it.
+        // rulebook and MapNet each with the NetworkView that observes it (the rulebook's streams its state).
         GameObject map = Add(null, "Map", typeof(Map), typeof(MapConverter), typeof(MapSerializer), typeof(MapTime), typeof(Rulebook), typeof(MapNet));
         foreach (Type t in new Type[] { typeof(Rulebook), typeof(MapNet) })
         {
             NetworkView view = map.AddComponent<NetworkView>();
             view.observed = map.GetComponent(t);
-            view.stateSynchronization = NetworkStateSynchronization.Off;
+            view.stateSynchronization = t == typeof(Rulebook) ? NetworkStateSynchronization.ReliableDeltaCompressed : NetworkStateSynchronization.Off;
         }
         // The level the map falls back to when a level's data cannot be fetched (e.g. offline).
         TextAsset hardcoded = new TextAsset(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "Data", "HardcodedMap.atmo")));
