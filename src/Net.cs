@@ -1962,7 +1962,7 @@ public class Net : MonoBehaviourEx {
 				return;
 			}
 			if (NetworkEx.isClient || NetworkEx.isServer) {
-				rpcNV.RPC("ND", RPCMode.Others, ni.viewID);
+				rpcNV.RPC("ND", RPCMode.All, ni.viewID);
 			} else {
 				ni.Destroy(true);
 			}

@@ -170,6 +170,8 @@ public class MultiplayerTests : IDisposable
         other.Join("game" + found.sessionId);
         Assert.Equal(2, other.ActorNr);
         other.Pump(() => other.Actors.Length == 2 && NetworkEx.connections.Length == 2, "the host to see the second player");
+        // the rulebook's state (game mode, lives) streams to the second player
+        other.Pump(() => other.Streams.Exists(p => p.networkViewID == Rulebook.nv.viewID), "the rulebook's stream");
 
         // a joiner's RPCs to Others (as Net sends its instances request, hello and ping under Photon) reach the host
         other.SendRpc("Net_Ping", NetworkPlayerEx.Clients, (byte)Net.RPCNV.group, 12.5f);
