@@ -7,7 +7,8 @@
 //     component: Badges         one line per component, added in this order
 //     AssetList.assets = [ {"resourceName": "AtmoSkin", "usageFlags": {"gui": true}} ]
 //                               an inspector value: Component.field = JSON (string, number, bool, enum
-//                               name, array, or object of a [Serializable] class's fields)
+//                               name, array, or object of a [Serializable] class's fields), or for a
+//                               field that holds a component, the type name of the main object's own one
 // mainAsset (and Load of any name, LoadAll) is one blank GameObject with those components, loaded as
 // Unity loads a prefab: the serialized fields not given are blank (never null: EngineHost.Deserialized;
 // the art it referenced: EngineHost.BlankArt),
@@ -78,6 +79,8 @@ namespace UnityEngine
                 Component target = null;
                 foreach (Component c in go.components) if (c.GetType().Name == type || c.GetType().FullName == type) target = c;
                 if (target == null) Debug.LogWarning("Placeholder asset bundle " + objectName + ": no component " + type);
+                else if (typeof(Component).IsAssignableFrom(target.GetType().GetField(field)?.FieldType))
+                    target.GetType().GetField(field).SetValue(target, go.GetComponent(entry.Substring(eq + 1).Trim().Trim('"')));
                 else EngineHost.SetSerialized(target, field, entry.Substring(eq + 1).Trim());
             }
             foreach (Component c in go.components) EngineHost.BlankArt(EngineHost.Deserialized(c));
