@@ -1,6 +1,7 @@
 // Playing a level (issue 8, jobs J13–J15): the Ingame screen, the character, the rules' end
 // evaluation and what goes to the server at the end of a solo level.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using Xunit;
 
@@ -38,9 +39,6 @@ public class PlayTests
     static MapInfo PlayLevel(GameServerProcess server, long id)
     {
         Harness.StartGame(server);
-        // the test host's command line lacks the launcher's "standalone": Game's random check of such
-        // a start (see StartTests) is put off past the test, so its error 1024 cannot cover the play
-        typeof(Game).GetField("lastQuitTime", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, float.MaxValue);
         RegisterPrefabs();
         LogIn("tester", "secret1");
         MapInfo map = new MapInfo();
@@ -75,50 +73,37 @@ public class PlayTests
         return session;
     }
 
+    // J13–J15 as the user plays, in the Player with the launcher's argument: tester, once logged in
+    // with Remember Me, starts from the launcher's link to level 11 (a start flag, a 150-point coin
+    // and a finish flag on a row of floor tiles) and holds D (to the right of the camera, the row's
+    // way) through the coin to the finish flag.
     [Fact]
     public void SoloLevel_FinishReached_EndsWonAndSendsSessionAndScore()
     {
         using (GameServerProcess server = new GameServerProcess())
         {
-            // level 11: a start flag, a 150-point coin and a finish flag on a row of floor tiles
-            MapInfo map = PlayLevel(server, 11);
-            NetPlayer me = NetPlayer.Me;
-            Harness.Until(() => me.Lives == Rulebook.InitialLives, 5f, "the lives");
-
-            // the character spawns half a cell above the start flag (within the spawn's 0.2 scatter)
-            Harness.Until(() => me.LastSpawn != null, 10f, "the character");
-            GameObject character = me.LastSpawn;
-            Vector3 start = MapItem.FindInParents(((FlagStart)Map.GetComponentInItems(typeof(FlagStart))).gameObject).transform.position;
-            Vector3 spawned = character.transform.position - (start + Vector3.up * Map.CellSize * 0.5f);
-            Assert.True(new Vector3(spawned.x, 0f, spawned.z).magnitude <= 0.21f && Mathf.Abs(spawned.y) < 0.5f, "spawned at the start flag: " + spawned);
-
-            // standing on the floor, the move key (D: to the right of the camera, the row's way)
-            // takes the character through the coin to the finish flag
-            CharacterBehaviour body = character.GetComponent<CharacterBehaviour>();
-            Harness.Until(() => !LoadingScreen.IsShown && Cursor.Lock && body.IsOnFloor, 10f, "the character standing");
-            Harness.Until(() => Hold(KeyCode.D) && me.Score == 150, 10f, "the coin's points");
-            Assert.True(((Collectable)Map.GetComponentInItems(typeof(Collectable))).collected);
-            Harness.Until(() => Hold(KeyCode.D) && me.FoundFinishFlag, 10f, "the finish flag");
-            Harness.Until(() => Rulebook.GameState == GameState.Ended, 5f, "the end evaluation");
-            Assert.True(Rulebook.Won);
-            int finalScore = Rulebook.ComputeFinalScore(me);
-            Assert.Equal(Rulebook.InitialLives * Rulebook.MultiplierLivesLeft + Mathf.RoundToInt(150 * Rulebook.MultiplierScore)
-                + Mathf.CeilToInt(Rulebook.RemainingTime) * Rulebook.MultiplierTimeLeft, finalScore);
-            Harness.Until(() => Ingame.showGameEnd, 5f, "the end of the game");
+            string data = StartTests.NewData(), relay = "--relay 127.0.0.1:" + server.RelayPort;
+            StartTests.Run(server.ServiceURL, server.AssetsURL, relay, data, 40, "1:wait:LOG IN", "1:click:LOG IN", "2:wait:Remember Me",
+                "3:type:Username=tester", "4:type:Password=secret1", "5:clickat:283,312", "6:click:LOGIN", "7:wait:LOGOUT");
+            List<string> script = new List<string> { "1:wait:LIVES", "2:wait:!Now Loading", "300:wait:LEVEL COMPLETE" };
+            for (int f = 3; f < 300; f++) script.Add(f + ":key:D");
+            List<StartTests.Shown> shown = StartTests.Run(server.ServiceURL, server.AssetsURL,
+                relay + " atmo://play?username=tester&levelId=11&mode=1", data, 310, script.ToArray());
+            // the end screen: 3 lives, the coin's points and the time left make the final score
+            int end = StartTests.First(shown, 0, "LEVEL COMPLETE!", "3 x 1000", "150 x 1", "Final score");
+            Assert.True(end > 0, "the end screen");
+            string[] texts = shown.Find(s => s.Frame == end).Texts;
+            int finalScore = int.Parse(texts[Array.IndexOf(texts, "Final score") + 1]);
+            Assert.True(finalScore > 3150, "the time left counted");
 
             // the server has the session won and the score on the level's leaderboard
-            Harness.Until(() => GetSession(map).state == "WON", 10f, "the session won");
-            Harness.Until(() => map.configId > 0 || Map.currentMap.configId > 0, 10f, "the level's game config");
-            long cid = Math.Max(map.configId, Map.currentMap.configId);
-            // the end screen fetches the leaderboard itself once the score is posted; the test reads after it
-            Harness.Until(() => Leaderboard.LastFetchedConfigId == cid, 10f, "the end screen's leaderboard");
-            System.Collections.Generic.List<RecordInfo> records = new System.Collections.Generic.List<RecordInfo>();
-            Harness.Until(() =>
-            {
-                records.Clear();
-                Harness.Call((ok, err) => Request.GetMapLeaderBoard(cid, new LeaderboardFilterInfo { maxResults = 10 }, records, ok, err));
-                return records.Exists(r => r.userId == Net.LoginId);
-            }, 10f, "the score on the leaderboard");
+            Harness.StartGame(server);
+            LogIn("tester", "secret1");
+            MapInfo map = new MapInfo();
+            Assert.True(Harness.Call((ok, err) => Request.GetMap(11, map, ok, err)), "the level");
+            Assert.Equal("WON", GetSession(map).state);
+            List<RecordInfo> records = new List<RecordInfo>();
+            Assert.True(Harness.Call((ok, err) => Request.GetMapLeaderBoard(map.configId, new LeaderboardFilterInfo { maxResults = 10 }, records, ok, err)));
             Assert.Equal(finalScore, records.Find(r => r.userId == Net.LoginId).score);
         }
     }
