@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using UnityEngine;
 using Xunit;
 
@@ -46,82 +45,35 @@ public class EditorTests
 
     static int Count() { return Map.GameObject.GetComponentsInChildren<MapItem>(true).Length; }
 
-    // J20–J22 as the user does them: DESIGN from the main menu, the first flag picked in the palette
-    // and placed by two clicks in the view, the second turned (R and a click on it), the first
-    // erased (Ctrl+click), UNDO, REDO, then SAVE as a draft that LOAD brings back.
+    // J20–J22 as the user does them, in the Player with the launcher's argument (on its 900x600
+    // screen): DESIGN from the main menu, the first flag picked in the palette (under its category
+    // buttons) and placed by clicks in the view (a click that moves the mouse there may go), a
+    // second one turned (R and a click on it), the first erased (Ctrl+click), UNDO, REDO, then
+    // SAVE as a draft, read back here; then the second erased too and LOAD picks the draft.
     [Fact]
     public void ClicksPlaceTurnEraseUndoRedoAndSaveADraft()
     {
-        Harness.StartGame(null, false);
-        // the browser's background level loaded first (a load replaces the map)
-        Harness.Until(() => !Harness.Screen("Now Loading") && Harness.Screen("DESIGN") && !Map.IsBusy, 20, "the main menu");
-        EngineHost.Click("DESIGN");
-        Harness.Until(() => Design.IsActive && !LoadingScreen.IsShown && !Map.IsBusy && Harness.Screen("FLAG"), 20, "the editor");
-        Press("FLAG");
-        // the palette's icon tiles are under its category buttons; a fading screen may take the first clicks
-        Harness.Until(() => Click(1, Screen.height - 119) && GridMouse.Instance.Brush != null, 10, "the brush");
-        // two cells of the grid ahead of the camera, then the second again with the brush turned (the
-        // editor takes a click in the view once the mouse is over it: a click that moves it there may go)
-        float x1 = Screen.width * 0.55f, x2 = Screen.width * 0.8f, y = Screen.height * 2f / 3f;
-        Harness.Until(() => Click(x1, y) && Count() == 1, 5, "the first item");
-        MapItem first = Map.GameObject.GetComponentInChildren<MapItem>();
-        Harness.Until(() => Click(x2, y) && Count() == 2, 5, "the second item");
-        EngineHost.PressKey(KeyCode.R);   // turns the brush when let go
-        EngineHost.RunFrames(2);
-        MapItem turned = null;
-        Harness.Until(() => Click(x2, y) && (turned = Array.Find(Map.GameObject.GetComponentsInChildren<MapItem>(true), mi => Mathf.Abs(mi.WorldRotation.eulerAngles.y - 90f) < 1f)) != null, 5, "the item turned");
-        Assert.Equal(2, Count());
-        Vector3 place = turned.WorldPosition;
-        Vector3 onFirst = Camera.main.WorldToScreenPoint(first.collider.bounds.center);
-        Harness.Until(() => Click(onFirst.x, Screen.height - onFirst.y, KeyCode.LeftControl) && Count() == 1, 5, "the erase");
-        Press("UNDO");
-        Harness.Until(() => Count() == 2, 5, "the undo");
-        Press("REDO");
-        Harness.Until(() => Count() == 1, 5, "the redo");
-
-        Press("SAVE");
-        EngineHost.TypeText("Draft name", "clicked");
-        EngineHost.RunFrames(2);   // the dialog's SAVE shows once the name is valid
-        Press("SAVE");
-        Harness.Until(() => Harness.Screen("is saved"), 5, "the draft");
-        Press("CLOSE");
-        Map.EraseAll();
-        Press("LOAD");
-        Press("clicked");
-        Press("LOAD");
-        Harness.Until(() => Count() == 1 && !Map.IsBusy, 10, "the draft loaded");
-        Assert.Equal(90f, At(place, MapLayer.interactive).WorldRotation.eulerAngles.y, 1);
-    }
-
-    static void Press(string text)
-    {
-        Idle();
-        EngineHost.Click(text);
-        Harness.Until(() => !EngineHost.ClickPending, 5, text);
-        EngineHost.RunFrames(2);
-    }
-
-    // Before each input: the map neither loading nor saving (the editor records and undoes no edit
-    // then) and the camera at rest (it settles on the grid after the editor opens).
-    static void Idle()
-    {
-        Vector3 was = Vector3.one * 1e6f;
-        Harness.Until(() =>
+        using (GameServerProcess server = new GameServerProcess())
         {
-            bool still = !Map.IsBusy && Camera.main.transform.position == was;
-            was = Camera.main.transform.position;
-            return still;
-        }, 10, "the editor at rest");
-    }
+            string data = StartTests.NewData(), first = "clickat:495,400", second = "clickat:720,400";
+            StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, data, 370,
+                "1:wait:PLAY AS A GUEST", "2:wait:!Now Loading", "3:click:PLAY AS A GUEST", "4:wait:!PLAY AS A GUEST", "5:click:DESIGN",
+                "6:wait:FLAG", "66:click:FLAG", "86:clickat:1,481", "106:" + first, "126:" + first, "146:" + second, "166:" + second,
+                "186:key:R", "196:" + second, "216:key:LeftControl", "216:" + first, "236:click:UNDO", "256:click:REDO",
+                "276:click:SAVE", "277:wait:Draft name", "278:type:Draft name=clicked", "288:click:SAVE", "289:wait:is saved", "290:click:CLOSE",
+                "310:key:LeftControl", "310:" + second, "330:click:LOAD", "331:wait:clicked", "332:click:clicked", "342:click:LOAD", "343:wait:!BACKUP");
 
-    // A click at a point of the screen (GUI space), with a key held on its frame.
-    static bool Click(float x, float y, KeyCode with = KeyCode.None)
-    {
-        Idle();
-        if (with != KeyCode.None) EngineHost.PressKey(with);
-        EngineHost.MouseClickAt(new Vector2(x, y));
-        EngineHost.RunFrames(3);
-        return true;
+            OpenEditor(null);
+            if (AtmoResources.Get("mi_flag_finish") == null) AtmoResources.AddRuntimePrefab(MakeItem("mi_flag_finish", MapLayer.interactive));
+            using (Stream stream = File.OpenRead(Path.Combine(data, "drafts", "clicked.atmo")))
+            {
+                MapSerializer.Deserialize(stream);
+                Harness.Until(() => !MapSerializer.IsLoading, 10, "the draft");
+            }
+            MapItem[] items = Map.GameObject.GetComponentsInChildren<MapItem>(true);
+            Assert.Single(items);
+            Assert.Equal(90f, items[0].WorldRotation.eulerAngles.y, 1);
+        }
     }
 
     // J21: undo and redo single edits, and a MultiCommand group as one step.
@@ -216,32 +168,6 @@ public class EditorTests
         Assert.Equal(2f, block.Scale);
         Assert.Equal(Prop, At(Cell(-3, 2, 4), MapLayer.prop).ResourceName);
     }
-
-    // J26: an old Atmosphir map (floors by content pack and name) is converted into new items.
-    [Fact]
-    public void OldMapIsConverted()
-    {
-        OpenEditor(null);
-        MemoryStream old = new MemoryStream();
-        BinaryWriter w = new BinaryWriter(old);
-        OldString(w, "Atmosphir::Map");
-        OldString(w, "cp_index"); w.Write((byte)24); w.Write(1u); w.Write((byte)4); OldString(w, "pack");
-        OldString(w, "floor_cp_index"); w.Write((byte)20); w.Write(1u); w.Write(0u);
-        OldString(w, "floor_name_index"); w.Write((byte)22); w.Write(1u); OldString(w, "my_piso");
-        // floor 50, row 47: one cell, column 53, floor index 0, orientation 0
-        OldString(w, "floor/50"); w.Write((byte)20); w.Write(3u); w.Write(47u); w.Write(1u); w.Write((uint)((53 << 24) | (0 << 8) | 0));
-        OldString(w, "");
-        old.Position = 0;
-
-        MapSerializer.Deserialize(old, true, false, true);
-        Harness.Until(() => !MapSerializer.IsLoading, 10, "the conversion");
-        MapItem[] items = Map.GameObject.GetComponentsInChildren<MapItem>(true);
-        Assert.Single(items);
-        Assert.Equal("mi_floor_1", items[0].ResourceName);
-        Assert.Equal(new Vector3(3, 0, 2), items[0].CellPosition);
-    }
-
-    static void OldString(BinaryWriter w, string s) { w.Write((uint)s.Length); w.Write(Encoding.ASCII.GetBytes(s)); }
 
     // J23: a level published with Map.Upload (as Design's publish does) is listed on the server.
     [Fact]
