@@ -1,5 +1,5 @@
 // Level editor (issue 7): brush edits on the Map, undo/redo through History, drafts, the map format
-// (MapSerializer, MapConverter), publishing with Map.Upload, and the rules under them.
+// (MapSerializer), publishing with Map.Upload, and the rules under them.
 using System;
 using System.Collections.Generic;
 using System.IO;
