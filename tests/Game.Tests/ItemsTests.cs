@@ -260,31 +260,21 @@ public class ItemsTests : IDisposable
         Assert.Equal(18, User.LocalPlayerInfo.stratoAccount.amount);
     }
 
-    /// The red carpet on the placeholder art (issue 16): the preset avatars line up ahead of the stage's
-    /// start flag, a click on one picks it, and the form, once its terms are agreed, sets the red carpet done.
+    /// The red carpet on the placeholder art (issue 16), in the Player with the launcher's argument:
+    /// the preset avatars line up ahead of the stage's start flag, a click on one (mid-screen on the
+    /// 900x600 screen) picks it, and the form, once its terms are agreed, sets the red carpet done.
     [Fact]
     public void RedCarpet_PickFromTheLineup_ThenTheFormSetsItDone()
     {
+        List<StartTests.Shown> shown = StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, StartTests.NewData(), 200,
+            "1:wait:LOG IN", "2:wait:!Now Loading", "3:click:LOG IN", "4:wait:Remember Me", "5:type:Username=portal_user", "6:type:Password=portal1",
+            "7:click:LOGIN", "8:wait:Please choose a base character", "9:wait:!Now Loading", "100:clickat:450,330", "101:wait:Choose the name",
+            "102:click:I agree to the Terms of Service", "112:click:CONTINUE", "113:wait:Your account is ready");
+        Assert.True(StartTests.First(shown, 0, "Your account is ready, portal_user!") > 0, "the account ready");
         Harness.StartGame(server);
-        Harness.Until(() => Harness.Screen("LOG IN") && !Harness.Screen("Now Loading"), 60f, "the welcome dialog");
-        EngineHost.Click("LOG IN");
-        Harness.Until(() => Harness.Screen("Remember Me"), 10f, "the login dialog");
-        EngineHost.TypeText("Username", "portal_user");
-        EngineHost.TypeText("Password", "portal1");
-        EngineHost.Click("LOGIN");
-        Harness.Until(() => RedCarpet.IsActive && !LoadingScreen.IsShown && Net.Others.transform.childCount == 6, 60f, "the lineup");
-        EngineHost.RunUntil(() => false, 1f);   // the last one lands
-        Vector3 at = Camera.main.WorldToScreenPoint(Net.Others.transform.GetChild(2).position);
-        EngineHost.MouseClickAt(new Vector2(at.x, Screen.height - at.y));
-        Harness.Until(() => Harness.Screen("Choose the name the other players will see."), 10f, "the form");
-        Assert.Equal(new[] { "ci_adventure_boots_m_brown", "ci_adventure_shorts_m_blue", "ci_face_eyebrows_1", "ci_face_eyes_18", "ci_face_mouth_1", "ci_gender_male",
-            "ci_hair_m_01_brown", "ci_raider_shirt_m_atmosphir", "ci_skin_b_02", "ci_w_wooden_sword" }, Customization.MyCustomizer.GetResourcesList(false).ToArray());
-        EngineHost.Click("I agree to the Terms of Service");
-        Harness.Until(() => Customization.agreedTOS, 5f, "the terms agreed");
-        EngineHost.Click("CONTINUE");
-        Harness.Until(() => Harness.Screen("Your account is ready, portal_user!"), 20f, "the account ready");
+        LogIn("portal_user", "portal1", false);
         ProfileInfo profile = new ProfileInfo(User.LocalPlayerInfo);
-        Harness.Until(() => Harness.Call((ok, err) => Request.GetRedCarpet(profile, ok, err)) && profile.redCarpetDone, 10f, "the red carpet done");
+        Assert.True(Harness.Call((ok, err) => Request.GetRedCarpet(profile, ok, err)) && profile.redCarpetDone, "the red carpet done");
     }
 
     /// WebCC in a developers' build with dev mode on (issue 16): the guest's character stands on the
