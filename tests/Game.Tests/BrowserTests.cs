@@ -198,7 +198,7 @@ public class BrowserTests : IDisposable
     public void CardShowsTheEndScreensRatingsOnItsScale()
     {
         // the seed's "Well Rated": star entries 80 and 100, difficulty 60 and 20 from two end screens
-        Shows(RunPlayer("Well Rated", "portal_user", Card()), "5 stars", DifficultyRating.DIFFICULTY_LABELS[1], "One floor tile.");
+        Shows(RunPlayer("Well Rated", "portal_user", Card("wait:5 stars")), "5 stars", DifficultyRating.DIFFICULTY_LABELS[1], "One floor tile.");
     }
 
     [Fact]
