@@ -423,8 +423,9 @@ namespace UnityEngine
             HashSet<(Collider, Collider)> before = touching;
             touching = now;
             foreach (var pair in now) Send(pair.Item1, pair.Item2, before.Contains(pair) ? "Stay" : "Enter");
+            HashSet<Collider> alive = new HashSet<Collider>(live);
             foreach (var pair in before)
-                if (!now.Contains(pair) && live.Contains(pair.Item1) && live.Contains(pair.Item2)) Send(pair.Item1, pair.Item2, "Exit");
+                if (!now.Contains(pair) && alive.Contains(pair.Item1) && alive.Contains(pair.Item2)) Send(pair.Item1, pair.Item2, "Exit");
         }
 
         internal static void Reset() { ignored.Clear(); touching.Clear(); }
