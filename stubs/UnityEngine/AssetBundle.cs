@@ -78,9 +78,10 @@ namespace UnityEngine
                 string type = entry.Substring(0, dot).Trim(), field = entry.Substring(dot + 1, eq - dot - 1).Trim();
                 Component target = null;
                 foreach (Component c in go.components) if (c.GetType().Name == type || c.GetType().FullName == type) target = c;
+                System.Reflection.FieldInfo f = target == null ? null : target.GetType().GetField(field);
                 if (target == null) Debug.LogWarning("Placeholder asset bundle " + objectName + ": no component " + type);
-                else if (typeof(Component).IsAssignableFrom(target.GetType().GetField(field)?.FieldType))
-                    target.GetType().GetField(field).SetValue(target, go.GetComponent(entry.Substring(eq + 1).Trim().Trim('"')));
+                else if (typeof(Component).IsAssignableFrom(f?.FieldType))
+                    f.SetValue(target, go.GetComponent(entry.Substring(eq + 1).Trim().Trim('"')));
                 else EngineHost.SetSerialized(target, field, entry.Substring(eq + 1).Trim());
             }
             foreach (Component c in go.components) EngineHost.BlankArt(EngineHost.Deserialized(c));
