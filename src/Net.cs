@@ -986,6 +986,7 @@ public class Net : MonoBehaviourEx {
 				return;
 			}
 		}
+		LevelBrowser.sessionName = sessionName; // the name CreateNewSession registers
 		
 		NetworkEx.useNat = CanHost && !NetworkEx.HavePublicAddress(); // NOTE: this must be new server only... it must not be used inside JoinServer
 		

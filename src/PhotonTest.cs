@@ -235,14 +235,15 @@ public class PhotonTest : MonoBehaviourEx
   }
 
   /// <summary>
-  /// Logs the message locally and builds a parameter table keyed by the custom message index;
-  /// isSendReliable is not read here.
+  /// Logs the message locally and raises it to the room as a message event, keyed by the custom
+  /// message index.
   /// </summary>
   static public void Send(string msg, bool isSendReliable)
   {
     AddMessage(msg);
     Hashtable h = new Hashtable();
     h.Add((byte)ParameterIndex.CustomMessageList, msg);
+    PhotonEx.Peer.OpRaiseEvent(PhotonEx.EV_MESSAGE, h, isSendReliable);
   }
 
   /// <summary>
@@ -256,8 +257,23 @@ public class PhotonTest : MonoBehaviourEx
       messages.RemoveAt(0);
   }
 
+  /// <summary>
+  /// Lists a result's or an event's values, one line each, named by the key enum type; a table
+  /// inside goes on its own lines, indented.
+  /// </summary>
   static public void AddHastableMessage(Hashtable ht, string preString, Type type)
   {
+    foreach (DictionaryEntry entry in ht)
+    {
+      string key = entry.Key is byte && Enum.IsDefined(type, entry.Key) ? Enum.GetName(type, entry.Key) : entry.Key.ToString();
+      if (entry.Value is Hashtable)
+      {
+        AddMessage(preString + key + ":");
+        AddHastableMessage((Hashtable)entry.Value, preString + "  ", type);
+      }
+      else
+        AddMessage(preString + key + ": " + entry.Value);
+    }
   }
 
   /// <summary>

@@ -118,7 +118,6 @@ public class MultiplayerTests : IDisposable
         Assert.True(Harness.Call((ok, err) => Request.GetMap(10, map, ok, err)));
         Map.currentMap = map;
         Rulebook.GameMode = GameMode.Coop;
-        LevelBrowser.sessionName = name;
         Net.InitializeServer(name, 4);
         Harness.Until(() => NetworkEx.isServer && Net.CurrentSession != null && Net.CurrentSession.sessionId > 0, 20f, "the hosted session");
     }

@@ -19,7 +19,8 @@ public class StartTests
     {
         using (GameServerProcess server = new GameServerProcess())
         {
-            List<Shown> shown = Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, NewData(), 200);
+            List<Shown> shown = Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, NewData(), 200,
+                "1:wait:You are playing as a guest.");
             Assert.True(First(shown, 0, "You are playing as a guest.", "Solo Play Browser") >= 0);
             Assert.Equal(-1, First(shown, 0, "Error code: 1024"));
         }
@@ -48,6 +49,7 @@ public class StartTests
         script.Add("40:click:Dev OFF");        // shown in the top-left corner once the sequence is typed
         script.Add("41:wait:Dev ON");
         script.Add("42:click:errors");         // "More..." counts the errors logged (the failed pings)
+        script.Add("43:wait:OfflineMode");
         List<Shown> shown = Run(closed + "/api/json/v1", closed + "/asset/stream", "--dev-build", NewData(), 560, script.ToArray());
 
         int offline = First(shown, 0, "Running in offline mode.", "CONNECT", "Solo Play Browser");
@@ -74,7 +76,7 @@ public class StartTests
                 "7:type:Password=secret1", "8:clickat:283,312", "9:click:LOGIN", "10:wait:LOGOUT", "11:wait:!Now Loading",
                 "30:click:Main Menu", "31:wait:OPTIONS", "32:click:OPTIONS", "33:wait:Quality settings",
                 "34:click:Highest", "35:wait:Medium", "36:click:Low", "37:wait:!Medium", "38:click:SAVE",
-                "39:wait:!Quality settings", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE");
+                "39:wait:!Quality settings", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE", "43:wait:EQUIPPED");
             int error = First(first, 0, "Oops, invalid username or password.", "Username", "tester");
             Assert.True(error > 0, "the login dialog's error");
             int loggedIn = First(first, error, "tester", "LOGOUT", "ATMOS", "1000");
@@ -94,8 +96,8 @@ public class StartTests
             // and DESIGN (the editor).
             List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 800,
                 "1:wait:OPTIONS", "2:click:OPTIONS", "3:wait:Quality settings", "10:click:CANCEL", "11:wait:!Quality settings",
-                "30:click:Main Menu", "31:wait:CHARACTER STORE", "32:click:PLAY", "33:wait:PLAY SOLO", "34:click:PLAY SOLO", "35:wait:!PLAY SOLO",
-                "55:click:Main Menu", "56:wait:CHARACTER STORE", "57:click:PLAY", "58:wait:TUTORIAL", "59:click:TUTORIAL", "60:wait:!TUTORIAL",
+                "30:click:Main Menu", "31:wait:CHARACTER STORE", "32:click:PLAY", "33:wait:PLAY SOLO", "34:click:PLAY SOLO", "35:wait:!PLAY SOLO", "36:wait:Tutorial",
+                "55:click:Main Menu", "56:wait:CHARACTER STORE", "57:click:PLAY", "58:wait:TUTORIAL", "59:click:TUTORIAL", "60:wait:!TUTORIAL", "61:wait:Tutorial",
                 "80:click:Main Menu", "81:wait:CHARACTER STORE", "82:click:PLAY", "83:wait:PLAY COOP", "120:click:PLAY COOP",
                 "121:wait:ALL SESSIONS", "160:click:CREATE", "161:wait:Cooperative Play Browser", "162:wait:!CREATE",
                 "180:click:Main Menu", "181:wait:CHARACTER STORE", "182:click:DESIGN", "183:wait:PUBLISH");
