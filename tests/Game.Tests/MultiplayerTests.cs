@@ -13,6 +13,7 @@ public class MultiplayerTests : IDisposable
     // PhotonEx's event codes and data keys (internal there)
     const byte EV_PACKAGE_STREAM_RELIABLE = 112, EV_PACKAGE_STREAM_UNRELIABLE = 113, EV_PACKAGE_RPC = 114;
     const byte TABLE_PACKAGE_DATA = 68;
+    const byte EV_MESSAGE = 110, TABLE_MESSAGE = 66;
 
     /// The second player: a LitePeer whose callbacks are kept for the test to look at.
     sealed class OtherPlayer : IPhotonPeerListener
@@ -24,6 +25,7 @@ public class MultiplayerTests : IDisposable
         public readonly List<int> Left = new List<int>();
         public readonly List<Packages.RPCPackage> Rpcs = new List<Packages.RPCPackage>();
         public readonly List<Packages.StreamDataPackage> Streams = new List<Packages.StreamDataPackage>();
+        public readonly List<string> Messages = new List<string>();
 
         public OtherPlayer(GameServerProcess server)
         {
@@ -82,6 +84,7 @@ public class MultiplayerTests : IDisposable
             {
                 case (byte)LiteEventCode.Join: Actors = (int[])ev[(byte)LiteEventKey.ActorList]; break;
                 case (byte)LiteEventCode.Leave: Left.Add(actor); break;
+                case EV_MESSAGE: Messages.Add((string)data[TABLE_MESSAGE]); break;
                 case EV_PACKAGE_RPC:
                     Packages.RPCPackage rpc = new Packages.RPCPackage();
                     try { rpc.Parse((byte[])data[TABLE_PACKAGE_DATA], false); } catch (Exception e) { throw new Exception(BitConverter.ToString((byte[])data[TABLE_PACKAGE_DATA]), e); }
@@ -148,6 +151,7 @@ public class MultiplayerTests : IDisposable
     /// Leaves the room so the next test's game starts disconnected (the networking classes are static).
     public void Dispose()
     {
+        if (PhotonEx.Peer == null) return;   // the game ran in the Player only
         Net.Disconnect();
         PhotonEx.Disconnect();
     }
@@ -201,6 +205,54 @@ public class MultiplayerTests : IDisposable
         other.Rpcs.Clear();
         other.Pump(() => other.Rpcs.Exists(r => r.name == "Net_Hello"), "the host's hello");
         Assert.Empty(other.Left);
+    }
+
+    // The developers' PHOTON TEST dialog (main menu, dev mode) in the Player with the launcher's argument: it
+    // connects to the relay from its address field and JOINs its room as the host; the second player, here,
+    // joins once the dialog shows the room: its message shows in the dialog's list, and the dialog's SEND reaches it.
+    [Fact]
+    public void PhotonTestDialog_JoinsTheRoom_ShowsTheMessageItReceives_AndSendsOne()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        EngineHost.Reset();
+        OtherPlayer other = new OtherPlayer(server);
+        bool hostIn = false, done = false;
+        System.Threading.Tasks.Task peer = System.Threading.Tasks.Task.Run(() =>
+        {
+            bool sent = false;
+            while (!done)
+            {
+                other.Peer.Service();
+                if (hostIn && other.ActorNr == -1 && !sent) { other.Peer.OpJoin("atmo"); sent = true; }
+                if (other.ActorNr != -1 && sent)
+                {
+                    Hashtable message = new Hashtable();
+                    message[TABLE_MESSAGE] = "hi from the other";
+                    other.Peer.OpRaiseEvent(EV_MESSAGE, message, true);
+                    sent = false;
+                }
+                System.Threading.Thread.Sleep(10);
+            }
+        });
+        List<string> script = new List<string> { "1:wait:PLAY AS A GUEST", "2:wait:!Now Loading" };
+        int frame = 10;
+        foreach (char c in "QWEPOIZXCMNB") script.Add((frame += 2) + ":key:" + c);   // the dev mode's key sequence
+        script.AddRange(new[] { "40:click:Dev OFF", "41:wait:Dev ON", "42:click:PLAY AS A GUEST", "43:wait:!PLAY AS A GUEST",
+            "44:click:Main Menu", "45:wait:PHOTON TEST", "46:click:PHOTON TEST", "47:wait:Custom URL", "48:click:CONNECT",
+            "49:wait:Game to Join", "50:click:JOIN", "51:wait:Current Game: atmo", "52:wait:hi from the other (received from: ",
+            "53:type:Message to send:=hello dialog", "54:click:SEND", "55:wait:hello dialog" });
+        List<StartTests.Shown> shown = StartTests.Run(line => { if (line.Contains("Current Game: atmo")) hostIn = true; },
+            server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort + " --dev-build", StartTests.NewData(), 120, script.ToArray());
+        bool received = SpinWait(() => other.Messages.Contains("hello dialog"));
+        done = true;
+        peer.Wait();
+        Assert.True(StartTests.First(shown, 0, "hi from the other (received from: " + other.ActorNr + ")") > 0, "the message received");
+        Assert.True(received, "the dialog's message");
+    }
+
+    static bool SpinWait(Func<bool> cond)
+    {
+        return System.Threading.SpinWait.SpinUntil(cond, 5000);
     }
 
     [Fact]

@@ -134,6 +134,12 @@ public class StartTests
     /// Runs the Player with the launcher's argument for the given frames and scripted input; returns the screens it printed.
     internal static List<Shown> Run(string service, string assets, string options, string data, int frames, params string[] script)
     {
+        return Run(line => { }, service, assets, options, data, frames, script);
+    }
+
+    /// The same, handing each line the Player prints to `onLine` as it comes.
+    internal static List<Shown> Run(Action<string> onLine, string service, string assets, string options, string data, int frames, params string[] script)
+    {
         string args = "\"" + Path.Combine(AppContext.BaseDirectory, "Player.dll") + "\" --service " + service + " --assets " + assets
             + " " + options + " --data \"" + data + "\" --frames " + frames + " --print";
         foreach (string step in script) args += " --at \"" + step + "\"";
@@ -144,6 +150,7 @@ public class StartTests
             string line;
             while ((line = player.StandardOutput.ReadLine()) != null)
             {
+                onLine(line);
                 Match m = Regex.Match(line, @"^\[frame (\d+)\] (.*)$");
                 if (m.Success) shown.Add(new Shown { Frame = int.Parse(m.Groups[1].Value), Texts = m.Groups[2].Value.Split(" | ") });
                 // a text with a line break goes on in the next line
