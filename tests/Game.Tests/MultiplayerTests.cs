@@ -114,13 +114,13 @@ public class MultiplayerTests : IDisposable
         Game.SwitchToLevelBrowser(LevelBrowserMode.Coop);
     }
 
-    /// Hosts a Coop session on level 10 as the level browser's "Create Now!" does.
-    static void HostCoop(string name)
+    /// Hosts a session on level 10 (Coop unless told) as the level browser's "Create Now!" does.
+    static void HostCoop(string name, GameMode mode = GameMode.Coop)
     {
         MapInfo map = new MapInfo();
         Assert.True(Harness.Call((ok, err) => Request.GetMap(10, map, ok, err)));
         Map.currentMap = map;
-        Rulebook.GameMode = GameMode.Coop;
+        Rulebook.GameMode = mode;
         Net.InitializeServer(name, 4);
         Harness.Until(() => NetworkEx.isServer && Net.CurrentSession != null && Net.CurrentSession.sessionId > 0, 20f, "the hosted session");
     }
@@ -253,6 +253,18 @@ public class MultiplayerTests : IDisposable
     static bool SpinWait(Func<bool> cond)
     {
         return System.Threading.SpinWait.SpinUntil(cond, 5000);
+    }
+
+    // Free Combat spawns at the level's start flags of no team (level 10 has two), not at the map's centre.
+    [Fact]
+    public void Host_FreeCombatSession_TheCharacterSpawnsAtAFreeCombatStart()
+    {
+        using GameServerProcess server = new GameServerProcess();
+        StartAndLogIn(server);
+        HostCoop("free one", GameMode.FC);
+        Harness.Until(() => NetPlayer.MyLastSpawn != null, 30f, "the host's character");
+        Vector3 at = NetPlayer.MyLastSpawn.transform.position;
+        Assert.Contains(Map.GetComponentsInItems<FlagTeamStart>(), f => Vector3.Distance(f.transform.position, at) < Map.CellSize * 1.5f);
     }
 
     [Fact]
