@@ -247,9 +247,8 @@ public class Popup : MonoBehaviour
 			// flipped, since Input is bottom-up and GUI is top-down. Inside a GUI area (the draw
 			// callback runs in BeginArea(area)) Event.current.mousePosition is relative to that
 			// area, so it is turned back to screen space, where area is.
-			float x = (Event.current == null) ? Input.mousePosition.x : GUIUtility.GUIToScreenPoint(Event.current.mousePosition).x;
-			float y = (Event.current == null) ? Screen.height - Input.mousePosition.y : GUIUtility.GUIToScreenPoint(Event.current.mousePosition).y;
-			return area.Contains(new Vector2(x, y)) && !eventUsed;
+			Vector2 mouse = (Event.current == null) ? new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y) : GUIUtility.GUIToScreenPoint(Event.current.mousePosition);
+			return area.Contains(mouse) && !eventUsed;
 		}
 	}
 
