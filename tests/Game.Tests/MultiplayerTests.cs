@@ -115,7 +115,7 @@ public class MultiplayerTests : IDisposable
     }
 
     /// Hosts a session on level 10 (Coop unless told) as the level browser's "Create Now!" does.
-    static void HostCoop(string name, GameMode mode = GameMode.Coop)
+    static void HostSession(string name, GameMode mode = GameMode.Coop)
     {
         MapInfo map = new MapInfo();
         Assert.True(Harness.Call((ok, err) => Request.GetMap(10, map, ok, err)));
@@ -135,7 +135,7 @@ public class MultiplayerTests : IDisposable
     static OtherPlayer HostWithSecondPlayer(GameServerProcess server)
     {
         StartAndLogIn(server);
-        HostCoop("coop two");
+        HostSession("coop two");
         OtherPlayer other = new OtherPlayer(server);
         other.Join("game" + Net.CurrentSession.sessionId);
         other.Pump(() => NetworkEx.connections.Length == 2, "the host to see the second player");
@@ -161,7 +161,7 @@ public class MultiplayerTests : IDisposable
     {
         using GameServerProcess server = new GameServerProcess();
         StartAndLogIn(server);
-        HostCoop("coop one");
+        HostSession("coop one");
         Assert.Equal("game" + Net.CurrentSession.sessionId, PhotonEx.GameName);
         Assert.Equal(1, PhotonEx.MyActorNr);
         SessionInfo found = FindSession(Net.CurrentSession.sessionId);
@@ -219,17 +219,17 @@ public class MultiplayerTests : IDisposable
         bool hostIn = false, done = false;
         System.Threading.Tasks.Task peer = System.Threading.Tasks.Task.Run(() =>
         {
-            bool sent = false;
+            bool joinAsked = false, messageSent = false;
             while (!done)
             {
                 other.Peer.Service();
-                if (hostIn && other.ActorNr == -1 && !sent) { other.Peer.OpJoin("atmo"); sent = true; }
-                if (other.ActorNr != -1 && sent)
+                if (hostIn && !joinAsked) { other.Peer.OpJoin("atmo"); joinAsked = true; }
+                if (other.ActorNr != -1 && !messageSent)
                 {
                     Hashtable message = new Hashtable();
                     message[TABLE_MESSAGE] = "hi from the other";
                     other.Peer.OpRaiseEvent(EV_MESSAGE, message, true);
-                    sent = false;
+                    messageSent = true;
                 }
                 System.Threading.Thread.Sleep(10);
             }
@@ -243,16 +243,11 @@ public class MultiplayerTests : IDisposable
             "53:type:Message to send:=hello dialog", "54:click:SEND", "55:wait:hello dialog" });
         List<StartTests.Shown> shown = StartTests.Run(line => { if (line.Contains("Current Game: atmo")) hostIn = true; },
             server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort + " --dev-build", StartTests.NewData(), 120, script.ToArray());
-        bool received = SpinWait(() => other.Messages.Contains("hello dialog"));
+        bool received = System.Threading.SpinWait.SpinUntil(() => other.Messages.Contains("hello dialog"), 5000);
         done = true;
         peer.Wait();
         Assert.True(StartTests.First(shown, 0, "hi from the other (received from: " + other.ActorNr + ")") > 0, "the message received");
         Assert.True(received, "the dialog's message");
-    }
-
-    static bool SpinWait(Func<bool> cond)
-    {
-        return System.Threading.SpinWait.SpinUntil(cond, 5000);
     }
 
     // Free Combat spawns at the level's start flags of no team (level 10 has two), not at the map's centre.
@@ -261,7 +256,7 @@ public class MultiplayerTests : IDisposable
     {
         using GameServerProcess server = new GameServerProcess();
         StartAndLogIn(server);
-        HostCoop("free one", GameMode.FC);
+        HostSession("free one", GameMode.FC);
         Harness.Until(() => NetPlayer.MyLastSpawn != null, 30f, "the host's character");
         Vector3 at = NetPlayer.MyLastSpawn.transform.position;
         Assert.Contains(Map.GetComponentsInItems<FlagTeamStart>(), f => Vector3.Distance(f.transform.position, at) < Map.CellSize * 1.5f);
