@@ -27,5 +27,7 @@ public enum DialogBehaviour
 	alignMiddleCenterOnParent = 1048576,
 	alignBottomOnParent = 2097152,
 	RightNow = 0,
+	// the popup's background colour fills the whole screen behind it
+	Fullscreen = FadesBackground,
 	standard = FadesIn | AutoResizes | CanBeDragged | CloseOnKeyOutOfFocus | ClosesOnLostFocus | DisableEnsureOnScreen | ESCClosesDialog | FadesBackground,
 }

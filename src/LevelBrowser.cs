@@ -951,7 +951,7 @@ public class LevelBrowser : MonoBehaviour
 		advancedFiltersStyle.hover.textColor = new Color(Interface.X0C81BC.r + 0.3f, Interface.X0C81BC.g + 0.3f, Interface.X0C81BC.b + 0.3f);
 		if(GUILayout.Button("Advanced filters", advancedFiltersStyle))
 		{
-			Popup customFilterPopup = Popup.Create(instance, DrawCustomFilterPopUp, new Rect((Screen.width - 693) * 0.5f, (Screen.height - 287) * 0.5f, 693f, 287f), DialogBehaviour.FadesBackground, CustomizeFilterDialogClosed);
+			Popup customFilterPopup = Popup.Create(instance, DrawCustomFilterPopUp, new Rect((Screen.width - 693) * 0.5f, (Screen.height - 287) * 0.5f, 693f, 287f), DialogBehaviour.Fullscreen, CustomizeFilterDialogClosed);
 			customFilterPopup.backgroundColor = customFilterBgColor;
 		}
 		GUILayout.EndVertical();
@@ -1137,7 +1137,7 @@ public class LevelBrowser : MonoBehaviour
 			maxNumberOfSessionPlayers = selectedMap.configInfo.maxCoopPlayers;
 		}
 
-		levelOverview = Popup.Create(Game.Instance,DrawLevelOverview,levelCardArea, DialogBehaviour.FadesBackground);
+		levelOverview = Popup.Create(Game.Instance,DrawLevelOverview,levelCardArea, DialogBehaviour.Fullscreen);
 		// Orange marks a card opened to create a session, and blue marks plain browsing.
 		levelOverview.backgroundColor = IsCreatingSession ? orangeBgColor : blueBgColor;
 	}

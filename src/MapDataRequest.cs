@@ -82,8 +82,8 @@ public class MapDataRequest : RequestRoutine
 
                         // BinaryReader.ReadString reads a length-prefixed string; data that does
                         // not start with the header string leaves isAtmoMap false and triggers a
-                        // retry. An old level's data (UInt32-counted "Atmosphir::Map") never gives
-                        // it, so it is accepted as is: MapConverter checks its own header.
+                        // retry. An old level's data (its header string counted by a UInt32) never
+                        // gives it, so it is accepted as is: MapConverter checks its own header.
                         string firstString = rTmpStream.ReadString();
                         if (firstString == "0.0.01" || firstString == MapSerializer.header || map.isOld)
                         {
