@@ -237,6 +237,9 @@ public class Ingame : MonoBehaviour
 		}
 		
 		UpdateCCMenu();
+		// The picker lists one row of the browser's levels; the browser itself is off in play
+		if(ShowPickAnotherLevel)
+			LevelBrowser.UpdateNumberOfThumbnails();
 		
 		if(Input.GetKeyDown(KeyCode.Escape) && Cursor.Lock && !Chat.IsWritting)
 			Cursor.Lock = false;
@@ -300,14 +303,26 @@ public class Ingame : MonoBehaviour
 	static void SendMapSession(string state)
 	{
 		MapSessionInfo session = Map.currentSession;
-		if(session == null || session.id <= 0 || Game.GuestMode || Game.OfflineMode || Map.currentMap == null)
+		MapInfo map = Map.currentMap;
+		if(session == null || Game.GuestMode || Game.OfflineMode || map == null)
 			return;
 		// A session left from another level is not this level's
-		if(session.levelId != 0 && session.levelId != Map.currentMap.id)
+		if(session.levelId != 0 && session.levelId != map.id)
 			return;
-		
+		// A level never played is listed with session id 0: its session is asked for first, as
+		// every other way into a level does
+		if(session.id <= 0)
+		{
+			Request.GetMapSession(User.LocalPlayerInfo, map, session, delegate(object[] args) { if(session.id > 0) UpdateMapSession(session, map, state); }, null);
+			return;
+		}
+		UpdateMapSession(session, map, state);
+	}
+	
+	static void UpdateMapSession(MapSessionInfo session, MapInfo map, string state)
+	{
 		session.state = state;
-		session.levelId = Map.currentMap.id;
+		session.levelId = map.id;
 		session.mode = GameMode.Solo;
 		MapCache.UpdateMapState(session);
 		Request.UpdateMapSession(session, Rulebook.DisallowedAbilityUsed, OnMapSessionUpdated, null);
@@ -649,7 +664,9 @@ public class Ingame : MonoBehaviour
 		
 		Rect grid = new Rect(view.x, view.y + 40f, view.width, view.height - 40f);
 		GUI.Box(grid, string.Empty, Skins.EndGameSkin.AnotherLevelBG);
-		LevelBrowser.Paint(2, 3, grid, false, OnAnotherLevelClick);
+		GUILayout.BeginArea(grid);
+		LevelBrowser.PaintLevels(1, LevelBrowser.maxColumns, 0f, grid.height, OnAnotherLevelClick);
+		GUILayout.EndArea();
 	}
 	
 	#endregion

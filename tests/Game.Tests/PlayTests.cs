@@ -73,28 +73,38 @@ public class PlayTests
         return session;
     }
 
-    // J13–J15 as the user plays, in the Player with the launcher's argument: tester, once logged in
-    // with Remember Me, starts from the launcher's link to level 11 (a start flag, a 150-point coin
-    // and a finish flag on a row of floor tiles) and holds D (to the right of the camera, the row's
-    // way) through the coin to the finish flag.
+    // J13–J15 as the user plays, in the Player with the launcher's argument: tester logs in, finds
+    // level 11 (a start flag, a 150-point coin and a finish flag on a row of floor tiles), never
+    // played, opens its card, Play Now!, and holds D (to the right of the camera, the row's way)
+    // through the coin to the finish flag. Then the end screen's PICK ANOTHER LEVEL: BACK returns to
+    // the end screen; a card of its row plays that level.
     [Fact]
     public void SoloLevel_FinishReached_EndsWonAndSendsSessionAndScore()
     {
         using (GameServerProcess server = new GameServerProcess())
         {
-            string data = StartTests.NewData(), relay = "--relay 127.0.0.1:" + server.RelayPort;
-            StartTests.Run(server.ServiceURL, server.AssetsURL, relay, data, 40, "1:wait:LOG IN", "1:click:LOG IN", "2:wait:Remember Me",
-                "3:type:Username=tester", "4:type:Password=secret1", "5:clickat:283,312", "6:click:LOGIN", "7:wait:LOGOUT");
-            List<string> script = new List<string> { "1:wait:LIVES", "2:wait:!Now Loading", "300:wait:LEVEL COMPLETE" };
-            for (int f = 3; f < 300; f++) script.Add(f + ":key:D");
-            List<StartTests.Shown> shown = StartTests.Run(server.ServiceURL, server.AssetsURL,
-                relay + " atmo://play?username=tester&levelId=11&mode=1", data, 310, script.ToArray());
+            List<string> script = new List<string> { "1:wait:LOG IN", "2:wait:!Now Loading", "3:click:LOG IN", "4:wait:Remember Me",
+                "5:type:Username=tester", "6:type:Password=secret1", "7:click:LOGIN", "8:wait:LOGOUT", "9:wait:!Now Loading",
+                "10:type:Coin Run", "11:click:Search", "12:wait:portal_user", "13:clickat:75,60", "14:wait: Plays", "15:click:Play Now!",
+                "16:wait:LIVES", "17:wait:!Now Loading", "320:wait:LEVEL COMPLETE", "321:click:PICK ANOTHER LEVEL", "322:wait:BACK",
+                "323:click:BACK", "324:wait:!BACK", "325:click:PICK ANOTHER LEVEL", "326:wait:BACK", "327:clickat:75,100",
+                "328:wait:Now Loading", "329:wait:!Now Loading" };
+            for (int f = 20; f < 320; f++) script.Add(f + ":key:D");
+            List<StartTests.Shown> shown = StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort,
+                StartTests.NewData(), 400, script.ToArray());
             // the end screen: 3 lives, the coin's points and the time left make the final score
             int end = StartTests.First(shown, 0, "LEVEL COMPLETE!", "3 x 1000", "150 x 1", "Final score");
             Assert.True(end > 0, "the end screen");
             string[] texts = shown.Find(s => s.Frame == end).Texts;
             int finalScore = int.Parse(texts[Array.IndexOf(texts, "Final score") + 1]);
             Assert.True(finalScore > 3150, "the time left counted");
+            int picker = StartTests.First(shown, end, "PICK ANOTHER LEVEL", "BACK", "Coin Run", "portal_user");
+            Assert.True(picker > 0, "the picker's row");
+            int back = StartTests.First(shown, picker, "LEVEL COMPLETE!", "PLAY AGAIN");
+            Assert.True(back > 0, "BACK: the end screen");
+            StartTests.Shown again = shown.Find(s => s.Frame > back && Array.IndexOf(s.Texts, "FIND THE FINISH FLAG") >= 0
+                && Array.IndexOf(s.Texts, "PICK ANOTHER LEVEL") < 0 && Array.IndexOf(s.Texts, "LEVEL COMPLETE!") < 0);
+            Assert.True(again != null, "the picked level plays");
 
             // the server has the session won and the score on the level's leaderboard
             Harness.StartGame(server);
