@@ -34,6 +34,7 @@ namespace UnityEngine
 			public float x, y, cx, cy, availWidth = -1f, contentW, contentH;
 			public float fixedW = -1f, fixedH = -1f, minW, maxW = float.MaxValue, minH, maxH = float.MaxValue;
 			public bool stretchW;
+			public Vector2 mouse;
 			public RectOffset pad = new RectOffset();
 			public bool vertical { get { return kind != Kind.Horizontal; } }
 		}
@@ -446,13 +447,17 @@ namespace UnityEngine
 		}
 
 		// A scroll view is a vertical group in its parent holding an inner content group in its own clip space.
-		// Scrolling is not simulated: the content is laid out unshifted.
+		// Scrolling is not simulated: the content is laid out unshifted. As in Unity, the mouse is off the
+		// content where it is outside the view's (fixed) height.
 		internal static void BeginScrollView(GUIStyle style, GUILayoutOption[] options)
 		{
 			BeginGroup(true, style, options);
 			Group outer = s_Groups[s_Groups.Count - 1];
 			outer.kind = Group.Kind.ScrollView;
+			outer.mouse = Event.current.mousePosition;
+			Rect view = new Rect(outer.x, outer.y, outer.availWidth > 0f ? outer.availWidth : float.MaxValue, outer.fixedH >= 0f ? outer.fixedH : outer.maxH);
 			PushOrigin(new Vector2(outer.cx, outer.cy));
+			if (!view.Contains(outer.mouse)) Event.current.mousePosition = new Vector2(-10000f, -10000f);
 			s_Groups.Add(new Group { kind = Group.Kind.Vertical, availWidth = Avail(outer), stretchW = true });
 		}
 
@@ -463,6 +468,7 @@ namespace UnityEngine
 			s_Groups.RemoveAt(s_Groups.Count - 1);
 			PopOrigin();
 			Group outer = s_Groups[s_Groups.Count - 1];
+			Event.current.mousePosition = outer.mouse;
 			outer.contentW = Math.Max(outer.contentW, inner.contentW + outer.pad.left);
 			outer.contentH = Math.Max(outer.contentH, inner.contentH + outer.pad.top);
 			EndGroup();
