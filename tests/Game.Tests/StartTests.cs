@@ -68,22 +68,33 @@ public class StartTests
             // First start (a guest): the welcome dialog's LOG IN; a wrong password, then the right one
             // with Remember Me (the dialog's check box, at its place on the 900x600 screen); then
             // OPTIONS: quality Highest -> Low, SAVE; then the CHARACTER STORE (the CC map, where the
-            // player's character is built from the placeholder character art, and the store's dialog).
+            // player's character is built from the placeholder character art, and the store's dialog):
+            // another hair (the HAIR tab's third tile), CANCEL; the store again, then SAVE.
             // ("wait" holds the script until the screen shows a text.)
-            List<Shown> first = Run(server.ServiceURL, server.AssetsURL, relay, data, 600,
+            List<Shown> first = Run(server.ServiceURL, server.AssetsURL, relay, data, 1200,
                 "1:wait:LOG IN", "1:click:LOG IN", "2:wait:Remember Me",
                 "3:type:Username=tester", "4:type:Password=wrong", "5:click:LOGIN", "6:wait:Oops, invalid",
                 "7:type:Password=secret1", "8:clickat:283,312", "9:click:LOGIN", "10:wait:LOGOUT", "11:wait:!Now Loading",
                 "30:click:Main Menu", "31:wait:OPTIONS", "32:click:OPTIONS", "33:wait:Quality settings",
                 "34:click:Highest", "35:wait:Medium", "36:click:Low", "37:wait:!Medium", "38:click:SAVE",
-                "39:wait:!Quality settings", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE", "43:wait:EQUIPPED");
+                "39:wait:!Quality settings", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE", "43:wait:EQUIPPED",
+                "44:click:HAIR", "45:clickat:240,150", "46:wait:CART: 1", "47:click:CANCEL", "48:wait:!EQUIPPED", "48:wait:!Now Loading", "49:click:Main Menu",
+                "50:wait:CHARACTER STORE", "51:click:CHARACTER STORE", "52:wait:EQUIPPED", "53:click:SAVE", "54:wait:!EQUIPPED");
             int error = First(first, 0, "Oops, invalid username or password.", "Username", "tester");
             Assert.True(error > 0, "the login dialog's error");
             int loggedIn = First(first, error, "tester", "LOGOUT", "ATMOS", "1000");
             Assert.True(loggedIn > 0, "logged in as tester");
             int quality = First(first, loggedIn, "Quality settings", "Low");
             Assert.True(quality > 0, "quality Low");
-            Assert.True(First(first, quality, "BODY", "HAIR", "CLOTHES", "WEAPONS", "EQUIPPED", "SAVE", "CANCEL") > 0, "the character store");
+            int store = First(first, quality, "BODY", "HAIR", "CLOTHES", "WEAPONS", "EQUIPPED", "SAVE", "CANCEL", "CART: 2 (350 ATMOS");
+            Assert.True(store > 0, "the character store");
+            int changed = First(first, store, "CART: 1 (250 ATMOS");
+            Assert.True(changed > 0, "another hair");
+            Shown cancelled = first.Find(f => f.Frame > changed && Has(f, "Solo Play Browser") && !Has(f, "EQUIPPED"));
+            Assert.True(cancelled != null, "CANCEL closes the store");
+            int again = First(first, cancelled.Frame, "EQUIPPED", "CART: 2 (350 ATMOS");
+            Assert.True(again > 0 && First(first, cancelled.Frame, "CART: 1") == -1, "the outfit as it was");
+            Assert.True(first.Exists(f => f.Frame > again && Has(f, "Solo Play Browser") && !Has(f, "EQUIPPED")), "SAVE closes the store");
             string prefs = File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"));
             Assert.Contains("\"nickname\":[\"string\",\"tester\"]", prefs);
             Match password = Regex.Match(prefs, "\"password\":\\[\"string\",\"([^\"]+)\"\\]");
@@ -112,6 +123,27 @@ public class StartTests
             int coop = First(next, tutorial, "Cooperative Play Browser");
             Assert.True(coop > tutorial, "PLAY COOP, CREATE: the cooperative play browser");
             Assert.True(First(next, coop, "MAIN MENU", "SAVE", "PUBLISH", "TEST", "RULES") > 0, "DESIGN: the editor");
+        }
+    }
+
+    [Fact]
+    public void LoadingScreensCancel_StopsTheLoadAndGoesBackToTheLevelBrowser()
+    {
+        // A guest (a developers' build, for the game's logs): Cancel (the loading screen's text-less
+        // button, top left in the stand-in's layout) while the level browser's level loads, then
+        // while a level from the browser's card loads.
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            List<string> logs = new List<string>();
+            List<Shown> shown = Run(line => { if (line.Contains("Loading has been cancelled")) logs.Add(line); }, server.ServiceURL, server.AssetsURL,
+                "--dev-build --relay 127.0.0.1:" + server.RelayPort, NewData(), 400,
+                "1:wait:Level Browser", "2:clickat:45,16", "3:wait:!Now Loading", "4:wait:PLAY AS A GUEST", "5:click:PLAY AS A GUEST",
+                "6:wait:QUIT", "7:clickat:450,300", "8:wait:!QUIT", "9:type:Coin Run", "10:click:Search", "11:wait:portal_user",
+                "12:clickat:75,60", "13:wait:Now Loading", "14:clickat:45,16", "15:wait:!Now Loading");
+            Assert.Equal(2, logs.Count);
+            Shown loading = shown.Find(f => Has(f, "Now Loading") && Has(f, "Coin Run") && !Has(f, "Solo Play Browser"));
+            Assert.True(loading != null, "the level loading");
+            Assert.True(First(shown, loading.Frame, "Solo Play Browser", "Coin Run", "portal_user") > 0, "back in the level browser");
         }
     }
 
