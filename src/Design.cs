@@ -226,6 +226,8 @@ public class Design : MonoBehaviour
 		if(dialog)
 			dialog.Close();
 		takingPicture = capturingPicture = waitingForCapture = false;
+		if(FollowCamera.Instance)
+			FollowCamera.Instance.ViewportRequestSetNormalized(new Rect(0, 0, 1, 1));
 	}
 	
 	void Update()
@@ -247,6 +249,11 @@ public class Design : MonoBehaviour
 		}
 		
 		designTime += TimeEx.UpdateDeltaTime;
+		
+		// The view is the area between the toolbar (top 40) and the palette (bottom 150), so a click
+		// on them does not reach the map; the picture frame and machinima have the whole screen
+		if(FollowCamera.Instance)
+			FollowCamera.Instance.ViewportRequestSetNormalized(takingPicture || machinimaMode ? new Rect(0, 0, 1, 1) : new Rect(0, 150f / Screen.height, 1, 1 - 190f / Screen.height));
 		
 		if(nextAutoSaveTime > 0f && Time.realtimeSinceStartup > nextAutoSaveTime)
 			AutoSave();
@@ -342,7 +349,10 @@ public class Design : MonoBehaviour
 		}
 		
 		GUILayout.FlexibleSpace();
-		selectedCameraControl = GUILayout.SelectionGrid(selectedCameraControl, CAMERA_CONTROLS, CAMERA_CONTROLS.Length, GUI.skin.button);
+		GUI.changed = false;
+		int cameraControl = GUILayout.SelectionGrid(selectedCameraControl, CAMERA_CONTROLS, CAMERA_CONTROLS.Length, GUI.skin.button);
+		if(GUI.changed)	// a click on the chosen tool lets go of it, and the left button paints again
+			selectedCameraControl = cameraControl == selectedCameraControl ? -1 : cameraControl;
 		visibilityType = (VisibilityType)GUILayout.SelectionGrid((int)visibilityType, Enum.GetNames(typeof(VisibilityType)), 4, Skins.DesignSkin.VisibilityGroupButton);
 		Rulebook.previewSun = GUILayout.Toggle(Rulebook.previewSun, "SUN", Skins.DesignSkin.PreviewSunButton);
 		Rulebook.previewFog = GUILayout.Toggle(Rulebook.previewFog, "FOG", Skins.DesignSkin.PreviewFogButton);
