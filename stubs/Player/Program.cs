@@ -4,7 +4,9 @@
 //          [launcher arguments, e.g. standalone atmo://...]
 // ACTION is click (a control by its text), clickat (a point "X,Y" in GUI space, for a control
 // without text), type (text into the next text field; ARG may be "label=text"), key (a KeyCode
-// name), wait (hold the rest of the script until the screen shows the text, or with "!TEXT" until
+// name; Mouse0..2 hold a mouse button), move (the mouse to a point "X,Y" without a click: a drag
+// with key:Mouse0 on the same frames), wheel (turns the mouse wheel by ARG notches, up > 0), wait
+// (hold the rest of the script until the screen shows the text, or with "!TEXT" until
 // it no longer does; later frames count from then, and the run lasts as much longer, up to 3000 frames) or print. Other arguments are left for the game, which reads
 // the launcher's arguments from the command line.
 using System;
@@ -99,6 +101,11 @@ public static class Program
                 string[] xy = step.Arg.Split(',');
                 EngineHost.MouseClickAt(new Vector2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture)));
                 break;
+            case "move":
+                string[] to = step.Arg.Split(',');
+                EngineHost.MoveMouse(new Vector2(float.Parse(to[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(to[1], System.Globalization.CultureInfo.InvariantCulture)));
+                break;
+            case "wheel": EngineHost.TurnWheel(float.Parse(step.Arg, System.Globalization.CultureInfo.InvariantCulture)); break;
             case "key": EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), step.Arg)); break;
             case "type":
                 int eq = step.Arg.IndexOf('=');

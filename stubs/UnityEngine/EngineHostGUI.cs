@@ -33,6 +33,13 @@ namespace UnityEngine
 		/// Clicks at a GUI-space point (y down) on the next frame: controls whose rect holds the point get it.
 		public static void MouseClickAt(Vector2 guiPosition) { GUIFrame.s_ClickPoint = guiPosition; GUIFrame.s_ClickAtPoint = true; }
 
+		/// Moves the mouse to a GUI-space point (y down) without a click: Input's "Mouse X"/"Mouse Y" give the move on the
+		/// next frame, with the buttons that key steps (KeyCode.Mouse0..2) hold on it (a drag).
+		public static void MoveMouse(Vector2 guiPosition) { Input.s_GuiMouse = guiPosition; }
+
+		/// Turns the mouse wheel by `notches` (up: away from the user) on the next frame: "Mouse ScrollWheel" gives 0.1 a notch.
+		public static void TurnWheel(float notches) { GUIFrame.s_Wheel += notches; }
+
 		/// Replaces the text of the next TextField/TextArea drawn (from the next frame on), which also gets keyboard focus.
 		public static void TypeText(string text) { GUIFrame.s_Typed.Add(new KeyValuePair<string, string>(null, text)); }
 

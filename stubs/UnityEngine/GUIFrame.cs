@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's native GUI machinery: runs the OnGUI passes of a frame (Layout, the host's input
 // events, Repaint), keeps a plain layout (controls stacked in their groups, sized by GUIStyle.CalcSize), records
-// what each control shows, and applies the host's clicks, typed text and keys (see EngineHostGUI.cs).
+// what each control shows, and applies the host's clicks, typed text, keys, mouse moves and wheel (see EngineHostGUI.cs).
 using System;
 using System.Collections.Generic;
 
@@ -42,6 +42,7 @@ namespace UnityEngine
 		internal static string s_ClickText;
 		internal static bool s_ClickAtPoint;
 		internal static Vector2 s_ClickPoint;
+		internal static float s_Wheel;
 		internal static readonly Queue<KeyCode> s_Keys = new Queue<KeyCode>();
 		internal static readonly List<KeyValuePair<string, string>> s_Typed = new List<KeyValuePair<string, string>>();
 		internal static List<string> s_ScreenText = new List<string>();
@@ -50,6 +51,7 @@ namespace UnityEngine
 		static Target s_Target;
 		static KeyCode s_KeyDown, s_KeyUp;
 		static bool s_MouseUpNext;
+		static Vector2 s_LastMouse = new Vector2(-100f, -100f);
 		static List<Record> s_LastRepaint = new List<Record>();
 		static List<Record> s_Records;
 		// Per script: GUI.depth of its last OnGUI, and the serial that makes its control IDs unique.
@@ -79,6 +81,8 @@ namespace UnityEngine
 			s_KeyUp = s_KeyDown;
 			s_KeyDown = s_Keys.Count > 0 ? s_Keys.Dequeue() : KeyCode.None;
 			if (s_KeyDown != KeyCode.None) { Input.s_Down.Add(s_KeyDown); Input.s_Held.Add(s_KeyDown); }
+			// The same key on consecutive frames is held: down on the first, up after the last (a drag with key:Mouse0)
+			if (s_KeyDown != KeyCode.None && s_KeyDown == s_KeyUp) { Input.s_Down.Remove(s_KeyDown); Input.s_Up.Remove(s_KeyDown); }
 			if (s_MouseUpNext) { Input.s_Up.Add(KeyCode.Mouse0); s_MouseUpNext = false; }
 
 			if (s_ClickAtPoint)
@@ -98,6 +102,11 @@ namespace UnityEngine
 				}
 			}
 			if (s_Target != null) { Input.s_Down.Add(KeyCode.Mouse0); Input.s_Held.Add(KeyCode.Mouse0); s_MouseUpNext = true; }
+			// The mouse axes: how far the mouse moved since the last frame, and the wheel's turn of this frame.
+			Input.s_MouseDelta = Input.s_GuiMouse - s_LastMouse;
+			s_LastMouse = Input.s_GuiMouse;
+			Input.s_Wheel = s_Wheel;
+			s_Wheel = 0f;
 		}
 
 		/// After LateUpdate: every OnGUI pass of the frame. `behaviours` are the enabled MonoBehaviours with an OnGUI on
@@ -156,7 +165,7 @@ namespace UnityEngine
 			s_ClickText = null; s_ClickAtPoint = false; s_Keys.Clear(); s_Typed.Clear(); s_ScreenText = new List<string>();
 			s_Target = null; s_KeyDown = s_KeyUp = KeyCode.None; s_MouseUpNext = false; s_LastRepaint = new List<Record>();
 			s_Depths.Clear(); s_Serials.Clear(); s_FocusName = null; s_KeyboardControl = 0;
-			Input.ResetInputAxes(); Input.s_GuiMouse = new Vector2(-100f, -100f);
+			Input.ResetInputAxes(); Input.s_GuiMouse = s_LastMouse = new Vector2(-100f, -100f); s_Wheel = 0f;
 			GUI.skin = null;
 		}
 

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine's Input: keys and mouse buttons as the host presses them (EngineHost.PressKey/Click),
-// held for one frame; axes from the arrow/WASD keys, mouse axes 0.
+// held for one frame (or as long as the same key is pressed on consecutive frames); axes from the arrow/WASD keys,
+// mouse axes from the mouse's move since the last frame and the wheel's turn (EngineHost.MoveMouse/TurnWheel).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -11,6 +12,9 @@ namespace UnityEngine
 		internal static readonly HashSet<KeyCode> s_Up = new HashSet<KeyCode>();
 		// Mouse position in GUI space (y down); starts off screen so nothing is hovered.
 		internal static Vector2 s_GuiMouse = new Vector2(-100f, -100f);
+		// This frame's move of the mouse in GUI space, and the wheel's turn in notches (up: away from the user).
+		internal static Vector2 s_MouseDelta;
+		internal static float s_Wheel;
 
 		public static bool GetKey(KeyCode key) { return s_Held.Contains(key); }
 		public static bool GetKeyDown(KeyCode key) { return s_Down.Contains(key); }
@@ -29,6 +33,10 @@ namespace UnityEngine
 			{
 				case "Horizontal": return Axis(KeyCode.RightArrow, KeyCode.D, KeyCode.LeftArrow, KeyCode.A);
 				case "Vertical": return Axis(KeyCode.UpArrow, KeyCode.W, KeyCode.DownArrow, KeyCode.S);
+				// The default Input Manager's mouse axes: sensitivity 0.1 per pixel (Mouse Y up) and per wheel notch.
+				case "Mouse X": return s_MouseDelta.x * 0.1f;
+				case "Mouse Y": return -s_MouseDelta.y * 0.1f;
+				case "Mouse ScrollWheel": return s_Wheel * 0.1f;
 				default: return 0f;
 			}
 		}
@@ -61,6 +69,6 @@ namespace UnityEngine
 			throw new System.ArgumentException("Input Key named: " + name + " is unknown");
 		}
 
-		public static void ResetInputAxes() { s_Down.Clear(); s_Held.Clear(); s_Up.Clear(); }
+		public static void ResetInputAxes() { s_Down.Clear(); s_Held.Clear(); s_Up.Clear(); s_MouseDelta = Vector2.zero; s_Wheel = 0f; }
 	}
 }
