@@ -48,20 +48,24 @@ public class EditorTests
     // J20–J22 as the user does them, in the Player with the launcher's argument (on its 900x600
     // screen): DESIGN from the main menu, the first flag picked in the palette (under its category
     // buttons) and placed by clicks in the view (a click that moves the mouse there may go), a
-    // second one turned (R and a click on it), the first erased (Ctrl+click), UNDO, REDO, then
-    // SAVE as a draft, read back here; then the second erased too and LOAD picks the draft.
+    // second one turned (R and a click on it), the first erased (Ctrl+click), UNDO, REDO, a PAN drag
+    // (a second click on PAN lets go) after which a click on the second places one more, then
+    // SAVE as a draft, read back here; then the second erased too and LOAD picks the draft. A click
+    // on the palette's category button with a flag chosen places nothing.
     [Fact]
     public void ClicksPlaceTurnEraseUndoRedoAndSaveADraft()
     {
         using (GameServerProcess server = new GameServerProcess())
         {
-            string data = StartTests.NewData(), first = "clickat:495,400", second = "clickat:720,400";
-            StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, data, 370,
+            string data = StartTests.NewData(), first = "clickat:350,400", second = "clickat:650,400";
+            StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, data, 470,
                 "1:wait:PLAY AS A GUEST", "2:wait:!Now Loading", "3:click:PLAY AS A GUEST", "4:wait:!PLAY AS A GUEST", "5:click:DESIGN",
-                "6:wait:FLAG", "66:click:FLAG", "86:clickat:1,481", "106:" + first, "126:" + first, "146:" + second, "166:" + second,
+                "6:wait:FLAG", "66:click:FLAG", "86:clickat:1,481", "96:click:FLAG", "106:" + first, "126:" + first, "146:" + second, "166:" + second,
                 "186:key:R", "196:" + second, "216:key:LeftControl", "216:" + first, "236:click:UNDO", "256:click:REDO",
-                "276:click:SAVE", "277:wait:Draft name", "278:type:Draft name=clicked", "288:click:SAVE", "289:wait:is saved", "290:click:CLOSE",
-                "310:key:LeftControl", "310:" + second, "330:click:LOAD", "331:wait:clicked", "332:click:clicked", "342:click:LOAD", "343:wait:!BACKUP");
+                "276:click:PAN", "286:move:650,400", "296:key:Mouse0", "297:key:Mouse0", "297:move:700,400", "298:key:Mouse0", "298:move:750,400",
+                "308:click:PAN", "318:" + second, "338:" + second,
+                "376:click:SAVE", "377:wait:Draft name", "378:type:Draft name=clicked", "388:click:SAVE", "389:wait:is saved", "390:click:CLOSE",
+                "410:key:LeftControl", "410:" + second, "430:click:LOAD", "431:wait:clicked", "432:click:clicked", "442:click:LOAD", "443:wait:!BACKUP");
 
             OpenEditor(null);
             if (AtmoResources.Get("mi_flag_finish") == null) AtmoResources.AddRuntimePrefab(MakeItem("mi_flag_finish", MapLayer.interactive));
@@ -71,8 +75,8 @@ public class EditorTests
                 Harness.Until(() => !MapSerializer.IsLoading, 10, "the draft");
             }
             MapItem[] items = Map.GameObject.GetComponentsInChildren<MapItem>(true);
-            Assert.Single(items);
-            Assert.Equal(90f, items[0].WorldRotation.eulerAngles.y, 1);
+            Assert.Equal(2, items.Length);
+            Assert.All(items, i => Assert.Equal(90f, i.WorldRotation.eulerAngles.y, 1));
         }
     }
 
