@@ -92,19 +92,20 @@ public static class Program
         return EngineHost.ScreenText.Exists(t => t != null && t.Contains(text)) != not;
     }
 
+    // A GUI-space point "X,Y".
+    static Vector2 Point(string arg)
+    {
+        string[] xy = arg.Split(',');
+        return new Vector2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
+    }
+
     static void Feed(Step step, TextWriter output)
     {
         switch (step.Action)
         {
             case "click": EngineHost.Click(step.Arg); break;
-            case "clickat":
-                string[] xy = step.Arg.Split(',');
-                EngineHost.MouseClickAt(new Vector2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture)));
-                break;
-            case "move":
-                string[] to = step.Arg.Split(',');
-                EngineHost.MoveMouse(new Vector2(float.Parse(to[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(to[1], System.Globalization.CultureInfo.InvariantCulture)));
-                break;
+            case "clickat": EngineHost.MouseClickAt(Point(step.Arg)); break;
+            case "move": EngineHost.MoveMouse(Point(step.Arg)); break;
             case "wheel": EngineHost.TurnWheel(float.Parse(step.Arg, System.Globalization.CultureInfo.InvariantCulture)); break;
             case "key": EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), step.Arg)); break;
             case "type":
