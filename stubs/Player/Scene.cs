@@ -111,7 +111,7 @@ public static class Scene
         webCC.map = new TextAsset(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(Scene).Assembly.Location), "Data", "WebCCMap.atmo")));
         webCC.map.name = "WebCCMap";
         webCC.spawnPosition = Add(webCC.gameObject, "SpawnPosition").transform;
-        webCC.spawnPosition.localPosition = new Vector3(4, 2, 0);
+        webCC.spawnPosition.localPosition = new Vector3(4, 0.1f, 0);
         // the editor's grid works only in the editor: it is on only while the editor's screen is
         grid.transform.parent = Root.transform.Find("Design");
         // the play screen's HUD is on only while the play screen is

@@ -81,6 +81,30 @@ public class EditorTests
     }
 
     // J21: undo and redo single edits, and a MultiCommand group as one step.
+    // A level built as the user builds it (issue 29): a row of four floor tiles, the Start Flag (third
+    // in the FLAG palette, by title) and the Finish Flag (first) on its ends and a coin between, then
+    // TEST. With no input the character stands on the floor well past the time a fall costs a life,
+    // then D walks it over the coin to the finish flag, all lives kept.
+    [Fact]
+    public void BuiltLevel_TestPlaysOnItsFloor_AndIsWon()
+    {
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            List<string> script = new List<string> { "1:wait:PLAY AS A GUEST", "2:wait:!Now Loading", "3:click:PLAY AS A GUEST",
+                "4:wait:!PLAY AS A GUEST", "5:click:DESIGN", "6:wait:FLAG", "66:click:FLOOR", "86:clickat:1,481" };
+            int frame = 96;
+            foreach (string x in new string[] { "350", "450", "550", "650" })
+                script.AddRange(new string[] { (frame += 10) + ":clickat:" + x + ",400", (frame += 10) + ":clickat:" + x + ",400" });
+            script.AddRange(new string[] { "186:click:FLAG", "206:clickat:199,481", "226:clickat:350,400", "236:clickat:350,400",
+                "246:clickat:1,481", "256:clickat:650,400", "266:clickat:650,400", "276:click:TREASURE", "286:clickat:1,481",
+                "296:clickat:550,400", "306:clickat:550,400", "326:click:TEST", "330:wait:LIVES", "331:wait:!Now Loading" });
+            for (int f = 1000; f < 1300; f++) script.Add(f + ":key:D");
+            List<StartTests.Shown> shown = StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort,
+                StartTests.NewData(), 1400, script.ToArray());
+            Assert.True(StartTests.First(shown, 0, "LEVEL COMPLETE!", "3 x 1000", "150 x 1", "BACK TO DESIGN") > 0, "won with 3 lives");
+        }
+    }
+
     [Fact]
     public void UndoAndRedoSingleEditsAndGroups()
     {

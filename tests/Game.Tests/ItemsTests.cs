@@ -268,7 +268,7 @@ public class ItemsTests : IDisposable
     {
         List<StartTests.Shown> shown = StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, StartTests.NewData(), 200,
             "1:wait:LOG IN", "2:wait:!Now Loading", "3:click:LOG IN", "4:wait:Remember Me", "5:type:Username=portal_user", "6:type:Password=portal1",
-            "7:click:LOGIN", "8:wait:Please choose a base character", "9:wait:!Now Loading", "100:clickat:450,330", "101:wait:Choose the name",
+            "7:click:LOGIN", "8:wait:Please choose a base character", "9:wait:!Now Loading", "100:clickat:371,200", "101:wait:Choose the name",
             "102:click:I agree to the Terms of Service", "112:click:CONTINUE", "113:wait:Your account is ready");
         Assert.True(StartTests.First(shown, 0, "Your account is ready, portal_user!") > 0, "the account ready");
         Harness.StartGame(server);
