@@ -108,10 +108,12 @@ public class ItemsTests : IDisposable
         StartScene();
         LogIn("tester", "secret1");
 
-        Assert.Equal(11, RENSADEXItems.Items.Count);
+        Assert.Equal(39, RENSADEXItems.Items.Count);
         Assert.Equal(new long[] { 104, 105 }, RENSADEXItems.ItemSets["set_adventurer"].items);
-        Assert.Equal(8, RENSADEXItems.AtmosOffersForSale.Count);
-        Assert.Equal(new[] { 101L, 102, 103, 107, 110 }, new List<long>(RENSADEXItems.ItemInstancesByItemId.Keys).ToArray());
+        Assert.Equal(13, RENSADEXItems.AtmosOffersForSale.Count);
+        List<long> owned = new List<long> { 101, 102, 103, 107, 110 };
+        for (long id = 112; id <= 134; id++) owned.Add(id);   // the free parts, not worn
+        Assert.Equal(owned.ToArray(), new List<long>(RENSADEXItems.ItemInstancesByItemId.Keys).ToArray());
         Assert.Equal(new[] { "ci_adventure_shorts_m_blue", "ci_gender_male", "ci_raider_shirt_m_atmosphir", "ci_w_wooden_sword" }, RENSADEXItems.EquippedItemsNames);
 
         CResource sword = Res("ci_w_wooden_sword");

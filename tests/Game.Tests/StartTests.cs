@@ -69,7 +69,8 @@ public class StartTests
             // with Remember Me (the dialog's check box, at its place on the 900x600 screen); then
             // OPTIONS: quality Highest -> Low, SAVE; then the CHARACTER STORE (the CC map, where the
             // player's character is built from the placeholder character art, and the store's dialog):
-            // another hair (the HAIR tab's third tile), CANCEL; the store again, then SAVE.
+            // the blue hair (the HAIR tab's second tile), CANCEL; the store again, the blue hair, BUY
+            // (it and the boots worn), then SAVE.
             // ("wait" holds the script until the screen shows a text.)
             List<Shown> first = Run(server.ServiceURL, server.AssetsURL, relay, data, 1200,
                 "1:wait:LOG IN", "1:click:LOG IN", "2:wait:Remember Me",
@@ -78,8 +79,9 @@ public class StartTests
                 "30:click:Main Menu", "31:wait:OPTIONS", "32:click:OPTIONS", "33:wait:Quality settings",
                 "34:click:Highest", "35:wait:Medium", "36:click:Low", "37:wait:!Medium", "38:click:SAVE",
                 "39:wait:!Quality settings", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE", "43:wait:EQUIPPED",
-                "44:click:HAIR", "45:clickat:240,150", "46:wait:CART: 1", "47:click:CANCEL", "48:wait:!EQUIPPED", "48:wait:!Now Loading", "49:click:Main Menu",
-                "50:wait:CHARACTER STORE", "51:click:CHARACTER STORE", "52:wait:EQUIPPED", "53:click:SAVE", "54:wait:!EQUIPPED");
+                "44:click:HAIR", "45:clickat:150,150", "46:wait:CART: 2 (370", "47:click:CANCEL", "48:wait:!EQUIPPED", "48:wait:!Now Loading", "49:click:Main Menu",
+                "50:wait:CHARACTER STORE", "51:click:CHARACTER STORE", "52:wait:EQUIPPED", "53:click:HAIR", "54:clickat:150,150", "55:wait:CART: 2 (370",
+                "56:click:BUY", "57:wait:!CART", "58:click:SAVE", "59:wait:!EQUIPPED");
             int error = First(first, 0, "Oops, invalid username or password.", "Username", "tester");
             Assert.True(error > 0, "the login dialog's error");
             int loggedIn = First(first, error, "tester", "LOGOUT", "ATMOS", "1000");
@@ -88,25 +90,30 @@ public class StartTests
             Assert.True(quality > 0, "quality Low");
             int store = First(first, quality, "BODY", "HAIR", "CLOTHES", "WEAPONS", "EQUIPPED", "SAVE", "CANCEL", "CART: 2 (350 ATMOS");
             Assert.True(store > 0, "the character store");
-            int changed = First(first, store, "CART: 1 (250 ATMOS");
-            Assert.True(changed > 0, "another hair");
+            int changed = First(first, store, "CART: 2 (370 ATMOS");
+            Assert.True(changed > 0, "the blue hair");
             Shown cancelled = first.Find(f => f.Frame > changed && Has(f, "Solo Play Browser") && !Has(f, "EQUIPPED"));
             Assert.True(cancelled != null, "CANCEL closes the store");
             int again = First(first, cancelled.Frame, "EQUIPPED", "CART: 2 (350 ATMOS");
-            Assert.True(again > 0 && First(first, cancelled.Frame, "CART: 1") == -1, "the outfit as it was");
-            Assert.True(first.Exists(f => f.Frame > again && Has(f, "Solo Play Browser") && !Has(f, "EQUIPPED")), "SAVE closes the store");
+            Assert.True(again > 0 && First(first, cancelled.Frame, "CART: 2 (370") > again, "the outfit as it was");
+            int bought = First(first, again, "YOU HAVE: 630 ATMOS", "SAVE");
+            Assert.True(bought > 0, "BUY");
+            Assert.True(first.Exists(f => f.Frame > bought && Has(f, "Solo Play Browser") && !Has(f, "EQUIPPED")), "SAVE closes the store");
             string prefs = File.ReadAllText(Path.Combine(data, "PlayerPrefs.json"));
             Assert.Contains("\"nickname\":[\"string\",\"tester\"]", prefs);
             Match password = Regex.Match(prefs, "\"password\":\\[\"string\",\"([^\"]+)\"\\]");
             Assert.True(password.Success, "a saved password");
             Assert.NotEqual("secret1", password.Groups[1].Value);
 
-            // Next start: logged in from PlayerPrefs, the option loaded; then the main-menu bar's
+            // Next start: logged in from PlayerPrefs, the option loaded, the saved blue hair worn in the
+            // store (its HAIR tab: the blue hair equipped before the brown one's price); then the main-menu bar's
             // PLAY SOLO and TUTORIAL (each switches back to the level browser and its levels),
             // PLAY COOP (its choices stay on the bar; CREATE opens the cooperative play browser)
             // and DESIGN (the editor).
             List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 800,
                 "1:wait:OPTIONS", "2:click:OPTIONS", "3:wait:Quality settings", "10:click:CANCEL", "11:wait:!Quality settings",
+                "20:click:Main Menu", "21:wait:CHARACTER STORE", "22:click:CHARACTER STORE", "23:wait:EQUIPPED", "24:click:HAIR", "25:wait:100",
+                "26:click:CANCEL", "27:wait:!EQUIPPED", "27:wait:!Now Loading",
                 "30:click:Main Menu", "31:wait:CHARACTER STORE", "32:click:PLAY", "33:wait:PLAY SOLO", "34:click:PLAY SOLO", "35:wait:!PLAY SOLO", "36:wait:Tutorial",
                 "55:click:Main Menu", "56:wait:CHARACTER STORE", "57:click:PLAY", "58:wait:TUTORIAL", "59:click:TUTORIAL", "60:wait:!TUTORIAL", "61:wait:Tutorial",
                 "80:click:Main Menu", "81:wait:CHARACTER STORE", "82:click:PLAY", "83:wait:PLAY COOP", "120:click:PLAY COOP",
@@ -116,6 +123,9 @@ public class StartTests
             Assert.Equal(-1, First(next, 0, "Remember Me"));
             int options = First(next, 0, "Quality settings");
             Assert.True(options > 0 && First(next, 0, "Quality settings", "Low") == options, "the option loaded");
+            Shown hair = next.Find(f => f.Frame > options && Has(f, "YOU HAVE: 630 ATMOS") && Array.IndexOf(f.Texts, "EQUIPPED") >= 0
+                && Array.IndexOf(f.Texts, "100") > Array.IndexOf(f.Texts, "EQUIPPED"));
+            Assert.True(hair != null && !Has(hair, "CART:"), "the saved blue hair worn");
             int solo = Browsing(next, First(next, options, "PLAY SOLO", "TUTORIAL"));
             Assert.True(solo > 0, "PLAY SOLO: the solo level browser");
             int tutorial = Browsing(next, First(next, solo + 1, "PLAY SOLO", "TUTORIAL"));
@@ -137,9 +147,9 @@ public class StartTests
             List<string> logs = new List<string>();
             List<Shown> shown = Run(line => { if (line.Contains("Loading has been cancelled")) logs.Add(line); }, server.ServiceURL, server.AssetsURL,
                 "--dev-build --relay 127.0.0.1:" + server.RelayPort, NewData(), 400,
-                "1:wait:Level Browser", "2:clickat:45,16", "3:wait:!Now Loading", "4:wait:PLAY AS A GUEST", "5:click:PLAY AS A GUEST",
+                "1:wait:Level Browser", "2:clickat:10,16", "3:wait:!Now Loading", "4:wait:PLAY AS A GUEST", "5:click:PLAY AS A GUEST",
                 "6:wait:QUIT", "7:clickat:450,300", "8:wait:!QUIT", "9:type:Coin Run", "10:click:Search", "11:wait:portal_user",
-                "12:clickat:75,60", "13:wait:Now Loading", "14:clickat:45,16", "15:wait:!Now Loading");
+                "12:clickat:75,60", "13:wait:Now Loading", "14:clickat:10,16", "15:wait:!Now Loading");
             Assert.Equal(2, logs.Count);
             Shown loading = shown.Find(f => Has(f, "Now Loading") && Has(f, "Coin Run") && !Has(f, "Solo Play Browser"));
             Assert.True(loading != null, "the level loading");
