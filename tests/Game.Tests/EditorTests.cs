@@ -80,7 +80,6 @@ public class EditorTests
         }
     }
 
-    // J21: undo and redo single edits, and a MultiCommand group as one step.
     // A level built as the user builds it (issue 29): a row of four floor tiles, the Start Flag (third
     // in the FLAG palette, by title) and the Finish Flag (first) on its ends and a coin between, then
     // TEST. With no input the character stands on the floor well past the time a fall costs a life,
@@ -105,6 +104,7 @@ public class EditorTests
         }
     }
 
+    // J21: undo and redo single edits, and a MultiCommand group as one step.
     [Fact]
     public void UndoAndRedoSingleEditsAndGroups()
     {
