@@ -13,7 +13,8 @@ public static class Customization
 {
 	/// <summary>
 	/// A tab of the dialog: the character resources of a type (and of some item categories) that
-	/// fit the customized character. The list is built once and kept until ClearCache.
+	/// fit the customized character. The list is built once and kept until ClearCache or until
+	/// the character wears another body.
 	/// </summary>
 	public class CIFilter
 	{
@@ -21,6 +22,7 @@ public static class Customization
 		public Type type;
 		public CharCategory[] categories;
 		List<CResource> cache = null;
+		CharItem cacheBody = null;
 		
 		public CIFilter(string title, Type type, params CharCategory[] categories)
 		{
@@ -39,7 +41,9 @@ public static class Customization
 		public List<CResource> Resources
 		{
 			get {
-				if (cache == null) {
+				CharItem body = MyCustomizer ? MyCustomizer.MainCharItem : null;
+				if (cache == null || cacheBody != body) {
+					cacheBody = body;
 					cache = new List<CResource>();
 					foreach (CResource cr in AtmoResources.GetCharResources()) {
 						if (!cr.Hidden && Matches(cr) && FitsMyCharacter(cr)) {

@@ -69,6 +69,8 @@ public class StartTests
             // with Remember Me (the dialog's check box, at its place on the 900x600 screen); then
             // OPTIONS: quality Highest -> Low, SAVE; then the CHARACTER STORE (the CC map, where the
             // player's character is built from the placeholder character art, and the store's dialog):
+            // HAIR (the male hairs, the third tile's title under the mouse), BODY's female body (its first
+            // tile), HAIR (the female hairs), the male body (the second tile), HAIR (the male hairs again);
             // the blue hair (the HAIR tab's second tile), CANCEL; the store again, the blue hair, BUY
             // (it and the boots worn), then SAVE.
             // ("wait" holds the script until the screen shows a text.)
@@ -79,9 +81,11 @@ public class StartTests
                 "30:click:Main Menu", "31:wait:OPTIONS", "32:click:OPTIONS", "33:wait:Quality settings",
                 "34:click:Highest", "35:wait:Medium", "36:click:Low", "37:wait:!Medium", "38:click:SAVE",
                 "39:wait:!Quality settings", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE", "43:wait:EQUIPPED",
-                "44:click:HAIR", "45:clickat:150,150", "46:wait:CART: 2 (370", "47:click:CANCEL", "48:wait:!EQUIPPED", "48:wait:!Now Loading", "49:click:Main Menu",
-                "50:wait:CHARACTER STORE", "51:click:CHARACTER STORE", "52:wait:EQUIPPED", "53:click:HAIR", "54:clickat:150,150", "55:wait:CART: 2 (370",
-                "56:click:BUY", "57:wait:!CART", "58:click:SAVE", "59:wait:!EQUIPPED");
+                "44:click:HAIR", "45:move:240,150", "46:wait:Short brown hair.", "47:click:BODY", "48:clickat:60,150", "49:click:HAIR", "50:move:240,150",
+                "51:wait:Yellow hair", "52:click:BODY", "53:clickat:150,150", "54:click:HAIR", "55:move:240,150", "56:wait:Short brown hair.",
+                "57:clickat:150,150", "58:wait:CART: 2 (370", "59:click:CANCEL", "60:wait:!EQUIPPED", "60:wait:!Now Loading", "61:click:Main Menu",
+                "62:wait:CHARACTER STORE", "63:click:CHARACTER STORE", "64:wait:EQUIPPED", "65:click:HAIR", "66:clickat:150,150", "67:wait:CART: 2 (370",
+                "68:click:BUY", "69:wait:!CART", "70:click:SAVE", "71:wait:!EQUIPPED");
             int error = First(first, 0, "Oops, invalid username or password.", "Username", "tester");
             Assert.True(error > 0, "the login dialog's error");
             int loggedIn = First(first, error, "tester", "LOGOUT", "ATMOS", "1000");
@@ -90,6 +94,8 @@ public class StartTests
             Assert.True(quality > 0, "quality Low");
             int store = First(first, quality, "BODY", "HAIR", "CLOTHES", "WEAPONS", "EQUIPPED", "SAVE", "CANCEL", "CART: 2 (350 ATMOS");
             Assert.True(store > 0, "the character store");
+            int female = First(first, store, "HAIR", "Yellow hair");
+            Assert.True(female > 0 && First(first, female, "HAIR", "Short brown hair.") > female, "the hair tab follows the body");
             int changed = First(first, store, "CART: 2 (370 ATMOS");
             Assert.True(changed > 0, "the blue hair");
             Shown cancelled = first.Find(f => f.Frame > changed && Has(f, "Solo Play Browser") && !Has(f, "EQUIPPED"));
