@@ -257,11 +257,12 @@ public class Ingame : MonoBehaviour
 		skippingPauseMenu = free && !showGamePaused && !showGameEnd && !showCCMenu;
 		
 		// Offline, the world stands still while paused, in the character creator and once the game
-		// has ended (the end screen shows the time and score it ended with)
+		// has ended (the end screen shows the time and score it ended with), and runs otherwise,
+		// whoever paused it before (a level browser's conversion loads its level paused)
 		if(!NetworkEx.isClientOrServer)
 		{
 			bool pause = (showGamePaused && DebugEx.Instance != null && DebugEx.Instance.debugPauseIngame) || ccRoom || showGameEnd;
-			if(pause != pausedTheMap)
+			if(pause != Map.IsPaused)
 			{
 				pausedTheMap = pause;
 				Map.IsPaused = pause;

@@ -168,8 +168,9 @@ public class BrowserTests : IDisposable
             "type:Username=tester", "type:Password=secret1", "click:LOGIN", "wait:LOGOUT", "wait:!Now Loading",
             "type:" + search, "click:Search", "wait:" + designer };
         script.AddRange(steps);
+        // a key held down is pressed on consecutive frames
         string[] numbered = new string[script.Count];
-        for (int i = 0; i < script.Count; i++) numbered[i] = (i * 3 + 1) + ":" + script[i];
+        for (int i = 0, frame = 1; i < script.Count; frame += script[i].StartsWith("key:") ? 1 : 3, i++) numbered[i] = frame + ":" + script[i];
         return StartTests.Run(server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort, StartTests.NewData(), 700, numbered);
     }
 
@@ -265,11 +266,17 @@ public class BrowserTests : IDisposable
     public void OwnersOldLevelConvertsFromMyOldLevels()
     {
         // tester's one level, the seed's "Old Times" of map version 1, is in no search but in the filter
-        // drop-down's (its arrow at the search field's right end) "My Old Levels"; its card's CONVERT (45x45), OK
-        List<StartTests.Shown> shown = RunPlayer("designer:tester", "No results found", "clickat:252,13", "wait:My Old Levels",
+        // drop-down's (its arrow at the search field's right end) "My Old Levels"; its card's CONVERT (45x45), OK.
+        // Then, in the same run, the converted level from "My Levels": its card's Play Now!, D held to the finish.
+        List<string> steps = new List<string> { "clickat:252,13", "wait:My Old Levels",
             "click:My Old Levels", "wait:Old Times", "clickat:75,60", "wait: Plays", "clickat:381,422", "wait:Old levels needs",
-            "click:OK", "wait:successfully converted");
+            "click:OK", "wait:successfully converted", "click:OK", "wait:No results found", "clickat:252,13", "wait:My Levels",
+            "click:My Levels", "wait:Old Times", "clickat:75,60", "wait: Plays", "click:Play Now!", "wait:LIVES", "wait:!Now Loading" };
+        for (int i = 0; i < 300; i++) steps.Add("key:D");
+        steps.Add("wait:LEVEL COMPLETE");
+        List<StartTests.Shown> shown = RunPlayer("designer:tester", "No results found", steps.ToArray());
         Shows(shown, "The level has been successfully converted. Thanks for your patience.");
+        Shows(shown, "LEVEL COMPLETE!", "Old Times by tester", "3 x 1000");
         StartAs("tester", "secret1");
         MapInfo converted = new MapInfo();
         Assert.True(Harness.Call((ok, err) => Request.GetMap(41, converted, ok, err)));

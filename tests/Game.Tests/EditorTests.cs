@@ -80,10 +80,11 @@ public class EditorTests
         }
     }
 
-    // A level built as the user builds it (issue 29): a row of four floor tiles, the Start Flag (third
-    // in the FLAG palette, by title) and the Finish Flag (first) on its ends and a coin between, then
-    // TEST. With no input the character stands on the floor well past the time a fall costs a life,
-    // then D walks it over the coin to the finish flag, all lives kept.
+    // A level built as the user builds it (issue 29): a row of three floor tiles (four clicks along the
+    // view that fall on three cells), the Start Flag (third in the FLAG palette, by title) and the Finish
+    // Flag (first) on its ends and a coin between, then TEST. With no input the character stands on the
+    // floor well past the time a fall costs a life, then D walks it over the coin to the finish flag, all
+    // lives kept.
     [Fact]
     public void BuiltLevel_TestPlaysOnItsFloor_AndIsWon()
     {
