@@ -6,8 +6,9 @@
 //                                           the enabled MonoBehaviours that have an OnGUI method, on active objects, in
 //                                           creation order; invoke: Action<MonoBehaviour> calling mb.OnGUI() (logging an
 //                                           exception the Unity way) and skipping mb if it was disabled/destroyed meanwhile.
-//                                           It runs the Layout pass, the host's input events (MouseDown+MouseUp for a
-//                                           click, KeyDown/KeyUp), then Repaint, ordering by each script's GUI.depth.
+//                                           It runs the Layout pass, the host's input events (ScrollWheel for a wheel
+//                                           turn, MouseDown+MouseUp for a click, KeyDown/KeyUp), then Repaint, ordering
+//                                           by each script's GUI.depth.
 //   GUIFrame.Reset();                       from EngineHost.Reset()
 // Event.current is set during RunOnGUI only (null elsewhere, as in Unity).
 using System.Collections.Generic;
@@ -37,7 +38,8 @@ namespace UnityEngine
 		/// next frame, with the buttons that key steps (KeyCode.Mouse0..2) hold on it (a drag).
 		public static void MoveMouse(Vector2 guiPosition) { Input.s_GuiMouse = guiPosition; }
 
-		/// Turns the mouse wheel by `notches` (up: away from the user) on the next frame: "Mouse ScrollWheel" gives 0.1 a notch.
+		/// Turns the mouse wheel by `notches` (up: away from the user) on the next frame: "Mouse ScrollWheel" gives 0.1 a notch,
+		/// and OnGUI gets a ScrollWheel event at the mouse (Event.delta.y -3 a notch), which scrolls a GUILayout scroll view under it.
 		public static void TurnWheel(float notches) { GUIFrame.s_Wheel += notches; }
 
 		/// Replaces the text of the next TextField/TextArea drawn (from the next frame on), which also gets keyboard focus.

@@ -34,7 +34,8 @@ namespace UnityEngine
 			public float x, y, cx, cy, availWidth = -1f, contentW, contentH;
 			public float fixedW = -1f, fixedH = -1f, minW, maxW = float.MaxValue, minH, maxH = float.MaxValue;
 			public bool stretchW;
-			public Vector2 mouse;
+			public Vector2 mouse, scroll;
+			public int id;
 			public RectOffset pad = new RectOffset();
 			public bool vertical { get { return kind != Kind.Horizontal; } }
 		}
@@ -136,6 +137,9 @@ namespace UnityEngine
 			try
 			{
 				Pass(new Event { type = EventType.Layout }, backToFront, invoke);
+				// Unity's ScrollWheel event: delta.y 3 a notch, positive down (the wheel turned towards the user).
+				if (Input.s_Wheel != 0f)
+					Pass(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, -3f * Input.s_Wheel) }, frontToBack, invoke);
 				if (s_Target != null)
 				{
 					Pass(new Event { type = EventType.MouseDown, button = 0, clickCount = 1 }, frontToBack, invoke);
@@ -165,7 +169,7 @@ namespace UnityEngine
 		{
 			s_ClickText = null; s_ClickAtPoint = false; s_Keys.Clear(); s_Typed.Clear(); s_ScreenText = new List<string>();
 			s_Target = null; s_KeyDown = s_KeyUp = KeyCode.None; s_MouseUpNext = false; s_LastRepaint = new List<Record>();
-			s_Depths.Clear(); s_Serials.Clear(); s_FocusName = null; s_KeyboardControl = 0;
+			s_Depths.Clear(); s_Serials.Clear(); s_Scrolled.Clear(); s_FocusName = null; s_KeyboardControl = 0;
 			Input.ResetInputAxes(); Input.s_GuiMouse = s_LastMouse = new Vector2(-100f, -100f); s_Wheel = 0f;
 			GUI.skin = null;
 		}
@@ -455,19 +459,27 @@ namespace UnityEngine
 			PopOrigin();
 		}
 
-		// A scroll view is a vertical group in its parent holding an inner content group in its own clip space.
-		// Scrolling is not simulated: the content is laid out unshifted. As in Unity, the mouse is off the
-		// content where it is outside the view's (fixed) height.
-		internal static void BeginScrollView(GUIStyle style, GUILayoutOption[] options)
+		// A scroll view is a vertical group in its parent holding an inner content group in its own clip space,
+		// shifted by the scroll position. As in Unity, the mouse is off the content where it is outside the view's
+		// (fixed) height, and a ScrollWheel event over the view moves the position by 20 pixels a unit of its delta,
+		// within the content's height; the view's next BeginScrollView (by control id) returns the new position.
+		static readonly Dictionary<int, Vector2> s_Scrolled = new Dictionary<int, Vector2>();
+
+		internal static Vector2 BeginScrollView(int id, Vector2 scroll, GUIStyle style, GUILayoutOption[] options)
 		{
+			Vector2 moved;
+			if (s_Scrolled.Remove(id, out moved)) scroll = moved;
 			BeginGroup(true, style, options);
 			Group outer = s_Groups[s_Groups.Count - 1];
 			outer.kind = Group.Kind.ScrollView;
 			outer.mouse = Event.current.mousePosition;
+			outer.id = id;
+			outer.scroll = scroll;
 			Rect view = new Rect(outer.x, outer.y, outer.availWidth > 0f ? outer.availWidth : float.MaxValue, outer.fixedH >= 0f ? outer.fixedH : outer.maxH);
-			PushOrigin(new Vector2(outer.cx, outer.cy));
+			PushOrigin(new Vector2(outer.cx, outer.cy) - scroll);
 			if (!view.Contains(outer.mouse)) Event.current.mousePosition = new Vector2(-10000f, -10000f);
 			s_Groups.Add(new Group { kind = Group.Kind.Vertical, availWidth = Avail(outer), stretchW = true });
+			return scroll;
 		}
 
 		internal static void EndScrollView()
@@ -480,7 +492,14 @@ namespace UnityEngine
 			Event.current.mousePosition = outer.mouse;
 			outer.contentW = Math.Max(outer.contentW, inner.contentW + outer.pad.left);
 			outer.contentH = Math.Max(outer.contentH, inner.contentH + outer.pad.top);
-			EndGroup();
+			Rect view = EndGroup();
+			Event ev = Event.current;
+			if (ev.type == EventType.ScrollWheel && view.Contains(ev.mousePosition))
+			{
+				float max = Math.Max(0f, outer.contentH + outer.pad.bottom - view.height);
+				s_Scrolled[outer.id] = new Vector2(outer.scroll.x, Mathf.Clamp(outer.scroll.y + ev.delta.y * 20f, 0f, max));
+				ev.Use();
+			}
 		}
 	}
 }

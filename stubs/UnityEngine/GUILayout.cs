@@ -99,9 +99,7 @@ namespace UnityEngine
 		public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) { return DoScrollView(scrollPosition, GUI.skin.scrollView, options); }
 		static Vector2 DoScrollView(Vector2 scrollPosition, GUIStyle background, GUILayoutOption[] options)
 		{
-			GUIFrame.NextControlID();
-			GUIFrame.BeginScrollView(GUI.S(background), options);
-			return Vector2.Max(scrollPosition, Vector2.zero);
+			return GUIFrame.BeginScrollView(GUIFrame.NextControlID(), Vector2.Max(scrollPosition, Vector2.zero), GUI.S(background), options);
 		}
 		public static void EndScrollView() { GUIFrame.EndScrollView(); }
 

@@ -163,6 +163,29 @@ public class StartTests
         }
     }
 
+    [Fact]
+    public void StoreWheel_BringsUpASkinAndAMouthBelowTheBodyTabsView_WornAndKeptForTheNextStart()
+    {
+        // tester (kept logged in, as always in the editor's platform, which logs the items worn at the start):
+        // the store's BODY tab, the wheel turned down over its tiles brings up the last rows (the title of
+        // the tile under the mouse shows), Skin 8 and Mouth 7 worn on a click, SAVE; the next start wears them.
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            string data = NewData(), options = "--platform WindowsEditor --relay 127.0.0.1:" + server.RelayPort;
+            Run(server.ServiceURL, server.AssetsURL, options, data, 300,
+                "1:wait:!Now Loading", "2:click:LOGIN", "3:wait:Username", "4:type:Username=tester", "5:type:Password=secret1",
+                "6:click:LOGIN", "7:wait:PROFILE", "8:wait:!Now Loading", "30:click:Main Menu", "31:wait:CHARACTER STORE",
+                "32:click:CHARACTER STORE", "33:wait:EQUIPPED", "34:click:BODY", "35:move:150,250", "36:wheel:-10", "37:wait:Skin 8",
+                "38:clickat:150,250", "39:move:60,200", "40:wait:Mouth 7", "41:clickat:60,200", "42:click:SAVE", "43:wait:!EQUIPPED");
+            List<string> worn = new List<string>();
+            Run(line => { if (line.Contains("Player items ready")) worn.Add(line); }, server.ServiceURL, server.AssetsURL, options, data, 100,
+                "1:wait:Now Loading", "2:wait:!Now Loading");
+            Assert.Single(worn);
+            Assert.Contains("ci_skin_b_08", worn[0]);
+            Assert.Contains("ci_face_mouth_7", worn[0]);
+        }
+    }
+
     /// From `from` on: the first frame of the solo level browser, its menu closed, listing the tutorial level.
     static int Browsing(List<Shown> shown, int from)
     {
