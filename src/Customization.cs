@@ -41,7 +41,8 @@ public static class Customization
 		public List<CResource> Resources
 		{
 			get {
-				CharItem body = MyCustomizer ? MyCustomizer.MainCharItem : null;
+				Customizer c = MyCustomizer;
+				CharItem body = c ? c.MainCharItem : null;
 				if (cache == null || cacheBody != body) {
 					cacheBody = body;
 					cache = new List<CResource>();
