@@ -7,7 +7,8 @@
 // name; Mouse0..2 hold a mouse button), move (the mouse to a point "X,Y" without a click: a drag
 // with key:Mouse0 on the same frames), wheel (turns the mouse wheel by ARG notches, up > 0), wait
 // (hold the rest of the script until the screen shows the text, or with "!TEXT" until
-// it no longer does; later frames count from then, and the run lasts as much longer, up to 3000 frames) or print. Other arguments are left for the game, which reads
+// it no longer does; later frames count from then, and the run lasts as much longer, up to 3000 frames) or print (the screen's
+// texts, each with the point "@X,Y" where it is drawn). Other arguments are left for the game, which reads
 // the launcher's arguments from the command line.
 using System;
 using System.Collections.Generic;
@@ -114,7 +115,8 @@ public static class Program
                 else EngineHost.TypeText(step.Arg);
                 break;
             case "print":
-                if (output != null) output.WriteLine("[screen] " + string.Join(" | ", EngineHost.ScreenText));
+                if (output != null) output.WriteLine("[screen] " + string.Join(" | ", EngineHost.ScreenPlaces.ConvertAll(p => p.Key + " @"
+                    + p.Value.x.ToString(System.Globalization.CultureInfo.InvariantCulture) + "," + p.Value.y.ToString(System.Globalization.CultureInfo.InvariantCulture))));
                 break;
         }
     }

@@ -21,6 +21,9 @@ namespace UnityEngine
 		/// toggles, grid entries, texts drawn by GUIStyle.Draw), back to front, skipping empty and invisible ones.
 		public static List<string> ScreenText { get { return GUIFrame.s_ScreenText; } }
 
+		/// The same texts, each with the screen (GUI) rect it was drawn at.
+		public static List<KeyValuePair<string, Rect>> ScreenPlaces { get { return GUIFrame.s_ScreenPlaces; } }
+
 		/// Clicks the control showing `text`: chosen at the start of the next frame from the last frame's screen
 		/// (front-most first; equal text before containing text (case-insensitive); a button/toggle/grid entry before a
 		/// drawn text). That frame the mouse goes to the control's centre, Input reports mouse button 0 down, and OnGUI

@@ -48,6 +48,7 @@ namespace UnityEngine
 		internal static readonly Queue<KeyCode> s_Keys = new Queue<KeyCode>();
 		internal static readonly List<KeyValuePair<string, string>> s_Typed = new List<KeyValuePair<string, string>>();
 		internal static List<string> s_ScreenText = new List<string>();
+		internal static List<KeyValuePair<string, Rect>> s_ScreenPlaces = new List<KeyValuePair<string, Rect>>();
 
 		// Frame state.
 		static Target s_Target;
@@ -153,8 +154,10 @@ namespace UnityEngine
 				Pass(new Event { type = EventType.Repaint }, backToFront, invoke);
 				s_LastRepaint = s_Records;
 				List<string> text = new List<string>();
-				foreach (Record r in s_Records) if (r.visible && !string.IsNullOrEmpty(r.text)) text.Add(r.text);
+				List<KeyValuePair<string, Rect>> places = new List<KeyValuePair<string, Rect>>();
+				foreach (Record r in s_Records) if (r.visible && !string.IsNullOrEmpty(r.text)) { text.Add(r.text); places.Add(new KeyValuePair<string, Rect>(r.text, r.rect)); }
 				s_ScreenText = text;
+				s_ScreenPlaces = places;
 			}
 			finally
 			{
@@ -167,9 +170,9 @@ namespace UnityEngine
 		/// Forget all GUI state and pending input (EngineHost.Reset).
 		public static void Reset()
 		{
-			s_ClickText = null; s_ClickAtPoint = false; s_Keys.Clear(); s_Typed.Clear(); s_ScreenText = new List<string>();
+			s_ClickText = null; s_ClickAtPoint = false; s_Keys.Clear(); s_Typed.Clear(); s_ScreenText = new List<string>(); s_ScreenPlaces = new List<KeyValuePair<string, Rect>>();
 			s_Target = null; s_KeyDown = s_KeyUp = KeyCode.None; s_MouseUpNext = false; s_LastRepaint = new List<Record>();
-			s_Depths.Clear(); s_Serials.Clear(); s_Scrolled.Clear(); s_FocusName = null; s_KeyboardControl = 0;
+			s_Depths.Clear(); s_Serials.Clear(); s_Scrolled.Clear(); s_ScrollMax.Clear(); s_FocusName = null; s_KeyboardControl = 0;
 			Input.ResetInputAxes(); Input.s_GuiMouse = s_LastMouse = new Vector2(-100f, -100f); s_Wheel = 0f;
 			GUI.skin = null;
 		}
@@ -463,12 +466,17 @@ namespace UnityEngine
 		// shifted by the scroll position. As in Unity, the mouse is off the content where it is outside the view's
 		// (fixed) height, and a ScrollWheel event over the view moves the position by 20 pixels a unit of its delta,
 		// within the content's height; the view's next BeginScrollView (by control id) returns the new position.
+		// As Unity does, BeginScrollView clamps the position it is given to the content's height less the view's,
+		// as that view's last layout found it (a script's Mathf.Infinity scrolls to the bottom).
 		static readonly Dictionary<int, Vector2> s_Scrolled = new Dictionary<int, Vector2>();
+		static readonly Dictionary<int, float> s_ScrollMax = new Dictionary<int, float>();
 
 		internal static Vector2 BeginScrollView(int id, Vector2 scroll, GUIStyle style, GUILayoutOption[] options)
 		{
 			Vector2 moved;
 			if (s_Scrolled.Remove(id, out moved)) scroll = moved;
+			float max;
+			if (s_ScrollMax.TryGetValue(id, out max)) scroll.y = Mathf.Clamp(scroll.y, 0f, max);
 			BeginGroup(true, style, options);
 			Group outer = s_Groups[s_Groups.Count - 1];
 			outer.kind = Group.Kind.ScrollView;
@@ -494,9 +502,9 @@ namespace UnityEngine
 			outer.contentH = Math.Max(outer.contentH, inner.contentH + outer.pad.top);
 			Rect view = EndGroup();
 			Event ev = Event.current;
+			float max = s_ScrollMax[outer.id] = Math.Max(0f, outer.contentH + outer.pad.bottom - view.height);
 			if (ev.type == EventType.ScrollWheel && view.Contains(ev.mousePosition))
 			{
-				float max = Math.Max(0f, outer.contentH + outer.pad.bottom - view.height);
 				s_Scrolled[outer.id] = new Vector2(outer.scroll.x, Mathf.Clamp(outer.scroll.y + ev.delta.y * 20f, 0f, max));
 				ev.Use();
 			}

@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using ExitGames.Client.Photon;
 using UnityEngine;
 using Xunit;
@@ -209,7 +210,8 @@ public class MultiplayerTests : IDisposable
 
     // The developers' PHOTON TEST dialog (main menu, dev mode) in the Player with the launcher's argument: it
     // connects to the relay from its address field and JOINs its room as the host; the second player, here,
-    // joins once the dialog shows the room: its message shows in the dialog's list, and the dialog's SEND reaches it.
+    // joins once the session has started: its message shows in the dialog's list, and the dialog's SEND, clicked at
+    // its place below the list, reaches it.
     [Fact]
     public void PhotonTestDialog_JoinsTheRoom_ShowsTheMessageItReceives_AndSendsOne()
     {
@@ -240,14 +242,24 @@ public class MultiplayerTests : IDisposable
         script.AddRange(new[] { "40:click:Dev OFF", "41:wait:Dev ON", "42:click:PLAY AS A GUEST", "43:wait:!PLAY AS A GUEST",
             "44:click:Main Menu", "45:wait:PHOTON TEST", "46:click:PHOTON TEST", "47:wait:Custom URL", "48:click:CONNECT",
             "49:wait:Game to Join", "50:click:JOIN", "51:wait:Current Game: atmo", "52:wait:hi from the other (received from: ",
-            "53:type:Message to send:=hello dialog", "54:click:SEND", "55:wait:hello dialog" });
-        List<StartTests.Shown> shown = StartTests.Run(line => { if (line.Contains("Current Game: atmo")) hostIn = true; },
+            "53:type:Message to send:=hello dialog", "54:clickat:417,212", "55:wait:hello dialog", "56:print" });
+        // the session's loading shows once the session has started, after the dialog cleared its log for it
+        string places = null;
+        List<StartTests.Shown> shown = StartTests.Run(line =>
+        {
+            if (line.Contains("Configuring Session")) hostIn = true;
+            if (line.StartsWith("[screen] ")) places = line;
+        },
             server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort + " --dev-build", StartTests.NewData(), 120, script.ToArray());
         bool received = System.Threading.SpinWait.SpinUntil(() => other.Messages.Contains("hello dialog"), 5000);
         done = true;
         peer.Wait();
         Assert.True(StartTests.First(shown, 0, "hi from the other (received from: " + other.ActorNr + ")") > 0, "the message received");
         Assert.True(received, "the dialog's message");
+        // with Auto Scroll on, the list is scrolled to its bottom: the message is drawn within the 900x600 screen
+        Match at = Regex.Match(places, @"hi from the other \(received from: \d+\) @[-\d.]+,([^ ]+)");
+        Assert.True(at.Success, places);
+        Assert.InRange(float.Parse(at.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 0f, 600f);
     }
 
     // Free Combat spawns at the level's start flags of no team (level 10 has two), not at the map's centre.
