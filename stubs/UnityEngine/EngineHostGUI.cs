@@ -22,7 +22,7 @@ namespace UnityEngine
 		public static List<string> ScreenText { get { return GUIFrame.s_ScreenText; } }
 
 		/// The same texts, each with the screen (GUI) rect it was drawn at.
-		public static List<KeyValuePair<string, Rect>> ScreenPlaces { get { return GUIFrame.s_ScreenPlaces; } }
+		public static List<KeyValuePair<string, Rect>> ScreenPlaces { get { return GUIFrame.ScreenPlaces(); } }
 
 		/// Clicks the control showing `text`: chosen at the start of the next frame from the last frame's screen
 		/// (front-most first; equal text before containing text (case-insensitive); a button/toggle/grid entry before a

@@ -16,6 +16,7 @@ namespace UnityEngine
 			public bool clickable, visible;
 			public MonoBehaviour script;
 			public int occurrence, depth;
+			public bool shown { get { return visible && !string.IsNullOrEmpty(text); } }
 		}
 
 		// The click delivered this frame: a control (script + text + occurrence) and/or a point.
@@ -48,7 +49,6 @@ namespace UnityEngine
 		internal static readonly Queue<KeyCode> s_Keys = new Queue<KeyCode>();
 		internal static readonly List<KeyValuePair<string, string>> s_Typed = new List<KeyValuePair<string, string>>();
 		internal static List<string> s_ScreenText = new List<string>();
-		internal static List<KeyValuePair<string, Rect>> s_ScreenPlaces = new List<KeyValuePair<string, Rect>>();
 
 		// Frame state.
 		static Target s_Target;
@@ -154,10 +154,8 @@ namespace UnityEngine
 				Pass(new Event { type = EventType.Repaint }, backToFront, invoke);
 				s_LastRepaint = s_Records;
 				List<string> text = new List<string>();
-				List<KeyValuePair<string, Rect>> places = new List<KeyValuePair<string, Rect>>();
-				foreach (Record r in s_Records) if (r.visible && !string.IsNullOrEmpty(r.text)) { text.Add(r.text); places.Add(new KeyValuePair<string, Rect>(r.text, r.rect)); }
+				foreach (Record r in s_Records) if (r.shown) text.Add(r.text);
 				s_ScreenText = text;
-				s_ScreenPlaces = places;
 			}
 			finally
 			{
@@ -167,10 +165,18 @@ namespace UnityEngine
 			}
 		}
 
+		/// The last frame's screen texts (as s_ScreenText), each with its screen rect.
+		internal static List<KeyValuePair<string, Rect>> ScreenPlaces()
+		{
+			List<KeyValuePair<string, Rect>> places = new List<KeyValuePair<string, Rect>>();
+			foreach (Record r in s_LastRepaint) if (r.shown) places.Add(new KeyValuePair<string, Rect>(r.text, r.rect));
+			return places;
+		}
+
 		/// Forget all GUI state and pending input (EngineHost.Reset).
 		public static void Reset()
 		{
-			s_ClickText = null; s_ClickAtPoint = false; s_Keys.Clear(); s_Typed.Clear(); s_ScreenText = new List<string>(); s_ScreenPlaces = new List<KeyValuePair<string, Rect>>();
+			s_ClickText = null; s_ClickAtPoint = false; s_Keys.Clear(); s_Typed.Clear(); s_ScreenText = new List<string>();
 			s_Target = null; s_KeyDown = s_KeyUp = KeyCode.None; s_MouseUpNext = false; s_LastRepaint = new List<Record>();
 			s_Depths.Clear(); s_Serials.Clear(); s_Scrolled.Clear(); s_ScrollMax.Clear(); s_FocusName = null; s_KeyboardControl = 0;
 			Input.ResetInputAxes(); Input.s_GuiMouse = s_LastMouse = new Vector2(-100f, -100f); s_Wheel = 0f;
@@ -502,10 +508,11 @@ namespace UnityEngine
 			outer.contentH = Math.Max(outer.contentH, inner.contentH + outer.pad.top);
 			Rect view = EndGroup();
 			Event ev = Event.current;
-			float max = s_ScrollMax[outer.id] = Math.Max(0f, outer.contentH + outer.pad.bottom - view.height);
+			s_ScrollMax[outer.id] = Math.Max(0f, outer.contentH + outer.pad.bottom - view.height);
 			if (ev.type == EventType.ScrollWheel && view.Contains(ev.mousePosition))
 			{
-				s_Scrolled[outer.id] = new Vector2(outer.scroll.x, Mathf.Clamp(outer.scroll.y + ev.delta.y * 20f, 0f, max));
+				// the next BeginScrollView clamps it to the content, as it does any position
+				s_Scrolled[outer.id] = new Vector2(outer.scroll.x, outer.scroll.y + ev.delta.y * 20f);
 				ev.Use();
 			}
 		}
