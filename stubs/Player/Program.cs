@@ -2,7 +2,8 @@
 //   Player [--service URL] [--assets URL] [--relay HOST:PORT] [--platform NAME] [--data DIR]
 //          [--offline-start] [--dev-build] [--frames N] [--fps N] [--print] [--script FILE] [--at FRAME:ACTION:ARG]...
 //          [launcher arguments, e.g. standalone atmo://...]
-// ACTION is click (a control by its text), clickat (a point "X,Y" in GUI space, for a control
+// ACTION is click (a control by its text, once its centre lies on the screen and within its scroll view; the rest
+// of the script waits for it), clickat (a point "X,Y" in GUI space, for a control
 // without text), type (text into the next text field; ARG may be "label=text"), key (a KeyCode
 // name; Mouse0..2 hold a mouse button), move (the mouse to a point "X,Y" without a click: a drag
 // with key:Mouse0 on the same frames), wheel (turns the mouse wheel by ARG notches, up > 0), wait
@@ -68,11 +69,14 @@ public static class Program
     {
         string shown = null;
         int next = 0, held = 0;
+        bool clicking = false;
         for (int frame = 0; frame < frames && !EngineHost.QuitRequested; frame++)
         {
             for (; next < steps.Count && steps[next].Frame + held <= frame; next++)
             {
-                if (steps[next].Action == "wait" && !Shows(steps[next].Arg)) { held++; if (held < 3000) frames++; break; }
+                // a click by text holds the rest of the script, as a wait does, until its control is clicked
+                if ((clicking && EngineHost.ClickPending) || (steps[next].Action == "wait" && !Shows(steps[next].Arg))) { held++; if (held < 3000) frames++; break; }
+                clicking = steps[next].Action == "click";
                 Feed(steps[next], output);
             }
             EngineHost.Frame();

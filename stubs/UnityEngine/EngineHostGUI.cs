@@ -28,7 +28,8 @@ namespace UnityEngine
 		/// (front-most first; equal text before containing text (case-insensitive); a button/toggle/grid entry before a
 		/// drawn text). That frame the mouse goes to the control's centre, Input reports mouse button 0 down, and OnGUI
 		/// gets MouseDown then MouseUp: that Button/Toggle/SelectionGrid entry returns pressed/changed once; custom
-		/// widgets see the mouse events at that point. Stays pending (ClickPending) while nothing on screen matches.
+		/// widgets see the mouse events at that point. Stays pending (ClickPending) while nothing on screen matches, or
+		/// while the best match's centre lies off the screen or outside its scroll view (a user scrolls to it first).
 		public static void Click(string text) { GUIFrame.s_ClickText = text; }
 
 		/// True while a Click is waiting for its control to appear.

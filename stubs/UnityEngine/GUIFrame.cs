@@ -13,10 +13,11 @@ namespace UnityEngine
 		{
 			public string text;
 			public Rect rect;
-			public bool clickable, visible;
+			public bool clickable, visible, clipped;
+			public float clipTop, clipBottom;
 			public MonoBehaviour script;
 			public int occurrence, depth;
-			public bool shown { get { return visible && !string.IsNullOrEmpty(text); } }
+			public bool shown { get { return visible && !clipped && !string.IsNullOrEmpty(text); } }
 		}
 
 		// The click delivered this frame: a control (script + text + occurrence) and/or a point.
@@ -37,8 +38,18 @@ namespace UnityEngine
 			public bool stretchW;
 			public Vector2 mouse, scroll;
 			public int id;
+			public float clipTop, clipBottom;
+			public List<View> views;
 			public RectOffset pad = new RectOffset();
 			public bool vertical { get { return kind != Kind.Horizontal; } }
+		}
+
+		// A scroll view laid out in a group: its id, the group's content height when it ended, and what its
+		// enclosing groups laid out below it so far.
+		sealed class View
+		{
+			public int id;
+			public float mark, below;
 		}
 
 		// Host input (EngineHost).
@@ -70,6 +81,8 @@ namespace UnityEngine
 		static readonly List<Vector2> s_Origins = new List<Vector2>();
 		static Vector2 s_Origin;
 		static Rect s_LastRect = new Rect(0f, 0f, 1f, 1f);
+		// Screen y of the scroll views' clip: what lies wholly outside is not shown.
+		static float s_ClipTop, s_ClipBottom;
 		internal static string s_NextControlName, s_FocusName, s_LastLabel;
 		internal static int s_KeyboardControl;
 
@@ -178,7 +191,7 @@ namespace UnityEngine
 		{
 			s_ClickText = null; s_ClickAtPoint = false; s_Keys.Clear(); s_Typed.Clear(); s_ScreenText = new List<string>();
 			s_Target = null; s_KeyDown = s_KeyUp = KeyCode.None; s_MouseUpNext = false; s_LastRepaint = new List<Record>();
-			s_Depths.Clear(); s_Serials.Clear(); s_Scrolled.Clear(); s_ScrollMax.Clear(); s_FocusName = null; s_KeyboardControl = 0;
+			s_Depths.Clear(); s_Serials.Clear(); s_Scrolled.Clear(); s_ScrollMax.Clear(); s_ScrollBelow.Clear(); s_FocusName = null; s_KeyboardControl = 0;
 			Input.ResetInputAxes(); Input.s_GuiMouse = s_LastMouse = new Vector2(-100f, -100f); s_Wheel = 0f;
 			GUI.skin = null;
 		}
@@ -197,6 +210,7 @@ namespace UnityEngine
 				BeginScript(mb);
 				try { invoke(mb); }
 				finally { s_Depths[mb] = GUI.depth; }
+				if (s_Groups.Count > 0 && s_Groups[0].kind == Group.Kind.Root) SettleViews(s_Groups[0]);
 			}
 		}
 
@@ -208,6 +222,7 @@ namespace UnityEngine
 			s_ClickCounts.Clear();
 			s_Groups.Clear(); s_Origins.Clear(); s_Origin = Vector2.zero;
 			s_LastRect = new Rect(0f, 0f, 1f, 1f);
+			s_ClipTop = float.MinValue; s_ClipBottom = float.MaxValue;
 			s_NextControlName = null; s_LastLabel = null;
 			Event.current.mousePosition = Input.s_GuiMouse;
 			GUI.ResetState(DepthOf(mb));
@@ -223,7 +238,8 @@ namespace UnityEngine
 		}
 
 		// The control a click by text goes to, from the last Repaint: front-most first; an equal text before a
-		// containing one; a clickable control before a drawn text.
+		// containing one; a clickable control before a drawn text. As a user, only where the control's centre lies
+		// on the screen and within its scroll view: while the best matches lie elsewhere, the click waits.
 		static Record FindTarget(string text)
 		{
 			List<Record> byFront = new List<Record>(s_LastRepaint);
@@ -231,13 +247,19 @@ namespace UnityEngine
 			for (int i = 0; i < byFront.Count; i++) keyed.Add(new KeyValuePair<int, Record>(i, byFront[i]));
 			keyed.Sort((a, b) => { int c = a.Value.depth.CompareTo(b.Value.depth); return c != 0 ? c : a.Key.CompareTo(b.Key); });
 			for (int tier = 0; tier < 4; tier++)
+			{
+				bool matched = false;
 				foreach (KeyValuePair<int, Record> k in keyed)
 				{
 					Record r = k.Value;
 					if (!r.visible || string.IsNullOrEmpty(r.text) || (tier % 2 == 0 && !r.clickable)) continue;
-					bool match = tier < 2 ? r.text == text : r.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0;
-					if (match) return r;
+					if (!(tier < 2 ? r.text == text : r.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
+					matched = true;
+					Vector2 c = new Vector2(r.rect.x + r.rect.width / 2f, r.rect.y + r.rect.height / 2f);
+					if (c.x >= 0f && c.x <= Screen.width && c.y >= Math.Max(0f, r.clipTop) && c.y <= Math.Min(Screen.height, r.clipBottom)) return r;
 				}
+				if (matched) return null;
+			}
 			return null;
 		}
 
@@ -270,8 +292,9 @@ namespace UnityEngine
 		{
 			Event ev = Current;
 			string text = content == null ? string.Empty : content.text;
-			Record r = new Record { text = text, rect = ToScreen(local), clickable = clickable, script = s_Script, depth = GUI.depth };
+			Record r = new Record { text = text, rect = ToScreen(local), clickable = clickable, script = s_Script, depth = GUI.depth, clipTop = s_ClipTop, clipBottom = s_ClipBottom };
 			r.visible = GUI.color.a > 0f && GUI.contentColor.a > 0f;
+			r.clipped = r.rect.yMax <= s_ClipTop || r.rect.y >= s_ClipBottom;
 			if (clickable)
 			{
 				int n;
@@ -447,7 +470,14 @@ namespace UnityEngine
 			float w = g.fixedW >= 0f ? g.fixedW : g.stretchW && g.availWidth > 0f ? g.availWidth : g.contentW + g.pad.right;
 			float h = g.fixedH >= 0f ? g.fixedH : g.contentH + g.pad.bottom;
 			Rect r = new Rect(g.x, g.y, Mathf.Clamp(w, g.minW, Math.Max(g.minW, g.maxW)), Mathf.Clamp(h, g.minH, Math.Max(g.minH, g.maxH)));
-			if (s_Groups.Count > 0) Advance(s_Groups[s_Groups.Count - 1], r, new RectOffset());
+			if (s_Groups.Count > 0)
+			{
+				Group parent = s_Groups[s_Groups.Count - 1];
+				Advance(parent, r, new RectOffset());
+				// a scroll view's neighbours below it in this group are below it in the parent's too
+				if (g.views != null)
+					foreach (View v in g.views) AddView(parent, v.id, v.below + (g.vertical ? g.contentH + g.pad.bottom - v.mark : 0f));
+			}
 			s_LastRect = r;
 			return r;
 		}
@@ -464,36 +494,75 @@ namespace UnityEngine
 		{
 			if (!s_Groups.Exists(g => g.kind == Group.Kind.Area)) return;
 			while (s_Groups[s_Groups.Count - 1].kind != Group.Kind.Area) s_Groups.RemoveAt(s_Groups.Count - 1);
+			SettleViews(s_Groups[s_Groups.Count - 1]);
 			s_Groups.RemoveAt(s_Groups.Count - 1);
 			PopOrigin();
 		}
 
 		// A scroll view is a vertical group in its parent holding an inner content group in its own clip space,
 		// shifted by the scroll position. As in Unity, the mouse is off the content where it is outside the view's
-		// (fixed) height, and a ScrollWheel event over the view moves the position by 20 pixels a unit of its delta,
-		// within the content's height; the view's next BeginScrollView (by control id) returns the new position.
+		// height, what lies wholly outside it is not shown, and a ScrollWheel event over the view moves the position
+		// by 20 pixels a unit of its delta, within the content's height; the view's next BeginScrollView (by control
+		// id) returns the new position.
 		// As Unity does, BeginScrollView clamps the position it is given to the content's height less the view's,
-		// as that view's last layout found it (a script's Mathf.Infinity scrolls to the bottom).
+		// as that view's last layout found it, after the frame's Layout pass (a script's Mathf.Infinity scrolls to the
+		// bottom of what the frame lays out).
+		// A view with no fixed height is no taller than its area (GUILayout.BeginArea, or the screen) leaves it: its
+		// top, its height and what the area laid out below it in its last layout stay within the area.
 		static readonly Dictionary<int, Vector2> s_Scrolled = new Dictionary<int, Vector2>();
 		static readonly Dictionary<int, float> s_ScrollMax = new Dictionary<int, float>();
+		static readonly Dictionary<int, float> s_ScrollBelow = new Dictionary<int, float>();
 
 		internal static Vector2 BeginScrollView(int id, Vector2 scroll, GUIStyle style, GUILayoutOption[] options)
 		{
 			Vector2 moved;
 			if (s_Scrolled.Remove(id, out moved)) scroll = moved;
 			float max;
-			if (s_ScrollMax.TryGetValue(id, out max)) scroll.y = Mathf.Clamp(scroll.y, 0f, max);
+			if (Event.current.type != EventType.Layout && s_ScrollMax.TryGetValue(id, out max)) scroll.y = Mathf.Clamp(scroll.y, 0f, max);
 			BeginGroup(true, style, options);
 			Group outer = s_Groups[s_Groups.Count - 1];
 			outer.kind = Group.Kind.ScrollView;
 			outer.mouse = Event.current.mousePosition;
 			outer.id = id;
 			outer.scroll = scroll;
+			if (outer.fixedH < 0f) outer.maxH = Math.Max(outer.minH, Math.Min(outer.maxH, Math.Max(0f, Room(outer))));
 			Rect view = new Rect(outer.x, outer.y, outer.availWidth > 0f ? outer.availWidth : float.MaxValue, outer.fixedH >= 0f ? outer.fixedH : outer.maxH);
+			outer.clipTop = s_ClipTop; outer.clipBottom = s_ClipBottom;
+			s_ClipTop = Math.Max(s_ClipTop, view.y + s_Origin.y);
+			s_ClipBottom = Math.Min(s_ClipBottom, view.y + s_Origin.y + view.height);
 			PushOrigin(new Vector2(outer.cx, outer.cy) - scroll);
 			if (!view.Contains(outer.mouse)) Event.current.mousePosition = new Vector2(-10000f, -10000f);
 			s_Groups.Add(new Group { kind = Group.Kind.Vertical, availWidth = Avail(outer), stretchW = true });
 			return scroll;
+		}
+
+		// The height that the view's area leaves it; none (MaxValue) inside another scroll view.
+		static float Room(Group view)
+		{
+			for (int i = s_Groups.Count - 2; i >= 0; i--)
+			{
+				Group g = s_Groups[i];
+				if (g.kind == Group.Kind.ScrollView) break;
+				if (g.kind != Group.Kind.Area && g.kind != Group.Kind.Root) continue;
+				float below;
+				s_ScrollBelow.TryGetValue(view.id, out below);
+				return (g.kind == Group.Kind.Area ? g.fixedH : Screen.height - s_Origin.y) - view.y - below;
+			}
+			return float.MaxValue;
+		}
+
+		static void AddView(Group g, int id, float below)
+		{
+			if (g.views == null) g.views = new List<View>();
+			g.views.Add(new View { id = id, mark = g.contentH, below = below });
+		}
+
+		// At the end of an area (or of a script's root layout): what it laid out below each of its scroll views.
+		static void SettleViews(Group area)
+		{
+			if (area.views == null) return;
+			foreach (View v in area.views) s_ScrollBelow[v.id] = v.below + Math.Max(0f, area.contentH - v.mark);
+			area.views = null;
 		}
 
 		internal static void EndScrollView()
@@ -504,9 +573,11 @@ namespace UnityEngine
 			PopOrigin();
 			Group outer = s_Groups[s_Groups.Count - 1];
 			Event.current.mousePosition = outer.mouse;
+			s_ClipTop = outer.clipTop; s_ClipBottom = outer.clipBottom;
 			outer.contentW = Math.Max(outer.contentW, inner.contentW + outer.pad.left);
 			outer.contentH = Math.Max(outer.contentH, inner.contentH + outer.pad.top);
 			Rect view = EndGroup();
+			if (s_Groups.Count > 0) AddView(s_Groups[s_Groups.Count - 1], outer.id, 0f);
 			Event ev = Event.current;
 			s_ScrollMax[outer.id] = Math.Max(0f, outer.contentH + outer.pad.bottom - view.height);
 			if (ev.type == EventType.ScrollWheel && view.Contains(ev.mousePosition))

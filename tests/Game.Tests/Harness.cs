@@ -21,14 +21,20 @@ public sealed class GameServerProcess : IDisposable
 
     public GameServerProcess()
     {
-        Port = FreePort();
-        RelayPort = FreePort();
-        string dll = Path.Combine(AppContext.BaseDirectory, "GameServer.dll");
-        process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + Port + " \"\" " + RelayPort)
-        { RedirectStandardOutput = true, UseShellExecute = false });
-        string line;
-        while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("listening")) { }
-        if (line == null) throw new InvalidOperationException("GameServer did not start");
+        // a free port may be taken by another process before the server binds it: the server stops, and starts again on others
+        for (int attempt = 0; ; attempt++)
+        {
+            Port = FreePort();
+            RelayPort = FreePort();
+            string dll = Path.Combine(AppContext.BaseDirectory, "GameServer.dll");
+            process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + Port + " \"\" " + RelayPort)
+            { RedirectStandardOutput = true, UseShellExecute = false });
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("listening")) { }
+            if (line != null) return;
+            process.WaitForExit();
+            if (attempt == 4) throw new InvalidOperationException("GameServer did not start");
+        }
     }
 
     public string ServiceURL { get { return "http://127.0.0.1:" + Port + "/api/json/v1"; } }

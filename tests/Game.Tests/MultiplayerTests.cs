@@ -4,7 +4,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 using ExitGames.Client.Photon;
 using UnityEngine;
 using Xunit;
@@ -210,8 +209,9 @@ public class MultiplayerTests : IDisposable
 
     // The developers' PHOTON TEST dialog (main menu, dev mode) in the Player with the launcher's argument: it
     // connects to the relay from its address field and JOINs its room as the host; the second player, here,
-    // joins once the session has started: its message shows in the dialog's list, and the dialog's SEND, clicked at
-    // its place below the list, reaches it.
+    // joins once the session has started and sends 30 messages: with Auto Scroll on, the newest shows at the bottom
+    // of the dialog's list, on the screen, and the dialog's SEND, clicked at its place below the list, reaches the
+    // second player; with Auto Scroll off, the wheel over the list brings the first message back.
     [Fact]
     public void PhotonTestDialog_JoinsTheRoom_ShowsTheMessageItReceives_AndSendsOne()
     {
@@ -228,9 +228,12 @@ public class MultiplayerTests : IDisposable
                 if (hostIn && !joinAsked) { other.Peer.OpJoin("atmo"); joinAsked = true; }
                 if (other.ActorNr != -1 && !messageSent)
                 {
-                    Hashtable message = new Hashtable();
-                    message[TABLE_MESSAGE] = "hi from the other";
-                    other.Peer.OpRaiseEvent(EV_MESSAGE, message, true);
+                    for (int i = 1; i <= 30; i++)
+                    {
+                        Hashtable message = new Hashtable();
+                        message[TABLE_MESSAGE] = "hi from the other " + i;
+                        other.Peer.OpRaiseEvent(EV_MESSAGE, message, true);
+                    }
                     messageSent = true;
                 }
                 System.Threading.Thread.Sleep(10);
@@ -241,25 +244,31 @@ public class MultiplayerTests : IDisposable
         foreach (char c in "QWEPOIZXCMNB") script.Add((frame += 2) + ":key:" + c);   // the dev mode's key sequence
         script.AddRange(new[] { "40:click:Dev OFF", "41:wait:Dev ON", "42:click:PLAY AS A GUEST", "43:wait:!PLAY AS A GUEST",
             "44:click:Main Menu", "45:wait:PHOTON TEST", "46:click:PHOTON TEST", "47:wait:Custom URL", "48:click:CONNECT",
-            "49:wait:Game to Join", "50:click:JOIN", "51:wait:Current Game: atmo", "52:wait:hi from the other (received from: ",
-            "53:type:Message to send:=hello dialog", "54:clickat:417,212", "55:wait:hello dialog", "56:print" });
+            "49:wait:Game to Join", "50:click:JOIN", "51:wait:Current Game: atmo", "52:wait:hi from the other 30 (received from: ",
+            "53:type:Message to send:=hello dialog", "54:print", "55:clickat:417,470", "56:wait:hello dialog", "57:click:Auto Scroll",
+            "58:move:200,250", "59:wheel:50", "60:wait:hi from the other 1 (received from: ", "61:print" });
         // the session's loading shows once the session has started, after the dialog cleared its log for it
-        string places = null;
+        List<string> places = new List<string>();
         List<StartTests.Shown> shown = StartTests.Run(line =>
         {
             if (line.Contains("Configuring Session")) hostIn = true;
-            if (line.StartsWith("[screen] ")) places = line;
+            if (line.StartsWith("[screen] ")) places.Add(line);
         },
             server.ServiceURL, server.AssetsURL, "--relay 127.0.0.1:" + server.RelayPort + " --dev-build", StartTests.NewData(), 120, script.ToArray());
         bool received = System.Threading.SpinWait.SpinUntil(() => other.Messages.Contains("hello dialog"), 5000);
         done = true;
         peer.Wait();
-        Assert.True(StartTests.First(shown, 0, "hi from the other (received from: " + other.ActorNr + ")") > 0, "the message received");
+        Assert.True(StartTests.First(shown, 0, "hi from the other 30 (received from: " + other.ActorNr + ")") > 0, "the messages received");
         Assert.True(received, "the dialog's message");
-        // with Auto Scroll on, the list is scrolled to its bottom: the message is drawn within the 900x600 screen
-        Match at = Regex.Match(places, @"hi from the other \(received from: \d+\) @[-\d.]+,([^ ]+)");
-        Assert.True(at.Success, places);
-        Assert.InRange(float.Parse(at.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 0f, 600f);
+        // with Auto Scroll on, the list is scrolled to its bottom: the newest message is drawn within the 900x600 screen,
+        // above SEND, the first one is scrolled out of the list; the wheel up, with Auto Scroll off, brings it back there
+        Assert.Equal(2, places.Count);
+        Vector2 newest = StartTests.Place(places[0], "hi from the other 30 (received from: " + other.ActorNr + ")");
+        Vector2 send = StartTests.Place(places[0], "SEND");
+        Assert.InRange(newest.y, 0f, send.y);
+        Assert.InRange(send.y, 0f, 600f - 20f);
+        Assert.DoesNotContain("hi from the other 1 (", places[0]);
+        Assert.InRange(StartTests.Place(places[1], "hi from the other 1 (received from: " + other.ActorNr + ")").y, 0f, newest.y);
     }
 
     // Free Combat spawns at the level's start flags of no team (level 10 has two), not at the map's centre.

@@ -73,17 +73,18 @@ public class StartTests
             // tile), HAIR (the female hairs), the male body (the second tile), HAIR (the male hairs again);
             // the blue hair (the HAIR tab's second tile), CANCEL; the store again, the blue hair, BUY
             // (it and the boots worn), then SAVE.
-            // ("wait" holds the script until the screen shows a text.)
+            // ("wait" holds the script until the screen shows a text; Main Menu is clicked once the bar has slid
+            // off the screen, where no click reaches it.)
             List<Shown> first = Run(server.ServiceURL, server.AssetsURL, relay, data, 1200,
                 "1:wait:LOG IN", "1:click:LOG IN", "2:wait:Remember Me",
                 "3:type:Username=tester", "4:type:Password=wrong", "5:click:LOGIN", "6:wait:Oops, invalid",
                 "7:type:Password=secret1", "8:clickat:283,312", "9:click:LOGIN", "10:wait:LOGOUT", "11:wait:!Now Loading",
-                "30:click:Main Menu", "31:wait:OPTIONS", "32:click:OPTIONS", "33:wait:Quality settings",
+                "30:wait:!CHARACTER STORE", "30:click:Main Menu", "31:wait:OPTIONS", "32:click:OPTIONS", "33:wait:Quality settings",
                 "34:click:Highest", "35:wait:Medium", "36:click:Low", "37:wait:!Medium", "38:click:SAVE",
-                "39:wait:!Quality settings", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE", "43:wait:EQUIPPED",
+                "39:wait:!Quality settings", "40:wait:!CHARACTER STORE", "40:click:Main Menu", "41:wait:CHARACTER STORE", "42:click:CHARACTER STORE", "43:wait:EQUIPPED",
                 "44:click:HAIR", "45:move:240,150", "46:wait:Short brown hair.", "47:click:BODY", "48:clickat:60,150", "49:click:HAIR", "50:move:240,150",
                 "51:wait:Yellow hair", "52:click:BODY", "53:clickat:150,150", "54:click:HAIR", "55:move:240,150", "56:wait:Short brown hair.",
-                "57:clickat:150,150", "58:wait:CART: 2 (370", "59:click:CANCEL", "60:wait:!EQUIPPED", "60:wait:!Now Loading", "61:click:Main Menu",
+                "57:clickat:150,150", "58:wait:CART: 2 (370", "59:click:CANCEL", "60:wait:!EQUIPPED", "60:wait:!Now Loading", "61:wait:!CHARACTER STORE", "61:click:Main Menu",
                 "62:wait:CHARACTER STORE", "63:click:CHARACTER STORE", "64:wait:EQUIPPED", "65:click:HAIR", "66:clickat:150,150", "67:wait:CART: 2 (370",
                 "68:click:BUY", "69:wait:!CART", "70:click:SAVE", "71:wait:!EQUIPPED");
             int error = First(first, 0, "Oops, invalid username or password.", "Username", "tester");
@@ -118,13 +119,13 @@ public class StartTests
             // and DESIGN (the editor).
             List<Shown> next = Run(server.ServiceURL, server.AssetsURL, relay, data, 800,
                 "1:wait:OPTIONS", "2:click:OPTIONS", "3:wait:Quality settings", "10:click:CANCEL", "11:wait:!Quality settings",
-                "20:click:Main Menu", "21:wait:CHARACTER STORE", "22:click:CHARACTER STORE", "23:wait:EQUIPPED", "24:click:HAIR", "25:wait:100",
+                "20:wait:!CHARACTER STORE", "20:click:Main Menu", "21:wait:CHARACTER STORE", "22:click:CHARACTER STORE", "23:wait:EQUIPPED", "24:click:HAIR", "25:wait:100",
                 "26:click:CANCEL", "27:wait:!EQUIPPED", "27:wait:!Now Loading",
-                "30:click:Main Menu", "31:wait:CHARACTER STORE", "32:click:PLAY", "33:wait:PLAY SOLO", "34:click:PLAY SOLO", "35:wait:!PLAY SOLO", "36:wait:Tutorial",
-                "55:click:Main Menu", "56:wait:CHARACTER STORE", "57:click:PLAY", "58:wait:TUTORIAL", "59:click:TUTORIAL", "60:wait:!TUTORIAL", "61:wait:Tutorial",
-                "80:click:Main Menu", "81:wait:CHARACTER STORE", "82:click:PLAY", "83:wait:PLAY COOP", "120:click:PLAY COOP",
+                "30:wait:!CHARACTER STORE", "30:click:Main Menu", "31:wait:CHARACTER STORE", "32:click:PLAY", "33:wait:PLAY SOLO", "34:click:PLAY SOLO", "35:wait:!PLAY SOLO", "36:wait:Tutorial",
+                "55:wait:!CHARACTER STORE", "55:click:Main Menu", "56:wait:CHARACTER STORE", "57:click:PLAY", "58:wait:TUTORIAL", "59:click:TUTORIAL", "60:wait:!TUTORIAL", "61:wait:Tutorial",
+                "80:wait:!CHARACTER STORE", "80:click:Main Menu", "81:wait:CHARACTER STORE", "82:click:PLAY", "83:wait:PLAY COOP", "120:click:PLAY COOP",
                 "121:wait:ALL SESSIONS", "160:click:CREATE", "161:wait:Cooperative Play Browser", "162:wait:!CREATE",
-                "180:click:Main Menu", "181:wait:CHARACTER STORE", "182:click:DESIGN", "183:wait:PUBLISH");
+                "180:wait:!CHARACTER STORE", "180:click:Main Menu", "181:wait:CHARACTER STORE", "182:click:DESIGN", "183:wait:PUBLISH");
             Assert.True(First(next, 0, "tester", "LOGOUT") > 0, "logged in again");
             Assert.Equal(-1, First(next, 0, "Remember Me"));
             int options = First(next, 0, "Quality settings");
@@ -184,6 +185,59 @@ public class StartTests
             Assert.Contains("ci_skin_b_08", worn[0]);
             Assert.Contains("ci_face_mouth_7", worn[0]);
         }
+    }
+
+    [Fact]
+    public void OptionsKeysTab_AKeyChangedAndSavedAtItsPlaceIsKept_AndTheDeveloperPanelsWheelBringsUpLogOut()
+    {
+        // tester, remembered: OPTIONS' Keys tab, whose list is no taller than the dialog leaves it above its buttons:
+        // each key on its action's row; Jump's key (Space) clicked and J pressed; the wheel over the list brings up
+        // Camera Control Sensitivity; SAVE clicked at its place. The next start: Jump's key is J; the developers' panel
+        // (a developers' build, the key sequence, its errors button): its settings column ends within the screen, and
+        // the wheel over it brings up LogOut, which logs the player out.
+        using (GameServerProcess server = new GameServerProcess())
+        {
+            string data = NewData(), options = "--dev-build --relay 127.0.0.1:" + server.RelayPort;
+            List<string> printed = new List<string>();
+            Action<string> print = line => { if (line.StartsWith("[screen] ")) printed.Add(line); };
+            List<Shown> first = Run(print, server.ServiceURL, server.AssetsURL, options, data, 400,
+                "1:wait:LOG IN", "1:click:LOG IN", "2:wait:Remember Me", "3:type:Username=tester", "4:type:Password=secret1",
+                "5:clickat:283,312", "6:click:LOGIN", "7:wait:LOGOUT", "8:wait:!Now Loading", "9:click:Main Menu", "10:wait:OPTIONS",
+                "11:click:OPTIONS", "12:wait:Quality settings", "13:click:Keys", "14:wait:Go Forward", "15:print",
+                "16:clickat:300,155", "18:key:J", "19:move:300,300", "20:wheel:-20", "21:wait:Camera Control Sensitivity", "22:print",
+                "23:clickat:330,545", "24:wait:!Go Forward");
+            Assert.Equal(2, printed.Count);
+            foreach (string[] row in new[] { new[] { "Jump", "Space" }, new[] { "Go Forward", "W" }, new[] { "Toggle FPS", "V" } })
+                Assert.Equal(Place(printed[0], row[0]).y, Place(printed[0], row[1]).y);
+            Vector2 save = Place(printed[0], "SAVE");
+            Assert.InRange(save.y, 545f - 30f, 545f);
+            Assert.DoesNotContain("Camera Control Sensitivity", printed[0]);
+            Assert.InRange(Place(printed[1], "Camera Control Sensitivity").y, Place(printed[1], "Misc").y, save.y);
+            Assert.True(first.Exists(f => f.Frame > First(first, 0, "Camera Control") && !Has(f, "Go Forward")), "SAVE closes the dialog");
+
+            printed.Clear();
+            List<string> script = new List<string> { "1:wait:OPTIONS", "2:click:OPTIONS", "3:wait:Quality settings", "4:click:Keys",
+                "5:wait:Go Forward", "6:print", "7:click:CANCEL", "8:wait:!Go Forward", "9:move:0,0" };
+            int frame = 10;
+            foreach (char c in "QWEPOIZXCMNB") script.Add((frame += 2) + ":key:" + c);
+            script.AddRange(new[] { "40:click:Dev OFF", "41:wait:Dev ON", "42:click:errors", "43:wait:OfflineMode", "44:print",
+                "45:move:100,300", "46:wheel:-100", "47:wait:LogOut", "48:click:LogOut", "49:wait:You are playing as a guest." });
+            List<Shown> next = Run(print, server.ServiceURL, server.AssetsURL, options, data, 400, script.ToArray());
+            Assert.Equal(2, printed.Count);
+            Assert.Equal(Place(printed[0], "Jump").y, Place(printed[0], "J").y);
+            Assert.DoesNotContain("LogOut", printed[1]);
+            Assert.InRange(Place(printed[1], "OfflineMode").y, 0f, 600f);
+            Assert.True(First(next, 0, "You are playing as a guest.") > First(next, 0, "LogOut"), "LogOut");
+        }
+    }
+
+    /// The point "X,Y" at which a `print` step's line shows the text (the whole text of a control).
+    internal static Vector2 Place(string printed, string text)
+    {
+        Match m = Regex.Match(printed, @"(?:^\[screen\] | \| )" + Regex.Escape(text) + @" @([-\d.]+),([-\d.]+)");
+        Assert.True(m.Success, text + " in " + printed);
+        return new Vector2(float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture),
+            float.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture));
     }
 
     /// From `from` on: the first frame of the solo level browser, its menu closed, listing the tutorial level.
