@@ -13,11 +13,13 @@ namespace UnityEngine
 		{
 			public string text;
 			public Rect rect;
-			public bool clickable, visible, clipped;
+			public bool clickable, visible;
 			public float clipTop, clipBottom;
 			public MonoBehaviour script;
 			public int occurrence, depth;
+			public bool clipped { get { return rect.yMax <= clipTop || rect.y >= clipBottom; } }
 			public bool shown { get { return visible && !clipped && !string.IsNullOrEmpty(text); } }
+			public Vector2 centre { get { return new Vector2(rect.x + rect.width / 2f, rect.y + rect.height / 2f); } }
 		}
 
 		// The click delivered this frame: a control (script + text + occurrence) and/or a point.
@@ -113,7 +115,7 @@ namespace UnityEngine
 				if (r != null)
 				{
 					s_Target = new Target { script = r.script, text = r.text, occurrence = r.clickable ? r.occurrence : -1 };
-					Input.s_GuiMouse = new Vector2(r.rect.x + r.rect.width / 2f, r.rect.y + r.rect.height / 2f);
+					Input.s_GuiMouse = r.centre;
 					s_ClickText = null;
 				}
 			}
@@ -255,7 +257,7 @@ namespace UnityEngine
 					if (!r.visible || string.IsNullOrEmpty(r.text) || (tier % 2 == 0 && !r.clickable)) continue;
 					if (!(tier < 2 ? r.text == text : r.text.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)) continue;
 					matched = true;
-					Vector2 c = new Vector2(r.rect.x + r.rect.width / 2f, r.rect.y + r.rect.height / 2f);
+					Vector2 c = r.centre;
 					if (c.x >= 0f && c.x <= Screen.width && c.y >= Math.Max(0f, r.clipTop) && c.y <= Math.Min(Screen.height, r.clipBottom)) return r;
 				}
 				if (matched) return null;
@@ -294,7 +296,6 @@ namespace UnityEngine
 			string text = content == null ? string.Empty : content.text;
 			Record r = new Record { text = text, rect = ToScreen(local), clickable = clickable, script = s_Script, depth = GUI.depth, clipTop = s_ClipTop, clipBottom = s_ClipBottom };
 			r.visible = GUI.color.a > 0f && GUI.contentColor.a > 0f;
-			r.clipped = r.rect.yMax <= s_ClipTop || r.rect.y >= s_ClipBottom;
 			if (clickable)
 			{
 				int n;

@@ -22,11 +22,11 @@ public sealed class GameServerProcess : IDisposable
     public GameServerProcess()
     {
         // a free port may be taken by another process before the server binds it: the server stops, and starts again on others
+        string dll = Path.Combine(AppContext.BaseDirectory, "GameServer.dll");
         for (int attempt = 0; ; attempt++)
         {
             Port = FreePort();
             RelayPort = FreePort();
-            string dll = Path.Combine(AppContext.BaseDirectory, "GameServer.dll");
             process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + Port + " \"\" " + RelayPort)
             { RedirectStandardOutput = true, UseShellExecute = false });
             string line;
