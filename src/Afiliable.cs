@@ -89,7 +89,9 @@ public class Afiliable : MonoBehaviourEx {
 
 		if( ti != teamNI ) {
 
-			TeamId = teamNI ? teamNI.viewID : NetworkViewIDEx.unassigned;
+			var received = teamNI;
+			teamNI = ti;
+			TeamId = received ? received.viewID : NetworkViewIDEx.unassigned;
 		}
 	}
 }
