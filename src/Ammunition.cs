@@ -38,9 +38,9 @@ public class MutationTable {
 	
 	public static void UpdateMutationTable(AmmoData[] ammunition) {
 		foreach (AmmoData ad in ammunition) {
-			// Add throws on a duplicate ammo type or when a second Ammunition instance runs Awake
-			// again.
-			toMutation.Add(ad.ammoType, ad.mutationCost);
+			// A duplicate ammo type or a second Ammunition instance running Awake
+			// again overwrites the earlier cost.
+			toMutation[ad.ammoType] = ad.mutationCost;
 		}
 	}
 	
