@@ -532,7 +532,8 @@ public class AnimationEventHandler : MonoBehaviour
 		
 		// With duplicate set, PlayNow makes a copy of the state, which AnimationSync cannot work
 		// with; otherwise the clip waits for the others to finish.
-		anim.CrossFadeQueued(data.clip.name, data.fadeLength, duplicate ? QueueMode.PlayNow : QueueMode.CompleteOthers, PlayMode.StopSameLayer);
+		AnimationState queuedState = anim.CrossFadeQueued(data.clip.name, data.fadeLength, duplicate ? QueueMode.PlayNow : QueueMode.CompleteOthers, PlayMode.StopSameLayer);
+		if(queuedState != null) state = queuedState;
 		
 		UpdateCurrentAnim(state);
 		
