@@ -36,7 +36,7 @@ public class AnimationSync : MonoBehaviourEx
 
 		if (observedAnimation == null)
 		{
-			this.observedAnimation = this.animation;
+			this.ObservedAnimation = this.animation;
 		}
 	}
 	
