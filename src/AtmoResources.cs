@@ -1551,6 +1551,7 @@ public class AtmoResources : MonoBehaviour
 		   {
 		      DebugEx.LogError("AssetList not found!");
 		   }
+		   fetchingAndDownloading = false;
 		   yield break;
 		}
 		BitStreamEx.InitializeStringTable();
@@ -1634,6 +1635,7 @@ public class AtmoResources : MonoBehaviour
                }
                DebugEx.LogError("Resource does not exist: " + ri.LocalAssetPath);
                Interface.ShowQuitError(errorMsg, 350f, 250f);
+               fetchingAndDownloading = false;
                yield break;
             }
          }
