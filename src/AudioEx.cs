@@ -180,6 +180,10 @@ public class AudioEx : MonoBehaviour
         {
             foreach (var sound in soundsRequests)
             {
+                if (sound.source == null)
+                {
+                    continue;
+                }
                 PlayOneShot(sound.source, sound.clip);
                 // Remembered only for the editor gizmo.
                 lastPosition = sound.source.transform.position;
@@ -379,17 +383,10 @@ public class AudioEx : MonoBehaviour
     {
         audioClip = GetUsedAudioClip(audioClip);
         
-        // Stops only when the matching clip is loaded, but then restarts the source's current clip
-        // from the beginning.
+        // Stops only when the matching clip is loaded.
         if (audioSource.clip == audioClip)
         {
             audioSource.Stop();
-        }
-        
-        if (audioClip && audioSource)
-        {
-            UpdateAudio(audioSource, 1.0f);
-            audioSource.Play();
         }
     }
     
@@ -522,10 +519,10 @@ public class AudioEx : MonoBehaviour
     
     public static void UpdateAudio(AudioSource audioSource, float localVolume)
     {
-        // Without the debug instance or with sounds disabled, the source's volume is left
-        // untouched.
-        if (DebugEx.Instance == null || !DebugEx.Instance.debugAllowSounds)
+        // With sounds disabled through the debug instance, the source is muted.
+        if (DebugEx.Instance != null && !DebugEx.Instance.debugAllowSounds)
         {
+            audioSource.volume = 0.0f;
             return;
         }
         
@@ -555,7 +552,7 @@ public class AudioEx : MonoBehaviour
     /// </summary>
     public static float GetLocalVolume(AudioSource audioSource)
     {
-        if (!DebugEx.Instance.debugAllowSounds)
+        if (DebugEx.Instance != null && !DebugEx.Instance.debugAllowSounds)
         {
             return 0;
         }
