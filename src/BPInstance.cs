@@ -92,7 +92,7 @@ public class BPInstance
 			{
 				for (int i = 0, len = props.Length; i < len; i++)
 				{
-					if (props[i] != null && nameAndValue.Contains(props[i].memberInfo.Name))
+					if (props[i] != null && StartsWithMember(nameAndValue, props[i].memberInfo.Name))
 					{
 						string toParse = props[i].memberInfo.ReflectedType.Name + '.' + nameAndValue;
 						FieldValue fv = (FieldValue)FieldBase.Parse(toParse);
@@ -105,6 +105,20 @@ public class BPInstance
 				}
 			}
 		}
+	}
+
+	private static bool StartsWithMember(string nameAndValue, string memberName)
+	{
+		if (!nameAndValue.StartsWith(memberName, StringComparison.Ordinal))
+		{
+			return false;
+		}
+		if (nameAndValue.Length == memberName.Length)
+		{
+			return true;
+		}
+		char next = nameAndValue[memberName.Length];
+		return !char.IsLetterOrDigit(next) && next != '_';
 	}
 
 	public override string ToString() 
@@ -146,7 +160,7 @@ public class BPInstance
 	
 	public void ParseProperties(string[] parsed)
 	{
-		propertiesToParse = parsed[1].Split(new char[]{':'}, StringSplitOptions.RemoveEmptyEntries);
+		propertiesToParse = parsed.Length > 1 ? parsed[1].Split(new char[]{':'}, StringSplitOptions.RemoveEmptyEntries) : null;
 	}
 
 	public static BPInstance Parse(string toParse) 
