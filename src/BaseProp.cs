@@ -509,7 +509,7 @@ public class BaseProp : MonoBehaviourEx
                 }
             }
             else if(valueObject.GetType() == typeof(Color)) {
-                Hint lh = (Hint)hint;
+                Hint lh = hint as Hint;
 
                 Color col = (Color)valueObject;
                 // Colour channels run from 0 to 1 but the sliders run from 0 to 100. A red of 0.5
