@@ -990,6 +990,7 @@ public class BitStreamEx
 
             // Replaces the whole content and rewinds so the next Serialize reads from the start.
             ms.SetLength (value.Length);
+            ms.Seek (0, SeekOrigin.Begin);
             ms.Write (value, 0, value.Length);
             ms.Seek (0, SeekOrigin.Begin);
         }
