@@ -109,6 +109,7 @@ public class BoneRoot : MainGender
 		
 		bd.restPosition = bd.transform.position;
 		bd.restRotation = bd.transform.rotation;
+		bd.restScale = bd.transform.lossyScale;
 
 		var customizer = (Customizer)gameObject.FindInParents(typeof(Customizer));
 
