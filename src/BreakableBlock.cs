@@ -339,7 +339,7 @@ public class BreakableBlock : BaseProp, VisibilityHandler
 				Rigidbody rigidbody = (Rigidbody)ht.gameObject.AddComponent(typeof(Rigidbody));
 				rigidbody.mass = 10f;
 				rigidbody.angularDrag = 0f;
-				rigidbody.AddExplosionForce(1000f, Vector3.zero, 1000f);
+				rigidbody.AddExplosionForce(1000f, transform.position, 1000f);
 
 				// Pieces ignore player collectors so flying debris does not shove characters.
 				foreach (Collector collector in Net.PlayerCharacters.GetComponentsInChildren<Collector>(true))
