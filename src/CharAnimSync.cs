@@ -35,7 +35,7 @@ public class CharAnimSync : MonoBehaviourEx, CustomizerSerializable {
 				DebugEx.LogError("idle animation not found");
 				return;
 			}
-			anim.Play();
+			anim.Play(idleName);
 		}
 	}
 
