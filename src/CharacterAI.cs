@@ -71,7 +71,7 @@ public class CharacterAI : BaseProp {
 						++containCount;
 					}
 				} else {
-					if (!contains) {
+					if (contains) {
 						++nonContainCount;
 					}
 				}
