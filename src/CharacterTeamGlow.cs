@@ -85,10 +85,10 @@ public class CharacterTeamGlow : MonoBehaviour
     {
             if (Camera.main && targetTransform)
             {
-                // Up is taken from the head toward its parent bone; both this and the camera
+                // Up is taken from the parent bone toward the head; both this and the camera
                 // direction are skipped when nearly zero, so normalizing never meets a zero
                 // vector.
-                Vector3 dirUp = targetTransform.parent.position - targetTransform.position;
+                Vector3 dirUp = targetTransform.position - targetTransform.parent.position;
                 if (dirUp.sqrMagnitude > .001f)
                 {
                     // lift 
