@@ -31,17 +31,18 @@ public class ChatBubble : MonoBehaviour
   static string Wrap(string value)
   {
     char[] chars = value.ToCharArray();
-    int lastWhite = 0;
+    int lastWhite = -1;
     int lineLength = 0;
     for (int i = 0; i < chars.Length; ++i)
     {
       if (chars[i] == ' ')
         lastWhite = i;
 
-      if (lineLength > MAX_LINE_LENGTH)
+      if (lineLength > MAX_LINE_LENGTH && lastWhite >= 0)
       {
         chars[lastWhite] = '\n';
-        lineLength = 0;
+        lineLength = i - lastWhite - 1;
+        lastWhite = -1;
       }
 
       ++lineLength;
