@@ -420,18 +420,18 @@ public class CustomWidgets : MonoBehaviour
 			{
 				int atmoPrice = 0, stratosPrice = 0;
 				// Only the dual-currency case reads both offer tables; the single-currency
-				// branches test cr but look up itemSale by name, and each lookup expects the name
+				// branches test itemSale and look up itemSale by name, and each lookup expects the name
 				// to be present in that table.
 				if(itemSale.IsSellWithAtmos && itemSale.IsSellWithStratos)
 				{
 					atmoPrice = RENSADEXItems.AtmosOffersForSale[itemSale.name].cost;
 					stratosPrice = RENSADEXItems.StratosOffersForSale[itemSale.name].cost;
 				}
-				else if(cr.IsSellWithAtmos)
+				else if(itemSale.IsSellWithAtmos)
 				{
 					atmoPrice = RENSADEXItems.AtmosOffersForSale[itemSale.name].cost;
 				}
-				else if(cr.IsSellWithStratos)
+				else if(itemSale.IsSellWithStratos)
 				{
 					stratosPrice = RENSADEXItems.StratosOffersForSale[itemSale.name].cost;
 				}
