@@ -311,12 +311,11 @@ public class DataSync : MonoBehaviourEx
             {
                 syncFlags |= SYNC_TR_POS;
 
-                // The packing test uses the absolute position, but the encoded value is the
-                // relative one computed later. This only fits in a short if the relative offset is
-                // also under 128.
-                if(Mathf.Abs(observedTransform.position.x) < 128 &&
-                   Mathf.Abs(observedTransform.position.y) < 128 &&
-                   Mathf.Abs(observedTransform.position.z) < 128)
+                // The packing test uses the same relative value that is encoded later.
+                Vector3 tp = relT ? observedTransform.position - relT.position : observedTransform.position;
+                if(Mathf.Abs(tp.x) < 128 &&
+                   Mathf.Abs(tp.y) < 128 &&
+                   Mathf.Abs(tp.z) < 128)
                     syncFlags |= TR_POS_PACKED;
             }
             if(syncTransformRotation && syncCallsCount % tRotInterval == 0)
@@ -342,13 +341,14 @@ public class DataSync : MonoBehaviourEx
                     // Velocity encoding has three tiers. Components under 16 go as sbytes,
                     // components under 128 go as shorts, and anything else goes as floats with the
                     // NOPACK bit set.
-                    if(Mathf.Abs(observedRigidbody.velocity.x) < 128 &&
-                       Mathf.Abs(observedRigidbody.velocity.y) < 128 &&
-                       Mathf.Abs(observedRigidbody.velocity.z) < 128)
+                    Vector3 rv = (relRb && relRb.rigidbody) ? observedRigidbody.velocity - relRb.velocity : observedRigidbody.velocity;
+                    if(Mathf.Abs(rv.x) < 128 &&
+                       Mathf.Abs(rv.y) < 128 &&
+                       Mathf.Abs(rv.z) < 128)
                     {
-                        if(Mathf.Abs(observedRigidbody.velocity.x) < 16 &&
-                           Mathf.Abs(observedRigidbody.velocity.y) < 16 &&
-                           Mathf.Abs(observedRigidbody.velocity.z) < 16)
+                        if(Mathf.Abs(rv.x) < 16 &&
+                           Mathf.Abs(rv.y) < 16 &&
+                           Mathf.Abs(rv.z) < 16)
                             syncFlags |= RB_VEL_PACKED;
                     }
                     else
@@ -386,9 +386,10 @@ public class DataSync : MonoBehaviourEx
                 {
                     syncFlags |= SYNC_RB_POS;
 
-                    if(Mathf.Abs(observedRigidbody.position.x) < 128 &&
-                       Mathf.Abs(observedRigidbody.position.y) < 128 &&
-                       Mathf.Abs(observedRigidbody.position.z) < 128)
+                    Vector3 rp = relT ? observedRigidbody.position - relT.position : observedRigidbody.position;
+                    if(Mathf.Abs(rp.x) < 128 &&
+                       Mathf.Abs(rp.y) < 128 &&
+                       Mathf.Abs(rp.z) < 128)
                         syncFlags |= RB_POS_PACKED;
                 }
 
@@ -623,13 +624,13 @@ public class DataSync : MonoBehaviourEx
 
                 if((syncFlags & SYNC_RELATIVE) == SYNC_RELATIVE)
                 {
+                    char relCode = '\0';
+                    stream.Serialize(ref relCode);
+
                     if(cb == null)
                         DebugEx.LogWarning("Cannot receive sync-relative a null CB: " + name, this);
                     else
                     {
-                        char relCode = '\0';
-                        stream.Serialize(ref relCode);
-
                         if(relCode == cb.RelativeSyncCode)
                         {
                             relT  = cb.RelativeTransform; 
