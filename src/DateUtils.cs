@@ -10,7 +10,7 @@ public class DateUtils {
     {
         
          // First make a System.DateTime equivalent to the UNIX Epoch.
-         System.DateTime dateTime = DateTime.Parse("1/1/1970");
+         System.DateTime dateTime = new DateTime(1970, 1, 1);
 
          // Add the number of seconds in UNIX timestamp to be converted.
          dateTime = dateTime.AddTicks(timeStamp * 10000000  );
@@ -20,7 +20,7 @@ public class DateUtils {
 
     public static long Date2TimeStamp( DateTime date)
     {
-        TimeSpan t = date.Subtract(DateTime.Parse("1/1/1970"));
+        TimeSpan t = date.Subtract(new DateTime(1970, 1, 1));
 
         // Integer division drops fractional seconds.
         return t.Ticks / 10000000;
