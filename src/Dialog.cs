@@ -59,8 +59,9 @@ public class Dialog : MonoBehaviour
     {
         for (int i = toRemove.Count - 1; i >= 0; --i)
         {
-            // toRemove is never cleared, so its entries are removed again on every LateUpdate.
+            // Each entry in toRemove is removed once, then the list is cleared.
             drawingCalls.Remove(toRemove[i]);
         }
+        toRemove.Clear();
     }
 }
