@@ -41,6 +41,8 @@ public class FieldValue : FieldBase
 
             List<BPInstance> instances = (List<BPInstance>)value;
 
+            if (instances == null) DebugEx.LogError("List of BPInstance is null");
+            else
             foreach (BPInstance bpi in instances)
             {
                 if (bpi != null)
