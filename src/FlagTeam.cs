@@ -29,6 +29,7 @@ public class FlagTeam : Flag
 			}
 			position = startPosition;
 			carrier = null;
+			hadCarrier = false;
 		}
 	}
 	
@@ -113,10 +114,10 @@ public class FlagTeam : Flag
 		}
 		Afiliable af = collector.GetComponent<Afiliable>();
 		NetInstance ni = NetInstance.FindInParents(collector.gameObject);
-		Customizer customizer = ni.GetComponentInChildren<Customizer>();
-		// ni is dereferenced on the line above before this null check.
+		// ni is checked for null before it is dereferenced.
 		if(!af || !ni || af.TeamId == NetworkViewIDEx.unassigned)
 			return false;
+		Customizer customizer = ni.GetComponentInChildren<Customizer>();
 		Hitable h = ni.GetComponent<Hitable>();
 		if(h != null && !h.Alive)
 			return false;
