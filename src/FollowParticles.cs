@@ -33,7 +33,7 @@ public class FollowParticles : MonoBehaviourEx {
 			if(affectTransforms){
 				foreach(var e in GetComponentsInChildren<Transform>(true)){
 					affectedComponents.Add(e);
-					// Each followed transform keeps its own per-frame displacement, starting at
+					// Each followed transform keeps its own per-second velocity, starting at
 					// rest.
 					transformData[e] = Vector3.zero;
 				}
@@ -98,9 +98,8 @@ public class FollowParticles : MonoBehaviourEx {
 					// Transforms have no lifetime, so this energy is a throwaway value.
 					float energy = 1;
 					ProcessParticle(transform.position, ref data, ref energy);
-					// The stored vector is applied as a per-frame offset and is not scaled by
-					// deltaTime.
-					transform.position += data;
+					// The stored vector is a per-second velocity and is scaled by deltaTime.
+					transform.position += data * Time.deltaTime;
 					transformData[transform] = data;
 				}
 			}
