@@ -1125,7 +1125,8 @@ public class GUILayoutEx
 			Color textColor = StringUtils.ColorFromText(m.Value);
 			textColor.a = alphaValue;
 			
-			shadowColor.a = alphaValue;
+			if(!ColorEx.Equals(shadowColor, Color.clear))
+				shadowColor.a = alphaValue;
 			
 			// Skips the two-character colour code, so the run starts just after it.
 			int subStart = m.Index + 2;
@@ -1243,7 +1244,7 @@ public class GUILayoutEx
 				string newSubstr = subString.Substring(substrPos, length);
 				// Steps past the consumed text and also past the '\n' when this slice ended at
 				// one. The loop ends only when substrPos lands exactly on the run's length.
-				substrPos += length + (substrEndLine > 0 ? 1 : 0);
+				substrPos += length + (substrEndLine > 0 && substrPos + length == substrEndLine ? 1 : 0);
 				
 				// The label rect takes the measured size, so the next slice on the same line
 				// starts right after this one.
