@@ -216,7 +216,7 @@ public class Game : MonoBehaviour
                 return false;
 
             // Offline mode applies only to standalone builds; the debug flag can force it there.
-            return IsStandAlone && (offlineMode || DebugEx.Instance.debugOfflineMode);
+            return IsStandAlone && (offlineMode || (DebugEx.Instance && DebugEx.Instance.debugOfflineMode));
         }
         set
         {
@@ -560,6 +560,7 @@ public class Game : MonoBehaviour
 
     void OnItemsRequestFailed()
     {
+        requestingItems = false;
         if (LiveLogin)
         {
             Interface.ShowErrorLite("Items List Request");
