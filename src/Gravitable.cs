@@ -223,8 +223,8 @@ public class Gravitable : MonoBehaviourEx, OnStayReportable {
         if (gm > maxGravity)
           g = g.normalized * maxGravity;
       }
-      // Scaled by the frame step, so the applied acceleration is g times deltaTime rather than g.
-      rb.AddForce(g * Time.deltaTime, ForceMode.Acceleration);
+      // Acceleration mode integrates over the physics step, so g is applied as is.
+      rb.AddForce(g, ForceMode.Acceleration);
     }
   }
 
