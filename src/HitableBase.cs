@@ -612,7 +612,7 @@ public class HitableBase : BaseProp, VisibilityHandler
         // message.
         damaged = true;
 
-        if (GetStartHitpoints() < 0) // invincible
+        if (IsInvincible) // invincible
             return result;
 
         float damage;
