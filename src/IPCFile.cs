@@ -44,6 +44,8 @@ public class IPCFile : MonoBehaviour
 		if (File.Exists(this.ipcParams)) 
 		{
 			StreamReader stream = File.OpenText(this.ipcParams);
+			try
+			{
 			
 			string date = stream.ReadLine();
             DateTime ipcParamsDate = DateTime.Parse(date);
@@ -60,10 +62,14 @@ public class IPCFile : MonoBehaviour
                     this.onIPCMessageRead(message);
                 }
 			}
-			stream.Close();
-			
-			// The file is deleted even when stale, so each message is read at most once.
-			File.Delete(this.ipcParams);
+			}
+			finally
+			{
+				stream.Close();
+				
+				// The file is deleted even when stale, so each message is read at most once.
+				File.Delete(this.ipcParams);
+			}
         }
 	}	
 }
