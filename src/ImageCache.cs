@@ -84,7 +84,7 @@ public class ImageCache
             string[] files = Directory.GetFiles(IMAGE_PATH);
             for (int i = 0; i < files.Length; ++i)
             {
-                string[] pieces = files[i].Split(new char[] { '_', '.' });
+                string[] pieces = Path.GetFileName(files[i]).Split(new char[] { '_', '.' });
                 // Only names of the form Prefix_id_assetId_stamp.png (five parts) are considered.
                 // Any other file is neither loaded nor deleted.
                 if (pieces.Length == 5)
@@ -100,7 +100,7 @@ public class ImageCache
                     else
                     {
                         ImageAsset imageAsset = null;
-                        // pieces[0] also holds the directory path, hence Contains rather than
+                        // pieces[0] holds the file name prefix, matched with Contains rather than
                         // equality.
                         if (pieces[0].Contains("Avatar"))
                         {
@@ -174,7 +174,8 @@ public class ImageCache
                 Byte[] data = new Byte[fs.Length];
                 // A read shorter than the file is treated as a failure.
                 int bytesRead = fs.Read(data, 0 /* offset */, (int)fs.Length);
-                if (bytesRead == fs.Length)
+                fs.Dispose();
+                if (bytesRead == data.Length)
                 {
                     // LoadImage resizes the texture, so the 1x1 size is only a placeholder.
                     avatar.image = new Texture2D(1, 1);
@@ -223,7 +224,8 @@ public class ImageCache
                 FileStream fs = new FileStream(cachedLevel.filename, FileMode.Open);
                 Byte[] data = new Byte[fs.Length];
                 int bytesRead = fs.Read(data, 0 /* offset */, (int)fs.Length);
-                if (bytesRead == fs.Length)
+                fs.Dispose();
+                if (bytesRead == data.Length)
                 {
                     map.ImageOverview = new Texture2D(1, 1);
                     map.ImageOverview.LoadImage(data);
