@@ -235,7 +235,7 @@ public class Interface : MonoBehaviour {
 	private static string currentButtonTitle = string.Empty;
 	private static MessageCallback currentCallback = null;
 	/// <summary>
-	/// Stays at the last value a custom dialog set. The plain CreateMessageDialog never resets it.
+	/// Set by a custom dialog. The plain CreateMessageDialog resets it to true.
 	/// </summary>
 	private static bool mustClose = true;
 
@@ -253,6 +253,7 @@ public class Interface : MonoBehaviour {
 		// or action of an earlier custom dialog.
 		currentButtonTitle = string.Empty;
 		currentCallback = null;
+		mustClose = true;
 		return Popup.Create(mb, new Popup.Draw(MsgDialog),
 			area,
 			DialogBehaviour.IsModal | DialogBehaviour.FadesBackground | DialogBehaviour.CanBeDragged);
