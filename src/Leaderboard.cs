@@ -83,12 +83,15 @@ public class Leaderboard : MonoBehaviour {
 				if (currentFilter.currentPage < pages.Count) {
 					page = pages[currentFilter.currentPage];
 				} else {
+					while (pages.Count < currentFilter.currentPage) {
+						pages.Add(new List<RecordInfo>());
+					}
 					page = new List<RecordInfo>();
+					pages.Add(page);
 				}
 				// The request fills `page` in place, so rows appear as they arrive. The callbacks
 				// only update the flags.
 				Request.GetMapLeaderBoard(lastFetchConfigId, currentFilter, page, OnFetchSucceed, OnFetchFailed);
-				pages.Add(page);
 			}
 		} else {
 			// A non-positive config ID clears the cache and shows nothing as loading.
@@ -227,12 +230,12 @@ public class Leaderboard : MonoBehaviour {
 				requestedPage = Mathf.Max(currentFilter.currentPage - 1, 0);
 				break;
 			case PageCommand.Next:
-				// With no known pages, `numberOfPages` - 1 is -1. The requested page only changes
-				// if it differs from the current one.
-				requestedPage = Mathf.Min(currentFilter.currentPage + 1, currentFilter.numberOfPages - 1);
+				// With no known pages, `numberOfPages` - 1 is -1, so the result is kept at 0 or
+				// above. The requested page only changes if it differs from the current one.
+				requestedPage = Mathf.Max(Mathf.Min(currentFilter.currentPage + 1, currentFilter.numberOfPages - 1), 0);
 				break;
 			case PageCommand.Last:
-				requestedPage = currentFilter.numberOfPages - 1;
+				requestedPage = Mathf.Max(currentFilter.numberOfPages - 1, 0);
 				break;
 		}
 		if (currentFilter.currentPage != requestedPage) {
