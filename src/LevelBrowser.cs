@@ -370,6 +370,7 @@ public class LevelBrowser : MonoBehaviour
 		{
 			LevelFilters.CurrentFilter.FilterInfo.searchScreenshots = true;
 		}
+		fetchingMapList = true;
 		LevelFilters.List(maps, OnMapListArrived, OnMapListFailed);
 	}
 	
