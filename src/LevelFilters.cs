@@ -102,6 +102,11 @@ public class LevelFilters : MonoBehaviour
 			return;
 		}
 		instance = this;
+		if (soloFilters.Count > 0)
+		{
+			SetDefaultFilter();
+			return;
+		}
 		soloFilters.Add(xpFilter);
 		soloFilters.Add(new LOTDsFilter());
 		soloFilters.Add(new HandPickedLevels());
