@@ -191,7 +191,7 @@ public class LoaderCaseJoinSession : CoroutineLoader
 				yield return new WaitForEndOfFrame();
 			}
 			
-			if(getSession == CoroutineStatus.error)
+			if(getSession == CoroutineStatus.error || Net.sessionData.Length == 0)
 			{
 				Game.SwitchToLevelBrowser(LevelBrowser.CurrentMode);
 				yield break;
