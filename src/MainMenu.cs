@@ -917,7 +917,7 @@ public class MainMenu {
 				}
 				
 				// Hosts are tried in sorted order until one makes this a client. The state is set
-				// to connected on the next pass of the loop, or not at all when the last host
+				// to connected on the next pass of the loop, or after the loop when the last host
 				// succeeds.
 				if (!NetworkEx.isClient) {
 					yield return Game.Instance.StartCoroutine(LevelBrowser.ConnectToHost(si, false));
@@ -932,6 +932,8 @@ public class MainMenu {
 		// shows its error message.
 		if (!NetworkEx.isClient){
 			sessionListState = SessionListState.error;
+		} else {
+			sessionListState = SessionListState.connected;
 		}
 	}
 	
