@@ -1752,14 +1752,14 @@ public class Map : MonoBehaviourEx
                     lastSaveDraftError = "error saving " + e.Message;
                 }
 
-                // The name list is separated by backslashes. LastIndexOf matches substrings, so a
-                // name that is contained in an existing name is not appended.
+                // The name list is separated by backslashes. A name is appended only when no
+                // listed name equals it.
                 if (!useCookie)
                 {
                     if (PlayerPrefs.HasKey("SavedDrafts"))
                     {
                         string saved_drafts = PlayerPrefs.GetString("SavedDrafts");
-                        if (saved_drafts.LastIndexOf(fileName) < 0)
+                        if (System.Array.IndexOf(saved_drafts.Split('\\'), fileName) < 0)
                         {
                             PlayerPrefs.SetString("SavedDrafts", saved_drafts + "\\" + fileName);
                         }
