@@ -215,6 +215,11 @@ public class MapConverter : MonoBehaviour
                 }
             }
 
+            if (!cancelRequest)
+            {
+                ApplyMapSets(0);
+            }
+
             Map.LoadingProgressValue = 0.95f;
             count = 0;
 
@@ -1508,7 +1513,7 @@ public class MapConverter : MonoBehaviour
                 }
                 else
                 {
-                    DebugLog("MapConverter: Trying to do a Map.Set() with a null GameObject", this);
+                    DebugLog("MapConverter: Trying to do a Map.Set() with a null GameObject", true);
                 }
             }
 
