@@ -1179,7 +1179,7 @@ public class MapNet : MonoBehaviourEx
 	
 	[RPCEx]
 	[UnityEngine.RPC]
-	void Map_ExtendSS(float value)
+	void Map_ExtendSS()
 	{
 		if (NetworkEx.isServer)
 			rpcNetworkView.RPC("Map_ExtendSS", RPCMode.Others);
