@@ -398,6 +398,19 @@ public class MapSerializer : MonoBehaviour {
 	}
 	
 	public static string Status { get { return status; } }
+
+	static void AbortDeserialize(System.Exception e, Request.RequestCallback errorCallback) {
+		status = "Invalid";
+		deserializingCount --;
+		error = "Exception while reading the header! " + e;
+		DebugEx.LogError(error);
+		if(errorCallback != null) {
+			errorCallback();
+		} else {
+			Interface.ShowError(
+				"The map couldn't be loaded.\nPlease try again later.");
+		}
+	}
 	static IEnumerator DeserializeRoutine(Stream stream, bool queueSets, bool isRoutine, bool waitForIngameResources, Request.RequestCallback errorCallback) {
 		if (deserializingCount != 0) {
 			DebugEx.LogError("Cannot deserialize while deserializing");
@@ -428,7 +441,13 @@ public class MapSerializer : MonoBehaviour {
 		
 		BinaryReader bReader = new BinaryReader(stream);
 
-		string firstString = bReader.ReadString();
+		string firstString;
+		try {
+			firstString = bReader.ReadString();
+		} catch(System.Exception e) {
+			AbortDeserialize(e, errorCallback);
+			yield break;
+		}
 		string versionString = string.Empty;
 		int version = 0;
 		if(firstString == "0.0.01") {
@@ -449,7 +468,12 @@ public class MapSerializer : MonoBehaviour {
 				yield break;
 			}
 		
-			versionString = bReader.ReadString();
+			try {
+				versionString = bReader.ReadString();
+			} catch(System.Exception e) {
+				AbortDeserialize(e, errorCallback);
+				yield break;
+			}
 			
 			if(int.TryParse(versionString, out version)) {
 			} else {
@@ -463,21 +487,26 @@ public class MapSerializer : MonoBehaviour {
 			DebugEx.LogWarning("Deserializing a non-actual version: " + versionString);
 		}
 
-		bool compressed = bReader.ReadBoolean();
-		if(compressed) {
-			InflaterInputStream compressedStream = new InflaterInputStream(stream);
-			bReader = new BinaryReader(compressedStream);
-		}
-
 		int counter = 0;
 		
 		List<string> value_id = new List<string>();
-		int total = bReader.ReadInt32();
-		for(int i = 0; i < total; i++) {
-			string resourceName = bReader.ReadString();
-			value_id.Add(resourceName);
-			
-			AtmoResources.Get(resourceName, 20, "Deserialize");
+		try {
+			bool compressed = bReader.ReadBoolean();
+			if(compressed) {
+				InflaterInputStream compressedStream = new InflaterInputStream(stream);
+				bReader = new BinaryReader(compressedStream);
+			}
+
+			int total = bReader.ReadInt32();
+			for(int i = 0; i < total; i++) {
+				string resourceName = bReader.ReadString();
+				value_id.Add(resourceName);
+				
+				AtmoResources.Get(resourceName, 20, "Deserialize");
+			}
+		} catch(System.Exception e) {
+			AbortDeserialize(e, errorCallback);
+			yield break;
 		}
 		
 		if(waitForIngameResources) {
