@@ -170,8 +170,8 @@ public class MapTime : MonoBehaviourEx {
 				var newTime = serializedWorldTime;
 				restoreCount = serializedRestoreCount;
 				
-				float newPing = Mathf.Clamp((float) NetworkEx.GetAveragePing(info.sender), 0, 1);
-				newTime -= newPing * 0.001f;
+				float newPing = Mathf.Clamp((float) NetworkEx.GetAveragePing(info.sender) * 0.001f, 0, 1);
+				newTime -= newPing;
 				
 				var diff = newTime - worldTime;
 				if(Mathf.Abs(diff) > 0.1f) {
