@@ -104,10 +104,12 @@ public class MapUserRatingRequest : RequestRoutine
                 float end = Time.realtimeSinceStartup + 2f;
                 while (Time.realtimeSinceStartup < end)
                     yield return new WaitForEndOfFrame();
-				// Three transport failures show the error but leave lastError unset, so the result
-				// depends on its earlier value.
+				// Three transport failures show the error and set lastError.
 				if (i == 3 - 1)
+				{
 					Request.ShowRequestError("Get Map Rating Entry");
+					lastError = "Error retrieving the map rating entry: " + wwwRequest.error;
+				}
 				wwwRequest.Dispose();
 			}
 			if (String.IsNullOrEmpty(lastError))
