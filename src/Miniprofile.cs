@@ -87,9 +87,9 @@ public class Miniprofile : MonoBehaviour
                 // Horizontal start 1.2
                 GUILayout.BeginHorizontal();
 
-                // This badge shows the local player's level, while the bar below uses lastId's
+                // This badge shows lastId's level, like the bar below which uses lastId's
                 // stats.
-                GUILayout.Label( User.LocalPlayerInfo.Level.ToString(), Skins.ProfileSkin.LevelIcon );
+                GUILayout.Label( User.GetInfo( lastId ).Level.ToString(), Skins.ProfileSkin.LevelIcon );
 
 				GUILayout.Label( "", Skins.EndGameSkin.XPBarGray, GUILayout.Height( 15 ) );
 
