@@ -40,9 +40,9 @@ public class MovePath : WaypointBase, VisibilityHandler
 				Vector3 next;
 				Vector3 lookAt = transform.TransformDirection(dir);
 	
-				NextDirection( lookAt, out next );
+				MovePath found = NextDirection( lookAt, out next );
 			
-				if (Vector3.Distance(lookAt, next) > 0.1f)
+				if (found == null || Vector3.Distance(lookAt, next) > 0.1f)
 				{
 					return false;
 				}
