@@ -48,7 +48,10 @@ public class MovingPlatform : MovingProp
         // Colliding stays true for 0.1 s after the last contact report, so one missed physics
         // callback does not drop it; lastCollidingTime of 0 means no contact has been seen since
         // Restore.
-        colliding = lastCollidingTime != 0.0f && Time.realtimeSinceStartup < lastCollidingTime + 0.1f;
+        if (isMine)
+        {
+            colliding = lastCollidingTime != 0.0f && Time.realtimeSinceStartup < lastCollidingTime + 0.1f;
+        }
 
         // Only the owner publishes a new lastCollisionTime, and only when contact starts or ends;
         // other clients receive it through serialization.
