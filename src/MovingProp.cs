@@ -523,7 +523,14 @@ public class MovingProp : BaseProp
             return;
         }
         
-        FixedUpdateNew();
+        if (DebugEx.Instance.debugNewMovingPlatformMethod)
+        {
+            FixedUpdateNew();
+        }
+        else
+        {
+            FixedUpdateOld();
+        }
     }
 
 
@@ -880,9 +887,9 @@ public class MovingProp : BaseProp
                 // firstLoopTime marks the moment of arrival.
                 step.endTime = float.PositiveInfinity;
                 loopStep = null;
-                // startTime already holds this step's end time, which is the arrival time at the
+                // This step begins at the stop, so its start time is the arrival time at the
                 // stop.
-                firstLoopTime = startTime;
+                firstLoopTime = step.startTime;
                 break;
             }
 
