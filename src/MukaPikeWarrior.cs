@@ -4,6 +4,8 @@ using UnityEngine;
 /// Builds a hidden pike collider in front of the warrior that the AI switches on for charges.
 /// </summary>
 public class MukaPikeWarrior : Muka {
+    private GameObject chargeCollider;
+
     protected override void Awake() {
         base.Awake();
 		
@@ -36,12 +38,13 @@ public class MukaPikeWarrior : Muka {
 
 		CharacterAI ai = GetComponent<CharacterAI>();
 		ai.chargeGO = go;		
+		chargeCollider = go;
     }
 
     protected override void Start() {
         base.Start();
         // Runs in Start so Damage reflects any Hazard set up after Awake.
-        HitterCollider hc = GetComponentInChildren<HitterCollider>();
+        HitterCollider hc = chargeCollider.GetComponent<HitterCollider>();
         if (hc) {
             hc.defaultDamage = Damage;
         }
