@@ -192,7 +192,7 @@ public class Music : MonoBehaviour
                 }
                 // The null check compares the C# reference, while the bare check below uses
                 // Unity's destroyed-object test.
-                if (music != null)
+                if (music != null || ingameMusic != null)
                 {
                     if (music)
                     {
