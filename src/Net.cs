@@ -858,6 +858,7 @@ public class Net : MonoBehaviourEx {
 					Map.currentMap = null;
 					forceIsReadyRequest = true; // DEBUG???
 					
+					Rulebook.GameMode = Lobby.GetGameMode(Lobby.availableGameModes[selectedGameMode]);
 					InitializeServer(LoginName+"'s game", Lobby.GetMaxPlayers(Rulebook.GameMode));
 					
 					Rulebook.GameMode = Lobby.GetGameMode(Lobby.availableGameModes[selectedGameMode]);
@@ -3416,6 +3417,8 @@ public class Net : MonoBehaviourEx {
 	[RPC]
 	public static void Net_InvokeDebugEx(string methodName, NetworkMessageInfoEx info) {
 		if (IsMe(info.sender))
+			return;
+		if (!Game.DevMode)
 			return;
 		
 		DebugEx.Log("DebugEx invoke received: " + methodName);
