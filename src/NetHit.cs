@@ -49,6 +49,39 @@ public class NetHit : MonoBehaviour
 	NetworkViewIDEx resultSenderID;
 	string resultHandlerFunctionName;
 
+	class PendingResults
+	{
+		public int resultsExpected;
+		public int resultCount;
+		public Result[] results;
+		public NetworkViewIDEx resultSenderID;
+		public string resultHandlerFunctionName;
+	}
+
+	Dictionary<NetworkPlayerEx, PendingResults> pendingResults = new Dictionary<NetworkPlayerEx, PendingResults>();
+
+	private void LoadPending(NetworkPlayerEx peer)
+	{
+		PendingResults p;
+		if(!pendingResults.TryGetValue(peer, out p)) p = new PendingResults();
+		resultsExpected = p.resultsExpected;
+		resultCount = p.resultCount;
+		results = p.results;
+		resultSenderID = p.resultSenderID;
+		resultHandlerFunctionName = p.resultHandlerFunctionName;
+	}
+
+	private void StorePending(NetworkPlayerEx peer)
+	{
+		PendingResults p = new PendingResults();
+		p.resultsExpected = resultsExpected;
+		p.resultCount = resultCount;
+		p.results = results;
+		p.resultSenderID = resultSenderID;
+		p.resultHandlerFunctionName = resultHandlerFunctionName;
+		pendingResults[peer] = p;
+	}
+
 	static Stamp sphereDamageLocalStamp = Stamp.New("NetHit.SphereDamageLocal", true);
 
 	static bool sendToAll = true;
@@ -511,6 +544,7 @@ public class NetHit : MonoBehaviour
 		results = new Result[0];
 		resultSenderID = senderID;
 		resultHandlerFunctionName = handlerFunctionName;
+		StorePending(info.sender);
 	}
 
     [RPC]
@@ -518,6 +552,7 @@ public class NetHit : MonoBehaviour
 	[RPCEx]
 	void NH_2(float damage, float impulse, int score, int flags, NetworkViewIDEx viewID, NetworkMessageInfoEx info)
 	{
+		LoadPending(info.sender);
 		if(resultCount >= resultsExpected)
 		{
 			DebugEx.LogError("Receiving more hit results than expected", this);
@@ -539,6 +574,7 @@ public class NetHit : MonoBehaviour
 			NetInstance senderInstance = NetInstance.Find(resultSenderID);
 			BroadcastHitResults(senderInstance, resultHandlerFunctionName, results);
 		}
+		StorePending(info.sender);
 	}
 
 	public static void RayDamage(Vector3 position, Vector3 direction, float distance, float penetration, float damage, string data, float impulse, NetInstance sender, string handlerFunctionName)
