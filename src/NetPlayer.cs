@@ -1061,13 +1061,13 @@ public class NetPlayer : MonoBehaviourEx
 
     /// <summary>
     /// Kills minus boss and enemy kills. A boss kill adds to both DefeatedBosses and
-    /// DefeatedEnemies, so boss kills are subtracted twice here.
+    /// DefeatedEnemies, so subtracting DefeatedEnemies already covers boss kills.
     /// </summary>
     public int Frags
     {
         get
         {
-            return Kills - DefeatedBosses - DefeatedEnemies;
+            return Kills - DefeatedEnemies;
         }
     }
 
@@ -1975,8 +1975,11 @@ public class NetPlayer : MonoBehaviourEx
                 LoadCharItems(lastSpawn);
             }
 
-            // If Net.Instantiate returned null, lastSpawn is null here and this line throws; the
-            // soul and item steps above are the only ones guarded.
+            // If Net.Instantiate returned null, there is no character to set up.
+            if (lastSpawn == null)
+            {
+                return;
+            }
             CharacterBehaviour characterBehaviour = lastSpawn.GetComponent<CharacterBehaviour>();
             if (characterBehaviour)
             {
