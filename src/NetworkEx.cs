@@ -333,7 +333,8 @@ public class NetworkEx : MonoBehaviourEx
         {
             // Uses the first connection as the ping target. This line runs only while
             // isClientOrServer is true.
-            int avgPing = GetAveragePing(connections[0]);
+            NetworkPlayerEx[] pingTargets = connections;
+            int avgPing = pingTargets.Length > 0 ? GetAveragePing(pingTargets[0]) : 0;
             pingStamp.Add(avgPing);
             if (Time.realtimeSinceStartup > nextPingSendTime && Game.LiveLogin)
             {
