@@ -55,6 +55,11 @@ public class NetworkViewEx : MonoBehaviour
         UnregisterNV(this);
     }
     
+    void OnDestroy()
+    {
+        UnregisterRPCNames();
+    }
+    
     static Dictionary<NetworkViewEx, bool> registeredNVs = new Dictionary<NetworkViewEx, bool>();
     static Dictionary<string, NetworkViewEx> rpcNameToNV = new Dictionary<string, NetworkViewEx>();
     
@@ -107,7 +112,7 @@ public class NetworkViewEx : MonoBehaviour
         if (rpcMethods == null) return;
         foreach (MethodInfo method in rpcMethods)
         {
-            if (rpcNameToNV.ContainsKey(method.Name))
+            if (rpcNameToNV.ContainsKey(method.Name) && rpcNameToNV[method.Name] != null && registeredNVs.ContainsKey(rpcNameToNV[method.Name]))
             {
                 DebugEx.LogError("Another NV was already registered with an RPC named: " + method.Name);
                 continue;
@@ -119,6 +124,7 @@ public class NetworkViewEx : MonoBehaviour
     
     void UnregisterRPCNames()
     {
+        if (rpcMethods == null) return;
         foreach (MethodInfo method in rpcMethods)
         {
             if (rpcNameToNV.ContainsKey(method.Name))
