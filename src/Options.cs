@@ -986,8 +986,11 @@ public class Options
             GUILayout.Label("Previous", Skins.AtmoSkin.OPTitle, GUILayout.Height(labelInputHeight));
             GUILayout.FlexibleSpace();
         }
-        GUILayout.Label("Reload", Skins.AtmoSkin.OPTitle, GUILayout.Height(labelInputHeight));
-        GUILayout.FlexibleSpace();
+        if (DebugEx.ReloadAndClips)
+        {
+            GUILayout.Label("Reload", Skins.AtmoSkin.OPTitle, GUILayout.Height(labelInputHeight));
+            GUILayout.FlexibleSpace();
+        }
         GUILayout.Label("Zoom In", Skins.AtmoSkin.OPTitle, GUILayout.Height(labelInputHeight));
         GUILayout.FlexibleSpace();
         GUILayout.Label("Zoom Out", Skins.AtmoSkin.OPTitle, GUILayout.Height(labelInputHeight));
