@@ -209,6 +209,7 @@ public class PhotonEx : MonoBehaviourEx, IPhotonPeerListener {
 			}
 			if(Time.realtimeSinceStartup > timeOut){
 				DebugEx.LogError("Delayed join game timed out: "+gameName);
+				currentRequestedGame = string.Empty;
 				if(errorCallBack!=null)errorCallBack();
 				yield break;				
 			}
@@ -314,7 +315,7 @@ public class PhotonEx : MonoBehaviourEx, IPhotonPeerListener {
 			}
 			currentRequestedGame = string.Empty;
 			PhotonTest.AddHastableMessage(returnValues, string.Empty, typeof(LiteOpKey));
-			myActorNr = (int)returnValues[(byte)LiteOpKey.ActorNr];
+			myActorNr = returnValues[(byte)LiteOpKey.ActorNr] is int ? (int)returnValues[(byte)LiteOpKey.ActorNr] : -1;
 			
 
 			
