@@ -112,7 +112,7 @@ public class PlayerProfile : MonoBehaviour
 			GUIStyle onlineStyle = new GUIStyle(Skins.AtmoSkin.Label14);
 			onlineStyle.wordWrap = false;
 			
-			string state = "N/A";
+			string state = string.Empty;
 			if (Net.LoginId == lastId)
 			{
 				state = Game.CurrentStatus;
@@ -123,8 +123,8 @@ public class PlayerProfile : MonoBehaviour
 			}
 			string s = StringUtils.ShortenText(state, 65);
 			// An empty shortened state reads as offline. Only the local player's own status or a
-			// non-empty presence state counts as online; anything else falls back to "N/A" and so
-			// also reads as online.
+			// non-empty presence state counts as online; anything else stays empty and so
+			// reads as offline.
 			GUILayoutEx.Label(s != string.Empty?"Online: " + s : "Offline", onlineStyle, string.IsNullOrEmpty(s)?offlineStatusColor : onlineStatusColor, GUILayout.Width(200), GUILayout.Height(40));
 		}
 			
