@@ -556,11 +556,12 @@ public class Popup : MonoBehaviour
 				if(Event.current.type == EventType.Repaint)
 				{
 					Rect lastRect = GUILayoutUtility.GetLastRect();
+					Vector2 oldSize = new Vector2(area.width, area.height);
 					area.width = Mathf.Clamp(lastRect.width, minMaxArea.x, minMaxArea.width);
 					area.height = Mathf.Clamp(lastRect.height, minMaxArea.y, minMaxArea.height);
 
 					//Move the window origin to keep it centered
-					Vector2 delta = InputEx.EventCurrentDelta;
+					Vector2 delta = (oldSize - new Vector2(area.width, area.height)) * 0.5f;
 					area.x = Mathf.Clamp(area.x + delta.x, 5.0f, Screen.width - area.width - 5.0f);
 					area.y = Mathf.Clamp(area.y + delta.y, 5.0f, Screen.height - area.height - 5.0f);
 
