@@ -258,6 +258,7 @@ public class RedCarpet : MonoBehaviour {
 	}
 	
 	private void OnDisable() {
+		isInitializingAvatars = false;
 		if(charSelector) {
 			Destroy(charSelector);
 		}
