@@ -794,6 +794,7 @@ public class OffersRequest : RequestRoutine
 								
 								if(mustStop)
 								{
+									Finished();
 									wwwRequest.Dispose();
 									yield break;
 								}
