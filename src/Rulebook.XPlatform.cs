@@ -1143,7 +1143,7 @@ public class Rulebook : BaseProp
                 if (!RuleSurviveGame && !RuleScoreGame && !RuleDefeatEnemies && !RuleDefeatBosses && !RuleFindFinish)
                     Map.SetRulebookField(new FieldValue(typeof(Rulebook).GetProperty(RULE_FIND_FINISH), true));
             }
-            else if (fieldValue.StartsWith("canHost") && !canHostCoOp && !canHostDeathMatch && !canHostTeamDeathMatch && !canHostCaptureTheFlag && !canHostSolo)
+            else if (fieldValue.StartsWith("canHost") && !canHostCoOp && !canHostDeathMatch && !canHostTeamDeathMatch && !canHostCaptureTheFlag && !canHostSolo && !canHostAtmoBall)
             {
                 Map.SetRulebookField(new FieldValue(typeof(Rulebook).GetField("canHostSolo"), true));
             }
