@@ -439,6 +439,11 @@ public class Servers : MonoBehaviour, ExitGames.Client.Photon.IPhotonPeerListene
 				}
 				else
 				{
+					if (gameProperties == null)
+					{
+						gameProperties = new Hashtable();
+					}
+
 					if (eraseRegister)
 					{
 						if (gameProperties.ContainsKey(gameNameToRegister))
@@ -449,6 +454,7 @@ public class Servers : MonoBehaviour, ExitGames.Client.Photon.IPhotonPeerListene
 						{
 							DebugEx.LogWarning("The game you want to erase does not exist: " + gameNameToRegister);
 							Disconnect();
+							break;
 						}
 					}
 					else
@@ -457,6 +463,7 @@ public class Servers : MonoBehaviour, ExitGames.Client.Photon.IPhotonPeerListene
 						{
 							DebugEx.LogWarning("The game you want to register, already exists: " + gameNameToRegister);
 							Disconnect();
+							break;
 						}
 						else
 						{
@@ -583,6 +590,7 @@ public class Servers : MonoBehaviour, ExitGames.Client.Photon.IPhotonPeerListene
 		if (_returnCode != 0)
 		{
 			DebugReturn(ExitGames.Client.Photon.DebugLevel.INFO, "OperationResult: opCode: " + opCode.ToString() + " returnCode: " + returnCode.ToString() + " returnValues: " + returnValues.Count + " invocID: " + invocID);
+			return;
 		}
 		
 		switch (opCode)
