@@ -248,7 +248,8 @@ public class SetMapConfigRequest : RequestRoutine
                     }
 
                     wwwRequest.Dispose();
-                    lastError = string.Empty;
+                    if (retVal == 0)
+                        lastError = string.Empty;
                     break;
                 }
 
