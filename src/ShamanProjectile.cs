@@ -8,7 +8,7 @@ public class ShamanProjectile : Projectile
 {
 	public Vector3 target;
 	
-	bool spin = false;
+	bool spin = true;
 	float vel = 8f;
 	float rotationSpeed = 0.2f;
 	
