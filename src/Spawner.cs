@@ -314,7 +314,13 @@ public class Spawner : BaseProp, VisibilityHandler
             // Refill happens only once every spawn is gone and respawnTime has elapsed since the
             // last destruction, e.g. last destroy at 40 with respawnTime 10 refills after world
             // time 50.
-            if (spawnedList.Count == 0 && CanRespawn && Map.WorldTime > lastDestroyTime + respawnTime) spawnList.AddRange(spawneableList);
+            if (spawnedList.Count == 0 && CanRespawn && Map.WorldTime > lastDestroyTime + respawnTime)
+            {
+                foreach (BPInstance bp in spawneableList)
+                {
+                    if (bp != null && SpawnAllowed(bp.Prefab)) spawnList.Insert(0, bp);
+                }
+            }
         }
         else if (spawnTrigger.On && spawnTimedCondition)
         {
