@@ -214,7 +214,7 @@ public class TransformHistory : MonoBehaviourEx
 			if(motionHistory.Count > HISTORY_LENGTH)
 			{
 				motionHistory.RemoveAt(motionHistory.Count - 1);
-				motionStuckValidCount--;
+				motionStuckValidCount = Mathf.Min(motionStuckValidCount, HISTORY_LENGTH);
 			}
 		}
 	}
