@@ -40,6 +40,7 @@ public class Trigger
     /// </summary>
     public void AddCondition( FieldInstance condition )
     {
+        DecodeSerializedExpression();
         if( ConditionExists( condition ) )
             return;
 
@@ -56,7 +57,7 @@ public class Trigger
             if( t.GetType() != typeof( FieldInstance ) )
                 continue;
             FieldInstance token = (FieldInstance)t;
-            if( token == null )
+            if( token == null || token.MapItem == null )
                 continue;
             if( token.MapItem.WorldPosition == condition.MapItem.WorldPosition &&
                 token.Name == condition.Name )
@@ -178,6 +179,12 @@ public class Trigger
         tokens = newTokens;
         if( hadErrors )
             DebugEx.LogWarning( "Expression set: " + Expression );
+    }
+
+    private void DecodeSerializedExpression()
+    {
+        if( serializedExpresion != string.Empty )
+            SetExpression( serializedExpresion, null, false );
     }
 
     public bool isNegated;
@@ -310,6 +317,7 @@ public class Trigger
         if( Map.IsLoading )
             return false;
 
+        DecodeSerializedExpression();
         bool bResult = false;
 
         bool simpleChecker = true;
@@ -413,6 +421,8 @@ public class Trigger
     public Trigger FixedCopy( MapItem baseMapItem )
     {
         Trigger ret = new Trigger();
+        ret.isNegated = isNegated;
+        ret.andOperations = andOperations;
         foreach( object o in tokens )
         {
             if( o.GetType() == typeof( char ) )
