@@ -326,6 +326,7 @@ public class UploadMapRequest : RequestRoutine {
                         if (result != Response.RESULT_OK) {
                             DebugEx.LogError("Update Asset ID: " + oldDataId + " Failed");
                         }
+                        lastError = string.Empty;
 
                         wwwRequest.Dispose();
                         break;
@@ -500,6 +501,7 @@ public class UploadMapRequest : RequestRoutine {
                         if (result != Response.RESULT_OK) {
                             DebugEx.LogError("Update Asset ID: " + oldScreenshotId + " Failed");
                         }
+                        lastError = string.Empty;
                         
                         wwwRequest.Dispose();
                         break;
