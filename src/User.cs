@@ -346,7 +346,7 @@ public class User : MonoBehaviour
     public static PlayerInfo localPlayer = null;
 	private static AvatarInfo localAvatar = null;
 	public static ProfileInfo localProfile = null;
-    private static List<long> localFriends = new List<long>();
+    private static List<long> localFriends = null;
     private static PlayerInfo fetchedUser = null;
 	
 	private static float lastTimeChecked = 0;
@@ -385,7 +385,8 @@ public class User : MonoBehaviour
 		localPlayer = null;
 		localProfile = null;
 		localAvatar = null;
-		localFriends.Clear();
+		if (localFriends != null)
+			localFriends.Clear();
 	}
 
 	/// <summary>
