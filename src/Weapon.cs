@@ -342,6 +342,8 @@ public class Weapon : Gear
 
 		// lastAnimIndex is reset to 0 whenever the set is chosen fresh, so the index stays in
 		// range.
+		if(targetAnimNames != lastAnimArray)
+			lastAnimIndex = 0;
 		currentHitAnim = targetAnimNames[lastAnimIndex];
 
 		AnimationEventHandler aeh = cah.Anim;
@@ -525,7 +527,7 @@ public class Weapon : Gear
 	}
 	public void PlayEquip()
 	{
-		if(DebugEx.Instance.debugSkipInitializations)
+		if(DebugEx.Instance && DebugEx.Instance.debugSkipInitializations)
 			return;
 
 		AudioClip c = WeaponSounds.GetEquip(soundTag);
