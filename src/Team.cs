@@ -24,9 +24,10 @@ public class Team : MonoBehaviourEx
 	public bool IsMine { get { return Net.IsMine(this.gameObject); } }
 
 	/// <summary>
-	/// Kills include enemy and boss kills, so subtracting them leaves player frags.
+	/// Kills include enemy kills, bosses among them, so subtracting DefeatedEnemies leaves player
+	/// frags.
 	/// </summary>
-	public int Frags { get { return Kills - DefeatedBosses - DefeatedEnemies; } }
+	public int Frags { get { return Kills - DefeatedEnemies; } }
 
 	public static Team GetTeamByName(string name)
 	{
