@@ -88,7 +88,10 @@ public class AddMapCommentRequest : RequestRoutine
                 // After the third transport failure the dialog is shown; a server error shows it
                 // earlier instead, so each run shows it at most once.
                 if (attempt == MaxAttempts - 1)
+                {
                     Request.ShowRequestError("Post Level Comment", false);
+                    this.lastError = "Error posting a new comment: " + this.wwwRequest.error;
+                }
 
                 this.wwwRequest.Dispose();
             }

@@ -84,7 +84,10 @@ public class ClubMemberRequest : RequestRoutine
                     yield return new WaitForEndOfFrame();
 
                 if (attempt == MaxAttempts - 1)
+                {
                     Request.ShowRequestError("Player's Club Status", false);
+                    this.lastError = "Error requesting the Player's Club Status: " + this.wwwRequest.error;
+                }
 
                 this.wwwRequest.Dispose();
             }

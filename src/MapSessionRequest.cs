@@ -81,10 +81,12 @@ public class MapSessionRequest : RequestRoutine
                 float end = Time.realtimeSinceStartup + 2f;
                 while (Time.realtimeSinceStartup < end)
                     yield return new WaitForEndOfFrame();
-				// The transport failure path never sets lastError, so after three failures the
-				// success callback runs unless an earlier attempt left an error.
+				// Three transport failures show the error and set lastError.
 				if (i == 3 - 1)
+				{
 					Request.ShowRequestError("Get Map Session");
+					lastError = "Error retrieving the map session: " + wwwRequest.error;
+				}
 				wwwRequest.Dispose();
 			}
 			if (lastError == string.Empty)
