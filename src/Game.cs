@@ -576,6 +576,7 @@ public class Game : MonoBehaviour
 
     void OnItemSetsRequestFailed()
     {
+        requestingItemSets = false;
         if (LiveLogin)
         {
             Interface.ShowErrorLite("ItemSets List Request");
@@ -1201,6 +1202,11 @@ public class Game : MonoBehaviour
 
     public static void OnGetSessionSucceed()
     {
+        if (Net.sessionData.Length == 0)
+        {
+            OnGetSessionFailed();
+            return;
+        }
         isWaitingForSessions = false;
         Net.IsJoiningSessionFromLogin = true;
         // The session returned by the filtered request replaces the id-only login session so the
