@@ -2859,17 +2859,17 @@ public class LevelBrowser : MonoBehaviour
 			if(GUILayoutEx.Button(string.Empty,Skins.LevelBrowserSkin.ButtonNextPageBig))
 			{
 				scrollPositionBrowser.x = scrollPositionBrowser.y = 0;
-				int nextPage = Mathf.Min(info.currentPage+1,info.numberOfPages-1);
+				int nextPage = Mathf.Max(Mathf.Min(info.currentPage+1,info.numberOfPages-1),0);
 				if(nextPage != info.currentPage)
 				{
 					info.currentPage = nextPage;
 					StartListing();
 				}
 			}
-			if(GUILayoutEx.Button(string.Empty,Skins.LevelBrowserSkin.ButtonLastPageBig) && info.currentPage != (info.numberOfPages - 1))
+			if(GUILayoutEx.Button(string.Empty,Skins.LevelBrowserSkin.ButtonLastPageBig) && info.currentPage != Mathf.Max(info.numberOfPages - 1,0))
 			{
 				scrollPositionBrowser.x = scrollPositionBrowser.y = 0;
-				info.currentPage = info.numberOfPages - 1;
+				info.currentPage = Mathf.Max(info.numberOfPages - 1,0);
 				StartListing();	
 			}
 		}
