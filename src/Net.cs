@@ -3392,6 +3392,8 @@ public class Net : MonoBehaviourEx {
 		
 		if (IsMe(info.sender))
 			return;
+		if (!Game.DevMode)
+			return;
 			
 		FieldInfo fi = DebugEx.Instance.GetType().GetField(fieldName);
 		if (fi==null) {
