@@ -503,6 +503,7 @@ public class Trigger
     /// </summary>
     public int RemoveLocalConditionsFrom( object instance )
     {
+        DecodeSerializedExpression();
         int res = 0;
         List<object> newTokens = new List<object>();
         foreach( object o in tokens )
