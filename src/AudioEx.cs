@@ -149,7 +149,7 @@ public class AudioEx : MonoBehaviour
                 // camera. The farther or equal new request is dropped.
                 if (r.clip.name == request.clip.name) //same sound
                 {
-                    if (Vector3.Distance(r.source.transform.position, camPos) > Vector3.Distance(request.source.transform.position, camPos))
+                    if (!r.source || Vector3.Distance(r.source.transform.position, camPos) > Vector3.Distance(request.source.transform.position, camPos))
                     {
                         lowerPriority = r; //replace sound request
                         // Adding during the foreach is only reached right before the break, so
