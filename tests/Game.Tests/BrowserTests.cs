@@ -228,6 +228,30 @@ public class BrowserTests : IDisposable
         Assert.DoesNotContain(map.id, List(Filter(typeof(MySoloLevelsFilter))));
     }
 
+    // The leaderboard's next and last page buttons, pressed before its first page has arrived (no
+    // page count yet), stay on the first page.
+    [Fact]
+    public void LeaderboardPagesBeforeTheFirstPageArrivesStayOnIt()
+    {
+        StartAs("tester", "secret1");
+        MapInfo map = Upload("Raced", "a race");
+        Assert.True(Harness.Call((ok, err) => Request.PostToMapLeaderBoard(new RecordInfo { userId = Net.LoginId, score = 1500 }, map, ok, err)));
+        Leaderboard.Get(map.configId);
+        Leaderboard.ChangePage(PageCommand.Next);
+        Leaderboard.ChangePage(PageCommand.Last);
+        Assert.Equal(0, Leaderboard.CurrentPage);
+    }
+
+    // A level's config is saved by its designer only: another player's save is refused.
+    [Fact]
+    public void AnothersLevelConfigIsRefused()
+    {
+        StartAs("tester", "secret1");
+        MapInfo coinRun = new MapInfo("Coin Run");
+        coinRun.id = 11;
+        Assert.False(Harness.Call((ok, err) => Request.UpdateMapConfig(coinRun, ok, err)));
+    }
+
     [Fact]
     public void AnothersCardTagsAndReportsOnlyOnce()
     {
@@ -248,7 +272,8 @@ public class BrowserTests : IDisposable
     {
         StartAs("tester", "secret1");
         // the designer's name below the card's avatar
-        RunPlayer("Coin Run", "portal_user", Card("clickat:293,427", "wait:ADD FRIEND", "click:ADD FRIEND", "wait:!ADD FRIEND"));
+        // the designer is not logged in: the profile reads Offline
+        Shows(RunPlayer("Coin Run", "portal_user", Card("clickat:293,427", "wait:ADD FRIEND", "click:ADD FRIEND", "wait:!ADD FRIEND")), "Offline");
         User.RefreshLocalFriends();
         Harness.Until(() => User.GetFriends(Net.LoginId).Contains(3), 10f, "portal_user befriended");
     }

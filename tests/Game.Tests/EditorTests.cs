@@ -235,7 +235,8 @@ public class EditorTests
     // History keeps 1000 commands: the oldest go first, and a bracketed group goes whole.
     // Another player's edit on a cell (HistoryType.invalidate) removes the local commands there.
     // The map format: a short stream or a wrong header loads nothing (the header error goes to the
-    // caller's callback); maps before version 3 store the scale in tenths, before 4 have no abilities.
+    // caller's callback, as does a map cut short after its header, and the next map still loads);
+    // maps before version 3 store the scale in tenths, before 4 have no abilities.
     [Fact]
     public void MapFormatChecksHeaderAndVersion()
     {
@@ -250,6 +251,13 @@ public class EditorTests
         Assert.True(failed);
         Assert.Equal("It's not an AtmoMap!", MapSerializer.error);
         Assert.Equal(0, Count());
+        MemoryStream cut = new MemoryStream();
+        BinaryWriter c = new BinaryWriter(cut);
+        c.Write(MapSerializer.header); c.Write("4"); c.Write(false); c.Write(3); c.Write(Block + "-----------------");
+        cut.Position = 0;
+        failed = false;
+        MapSerializer.Deserialize(cut, false, false, false, false, () => failed = true);
+        Assert.True(failed);
 
         Rulebook.abilities.currentState = AbilitiesOptions.AbilitiesState.On;
         MemoryStream v2 = new MemoryStream();

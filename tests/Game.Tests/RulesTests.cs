@@ -138,6 +138,17 @@ public class RulesTests : IDisposable
         Assert.Null(At(P2, MapLayer.prop));
     }
 
+    // A spawner's list entry is written as its item's name, '@' and the item's fields (FieldValue's
+    // text for a List<BPInstance>): an item with no fields is "name@", and reads back.
+    [Fact]
+    public void SpawnEntryOfAnItemWithoutFieldsReadsBackFromItsText()
+    {
+        EmptyMap();
+        string text = new BPInstance(AtmoResources.Get(Prop)).ToString();
+        Assert.Equal(Prop + "@", text);
+        Assert.Equal(Prop, BPInstance.Parse(text).Name);
+    }
+
     // ---- Postfix: the infix 0/1 strings that Trigger.Operation builds from its conditions ----
     // (Trigger.OnInternal only reaches Postfix in its non-simple branch, which is switched off by
     // a constant, so these go to Postfix directly.)

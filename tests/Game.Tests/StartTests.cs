@@ -140,6 +140,11 @@ public class StartTests
             int coop = First(next, tutorial, "Cooperative Play Browser");
             Assert.True(coop > tutorial, "PLAY COOP, CREATE: the cooperative play browser");
             Assert.True(First(next, coop, "MAIN MENU", "SAVE", "PUBLISH", "TEST", "RULES") > 0, "DESIGN: the editor");
+
+            // A start from the launcher's link to a session that no longer exists: the level browser.
+            List<Shown> ended = Run(server.ServiceURL, server.AssetsURL, relay + " \"atmo://play?username=tester&sessionId=999\"", data, 400,
+                "1:wait:!Now Loading");
+            Assert.True(First(ended, 0, "LOGOUT", "Solo Play Browser") > 0, "the level browser");
         }
     }
 
