@@ -1,7 +1,4 @@
-using UnityEngine;
-
-
 /// <summary>
-/// The ref parameters let a filter change info, block and doDamageEffects in place.
+/// result is passed by ref, so handlers can fill or adjust it.
 /// </summary>
-public delegate bool HitFilterHandler (ref HitSourceInfo info, ref bool block, ref bool doDamageEffects);
+public delegate void HitHandler (HitableBase hitable, HitSourceInfo info, ref HitResultInfo result);
