@@ -1,6 +1,5 @@
-// Level browser, level card, comments, ratings, leaderboards, reports and profiles (issue 5: J9–J12,
-// J15, J30–J36) against the server stand-in, with levels put there by the game's own upload; the card's
-// jobs through its own clicks (issues 14, 17).
+// Level browser, level card, comments, ratings, leaderboards, reports and profiles against the server
+// stand-in, with levels put there by the game's own upload; the card's jobs through its own clicks.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

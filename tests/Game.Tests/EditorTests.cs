@@ -1,4 +1,4 @@
-// Level editor (issue 7): brush edits on the Map, undo/redo through History, drafts, the map format
+// Level editor: brush edits on the Map, undo/redo through History, drafts, the map format
 // (MapSerializer), publishing with Map.Upload, and the rules under them.
 using System;
 using System.Collections.Generic;
@@ -45,8 +45,8 @@ public class EditorTests
 
     static int Count() { return Map.GameObject.GetComponentsInChildren<MapItem>(true).Length; }
 
-    // J20–J22 as the user does them, in the Player with the launcher's argument (on its 900x600
-    // screen): DESIGN from the main menu, the first flag picked in the palette (under its category
+    // The editor's brush, undo/redo and draft as the user uses them, in the Player with the
+    // launcher's argument (on its 900x600 screen): DESIGN from the main menu, the first flag picked in the palette (under its category
     // buttons) and placed by clicks in the view (a click that moves the mouse there may go), a
     // second one turned (R and a click on it), the first erased (Ctrl+click), UNDO, REDO, a PAN drag
     // (a second click on PAN lets go) after which a click on the second places one more, then
@@ -80,7 +80,7 @@ public class EditorTests
         }
     }
 
-    // A level built as the user builds it (issue 29): a row of three floor tiles (four clicks along the
+    // A level built as the user builds it: a row of three floor tiles (four clicks along the
     // view that fall on three cells), the Start Flag (third in the FLAG palette, by title) and the Finish
     // Flag (first) on its ends and a coin between, then TEST. With no input the character stands on the
     // floor well past the time a fall costs a life, then D walks it over the coin to the finish flag, all
@@ -105,7 +105,7 @@ public class EditorTests
         }
     }
 
-    // J21: undo and redo single edits, and a MultiCommand group as one step.
+    // Undo and redo single edits, and a MultiCommand group as one step.
     [Fact]
     public void UndoAndRedoSingleEditsAndGroups()
     {
@@ -142,7 +142,7 @@ public class EditorTests
         Assert.Null(At(Cell(3, 0, 0)));
     }
 
-    // J22: a draft saved to the drafts folder loads back with the same items; so does the backup draft.
+    // A draft saved to the drafts folder loads back with the same items; so does the backup draft.
     [Fact]
     public void DraftSavesAndLoadsBack()
     {
@@ -177,7 +177,7 @@ public class EditorTests
         Assert.Equal(Block, At(Cell(4, 0, 4)).ResourceName);
     }
 
-    // J24: the map format round trip, compressed (uploads, drafts) and not (rulebook sync).
+    // The map format round trip, compressed (uploads, drafts) and not (rulebook sync).
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -198,7 +198,7 @@ public class EditorTests
         Assert.Equal(Prop, At(Cell(-3, 2, 4), MapLayer.prop).ResourceName);
     }
 
-    // J23: a level published with Map.Upload (as Design's publish does) is listed on the server.
+    // A level published with Map.Upload (as Design's publish does) is listed on the server.
     [Fact]
     public void PublishedLevelIsListed()
     {

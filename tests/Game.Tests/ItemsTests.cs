@@ -1,4 +1,4 @@
-// Items, the character store, customization and the red carpet (issue 6: J27, J28): the item chain
+// Items, the character store, customization and the red carpet: the item chain
 // that Game.Update runs after the login, equipping and saving the outfit, buying offers, timed
 // items, and the red carpet's registration, against the server stand-in. The character resources
 // are runtime prefabs named as the client's items (the art is placeholder).
@@ -262,7 +262,7 @@ public class ItemsTests : IDisposable
         Assert.Equal(18, User.LocalPlayerInfo.stratoAccount.amount);
     }
 
-    /// The red carpet on the placeholder art (issue 16), in the Player with the launcher's argument:
+    /// The red carpet on the placeholder art, in the Player with the launcher's argument:
     /// the preset avatars line up ahead of the stage's start flag, a click on one (mid-screen on the
     /// 900x600 screen) picks it, and the form, once its terms are agreed, sets the red carpet done.
     [Fact]
@@ -279,7 +279,7 @@ public class ItemsTests : IDisposable
         Assert.True(Harness.Call((ok, err) => Request.GetRedCarpet(profile, ok, err)) && profile.redCarpetDone, "the red carpet done");
     }
 
-    /// WebCC in a developers' build with dev mode on (issue 16): the guest's character stands on the
+    /// WebCC in a developers' build with dev mode on: the guest's character stands on the
     /// stage's start flag, dressed, and the page equips an item on it.
     [Fact]
     public void WebCC_ShowsTheGuestsCharacter_AndEquipsAnItem()

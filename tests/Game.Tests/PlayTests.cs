@@ -1,4 +1,4 @@
-// Playing a level (issue 8, jobs J13–J15): the Ingame screen, the character, the rules' end
+// Playing a level: the Ingame screen, the character, the rules' end
 // evaluation and what goes to the server at the end of a solo level.
 using System;
 using System.Collections.Generic;
@@ -73,8 +73,8 @@ public class PlayTests
         return session;
     }
 
-    // J13–J15 as the user plays, in the Player with the launcher's argument: tester logs in, finds
-    // level 11 (a start flag, a 150-point coin and a finish flag on a row of floor tiles), never
+    // Finding, playing and ending a level as the user plays, in the Player with the launcher's
+    // argument: tester logs in, finds level 11 (a start flag, a 150-point coin and a finish flag on a row of floor tiles), never
     // played, opens its card, Play Now!, and holds D (to the right of the camera, the row's way)
     // through the coin to the finish flag. Then the end screen's PICK ANOTHER LEVEL: BACK returns to
     // the end screen; a card of its row plays that level.

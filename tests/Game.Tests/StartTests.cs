@@ -1,4 +1,4 @@
-// Jobs of the start (issue 10): the host's startup scene with the placeholder art, from the launcher's
+// Jobs of the start: the host's startup scene with the placeholder art, from the launcher's
 // start to the level browser as a guest, and the error 1024 without the launcher's argument; offline
 // start and the developer panel; the login dialog (wrong password, remember-me), options kept for the
 // next start, and the main-menu bar's screens (the character store among them). The game reads the
