@@ -45,13 +45,13 @@ public class EditorTests
 
     static int Count() { return Map.GameObject.GetComponentsInChildren<MapItem>(true).Length; }
 
-    // The editor's brush, undo/redo and draft as the user uses them, in the Player with the
-    // launcher's argument (on its 900x600 screen): DESIGN from the main menu, the first flag picked in the palette (under its category
-    // buttons) and placed by clicks in the view (a click that moves the mouse there may go), a
-    // second one turned (R and a click on it), the first erased (Ctrl+click), UNDO, REDO, a PAN drag
-    // (a second click on PAN lets go) after which a click on the second places one more, then
-    // SAVE as a draft, read back here; then the second erased too and LOAD picks the draft. A click
-    // on the palette's category button with a flag chosen places nothing.
+    // The editor's brush, undo/redo and draft as the user uses them, in the Player with the launcher's
+    // argument (on its 900x600 screen): DESIGN from the main menu, the first flag picked in the
+    // palette (under its category buttons) and placed by clicks in the view (a click that moves the
+    // mouse there may go), a second one turned (R and a click on it), the first erased (Ctrl+click),
+    // UNDO, REDO, a PAN drag (a second click on PAN lets go) after which a click on the second places
+    // one more, then SAVE as a draft, read back here; then the second erased too and LOAD picks the
+    // draft. A click on the palette's category button with a flag chosen places nothing.
     [Fact]
     public void ClicksPlaceTurnEraseUndoRedoAndSaveADraft()
     {

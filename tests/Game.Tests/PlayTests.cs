@@ -74,10 +74,10 @@ public class PlayTests
     }
 
     // Finding, playing and ending a level as the user plays, in the Player with the launcher's
-    // argument: tester logs in, finds level 11 (a start flag, a 150-point coin and a finish flag on a row of floor tiles), never
-    // played, opens its card, Play Now!, and holds D (to the right of the camera, the row's way)
-    // through the coin to the finish flag. Then the end screen's PICK ANOTHER LEVEL: BACK returns to
-    // the end screen; a card of its row plays that level.
+    // argument: tester logs in, finds level 11 (a start flag, a 150-point coin and a finish flag on a
+    // row of floor tiles), never played, opens its card, Play Now!, and holds D (to the right of the
+    // camera, the row's way) through the coin to the finish flag. Then the end screen's PICK ANOTHER
+    // LEVEL: BACK returns to the end screen; a card of its row plays that level.
     [Fact]
     public void SoloLevel_FinishReached_EndsWonAndSendsSessionAndScore()
     {
