@@ -43,7 +43,6 @@ public class ComplexParticle
             instance.transform.rotation = Quaternion.AngleAxis(rotationVelocity * deltaTime, rotationAxis) * instance.transform.rotation;
         }
         instance.transform.localScale = Vector3.one * size;
-        energy -= deltaTime;
     }
 
     public void Destroy()

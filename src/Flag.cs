@@ -111,10 +111,11 @@ public class Flag : BaseProp, VisibilityHandler
 	
 	protected void RestoreMaterials()
 	{
-		if(usingInstantiatedMaterial)
+		if(usingInstantiatedMaterial && sharedMaterials != null)
 		{
 			// Assumes the renderer list and order match those captured in Awake, since
-			// sharedMaterials is indexed by position.
+			// sharedMaterials is indexed by position. A flag outside a map item has none captured
+			// and keeps its materials.
 			int j = 0;
 			Component[] c = (Component[])(gameObject.GetComponents(typeof(Renderer)));
 			foreach(Renderer r in c)

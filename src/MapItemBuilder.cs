@@ -124,7 +124,7 @@ public class MapItemBuilder : MonoBehaviour
 	
 	/// <summary>
 	/// Lists the names Build would register, using the same name + suffix rules and the same floor
-	/// filter as the Build methods. It also clears the group's runtime items as a side effect.
+	/// filter as the Build methods. The group's runtime items are left as they are.
 	/// </summary>
 	public string[] GetResourceNamesBuild()
 	{
@@ -165,12 +165,6 @@ public class MapItemBuilder : MonoBehaviour
 		if (buildFloorToggler)
 		{
 			result.Add(name + buildFloorTogglerName);
-		}
-		
-		GroupItem gi = GetComponent<GroupItem>();
-		if (gi)
-		{
-			gi.ClearRuntimeItems();
 		}
 		
 		return result.ToArray();

@@ -657,7 +657,7 @@ public class Response : MonoBehaviour
             LOTDInfo lotd = new LOTDInfo();
             lotd.levelId = lotdInfo["levelId"] != null ? (long)(double)lotdInfo["levelId"] : 0;
             lotd.url = lotdInfo["src"] != null ? (string)lotdInfo["src"] : string.Empty;
-            lotd.url = lotdInfo["date"] != null ? (string)lotdInfo["date"] : string.Empty;
+            lotd.date = lotdInfo["date"] != null ? (string)lotdInfo["date"] : string.Empty;
 
             lotds.Add(lotd);
         }

@@ -37,8 +37,8 @@ public class ValueRequest : RequestRoutine {
 		}
 
 		sendBody.Add("_t", "findValueByIdReq");
-		// A Buy value is read from the offer's sell value id, and any other type from its buy
-		// value id.
+		// A sell value is read from the offer's sell value id, and a buy value from its buy value
+		// id.
 		sendBody.Add("vid", (valueType == ItemValueType.SellValue ? offer.sellValueId : offer.buyValueId));
 
 		AddBody();

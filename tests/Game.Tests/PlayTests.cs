@@ -134,6 +134,22 @@ public class PlayTests
         }
     }
 
+    // An effect's particle lives its configured energy (1 s of game time), not half of it.
+    [Fact]
+    public void ComplexParticle_LivesItsEnergy()
+    {
+        Harness.StartGame(null, false);
+        ComplexParticles effect = new GameObject("effect").AddComponent<ComplexParticles>();
+        effect.prefabs.Add(new GameObject("spark"));
+        effect.oneShot = true;
+        effect.minEmission = effect.maxEmission = 1f;
+        effect.minEnergy = effect.maxEnergy = 1f;
+        Harness.Until(() => effect.ParticlesList.Count == 1, 5f, "the particle");
+        float born = Time.time;
+        Harness.Until(() => effect.ParticlesList.Count == 0, 5f, "the particle to die");
+        Assert.True(Time.time - born >= 0.95f, "lived " + (Time.time - born) + " s");
+    }
+
     [Fact]
     public void TimedPowerUps_RunOut()
     {
